@@ -1,0 +1,7 @@
+namespace Quanobex.Chat.Application;
+/// <summary>
+/// Empty class with no members; nothing in the shown code refers to it.
+/// </summary>
+public class Class1
+{
+}

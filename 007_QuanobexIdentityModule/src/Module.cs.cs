@@ -1,0 +1,9 @@
+namespace Quanobex.Identity.Module
+{
+    /// <summary>
+    /// Empty class with no members and no interface.
+    /// </summary>
+    public class ModuleStub
+    {
+    }
+}

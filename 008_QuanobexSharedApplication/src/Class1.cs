@@ -1,0 +1,6 @@
+namespace Quanobex.Shared.Application;
+
+public class Class1
+{
+
+}

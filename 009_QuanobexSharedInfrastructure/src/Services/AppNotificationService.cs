@@ -1,0 +1,49 @@
+using Microsoft.AspNetCore.SignalR;
+using Quanobex.Shared.Application.Interfaces;
+using Quanobex.Shared.Infrastructure.Hubs;
+
+namespace Quanobex.Shared.Infrastructure.Services;
+
+/// <summary>
+/// Thin wrapper over the SignalR hub context so callers can push to all, groups or users without
+/// referencing the hub.
+/// </summary>
+public class AppNotificationService : IAppNotificationService
+{
+    private readonly IHubContext<QuanobexAppHub> _hubContext;
+
+    public AppNotificationService(IHubContext<QuanobexAppHub> hubContext)
+    {
+        _hubContext = hubContext;
+    }
+
+    public async Task SendToAllAsync(string method, object payload)
+    {
+        await _hubContext.Clients.All.SendAsync(method, payload);
+    }
+
+    public async Task SendToGroupAsync(string groupName, string method, object payload)
+    {
+        await _hubContext.Clients.Group(groupName).SendAsync(method, payload);
+    }
+
+    public async Task SendToGroupsAsync(IEnumerable<string> groupNames, string method, object payload)
+    {
+        await _hubContext.Clients.Groups(groupNames).SendAsync(method, payload);
+    }
+
+    public async Task SendToUserAsync(string userId, string method, object payload)
+    {
+        // User ids are matched by SignalR's user id provider; a user with no open connection
+        // receives nothing and no error is raised.
+        await _hubContext.Clients.User(userId).SendAsync(method, payload);
+    }
+    
+    /// <summary>
+    /// An empty id list sends to no one.
+    /// </summary>
+    public async Task SendToUsersAsync(IEnumerable<string> userIds, string method, object payload)
+    {
+        await _hubContext.Clients.Users(userIds).SendAsync(method, payload);
+    }
+}

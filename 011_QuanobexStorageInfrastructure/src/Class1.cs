@@ -1,0 +1,3 @@
+namespace Quanobex.Storage.Infrastructure;
+
+public class Class1;

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Quanobex.Trading.Infrastructure.Data;
+
+#nullable disable
+
+namespace Quanobex.Trading.Infrastructure.Migrations
+{
+    public partial class AddCargoManifestDriverIban : Migration
+    {   
+        public AddCargoManifestDriverIban()
+        {
+        }       
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Quanobex.Trading.Infrastructure.Data;
+
+#nullable disable
+
+namespace Quanobex.Trading.Infrastructure.Migrations
+{
+    public partial class AddFinancialTransactionAdvanceContract : Migration
+    {
+    }
+}

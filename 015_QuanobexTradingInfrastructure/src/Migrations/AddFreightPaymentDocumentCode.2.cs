@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Quanobex.Trading.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddFreightPaymentDocumentCode : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Quanobex.Trading.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddProductControlMethod : Migration
+    {
+    }
+}

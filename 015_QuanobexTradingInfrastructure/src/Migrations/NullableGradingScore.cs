@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Quanobex.Trading.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    public partial class NullableGradingScore : Migration
+    {
+        /// <inheritdoc />
+        public NullableGradingScore()
+        {
+        }
+    }
+}

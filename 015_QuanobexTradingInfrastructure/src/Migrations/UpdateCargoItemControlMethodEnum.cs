@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Quanobex.Trading.Infrastructure.Data;
+
+#nullable disable
+
+namespace Quanobex.Trading.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(TradingDbContext))]
+    [Migration("20260822204842_UpdateCargoItemControlMethodEnum")]
+    public partial class UpdateCargoItemControlMethodEnum : Migration
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace Quanobex.Trading.Module;
+
+public class Class1
+{
+}
