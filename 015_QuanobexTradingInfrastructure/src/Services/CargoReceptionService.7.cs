@@ -10,7 +10,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 {
     public partial class CargoReceptionService : ICargoReceptionService
     {
-        public async Task<PagedResultDto<CargoManifestListDto>> ListManifestsAsync(CargoManifestFilterDto filter, CancellationToken cancellationToken = default)
+        public async Task<PagedResultDto<CargoManifestListDto>> GetPagedListAsync(CargoManifestFilterDto filter, CancellationToken cancellationToken = default)
         {
             var query = _dbContext.CargoManifests.AsNoTracking().AsQueryable();
 

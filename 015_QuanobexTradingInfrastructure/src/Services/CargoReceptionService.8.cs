@@ -19,7 +19,7 @@ public partial class CargoReceptionService : ICargoReceptionService
  /// auto-registration from a person id or typed name, or plain-text fallback. Entity changes are
  /// only tracked here, and nothing is saved.
  /// </summary>
- private async Task ResolveDriverAndVehicleAsync(CargoManifest manifest, CreateCargoReceptionDto input, CancellationToken cancellationToken)
+ private async Task HandleDriverAndVehicleAsync(CargoManifest manifest, CreateCargoReceptionDto input, CancellationToken cancellationToken)
  {
  // Cleared first so the text fields stay set only in the fallback branch, and a linked manifest
  // never also carries free text.

@@ -21,7 +21,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 		/// re-applied by this pass are removed at the end and queued for deletion in the legacy
 		/// system.
 		/// </summary>
-		private async Task SyncLocalPaymentsAsync(CargoManifest manifest, CancellationToken ct, DateTime? driverPayDate = null)
+		private async Task SyncLocalPaymentsAsync(CargoManifest manifest, DateTime? driverPayDate, CancellationToken ct)
 		{
 			var freightStrategy = await _settingService.GetValueAsync<string>("CargoReception.FreightAccountingStrategy", "SimpleShipperFreight", ct);
 

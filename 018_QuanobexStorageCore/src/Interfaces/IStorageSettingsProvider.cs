@@ -1,0 +1,6 @@
+namespace Quanobex.Storage.Core.Interfaces;
+
+public interface IStorageSettingsProvider
+{
+    Task<string> GetUploadBasePathAsync();
+}
