@@ -51,7 +51,7 @@ public class DbInitializer
         // ==========================================
         if (!await _context.GlobalSettings.AnyAsync(x => x.Key == "System.NightlySyncHour"))
         {
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "System.NightlySyncHour",
                 Value = "2", // پیش‌فرض ساعت 2 بامداد
@@ -61,7 +61,7 @@ public class DbInitializer
 
         if (!await _context.GlobalSettings.AnyAsync(x => x.Key == "System.BackupRetentionDays"))
         {
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "System.BackupRetentionDays",
                 Value = "14",
@@ -71,7 +71,7 @@ public class DbInitializer
 
         if (!await _context.GlobalSettings.AnyAsync(x => x.Key == "System.BackupCooldownHours"))
         {
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "System.BackupCooldownHours",
                 Value = "12",
@@ -256,6 +256,8 @@ public class DbInitializer
         var identityAdminRole = await GetOrCreateRoleAsync("IdentityAdmin", "مدیر ماژول احراز هویت");
         var chatAdminRole = await GetOrCreateRoleAsync("ChatAdmin", "مدیر ماژول چت");
         var tradingAdminRole = await GetOrCreateRoleAsync("TradingAdmin", "مدیر ماژول تریدینگ");
+        // The default role AuthService and UserService give new users; it carries no permissions.
+        await GetOrCreateRoleAsync("User", "کاربر عادی");
 
         // تخصیص دسترسی‌ها به نقش‌ها
         await AssignPermissionsToRoleAsync(superAdminRole.Id, allPermissions.Select(p => p.Id)); // SuperAdmin همه دسترسی‌ها را دارد
@@ -334,7 +336,7 @@ public class DbInitializer
                 Takmil = new { Code = 91, Title = "تکميل شد" }
             };
 
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "Legacy.SystemCodes",
                 Value = JsonSerializer.Serialize(codesDict, jsonOptions),
@@ -348,7 +350,7 @@ public class DbInitializer
         // 5.2. تنظیمات مسیریاب دامنه سراسری سیستم (Global Shortcut Domain)
         if (!await _context.GlobalSettings.AnyAsync(x => x.Key == "Global.SystemDomain"))
         {
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "Global.SystemDomain",
                 Value = "https://chat.example",
@@ -374,7 +376,7 @@ public class DbInitializer
                 AdminNotificationMobiles = new List<string> { "09000000002", "09000000001" }
             };
 
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "Global.SmsSettings",
                 Value = JsonSerializer.Serialize(smsSettings, jsonOptions),
@@ -414,7 +416,7 @@ public class DbInitializer
                 }
             };
 
-            _context.GlobalSettings.Add(new Quanobex.Identity.Core.Entities.GlobalSetting
+            _context.GlobalSettings.Add(new Quanobex.Shared.Kernel.Domain.AppSetting
             {
                 Key = "Global.MessengerSettings",
                 Value = JsonSerializer.Serialize(messengerSettings, jsonOptions),

@@ -297,7 +297,7 @@ public class AuthService : IAuthService
             var principal = _tokenService.GetPrincipalFromExpiredToken(request.AccessToken);
             // The "unique_name" claim must hold the username and must match the refresh token's
             // owner below.
-            username = principal.Claims.FirstOrDefault(c => c.Type == "unique_name")?.Value;
+            username = principal?.Claims.FirstOrDefault(c => c.Type == "unique_name")?.Value;
 
             if (username == null)
             {

@@ -1,3 +1,5 @@
+using Microsoft.Data.SqlClient;
+
 namespace Quanobex.Shared.Application.Interfaces;
 
 /// <summary>
@@ -14,4 +16,9 @@ public interface ILegacyConnectionFactory
     /// برگشت رشته اتصال پایه بدون نام دیتابیس مالی
     /// </summary>
     string GetBaseConnection();
+
+    /// <summary>
+    /// A new, unopened connection to the latest legacy database.
+    /// </summary>
+    SqlConnection CreateConnection();
 }

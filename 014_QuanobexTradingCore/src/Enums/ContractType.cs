@@ -11,5 +11,6 @@ public enum ContractType
     Purchase = 1,      // 1: خرید قطعی
     Consignment = 2,   // 2: بصورت امانی
     Partnership = 3,    // 3: بصورت مشارکت در فروش
-    PricedConsignment = 4   // 4: امانی با قیمت
+    PricedConsignment = 4,   // 4: امانی با قیمت
+    LocationTransfer = 5     // 5: filter code for cargo received by a location transfer
 }

@@ -7,5 +7,7 @@ public enum PricingMode
     /// </summary>
     Category=1,
     Range =2,
-    Both =3
+    Both =3,
+    FormulaUnitAndTotalAmount = 4,
+    Manual = 5
 }

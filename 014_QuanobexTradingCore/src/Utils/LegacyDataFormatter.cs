@@ -11,7 +11,7 @@ namespace Quanobex.Trading.Core.Utils
         /// تبدیل پلاک به فرمت قدیمی (فقط اعداد و با طول محدود)
         /// </summary>
         /// <param name="plate">پلاک ورودی (مثلاً 12-345 یا ایران 44)</param>
-        public static string ToLegacyPlateFormat(string plate, int maxLength = 10)
+        public static string ToLegacyPlateFormat(this string plate, int maxLength = 10)
         {
             // Null, empty or whitespace input yields "0" rather than an empty string, so the
             // legacy side always receives a digit. maxLength is never read; the cap below is a

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Quanobex.Shared.Application.Interfaces;
 using Quanobex.Shared.Kernel.Events;
-using Quanobex.Shared.Kernel.Models;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Infrastructure.Data;
 

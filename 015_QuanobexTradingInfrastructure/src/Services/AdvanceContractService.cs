@@ -54,7 +54,7 @@ public class AdvanceContractService : IAdvanceContractService
             GreenhouseArea      = input.GreenhouseArea,
             CommissionPercentage= input.CommissionPercentage,
             Type                = input.Type,
-            WarehouseItemId     = input.Type == AdvanceContractType.Goods ? input.WarehouseItemId : null,
+            WarehouseItemId     = input.Type == AdvanceContractType.NonCash ? input.WarehouseItemId : null,
             Quantity            = input.Quantity,
             UnitPrice           = input.UnitPrice,
             TotalAmount         = input.TotalAmount,
@@ -89,7 +89,7 @@ public class AdvanceContractService : IAdvanceContractService
         c.CommissionPercentage= input.CommissionPercentage;
         c.Type                = input.Type;
         // Switching a draft to cash clears any item it held before.
-        c.WarehouseItemId     = input.Type == AdvanceContractType.Goods ? input.WarehouseItemId : null;
+        c.WarehouseItemId     = input.Type == AdvanceContractType.NonCash ? input.WarehouseItemId : null;
         c.Quantity            = input.Quantity;
         c.UnitPrice           = input.UnitPrice;
         c.TotalAmount         = input.TotalAmount;
@@ -173,14 +173,14 @@ public class AdvanceContractService : IAdvanceContractService
             // be requested together. If nothing valid remains, no row matches.
             query = query.Where(x =>
                 (wantsCash && x.Type == AdvanceContractType.Cash) ||
-                (wIds.Any() && x.Type == AdvanceContractType.Goods &&
+                (wIds.Any() && x.Type == AdvanceContractType.NonCash &&
                  x.WarehouseItemId.HasValue && wIds.Contains(x.WarehouseItemId.Value)));
         }
 
         if (!string.IsNullOrWhiteSpace(filter.Term))
             query = query.Where(x =>
                 x.Shipper.Person.FullName.Contains(filter.Term) ||
-                (x.Type == AdvanceContractType.Goods &&
+                (x.Type == AdvanceContractType.NonCash &&
                  x.WarehouseItem != null &&
                  x.WarehouseItem.Title.Contains(filter.Term)) ||
                 (x.Type == AdvanceContractType.Cash && "وجه نقد".Contains(filter.Term)));
@@ -239,7 +239,7 @@ public class AdvanceContractService : IAdvanceContractService
         if (e == null) return;
         // Allocated contracts cannot be deleted because a payment or stock issue points at them. A
         // missing id returns quietly.
-        if (e.Status == AdvanceContractStatus.Allocated)
+        if (e.Status == AdvanceContractStatus.Fulfilled)
             throw new Exception("قرارداد تخصیص یافته قابل حذف نیست.");
         _dbContext.Set<AdvanceContract>().Remove(e);
         await _dbContext.SaveChangesAsync(ct);
@@ -271,7 +271,7 @@ public class AdvanceContractService : IAdvanceContractService
         c.FinancialTransactionId = transactionId;
         // Linking always sets Allocated, whatever the status was before, which blocks deletion and
         // editing.
-        c.Status = AdvanceContractStatus.Allocated; // تغییر وضعیت به تخصیص یافته
+        c.Status = AdvanceContractStatus.Fulfilled; // تغییر وضعیت به تخصیص یافته
         await _dbContext.SaveChangesAsync(ct);
     }
 
@@ -282,7 +282,7 @@ public class AdvanceContractService : IAdvanceContractService
         if (c == null) return;
         // Same transition as a financial link; an existing issue id is overwritten.
         c.WarehouseIssueId = issueId;
-        c.Status = AdvanceContractStatus.Allocated; // تغییر وضعیت به تخصیص یافته
+        c.Status = AdvanceContractStatus.Fulfilled; // تغییر وضعیت به تخصیص یافته
         await _dbContext.SaveChangesAsync(ct);
     }
 }

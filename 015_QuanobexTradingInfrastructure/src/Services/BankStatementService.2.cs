@@ -7,7 +7,7 @@ using Quanobex.Trading.Application.DTOs.BankAccounts;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Persistence;
+using Quanobex.Trading.Infrastructure.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class BankStatementService : IBankStatementService
 {
-    public async Task<PagedResultDto<BankAccountBalanceDto>> GetBankStatementAccountsAsync(SystemBankAccountFilterDto filter, CancellationToken ct)
+    public async Task<PagedResultDto<BankAccountBalanceDto>> GetBankBalancesAsync(SystemBankAccountFilterDto filter, CancellationToken ct)
     {
         var query = _dbContext.SystemBankAccounts.AsNoTracking().AsQueryable();
 
@@ -183,16 +183,16 @@ public partial class BankStatementService : IBankStatementService
         var allTransactions = await _dbContext.FinancialTransactions
             .Where(t => (pagedIds.Contains(t.SystemBankAccountId ?? 0) || pagedIds.Contains(t.DestinationBankAccountId ?? 0))
                         && (t.LegacyPardarId <= 0 || t.LegacyPardarId == null)
-                        && t.Status == TransactionStatus.Completed
+                        && t.Status == PaymentStatus.Success
                         && !t.IsDeleted)
             .ToListAsync(ct);
         
         // Ensure we only count transactions whose cheques are in relevant states and not bounced
-        allTransactions.RemoveAll(t => t.Method == PaymentMethod.Card);
+        allTransactions.RemoveAll(t => t.Method == PaymentMethod.Pos);
         // Cheque payments count only once fulfilled; any other cheque status is left out of the
         // balance.
-        allTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.LocalCheque) 
-            && t.ChequeStatus != ChequeStatus.Fulfilled);
+        allTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.Cheque) 
+            && t.ChequeStatus != ChequeStatus.Passed);
 
         var transactions = allTransactions;
 
@@ -219,7 +219,7 @@ public partial class BankStatementService : IBankStatementService
             {
                 // A transfer counted for both ends moves the amount from source to destination. If
                 // both ids are the same account, the two steps cancel out.
-                if (t.Direction == TransactionDirection.Transfer)
+                if (t.Direction == TransactionDirection.InternalTransfer)
                 {
                     // For transfers, we count the movement between the two specific accounts
                     if (t.SystemBankAccountId == bank.Id) balance -= t.Amount;    // Money out of source
@@ -228,11 +228,11 @@ public partial class BankStatementService : IBankStatementService
                 else
                 {
                     // Standard transactions only carry SystemBankAccountId
-                    if (t.Direction == TransactionDirection.Expense && t.SystemBankAccountId == bank.Id) balance -= t.Amount;
+                    if (t.Direction == TransactionDirection.Payment && t.SystemBankAccountId == bank.Id) balance -= t.Amount;
                     // Non-transfer rows only affect the balance through SystemBankAccountId; a
                     // destination id on these rows is ignored. Directions other than Income and
                     // Expense add nothing.
-                    if (t.Direction == TransactionDirection.Income && t.SystemBankAccountId == bank.Id) balance += t.Amount;
+                    if (t.Direction == TransactionDirection.Receipt && t.SystemBankAccountId == bank.Id) balance += t.Amount;
                 }
             }
 

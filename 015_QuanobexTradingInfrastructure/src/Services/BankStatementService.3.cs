@@ -7,8 +7,7 @@ using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Persistence;
-using Quanobex.Trading.Infrastructure.Persistence.Services;
+using Quanobex.Trading.Infrastructure.Data;
 using System.Data;
 using System.Globalization;
 
@@ -179,7 +178,7 @@ public partial class BankStatementService : IBankStatementService
         var localTransactions = await _dbContext.FinancialTransactions
             .Where(t => (accountIds.Contains(t.SystemBankAccountId ?? 0) || accountIds.Contains(t.DestinationBankAccountId ?? 0)) &&
                        (t.LegacyPardarId == null || t.LegacyPardarId <= 0) &&
-                       t.Status == TransactionStatus.Active &&
+                       t.Status == PaymentStatus.Success &&
                        !t.IsDeleted)
             .Select(t => new {
                 t.Id,
@@ -199,14 +198,14 @@ public partial class BankStatementService : IBankStatementService
         // they are dropped here to avoid counting them twice. Cheques count only after they have
         // cleared.
         localTransactions.RemoveAll(t => t.Method == PaymentMethod.Pos);
-        localTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.IssuedCheque) && t.ChequeStatus != ChequeStatus.Cleared);
+        localTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.Cheque) && t.ChequeStatus != ChequeStatus.Passed);
 
         var localLightItems = new List<LightTrx>();
         foreach (var tx in localTransactions)
         {
             // A cleared cheque is dated by its settlement date when one exists, which matches the
             // legacy rule of using Datevosol for cheques.
-            var dateObj = (tx.Method == PaymentMethod.Cheque || tx.Method == PaymentMethod.IssuedCheque) && tx.SettlementDate != null 
+            var dateObj = (tx.Method == PaymentMethod.Cheque || tx.Method == PaymentMethod.Cheque) && tx.SettlementDate != null 
                 ? tx.SettlementDate.Value 
                 : tx.TransactionDate;
             var pDate = dateObj.ToPersianDateString("/");
@@ -223,7 +222,7 @@ public partial class BankStatementService : IBankStatementService
             // For a transfer, Debit is set when the source account is selected and Credit when the
             // destination is. A transfer between two selected accounts therefore adds both, and
             // the two cancel in the balance.
-            if (tx.Direction == TransactionDirection.Transfer)
+            if (tx.Direction == TransactionDirection.InternalTransfer)
             {
                 if (tx.SystemBankAccountId is not null && accountIds.Contains(tx.SystemBankAccountId.Value))
                     debit = tx.Amount;
@@ -232,9 +231,9 @@ public partial class BankStatementService : IBankStatementService
             }
             else
             {
-                if (tx.Direction == TransactionDirection.Revenue)
+                if (tx.Direction == TransactionDirection.Receipt)
                     debit = tx.Amount;
-                else if (tx.Direction == TransactionDirection.Expense)
+                else if (tx.Direction == TransactionDirection.Payment)
                     credit = tx.Amount;
             }
 
@@ -404,7 +403,7 @@ public partial class BankStatementService : IBankStatementService
                 {
                     decimal inDebit = 0, inCredit = 0;
                     bool isOutgoing = false;
-                    if (localTx.Direction == TransactionDirection.Transfer)
+                    if (localTx.Direction == TransactionDirection.InternalTransfer)
                     {
                         if (localTx.SystemBankAccountId is not null && accountIds.Contains(localTx.SystemBankAccountId.Value))
                         {
@@ -418,13 +417,13 @@ public partial class BankStatementService : IBankStatementService
                     }
                     else
                     {
-                        if (localTx.Direction == TransactionDirection.Revenue)
+                        if (localTx.Direction == TransactionDirection.Receipt)
                             inDebit = localTx.Amount;
-                        if (localTx.Direction == TransactionDirection.Expense)
+                        if (localTx.Direction == TransactionDirection.Payment)
                             inCredit = localTx.Amount;
                     }
 
-                    var dateObj = (localTx.Method == PaymentMethod.Cheque || localTx.Method == PaymentMethod.IssuedCheque) && localTx.SettlementDate != null 
+                    var dateObj = (localTx.Method == PaymentMethod.Cheque || localTx.Method == PaymentMethod.Cheque) && localTx.SettlementDate != null 
                         ? localTx.SettlementDate.Value 
                         : localTx.TransactionDate;
                     var pDate = dateObj.ToPersianDateString("/");
@@ -435,7 +434,7 @@ public partial class BankStatementService : IBankStatementService
                         PaymentMethod.Transfer => "حواله",
                         PaymentMethod.Pos => "کارتخوان",
                         PaymentMethod.Cheque => "چک",
-                        PaymentMethod.ChequeExpense => "خرج چک",
+                        PaymentMethod.EndorsedCheque => "خرج چک",
                         _ => "متفرقه"
                     };
 
@@ -444,7 +443,7 @@ public partial class BankStatementService : IBankStatementService
 
                     // Transfers, then tracking codes, decide the shown person and method type.
                     // Only the last branch falls back through the linked entities for a name.
-                    if (localTx.Direction == TransactionDirection.Transfer)
+                    if (localTx.Direction == TransactionDirection.InternalTransfer)
                     {
                         personTitle = ls.TransferPerson.Title;
                         methodTitle = isOutgoing ? "برداشت انتقال حساب ها" : "پرداخت انتقال حساب ها";
@@ -539,7 +538,7 @@ public partial class BankStatementService : IBankStatementService
                         }
                     }
 
-                    if (localTx.Method == PaymentMethod.Cheque || localTx.Method == PaymentMethod.ChequeExpense)
+                    if (localTx.Method == PaymentMethod.Cheque || localTx.Method == PaymentMethod.EndorsedCheque)
                     {
                         desc += $" {localTx.ChequeBankName} {localTx.ChequeBranchName}".Trim();
                     }

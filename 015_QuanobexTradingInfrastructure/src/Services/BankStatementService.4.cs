@@ -13,8 +13,7 @@ using Quanobex.Trading.Application.DTOs.BankAccounts;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Persistence;
-using Quanobex.Trading.Infrastructure.Services.Legacy;
+using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
@@ -33,7 +32,7 @@ public partial class BankStatementService : IBankStatementService
             string dateC = $"{dateStr.Substring(0, 4)}/{dateStr.Substring(4, 2)}/{dateStr.Substring(6, 2)}";
 
             var posTransactions = await _dbContext.FinancialTransactions
-                .Where(t => t.Method == SaleMethod.Pos && !t.IsDeleted)
+                .Where(t => t.Method == PaymentMethod.Pos && !t.IsDeleted)
                 .Select(t => new { t.LegacyPardarId, t.LegacyPardarId2 })
                 .ToListAsync(ct);
 

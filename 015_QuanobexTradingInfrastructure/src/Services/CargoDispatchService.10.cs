@@ -7,7 +7,6 @@ using Quanobex.Trading.Application.DTOs.CargoDispatches;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Interfaces;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -18,9 +17,7 @@ namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class CargoDispatchService : ICargoDispatchService
 {
-    // 💡 قفل فردی بر اساس شناسه حواله جهت جلوگیری از ویرایش همزمان یک پیش‌نویس
-    private static readonly ConcurrentDictionary<int, SemaphoreSlim> _dispatchLocks = new();
-    public async Task<object> UpdateDispatchDraftAsync(int id, CreateDispatchDraftDto input, CancellationToken ct = default)
+    public async Task<object> UpdateDraftAsync(int id, CreateDispatchDraftDto input, CancellationToken ct = default)
     {
         // One semaphore per draft id, held in a static map, so edits of the same draft run one at
         // a time within this process while edits of other drafts go ahead.
@@ -52,7 +49,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 throw new Exception("حواله یافت نشد.");
             }
 
-            if (dispatch.Status != CargoDispatchStatus.Pending)
+            if (dispatch.Status != CargoDispatchStatus.Draft)
             {
                 _logger.LogWarning("ویرایش لغو شد: وضعیت پیش‌نویس {DispatchId} برابر با {Status} است.", id, dispatch.Status);
                 throw new Exception("فقط پیش‌نویس قابل ویرایش است.");

@@ -6,7 +6,6 @@ using Quanobex.Trading.Application.DTOs.CargoDispatches;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Persistence.SqlContext;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -90,7 +89,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                             // Weight-based items with a positive total weight are checked on
                             // weight, and all others on quantity. Only increases (a positive diff)
                             // are checked, so reducing or keeping a quantity never fails here.
-                            bool isInsufficient = (dispatchItem.CargoItem.ControlMethod == InventoryControlMethod.WeightBased && dispatchItem.CargoItem.Weight > 0) 
+                            bool isInsufficient = (dispatchItem.CargoItem.ControlMethod == InventoryControlMethod.Weight && dispatchItem.CargoItem.Weight > 0) 
                                 ? (diffW > 0 && dispatchItem.CargoItem.RemainWeight < diffW)
                                 : (dispatchItem.CargoItem.Quantity > 0 && diffQ > 0 && dispatchItem.CargoItem.RemainQuantity < diffQ);
 

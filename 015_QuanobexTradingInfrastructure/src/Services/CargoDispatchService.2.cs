@@ -185,7 +185,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 FreightAmount = x.FreightAmount,
                 FreightDescription = x.FreightDescription,
                 DriverId = x.DriverId,
-                DriverName = x.Driver?.Person?.FullName,
+                DriverName = x.Driver?.Person?.FullName ?? "",
                 VehiclePlate = x.Vehicle?.PlateNumber,
                 VehicleTypeId = x.VehicleTypeId,
                 WaybillUrls = x.WaybillUrls ?? new List<string>(),
@@ -197,25 +197,23 @@ namespace Quanobex.Trading.Infrastructure.Services
                     {
                         Id = i.Id,
                         CargoItemId = i.CargoItemId,
-                        DispatchWeightKg = i.DispatchWeightKg,
-                        CargoItem = i.CargoItem == null ? null : new CargoItemDispatchDto
-                        {
-                            Id = i.CargoItem.Id,
-                            ManifestNumber = i.CargoItem.CargoReception?.Manifest?.ManifestNumber,
-                            Type = i.CargoItem.CargoReception?.Manifest?.Type,
-                            ReceptionDate = i.CargoItem.CargoReception?.Manifest?.ReceptionDate,
-                            DriverName = i.CargoItem.CargoReception?.Manifest?.Driver?.Person?.FullName,
-                            VehiclePlate = i.CargoItem.CargoReception?.Manifest?.VehiclePlateNumber,
-                            SupplierName = i.CargoItem.CargoReception?.Source?.ShipperName,
-                            WeightKg = (double)(i.CargoItem.WeightKg ?? i.CargoItem.CargoReception?.WeightKg ?? 0),
-                            WeightGrams = (double)(i.CargoItem.WeightGrams ?? i.CargoItem.CargoReception?.WeightGrams ?? 0),
-                            CarpetCount = i.CargoItem.CarpetCount ?? i.CargoItem.CargoReception?.CarpetCount ?? 0,
-                            SpecificWeightGrams = (double)(i.CargoItem.CarpetSpecificWeight ?? i.CargoItem.CargoReception?.CarpetSpecificWeight ?? 0),
-                            TwineType = i.CargoItem.TwineType ?? i.CargoItem.CargoReception?.TwineType,
-                            CarpetType = i.CargoItem.TwineAndCarpetType ?? i.CargoItem.CargoReception?.TwineAndCarpetType,
-                            NumberOfWraps = i.CargoItem.NumberOfWraps ?? i.CargoItem.CargoReception?.NumberOfWraps ?? 0,
-                            PackingType = i.CargoItem.PackingType ?? i.CargoItem.CargoReception?.PackingType
-                        }
+                        TempCode = i.TempCode,
+                        SourceId = i.CargoItem.CargoReception.SourceId ?? 0,
+                        ShipperName = i.CargoItem.CargoReception.Source?.Title ?? i.CargoItem.CargoReception.TemporaryShipperName ?? "",
+                        ProductName = i.CargoItem.ProductName,
+                        Title = i.CargoItem.Title ?? "",
+                        CreatedAt = i.CargoItem.CreatedAt,
+                        InitialQuantity = i.CargoItem.Quantity,
+                        InitialWeight = i.CargoItem.DisplayWeight,
+                        RequestedQuantity = i.RequestedQuantity,
+                        RequestedWeight = i.RequestedWeight,
+                        // The stock this line holds counts as available to it.
+                        AvailQuantity = i.CargoItem.RemainQuantity + i.RequestedQuantity,
+                        AvailWeight = i.CargoItem.DisplayRemainWeight + i.RequestedWeight,
+                        IsAllInventory = i.IsAllInventory,
+                        SourceDriverName = i.CargoItem.CargoReception.Manifest?.Driver?.Person?.FullName ?? i.CargoItem.CargoReception.Manifest?.TemporaryDriverName,
+                        PalletNumber = i.PalletNumber,
+                        IsSettled = i.CargoItem.IsSettledInLegacy
                     }).ToList()
             };
         }

@@ -14,7 +14,7 @@ public partial class CargoDispatchService : ICargoDispatchService
     /// Appends reserved lines to a draft dispatch; the whole batch commits in one transaction or
     /// none of it does, so one short line refuses every line.
     /// </summary>
-    public async Task UpdateDraftAsync(int id, List<DispatchDraftItemDto> newItems, CancellationToken ct)
+    public async Task AddItemsToDraftAsync(int id, List<DispatchDraftItemDto> newItems, CancellationToken ct = default)
     {
         // One semaphore per dispatch id serialises edits of the same draft in this process;
         // different drafts do not wait on each other.
@@ -68,7 +68,7 @@ public partial class CargoDispatchService : ICargoDispatchService
 
                         // Items tracked by weight but with zero received weight fall back to the
                         // quantity check; if both are zero, no shortage is ever flagged.
-                        if (cargoItem.ControlMethod == InventoryControlMethod.ByWeight && cargoItem.Weight > 0)
+                        if (cargoItem.ControlMethod == InventoryControlMethod.Weight && cargoItem.Weight > 0)
                             insufficient = cargoItem.RemainWeight < outWeight;
                         else if (cargoItem.Quantity > 0)
                             insufficient = cargoItem.RemainQuantity < outQty;

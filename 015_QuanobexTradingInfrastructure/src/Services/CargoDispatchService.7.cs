@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Application.Models;
 using Quanobex.Shared.Kernel.Exceptions;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
@@ -58,7 +57,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 throw new Exception("این حواله قبلاً ثبت نهایی شده است.");
             }
             
-            if (dispatch.Status == CargoDispatchStatus.Cancelled)
+            if (dispatch.Status == CargoDispatchStatus.Canceled)
             {
                 _logger.LogWarning("عملیات نهایی\u200Cسازی لغو شد: حواله {DispatchId} لغو شده است.", id);
                 throw new Exception("حواله لغو شده قابل نهایی\u200Cسازی نیست.");
@@ -113,7 +112,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 // Weight-controlled items are checked by weight only when they carry a positive
                 // weight. Otherwise quantity is checked, but only when quantity is positive. An
                 // item with neither gets no shortage check.
-                if (entityItem.CargoItem.ControlMethod == InventoryControlMethod.ByWeight && entityItem.CargoItem.Weight > 0)
+                if (entityItem.CargoItem.ControlMethod == InventoryControlMethod.Weight && entityItem.CargoItem.Weight > 0)
                 {
                     // Only an increase larger than the remaining stock counts as a shortage.
                     // Decreases, and increases that fit within the remainder, always pass.
@@ -146,7 +145,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                     {
                         // The manifest is marked for legacy resync only when FinalizeBaseValues
                         // reports a change.
-                        if (entityItem.CargoItem.FinalizeBaseValues(force: false))
+                        if (entityItem.CargoItem.FinalizeBaseValues(isManualClose: false))
                         {
                             if (entityItem.CargoItem.CargoReception?.Manifest != null)
                                 entityItem.CargoItem.CargoReception.Manifest.IsSyncedToLegacy = false;

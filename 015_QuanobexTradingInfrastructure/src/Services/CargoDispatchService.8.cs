@@ -6,6 +6,7 @@ using Quanobex.Trading.Application.DTOs.CargoDispatches;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Utils;
+using Quanobex.Trading.Core.Enums;
 
 namespace Quanobex.Trading.Infrastructure.Services
 {
@@ -28,7 +29,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 .Include(x => x.Vehicle)
                 .Include(x => x.Items).ThenInclude(i => i.CargoItem).ThenInclude(ci => ci.CargoReception).ThenInclude(cr => cr.Source).ThenInclude(s => s.Shipper).ThenInclude(sh => sh.Person)
                 .AsSplitQuery()
-                .Where(x => x.Status == CargoDispatchStatusCodes.Finalized &&
+                .Where(x => x.Status == CargoDispatchStatus.Finalized &&
                             x.FinalizedAt >= todayStart &&
                             x.FinalizedAt <= todayEnd);
 

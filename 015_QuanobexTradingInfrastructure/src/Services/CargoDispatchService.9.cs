@@ -6,21 +6,16 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
-using Quanobex.Shared.Application.Events;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Kernel.Enums;
 using Quanobex.Shared.Kernel.Extensions;
-using Quanobex.Shared.Kernel.Helpers;
 using Quanobex.Shared.Kernel.Services;
-using Quanobex.Trading.Application.DTOs.Filtering;
-using Quanobex.Trading.Application.DTOs.Reception;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Events;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Extensions;
-using Quanobex.Trading.Infrastructure.Persistence;
+using Quanobex.Trading.Core.Utils;
+using Quanobex.Trading.Infrastructure.Data;
 using System;
 using System.Data;
 using System.IO.Ports;
@@ -58,7 +53,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 _logger.LogWarning("بازیابی لغو شد: پیش‌نویس {DispatchId} یافت نشد.", id);
                 throw new Exception("حواله یافت نشد.");
             }
-            if (dispatch.Status != CargoDispatchStatus.Cancelled)
+            if (dispatch.Status != CargoDispatchStatus.Canceled)
             {
                 _logger.LogWarning("بازیابی لغو شد: وضعیت حواله {DispatchId} برابر با {Status} است.", id, dispatch.Status);
                 throw new Exception("فقط پیش‌نویس‌های لغو شده یا منقضی شده قابل بازیابی هستند.");
@@ -85,7 +80,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 // Weighted items with a positive weight are checked by weight; any other item with
                 // a positive quantity is checked by count. An item with neither is never counted
                 // as short.
-                if (cargoItem.ControlMethod == InventoryControlMethod.Weighted && cargoItem.Weight > 0)
+                if (cargoItem.ControlMethod == InventoryControlMethod.Weight && cargoItem.Weight > 0)
                 {
                     isInsufficient = cargoItem.RemainWeight < requestedW;
                 }

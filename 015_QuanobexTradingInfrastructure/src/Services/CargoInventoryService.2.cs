@@ -28,8 +28,8 @@ namespace Quanobex.Trading.Infrastructure.Services
             LocationTransferId = x.CargoReception.Manifest.LocationTransferId,
             ContractType = x.CargoReception.Manifest.LocationTransferId.HasValue ? "انتقالی" :
                            x.CargoReception.ContractType == ContractType.Purchase ? "خرید" :
-                           x.CargoReception.ContractType == ContractType.Amani ? "امانی" :
-                           x.CargoReception.ContractType == ContractType.AmaniHasMaliyat ? "امانی فی‌دار" : "شراکتی",
+                           x.CargoReception.ContractType == ContractType.Consignment ? "امانی" :
+                           x.CargoReception.ContractType == ContractType.PricedConsignment ? "امانی فی‌دار" : "شراکتی",
             ProductLegacyId = x.ProductId > 0
                                 ? _dbContext.Products.Where(p => p.Id == x.ProductId)
                                              .Select(p => p.LegacyId)
@@ -108,7 +108,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                                 // weight is then estimated from the average per unit sold. For
                                 // example, quantity 10, remaining 4 and RemainWeight -120 give 120
                                 // / 6 = 20 per unit, so 80 is left.
-                                if (item.ControlMethod == InventoryControlMethod.WeightBased && item.Weight == 0)
+                                if (item.ControlMethod == InventoryControlMethod.Weight && item.Weight == 0)
                                 {
                                     decimal consumedQty = item.Quantity - item.RemainQuantity;
                                     decimal absRemainWgt = Math.Abs(item.RemainWeight);
@@ -142,7 +142,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                                         defaultPerson = new Person { FullName = legacyCodes.CompletedPerson.Title, LegacyId = legacyCodes.CompletedPerson.Id, IsSyncedToLegacy = false };
                                         _dbContext.Persons.Add(defaultPerson);
                                     }
-                                    customer = new Customer { Person = defaultPerson, Type = CustomerType.Cash };
+                                    customer = new Customer { Person = defaultPerson, Type = CustomerType.WalkIn };
                                     _dbContext.Customers.Add(customer);
                                     await _dbContext.SaveChangesAsync(cancellationToken);
                                 }
@@ -155,7 +155,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                                 // Pending, a new invoice is opened for the same customer.
                                 var todayInvoice = await _dbContext.SalesInvoices
                                     .Include(x => x.Items)
-                                    .FirstOrDefaultAsync(x => x.CustomerId == customer.Id && x.CreatedAt >= todayStart && x.CreatedAt <= todayEnd && x.Status == SalesInvoiceStatus.Pending, cancellationToken);
+                                    .FirstOrDefaultAsync(x => x.CustomerId == customer.Id && x.CreatedAt >= todayStart && x.CreatedAt <= todayEnd && x.Status == SalesInvoiceStatus.Saved, cancellationToken);
 
                                 if (todayInvoice == null)
                                 {
@@ -168,7 +168,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                                         LocationId = item.LocationId,
                                         InvoiceCode = newCode,
                                         CustomerId = customer.Id,
-                                        Status = SalesInvoiceStatus.Pending,
+                                        Status = SalesInvoiceStatus.Saved,
                                         CreatedAt = TrueAppTime.TehranTime,
                                         IsSingleSale = false,
                                         Note = "ایجاد خودکار بابت بستن بار"
@@ -232,7 +232,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                         {
                             // When base values were fixed, the manifest is marked unsynced so the
                             // legacy system picks up the change.
-                            bool fixedAnyItem = item.FinalizeBaseValues(forceClose: true);
+                            bool fixedAnyItem = item.FinalizeBaseValues(isManualClose: true);
 
                             if (fixedAnyItem)
                             {
@@ -267,7 +267,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                             .Include(i => i.SalesInvoice)
                                 .ThenInclude(si => si.Customer)
                                     .ThenInclude(c => c.Person)
-                            .Where(i => i.CargoItemId == id && i.SalesInvoice.Customer != null && i.SalesInvoice.Customer.Person.LegacyId == legacyCodes.CompletedPerson.Id && i.SalesInvoice.Status != SalesInvoiceStatus.DeletionPending)
+                            .Where(i => i.CargoItemId == id && i.SalesInvoice.Customer != null && i.SalesInvoice.Customer.Person.LegacyId == legacyCodes.CompletedPerson.Id && i.SalesInvoice.Status != SalesInvoiceStatus.Canceled)
                             .FirstOrDefaultAsync(cancellationToken);
 
                         if (completedInvoiceItem is not null)

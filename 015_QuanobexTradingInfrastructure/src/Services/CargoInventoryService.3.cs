@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
-using Quanobex.Trading.Application.DTOs.Common;
 using Quanobex.Trading.Application.DTOs.Inventory;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
@@ -16,7 +15,7 @@ public partial class CargoInventoryService : ICargoInventoryService
     /// Appends one entry to the item's JSON price log only when the value really changed. A null
     /// price counts as 0, so null to 0 logs nothing.
     /// </summary>
-    internal static void TrackPriceChange(CargoItem item, decimal? oldVal, decimal? newVal, string colName)
+    internal static void WriteAuditLog(CargoItem item, decimal? oldVal, decimal? newVal, string colName)
     {
         decimal oldV = oldVal ?? 0;
         decimal newV = newVal ?? 0;

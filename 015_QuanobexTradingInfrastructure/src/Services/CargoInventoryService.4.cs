@@ -1,15 +1,11 @@
-using Dapper;
-using Quanobex.Shared.Kernel.Constants;
+using Microsoft.EntityFrameworkCore;
+using Quanobex.Shared.Application.DTOs;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Trading.Application.DTOs.Inventory;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
-using Quanobex.Trading.Core.Common;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Interfaces;
-using Quanobex.Trading.Infrastructure.Ef;
-using Quanobex.Trading.Infrastructure.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,41 +26,69 @@ namespace Quanobex.Trading.Infrastructure.Services
         /// completed/settlement person are excluded.</remarks>
         /// <param name="filter">An object containing filter parameters used to narrow down the cargo consumption records returned.</param>
         /// <param name="ct">A cancellation token that can be used to cancel the asynchronous operation.</param>
-        /// <returns>A task that represents the asynchronous operation. The task result contains a response object with the
-        /// filtered cargo consumption history and its total count.</returns>
+        /// <returns>A task that represents the asynchronous operation. The task result contains one page of the
+        /// filtered cargo consumption history with its totals.</returns>
         public async Task<CargoConsumptionResponseDto> GetConsumptionHistoryAsync(
             CargoConsumptionFilterDto filter, CancellationToken ct = default)
         {
-            // Settings are read on every call, so a changed settlement code takes effect without
-            // restarting.
-            var codes = await new SystemSettingRepository(_connectionString)
-                            .GetLegacySystemCodesAsync();
-            // The settlement person's code is resolved to a legacy integer id because entries
-            // carry CustomerLegacyId; the filter below compares against that id.
-            int completedPersonLegacyId = LegacyCodeResolver.ResolveLegacyId(
-                codes.CompletedPersonCode, _logger, "GetConsumptionHistoryAsync.CompletedPersonCode");
+            var codes = await _globalSettingService.GetValueAsync("Legacy.SystemCodes", new LegacySystemCodesDto(), ct);
+            int completedPersonLegacyId = codes.CompletedPerson.Id;
 
-            // The full history is loaded first and filtered in memory, so the settlement exclusion
-            // and type filter run after the query, not in SQL.
-            List<CargoConsumptionDto> items =
-                await GetDispatchHistoryAsync(filter, ct);
+            var sales = await _dbContext.SalesInvoiceItems.AsNoTracking()
+                .Where(i => i.CargoItemId == filter.CargoItemId && i.SalesInvoice.Status != SalesInvoiceStatus.Canceled)
+                .Select(i => new CargoConsumptionDto
+                {
+                    Type = "Sales",
+                    DocumentId = i.SalesInvoiceId,
+                    DocumentCode = i.SalesInvoice.InvoiceCode,
+                    Date = i.SalesInvoice.CreatedAt,
+                    CustomerLegacyId = i.SalesInvoice.Customer != null ? i.SalesInvoice.Customer.Person.LegacyId : 0,
+                    CustomerName = i.SalesInvoice.Customer != null ? i.SalesInvoice.Customer.Person.FullName : i.SalesInvoice.TemporaryCustomerName,
+                    Quantity = i.Quantity,
+                    Weight = i.Weight,
+                    Price = i.Price,
+                    Amount = i.LineTotal
+                }).ToListAsync(ct);
 
-            // Keep only Sales/Dispatch entries that don't belong to the completed/settlement person.
-            // That session is accounting-only — shown via "مرکز خلاصه حسابات", not in
-            // consumption history or by-product quantity, even if UI hid it from the list.
-            items = items
-                .Where(x =>
-                    (x.Type == "Sales" ||
-                     x.Type == "Dispatch") &&
-                    x.CustomerLegacyId != completedPersonLegacyId)
+            var dispatches = await _dbContext.CargoDispatchItems.AsNoTracking()
+                .Where(i => i.CargoItemId == filter.CargoItemId && i.CargoDispatch.Status != CargoDispatchStatus.Canceled)
+                .Select(i => new CargoConsumptionDto
+                {
+                    Type = "Dispatch",
+                    DocumentId = i.CargoDispatchId,
+                    DocumentCode = i.CargoDispatch.DispatchCode,
+                    Date = i.CargoDispatch.CreatedAt,
+                    CustomerLegacyId = i.CargoDispatch.Customer.Person.LegacyId,
+                    CustomerName = i.CargoDispatch.Customer.Person.FullName,
+                    Quantity = i.RequestedQuantity,
+                    Weight = i.RequestedWeight,
+                    Price = i.Price,
+                    Amount = i.Price * i.RequestedWeight
+                }).ToListAsync(ct);
+
+            // Entries of the completed/settlement person are accounting-only and are left out.
+            var items = sales.Concat(dispatches)
+                .Where(x => x.CustomerLegacyId != completedPersonLegacyId)
+                .OrderByDescending(x => x.Date)
                 .ToList();
 
-            // TotalCount is the count after filtering, so it always equals Items.Count; any paging
-            // applied inside GetDispatchHistoryAsync is not reflected as a larger total.
+            var totalQuantity = items.Sum(x => x.Quantity);
+            var totalWeight = items.Sum(x => x.Weight);
+            var totalAmount = items.Sum(x => x.Amount);
+
             return new CargoConsumptionResponseDto
             {
-                Items = items,
-                TotalCount = items.Count
+                PagedData = new PagedResultDto<CargoConsumptionDto>
+                {
+                    Data = items.Skip((filter.Page - 1) * filter.PageSize).Take(filter.PageSize).ToList(),
+                    TotalCount = items.Count,
+                    Page = filter.Page,
+                    PageSize = filter.PageSize
+                },
+                TotalQuantity = totalQuantity,
+                TotalWeight = totalWeight,
+                TotalAmount = totalAmount,
+                AveragePrice = totalWeight > 0 ? Math.Round(totalAmount / totalWeight, 0) : 0
             };
         }
     }

@@ -2,10 +2,9 @@ using Dapper;
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Trading.Application.Interfaces;
-using Quanobex.Trading.Application.Services;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Persistence;
+using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
@@ -14,7 +13,7 @@ namespace Quanobex.Trading.Infrastructure.Services;
 /// </summary>
 public partial class CargoInventoryService : ICargoInventoryService
 {
-    public async Task<List<object>> GetCargoInventoryAsync(DateTime? targetDate = null, CancellationToken cancellationToken = default)
+    public async Task<object> GetDailyAggregatedAsync(DateTime? targetDate = null, CancellationToken cancellationToken = default)
     {
         // With no date given, the current Tehran date is used; the day runs from midnight up to
         // the next midnight, excluding it.
@@ -28,7 +27,7 @@ public partial class CargoInventoryService : ICargoInventoryService
                 .ThenInclude(r => r.Items)
                     .ThenInclude(i => i.Product)
             .Where(m => m.CreatedAt >= target && m.CreatedAt < nextDay
-                       && (int)m.Status != (int)CargoReceptionStatus.Cancelled)
+                       && (int)m.Status != (int)CargoReceptionStatus.Canceled)
             .AsSplitQuery()
             .ToListAsync(cancellationToken);
 
@@ -42,7 +41,7 @@ public partial class CargoInventoryService : ICargoInventoryService
         // so the newest load relies on Ids growing with creation order.
         var lastManifestIds = await _dbContext.CargoManifests
             .Where(m => m.CreatedAt < target
-                       && (int)m.Status != (int)CargoReceptionStatus.Cancelled
+                       && (int)m.Status != (int)CargoReceptionStatus.Canceled
                        && m.DriverId != null 
                        && incomingDriverIds.Contains(m.DriverId!.Value))
             .GroupBy(m => m.DriverId)
@@ -67,8 +66,8 @@ public partial class CargoInventoryService : ICargoInventoryService
         var minVehicles = settings.MinVehiclesForPrediction;
 
         // 5. شناسایی رانندگان مشترک و رانندگانی که هنوز نرسیده‌اند
-        var activePlates = activeTrucks.Where(m => (int)m.Status == (int)CargoReceptionStatus.Posted).Select(m => m.DriverPlateNumber ?? "").Distinct().ToList();
-        var prevPlates = lastManifests.Select(m => m.DriverPlateNumber ?? "").Distinct().ToList();
+        var activePlates = activeTrucks.Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized).Select(m => GetDriverKey(m)).Distinct().ToList();
+        var prevPlates = lastManifests.Select(m => GetDriverKey(m)).Distinct().ToList();
         
         var commonDrivers = activePlates.Intersect(prevPlates).ToList();
         // A driver with a last manifest but no posted one today is treated as still to come, even
@@ -113,28 +112,28 @@ public partial class CargoInventoryService : ICargoInventoryService
             if (isPredictionActive)
             {
                 var ratioActiveQty = activeTrucks
-                    .Where(m => (int)m.Status == (int)CargoReceptionStatus.Posted && m.DriverPlateNumber != null && commonDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized && commonDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Quantity);
 
                 var ratioActiveWeight = activeTrucks
-                    .Where(m => (int)m.Status == (int)CargoReceptionStatus.Posted && m.DriverPlateNumber != null && commonDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized && commonDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Weight);
 
                 var ratioLastQty = lastManifests
-                    .Where(m => m.DriverPlateNumber != null && commonDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => commonDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Quantity);
 
                 var ratioLastWeight = lastManifests
-                    .Where(m => m.DriverPlateNumber != null && commonDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => commonDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
@@ -147,28 +146,28 @@ public partial class CargoInventoryService : ICargoInventoryService
                 var incomingRatioWeight = ratioLastWeight > 0 ? (ratioActiveWeight / ratioLastWeight) : 1.0m;
 
                 var unarrivedProductQty = lastManifests
-                    .Where(m => m.DriverPlateNumber != null && unarrivedDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => unarrivedDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Quantity);
 
                 var unarrivedProductWeight = lastManifests
-                    .Where(m => m.DriverPlateNumber != null && unarrivedDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => unarrivedDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Weight);
 
                 var activeUnarrivedQty = activeTrucks
-                    .Where(m => m.DriverPlateNumber != null && unarrivedDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => unarrivedDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Quantity);
 
                 var activeUnarrivedWeight = activeTrucks
-                    .Where(m => m.DriverPlateNumber != null && unarrivedDrivers.Contains(m.DriverPlateNumber))
+                    .Where(m => unarrivedDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)

@@ -1,17 +1,16 @@
 using Microsoft.EntityFrameworkCore;
-using Quanobex.Shared.Kernel.Results;
 using Quanobex.Trading.Application.DTOs.Inventory;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
-using Quanobex.Trading.Infrastructure.Persistence.Contexts;
+using Quanobex.Trading.Infrastructure.Data;
 using System.Linq.Expressions;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class CargoInventoryService : ICargoInventoryService
 {
-    public async Task<Dictionary<string, decimal>> Kg2000AverageItem(List<string> queries, CancellationToken ct)
+    public async Task<Dictionary<string, decimal>> GetHistoricalAverageWeightsAsync(List<string> queries, CancellationToken ct = default)
     {
         var result = new Dictionary<string, decimal>();
 

@@ -6,15 +6,14 @@ using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Interfaces;
-using Quanobex.Trading.Infrastructure.Persistence;
+using Quanobex.Trading.Infrastructure.Data;
 using System.Text.Json;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class CargoInventoryService : ICargoInventoryService
 {
-    public async Task<CargoInventoryPagedResultDto> GetPagedAsync(CargoInventoryFilterDto filter, CancellationToken cancellationToken = default)
+    public async Task<CargoInventoryPagedResultDto> GetPagedListAsync(CargoInventoryFilterDto filter, CancellationToken cancellationToken = default)
     {
         if (!string.IsNullOrWhiteSpace(filter.PrintSessionCode))
         {
@@ -110,9 +109,9 @@ public partial class CargoInventoryService : ICargoInventoryService
 
         if (filter.HasPurchasePrice.HasValue)
         {
-            var pricedContracts = new List<ContractType> { ContractType.Normal, ContractType.Export, ContractType.Coordination };
+            var pricedContracts = new List<ContractType> { ContractType.Purchase, ContractType.PricedConsignment };
             // "Has purchase price" is any positive UnitPrice, but "no purchase price" is limited
-            // to Normal, Export and Coordination contracts, so items under other contract types
+            // to purchase and priced-consignment contracts, so items under other contract types
             // are in neither result.
             if (filter.HasPurchasePrice.Value)
                 query = query.Where(x => x.UnitPrice > 0);

@@ -1,7 +1,5 @@
 namespace Quanobex.Trading.Infrastructure.Services;
 
-using Application.Common.Enums;
-using Application.DTOs.Common;
 using Application.DTOs.Inventory;
 using Application.DTOs.Settings;
 using Application.Interfaces;
@@ -21,7 +19,7 @@ public partial class CargoInventoryService : ICargoInventoryService
     /// <param name="filter">فیلتر انتخابی</param>
     /// <param name="cancellationToken">توکن لغو عملیات</param>
     /// <returns>پاسخ حاوی لیست یکجای رکوردها و شماره سشن چاپ</returns>
-    public async Task<CargoPricingPrintResultDto> GetPricingPrintDataAsync(CargoInventoryFilterDto filter, CancellationToken cancellationToken = default)
+    public async Task<CargoPricingPrintResultDto> GetPricingPrintListAsync(CargoInventoryFilterDto filter, CancellationToken cancellationToken = default)
     {
         var settings = await _settingsService.GetCargoReceptionSettingsAsync(cancellationToken);
         // A zero or negative setting falls back to 500 rows.
@@ -93,7 +91,7 @@ public partial class CargoInventoryService : ICargoInventoryService
     /// </summary>
     /// <param name="cancellationToken">توکن لغو عملیات</param>
     /// <returns>فهرست سطرهای موجودی بار</returns>
-    public async Task<List<CargoInventoryListDto>> GetPricingPrintBatchAsync(CancellationToken cancellationToken = default)
+    public async Task<List<CargoInventoryListDto>> GetPrintListAsync(CancellationToken cancellationToken = default)
     {
         _logger.LogInformation("درخواست دریافت یکجای لیست موجودی بار برای پرینت دریافت شد.");
 
@@ -110,7 +108,7 @@ public partial class CargoInventoryService : ICargoInventoryService
             .Where(x => !x.IsClosed
                 && !x.IsSettledInLegacy
                 && x.Product.ShowInOpenInventory
-                && (x.ControlMethod == CargoControlMethod.Weight 
+                && (x.ControlMethod == InventoryControlMethod.Weight 
                     ? (x.Weight > 0 || x.RemainWeight > 0 || x.RemainQuantity > 0) 
                     : (x.Quantity > 0 || x.RemainQuantity > 0 || x.RemainWeight > 0)))
             .OrderBy(x => x.ProductName)
@@ -130,9 +128,9 @@ public partial class CargoInventoryService : ICargoInventoryService
             LocationTransferId = x.CargoReception.Manifest.LocationTransferId,
             ContractType = x.CargoReception.Manifest.LocationTransferId.HasValue
                 ? "انتقالی"
-                : x.CargoReception.ContractType == ContractType.Buyout ? "خرید"
-                : x.CargoReception.ContractType == ContractType.Representational ? "امانی"
-                : x.CargoReception.ContractType == ContractType.RepresentationalWithCapital ? "امانی فی‌دار"
+                : x.CargoReception.ContractType == ContractType.Purchase ? "خرید"
+                : x.CargoReception.ContractType == ContractType.Consignment ? "امانی"
+                : x.CargoReception.ContractType == ContractType.PricedConsignment ? "امانی فی‌دار"
                 : "شراکتی",
             ProductLegacyId = x.ProductId > 0
                 ? _dbContext.Products.Where(p => p.Id == x.ProductId).Select(p => p.LegacyId).FirstOrDefault()

@@ -19,7 +19,7 @@ public partial class CargoInventoryService : ICargoInventoryService
     // =========================================================================
     // عملیات تخصصی و هندل کردن خطاها
     // =========================================================================
-    public async Task SetCargoPriceAsync(SetCargoPriceDto input, CancellationToken cancellationToken = default)
+    public async Task SetPricesAsync(SetCargoPriceDto input, CancellationToken cancellationToken = default)
     {
         // Entry point for bulk or inline repricing. Items come either from the filter (when
         // ApplyToAllFiltered is set and a filter is given) or from an explicit id list. Any
@@ -72,9 +72,9 @@ public partial class CargoInventoryService : ICargoInventoryService
             {
                 // Requested status codes are mapped onto the item flags. Settled takes precedence:
                 // an item with IsSettledInLegacy matches only Settled, even when IsClosed is set.
-                var wantOpen = filter.Statuses.Contains((int)CargoItemStatus.Open);
-                var wantClosed = filter.Statuses.Contains((int)CargoItemStatus.Closed);
-                var wantSettled = filter.Statuses.Contains((int)CargoItemStatus.Settled);
+                var wantOpen = filter.Statuses.Contains(1);
+                var wantClosed = filter.Statuses.Contains(2);
+                var wantSettled = filter.Statuses.Contains(3);
 
                 query = query.Where(x =>
                     (wantOpen && !x.IsClosed && !x.IsSettledInLegacy) ||
@@ -205,7 +205,7 @@ public partial class CargoInventoryService : ICargoInventoryService
         decimal roundingStep = systemSettings.AmountRoundingStep;
         // Weight precision is capped at two decimals whatever the setting says.
         int weightDecimals = Math.Min(systemSettings.WeightDecimalPlaces, 2);
-        if (input.ApplyMode == PriceApplyMode.DraftOnly || input.ApplyMode == PriceApplyMode.DraftAndUnsettled)
+        if (input.ApplyMode == PriceApplyMode.ExistingWithoutPriceAndNew || input.ApplyMode == PriceApplyMode.AllInvoices)
         {
             var effectiveCargoIds = cargoItems.Select(i => i.Id).ToList();
 
@@ -219,9 +219,9 @@ public partial class CargoInventoryService : ICargoInventoryService
                 .Where(i => i.CargoItemId != null && effectiveCargoIds.Contains(i.CargoItemId.Value) && (int)i.SalesInvoice.Status != (int)SalesInvoiceStatus.Canceled &&
                              !(i.SalesInvoice.Customer != null && i.SalesInvoice.Customer.Person.LegacyId == completedPersonLegacyId));
 
-            if (input.ApplyMode == PriceApplyMode.DraftOnly)
+            if (input.ApplyMode == PriceApplyMode.ExistingWithoutPriceAndNew)
             {
-                // DraftOnly touches only invoice lines that have no price yet. DraftAndUnsettled
+                // ExistingWithoutPriceAndNew touches only invoice lines that have no price yet. AllInvoices
                 // reprices every matching line.
                 affectedItemsQuery = affectedItemsQuery.Where(i => i.Price <= 0);
             }
@@ -283,7 +283,7 @@ public partial class CargoInventoryService : ICargoInventoryService
                 // 97000. Only completed payments reduce the credit.
                 invoice.FinalAmount = invoice.TotalAmount - invoice.Discount + invoice.WorkerFee;
 
-                decimal paidAmount = invoice.Payments.Where(p => p.Status == PaymentStatus.Completed).Sum(p => p.Amount);
+                decimal paidAmount = invoice.Payments.Where(p => p.Status == PaymentStatus.Success).Sum(p => p.Amount);
                 invoice.CreditAmount = invoice.FinalAmount - paidAmount;
 
                 // Apply strict status transitions if not in draft or canceled
@@ -295,12 +295,12 @@ public partial class CargoInventoryService : ICargoInventoryService
 
                     // The checks run in priority order: missing quantity, then weight, then price,
                     // then payment state. A credit within 1 of the final amount counts as unpaid.
-                    if (hasZeroQty) invoice.Status = SalesInvoiceStatus.IncompleteInfo;
-                    else if (hasZeroWeight) invoice.Status = SalesInvoiceStatus.WeightIncomplete;
-                    else if (hasZeroPrice) invoice.Status = SalesInvoiceStatus.PriceIncomplete;
+                    if (hasZeroQty) invoice.Status = SalesInvoiceStatus.NeedsReview;
+                    else if (hasZeroWeight) invoice.Status = SalesInvoiceStatus.NoWeight;
+                    else if (hasZeroPrice) invoice.Status = SalesInvoiceStatus.NoPrice;
                     else if (invoice.CreditAmount <= 0) invoice.Status = SalesInvoiceStatus.Settled;
-                    else if (Math.Abs(invoice.CreditAmount - invoice.FinalAmount) < 1) invoice.Status = SalesInvoiceStatus.PendingPaid;
-                    else invoice.Status = SalesInvoiceStatus.PartialPaid;
+                    else if (Math.Abs(invoice.CreditAmount - invoice.FinalAmount) < 1) invoice.Status = SalesInvoiceStatus.Credit;
+                    else invoice.Status = SalesInvoiceStatus.PartiallyPaid;
                 }
             }
         }

@@ -7,17 +7,11 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Trading.Application.DTOs.CargoReceptions;
-using Quanobex.Trading.Application.DTOs.Common;
-using Quanobex.Trading.Application.DTOs.FinancialTransactions;
-using Quanobex.Trading.Application.DTOs.ShipperPersons;
-using Quanobex.Trading.Application.DTOs.WeighingMachines;
+using Quanobex.Trading.Application.DTOs.Finance;
 using Quanobex.Trading.Application.Interfaces;
-using Quanobex.Trading.Application.Services;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
 using Quanobex.Trading.Infrastructure.Data;
-using Quanobex.Trading.Infrastructure.HALtec;
-using Quanobex.Trading.Infrastructure.PEC;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Shared.Kernel.Services;
 using System.Collections.Concurrent;
@@ -84,9 +78,9 @@ public partial class CargoReceptionService : ICargoReceptionService
 
             // Saving an in-progress manifest finalises it. Other statuses keep their finalisation
             // time.
-            if (manifest.Status == CargoReceptionStatus.InProgress)
+            if (manifest.Status == CargoReceptionStatus.Draft)
             {
-                manifest.Status = CargoReceptionStatus.Completed;
+                manifest.Status = CargoReceptionStatus.Finalized;
                 manifest.FinalizedAt = TrueAppTime.TehranTime; 
             }
 
@@ -138,7 +132,7 @@ public partial class CargoReceptionService : ICargoReceptionService
             // In single modes every item goes to the first existing reception, under the master
             // shipper and contract. A manifest with no receptions yet falls through to the
             // per-item grouping below.
-            if ((input.Mode == ReceptionMode.Single || input.Mode == ReceptionMode.SingleBag) && existingReceptions.Any())
+            if ((input.Mode == ReceptionMode.Aggregated || input.Mode == ReceptionMode.UnifiedLegacy) && existingReceptions.Any())
             {
                 var reception = existingReceptions.First();
                 var source = await ResolveShipperSourceAsync(
@@ -156,7 +150,7 @@ public partial class CargoReceptionService : ICargoReceptionService
                 // The temporary name is kept only when no source was resolved, so a reception
                 // never holds both.
                 reception.TemporaryShipperName = source == null ? input.TemporaryMasterShipperName : null;
-                reception.ContractType = input.MasterContractType ?? ContractType.Cash;
+                reception.ContractType = input.MasterContractType ?? ContractType.Purchase;
 
                 foreach (var itemDto in input.Items)
                 {
@@ -213,7 +207,7 @@ public partial class CargoReceptionService : ICargoReceptionService
 
                     var sourceId = source?.Id > 0 ? source.Id : (int?)null;
                     var tName = source == null ? itemDto.TemporaryShipperName : null;
-                    var targetContract = itemDto.ContractType ?? ContractType.Cash;
+                    var targetContract = itemDto.ContractType ?? ContractType.Purchase;
                     var finalTitle = ApplyPackagingToTitle(itemDto.Title, itemDto.PackagingTypeId, pkgTypes);
 
                     CargoReception? reception = null;

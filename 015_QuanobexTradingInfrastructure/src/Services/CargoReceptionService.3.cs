@@ -181,7 +181,7 @@ namespace Quanobex.Trading.Infrastructure.Services
             };
 
             // شناسه طرف مرکزی برای حالت حصر و یکپارچه
-            if (manifest.Mode == ReceptionMode.Exclusive || manifest.Mode == ReceptionMode.Mixed)
+            if (manifest.Mode == ReceptionMode.Aggregated || manifest.Mode == ReceptionMode.UnifiedLegacy)
             {
                 // In exclusive and mixed modes, the master source fields are read from the first
                 // reception only. If there are no receptions, these fields stay unset.

@@ -59,7 +59,7 @@ public partial class CargoReceptionService : ICargoReceptionService
         if (input.Items.Any(i => (i.ProductId ?? 0) <= 0 && string.IsNullOrWhiteSpace(i.ProductName)))
             throw new Exception("مشخص بودن 'محصول' در تمام اقلام الزامی است.");
 
-        if (input.Mode == ReceptionMode.Waybill)
+        if (input.Mode == ReceptionMode.Aggregated)
         {
             // In Waybill mode all items share one shipper, so duplicates are keyed by product (id,
             // else name) and trimmed title only.
@@ -94,12 +94,12 @@ public partial class CargoReceptionService : ICargoReceptionService
                     "ثبت همزمان یک کالا با عنوان تکراری برای یک صاحب بار در سطرهای مجزا مجاز نیست.");
         }
 
-        if (input.Mode == ReceptionMode.Waybill || input.Mode == ReceptionMode.WaybillItem)
+        if (input.Mode == ReceptionMode.Aggregated || input.Mode == ReceptionMode.UnifiedLegacy)
         {
             if (input.MasterSourceId == null && string.IsNullOrWhiteSpace(input.TemporaryMasterShipperName))
                 throw new Exception("انتخاب صاحب بار یا ثبت نام موقت برای پذیرش بار الزامی است.");
 
-            if (input.Mode == ReceptionMode.WaybillItem)
+            if (input.Mode == ReceptionMode.UnifiedLegacy)
             {
                 if (input.MasterProductId == null || input.MasterProductId <= 0)
                     throw new Exception("در حالت بارنامه واحد، انتخاب محصول اصلی الزامی است.");
@@ -157,10 +157,10 @@ public partial class CargoReceptionService : ICargoReceptionService
         Dictionary<int, InventoryControlMethod> productDict,
         CancellationToken cancellationToken)
     {
-        if (input.Mode == ReceptionMode.Waybill || input.Mode == ReceptionMode.WaybillItem)
+        if (input.Mode == ReceptionMode.Aggregated || input.Mode == ReceptionMode.UnifiedLegacy)
         {
             // When no contract type is given, the reception falls back to Commission.
-            var reception = new CargoReception { ContractType = input.MasterContractType ?? ContractType.Commission };
+            var reception = new CargoReception { ContractType = input.MasterContractType ?? ContractType.Consignment };
             var masterSource = await ResolveShipperSourceAsync(
                 input.MasterSourceId, input.TemporaryMasterShipperName, input.AutoRegisterMasterShipper,
                 input.MasterShipperPersonId, cancellationToken);
@@ -191,7 +191,7 @@ public partial class CargoReceptionService : ICargoReceptionService
 
             foreach (var group in groups)
             {
-                var reception = new CargoReception { ContractType = group.Key.ContractType ?? ContractType.Commission };
+                var reception = new CargoReception { ContractType = group.Key.ContractType ?? ContractType.Consignment };
                 var source = await ResolveShipperSourceAsync(
                     group.Key.SourceId, group.Key.TemporaryShipperName, group.Key.AutoRegisterShipper,
                     group.Key.ShipperPersonId, cancellationToken);

@@ -3,10 +3,8 @@ using Microsoft.Extensions.Logging;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Trading.Application.DTOs.CargoReceptions;
-using Quanobex.Trading.Application.DTOs.Parties;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Interfaces.Providers;
 using Quanobex.Trading.Infrastructure.Data;
 using System.Collections.Concurrent;
 
@@ -54,7 +52,7 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
                     item.IsManuallyClosed = true;
                     // With auto-fix on, closing overwrites existing base values; the manifest
                     // needs re-sync only when some item's values actually changed.
-                    if (autoFixEnabled && item.FinalizeBaseValues(overwriteExisting: true))
+                    if (autoFixEnabled && item.FinalizeBaseValues(isManualClose: true))
                         manifest.IsSyncedToLegacy = false;
                 }
                 else
@@ -97,7 +95,7 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
         // pushed forward, so repeated calls do not pile up drafts. With the default 6 hours, a
         // draft renewed at 10:00 expires at 16:00.
         var existingDraft = await _dbContext.CargoManifests
-            .Where(m => m.DriverId == input.DriverId && m.Status == CargoReceptionStatus.DraftAwaitingFinalize && m.ExpireAt > now)
+            .Where(m => m.DriverId == input.DriverId && m.Status == CargoReceptionStatus.Draft && m.ExpireAt > now)
             .OrderByDescending(m => m.Id)
             .FirstOrDefaultAsync(ct);
 
@@ -116,8 +114,8 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
             LocationId = locationId,
             ManifestCode = manifestCode,
             DriverId = input.DriverId,
-            Status = CargoReceptionStatus.DraftAwaitingFinalize,
-            Mode = ReceptionMode.Separate,
+            Status = CargoReceptionStatus.Draft,
+            Mode = ReceptionMode.Itemized,
             ExpireAt = now.AddHours(validityHours)
         };
 
@@ -128,7 +126,7 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
             manifest.Receptions.Add(new CargoReception
             {
                 SourceId = shipperId,
-                ContractType = ContractType.Brokerage
+                ContractType = ContractType.Consignment
             });
         }
 
@@ -141,7 +139,7 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
     public async Task<int?> GetActiveDraftIdAsync(int driverId, CancellationToken ct = default)
     {
         var draft = await _dbContext.CargoManifests
-            .Where(m => m.DriverId == driverId && m.Status == CargoReceptionStatus.DraftAwaitingFinalize && m.ExpireAt > Shared.Kernel.Services.TrueAppTime.TehranTime)
+            .Where(m => m.DriverId == driverId && m.Status == CargoReceptionStatus.Draft && m.ExpireAt > Shared.Kernel.Services.TrueAppTime.TehranTime)
             .OrderByDescending(m => m.Id)
             .FirstOrDefaultAsync(ct);
 
@@ -154,14 +152,14 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
         // Drafts whose expiry equals the current time count as expired here, matching the strict
         // "greater than" used when looking up live drafts.
         var expired = await _dbContext.CargoManifests
-            .Where(m => m.Status == CargoReceptionStatus.DraftAwaitingFinalize && m.ExpireAt <= Shared.Kernel.Services.TrueAppTime.TehranTime)
+            .Where(m => m.Status == CargoReceptionStatus.Draft && m.ExpireAt <= Shared.Kernel.Services.TrueAppTime.TehranTime)
             .ToListAsync(ct);
 
         if (expired.Any())
         {
             foreach (var m in expired)
             {
-                m.Status = CargoReceptionStatus.Cancelled;
+                m.Status = CargoReceptionStatus.Canceled;
             }
             await _dbContext.SaveChangesAsync(ct);
             _logger.LogInformation("تعداد {Count} پیش‌نویس پذیرش بار منقضی و لغو شد.", expired.Count);
@@ -310,7 +308,7 @@ public partial class CargoReceptionService : Application.Interfaces.ICargoRecept
             // finalized one; otherwise it only needs re-sync.
             if (!manifest.Receptions.Any() || !manifest.Receptions.SelectMany(r => r.Items).Any())
             {
-                manifest.Status = CargoReceptionStatus.Cancelled;
+                manifest.Status = CargoReceptionStatus.Canceled;
             }
             else
             {

@@ -15,7 +15,7 @@ namespace Quanobex.Trading.Infrastructure.Services
             var query = _dbContext.CargoManifests.AsNoTracking().AsQueryable();
 
             // (LocationTransferId == null || LocationTransferId == 0) && Status != Closed
-            query = query.Where(x => (x.LocationTransferId == null || x.LocationTransferId == 0) && x.Status != Quanobex.Trading.Core.Enums.ManifestStatus.Closed);
+            query = query.Where(x => (x.LocationTransferId == null || x.LocationTransferId == 0) && x.Status != CargoReceptionStatus.Canceled);
 
             // The string is compared exactly below, so a value differing only in case falls
             // through to the simple rules.
@@ -221,6 +221,40 @@ namespace Quanobex.Trading.Infrastructure.Services
                 TotalCount = totalCount,
                 Page = filter.Page,
                 PageSize = filter.PageSize
+            };
+        }
+
+        // Single-shipper modes show the first reception's shipper; the itemized mode shows a
+        // multi-shipper label.
+        private static CargoManifestListDto ExtractCargoManifestListDtoFromEntity(CargoManifest x, Dictionary<int, DateTime> gradingsInfo)
+        {
+            var contractCodes = x.Receptions.Select(r => r.ContractType).Distinct()
+                .Select(c => c switch { ContractType.Consignment => "امانی", ContractType.PricedConsignment => "امانی فی‌دار", ContractType.Purchase => "خرید", _ => "شراکتی" }).ToList();
+            var rec = x.Mode != ReceptionMode.Itemized ? x.Receptions.FirstOrDefault() : null;
+
+            return new CargoManifestListDto
+            {
+                Id = x.Id,
+                ManifestCode = x.ManifestCode,
+                Description = x.Description ?? x.FreightDescription,
+                IsSettledInLegacy = x.IsSettledInLegacy,
+                DriverPayTransferAmount = x.DriverPayTransferAmount,
+                DriverPayTransferBankAccountId = x.DriverPayTransferBankAccountId,
+                CreatedAt = x.CreatedAt,
+                CargoDate = x.CargoDate,
+                IsClosed = x.IsClosed,
+                ContractTypes = string.Join("، ", contractCodes),
+                FreightAmount = x.FreightAmount,
+                DriverLegacyId = x.Driver?.Person?.LegacyId ?? 0,
+                DriverName = x.Driver?.Person?.FullName ?? x.TemporaryDriverName ?? string.Empty,
+                IsDriverTemporary = x.DriverId == null && !string.IsNullOrWhiteSpace(x.TemporaryDriverName),
+                DriverAllowFreightPayment = x.Driver?.AllowFreightPayment ?? true,
+                ShipperLegacyId = rec?.Source?.LegacyPersonId ?? 0,
+                ShipperName = x.Mode == ReceptionMode.Itemized ? "تفکیکی (چند صاحب بار)" : rec?.Source?.Title ?? rec?.TemporaryShipperName ?? string.Empty,
+                IsShipperTemporary = rec != null && rec.SourceId == null && !string.IsNullOrWhiteSpace(rec.TemporaryShipperName),
+                IsGraded = gradingsInfo.ContainsKey(x.Id),
+                GradedAt = gradingsInfo.TryGetValue(x.Id, out var gradedAt) ? gradedAt : null,
+                HasGradingDocuments = x.GradingDocumentUrls != null && x.GradingDocumentUrls.Any()
             };
         }
     }

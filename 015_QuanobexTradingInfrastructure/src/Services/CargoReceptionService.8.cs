@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Application.DTOs;
-using Quanobex.Shared.Application.Exceptions;
 using Quanobex.Trading.Application.DTOs.CargoReceptions;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;

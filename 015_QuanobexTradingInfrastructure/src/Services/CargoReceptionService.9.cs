@@ -2,11 +2,9 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Kernel.Domain;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
-using Quanobex.Trading.Application.DTOs.CargoReception;
+using Quanobex.Trading.Application.DTOs.CargoReceptions;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
-using Quanobex.Trading.Application.Interfaces.Person;
-using Quanobex.Trading.Application.Interfaces.Settings;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
 using Quanobex.Trading.Core.Utils;
@@ -59,9 +57,8 @@ namespace Quanobex.Trading.Infrastructure.Services
 				.Select(x => x.DocumentCode)
 				.ToListAsync(ct);
 
-			// The counter is the number after the first five characters of the code. A code with a
-			// non-numeric tail makes int.Parse throw.
-			var counterPay = lastPayment.Any() ? lastPayment.Max(c => int.Parse(c.Substring(5))) : 0;
+			// The counter is the number after the day prefix of the code.
+			var counterPay = lastPayment.Any() ? lastPayment.Max(c => int.Parse(c.Substring(searchPrefixPay.Length))) : 0;
 
 			var searchPrefixRec = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime.GetDailyCodeSearchPrefix(4);
 
@@ -71,13 +68,11 @@ namespace Quanobex.Trading.Infrastructure.Services
 				.Select(x => x.DocumentCode)
 				.ToListAsync(ct);
 
-			// Receipt codes are searched by a 4-character prefix, but their counter is still read
-			// from position 5.
-			var counterRec = lastReceipt.Any() ? lastReceipt.Max(c => int.Parse(c.Substring(5))) : 0;
+			var counterRec = lastReceipt.Any() ? lastReceipt.Max(c => int.Parse(c.Substring(searchPrefixRec.Length))) : 0;
 			var plate = (manifest.Vehicle?.PlateNumber ?? manifest.TemporaryVehiclePlate).ToLegacyPlateFormat(10).ToLegacyString();
 			var vehicleDetail = $"ماشین ({plate})".ToLegacyString();
 
-			if (manifest.Mode == ReceptionMode.IndividualShipper)
+			if (manifest.Mode == ReceptionMode.Aggregated || manifest.Mode == ReceptionMode.UnifiedLegacy)
 			{
 				var firstReception = manifest.Receptions.FirstOrDefault();
 				var shipperCode = firstReception?.Source?.LegacyPersonId ?? 0;
@@ -97,22 +92,22 @@ namespace Quanobex.Trading.Infrastructure.Services
 
 			if (driverPersonId != null)
 			{
-				ApplyLocalPayment($"Manifest_DriverPay_Cash", TransactionDirection.Credit, manifest.DriverPayCashAmount, driverPersonId, $"كرايه نقدی {vehicleDetail}", manifest.FreightBankAccountId, PaymentMethod.Cash, null);
+				ApplyLocalPayment($"Manifest_DriverPay_Cash", TransactionDirection.Payment, manifest.DriverPayCashAmount, driverPersonId, $"كرايه نقدی {vehicleDetail}", manifest.FreightBankAccountId, PaymentMethod.Cash, null);
 
 				// The detailed transfer strategy books the transfer fare as a Transfer between two
 				// bank accounts further down, so it is skipped here to avoid booking it twice.
 				if (freightStrategy != "DetailedTransferFreight")
 				{
-					ApplyLocalPayment($"Manifest_DriverPay_Transfer", TransactionDirection.Credit, manifest.DriverPayTransferAmount, driverPersonId, $"كرايه حواله {vehicleDetail}", manifest.DriverPayTransferBankAccountId, PaymentMethod.Cheque, null);
+					ApplyLocalPayment($"Manifest_DriverPay_Transfer", TransactionDirection.Payment, manifest.DriverPayTransferAmount, driverPersonId, $"كرايه حواله {vehicleDetail}", manifest.DriverPayTransferBankAccountId, PaymentMethod.Cheque, null);
 				}
 
-				ApplyLocalPayment($"Manifest_LaborPay", TransactionDirection.Credit, manifest.LaborCost, driverPersonId, $"کارگری {vehicleDetail}", null, PaymentMethod.Cash, null);
-				ApplyLocalPayment($"Manifest_UnloadPay", TransactionDirection.Credit, manifest.UnloadingCost, driverPersonId, $"تخليه {vehicleDetail}", null, PaymentMethod.Cash, null);
+				ApplyLocalPayment($"Manifest_LaborPay", TransactionDirection.Payment, manifest.LaborCost, driverPersonId, $"کارگری {vehicleDetail}", null, PaymentMethod.Cash, null);
+				ApplyLocalPayment($"Manifest_UnloadPay", TransactionDirection.Payment, manifest.UnloadingCost, driverPersonId, $"تخليه {vehicleDetail}", null, PaymentMethod.Cash, null);
 			}
 
 			if (freightStrategy == "DetailedTransferFreight")
 			{
-				ApplyLocalPayment($"Manifest_DriverPay_Transfer", TransactionDirection.Transfer,
+				ApplyLocalPayment($"Manifest_DriverPay_Transfer", TransactionDirection.InternalTransfer,
 					manifest.DriverPayTransferAmount,
 					null,
 					$"تامین حواله کرایه {vehicleDetail}",
@@ -121,8 +116,8 @@ namespace Quanobex.Trading.Infrastructure.Services
 
 			// Labour and unloading are also booked as debits with no person, whether or not a
 			// driver was found.
-			ApplyLocalPayment($"Manifest_LaborRec", TransactionDirection.Debit, manifest.LaborCost, null, vehicleDetail, null, PaymentMethod.Cash);
-			ApplyLocalPayment($"Manifest_UnloadRec", TransactionDirection.Debit, manifest.UnloadingCost, null, vehicleDetail, null, PaymentMethod.Cash);
+			ApplyLocalPayment($"Manifest_LaborRec", TransactionDirection.Receipt, manifest.LaborCost, null, vehicleDetail, null, PaymentMethod.Cash);
+			ApplyLocalPayment($"Manifest_UnloadRec", TransactionDirection.Receipt, manifest.UnloadingCost, null, vehicleDetail, null, PaymentMethod.Cash);
 
 			if (manifest.TippingCost > 0)
 			{
@@ -181,13 +176,46 @@ namespace Quanobex.Trading.Infrastructure.Services
 						{
 							// The reception index goes into the key, so each reception's tip share
 							// is a separate payment that can be kept on a later run.
-							ApplyLocalPayment($"Manifest_TipPay_{i}", TransactionDirection.Credit,
+							ApplyLocalPayment($"Manifest_TipPay_{i}", TransactionDirection.Payment,
 								pieceTip, driverPersonId, $"بارچين {detail}", null, PaymentMethod.Cash);
 						}
 
-						ApplyLocalPayment($"Manifest_TipRec_{i}", TransactionDirection.Debit, pieceTip, reception.Source?.Shipper?.PersonId, $"دشت بار ({plate})".ToLegacyString());
+						ApplyLocalPayment($"Manifest_TipRec_{i}", TransactionDirection.Receipt, pieceTip, reception.Source?.Shipper?.PersonId, $"دشت بار ({plate})".ToLegacyString());
 					}
 				}
+			}
+
+			// Creates or updates the manifest payment with this tracking code and marks it kept; a
+			// zero amount leaves it unmarked, so it is removed below.
+			void ApplyLocalPayment(string trackingCode, TransactionDirection direction, decimal amount, int? personId, string description, int? bankAccountId = null, PaymentMethod method = PaymentMethod.Cash, int? destinationBankAccountId = null)
+			{
+				if (amount <= 0) return;
+
+				var payment = existingPayments.FirstOrDefault(p => p.TrackingCode == trackingCode);
+				if (payment == null)
+				{
+					payment = new FinancialTransaction
+					{
+						LocationId = manifest.LocationId,
+						DocumentCode = direction == TransactionDirection.Receipt
+							? searchPrefixRec + (++counterRec).ToString($"D{financeCodeDigits}")
+							: searchPrefixPay + (++counterPay).ToString($"D{financeCodeDigits}"),
+						TrackingCode = trackingCode,
+						Status = PaymentStatus.Success
+					};
+					manifest.Payments.Add(payment);
+				}
+
+				payment.TransactionDate = driverPayDate ?? payment.TransactionDate;
+				payment.Direction = direction;
+				payment.Method = method;
+				payment.Amount = amount;
+				payment.PersonId = personId;
+				payment.Description = description;
+				payment.SystemBankAccountId = bankAccountId;
+				payment.DestinationBankAccountId = destinationBankAccountId;
+				payment.IsSyncedToLegacy = false;
+				keptPayments.Add(payment);
 			}
 
 			// Whatever ApplyLocalPayment did not mark as kept on this pass is stale.

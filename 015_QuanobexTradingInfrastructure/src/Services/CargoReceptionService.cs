@@ -1,14 +1,10 @@
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Application.Models;
-using Quanobex.Shared.Kernel.Constants;
 using Quanobex.Shared.Kernel.Domain;
 using Quanobex.Shared.Kernel.Exceptions;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Trading.Application.DTOs.CargoReceptions;
-using Quanobex.Trading.Application.DTOs.FinancialAccounts;
-using Quanobex.Trading.Application.DTOs.InventoryState;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;

@@ -13,9 +13,9 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 {
 
     /// <summary>
-    /// Both Finalized and Closed count as completed for totals, allocations and last-load footers.
+    /// Finalized counts as completed for totals, allocations and last-load footers.
     /// </summary>
-    private bool IsFinalized(CargoManifest m) => m.Status == CargoReceptionStatus.Finalized || m.Status == CargoReceptionStatus.Closed;
+    private bool IsFinalized(CargoManifest m) => m.Status == CargoReceptionStatus.Finalized;
 
 
 
@@ -62,7 +62,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             .Include(m => m.Receptions).ThenInclude(r => r.Items).ThenInclude(i => i.Product)
 
-            .Where(m => m.CreatedAt >= todayStart && m.CreatedAt <= todayEnd && m.Status != CargoReceptionStatus.Suspended)
+            .Where(m => m.CreatedAt >= todayStart && m.CreatedAt <= todayEnd && m.Status != CargoReceptionStatus.Canceled)
 
             .AsSplitQuery()
 
@@ -75,7 +75,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
         // manifests never count as the latest.
         var lastManifestIds = await dbContext.CargoManifests.AsNoTracking()
 
-            .Where(m => m.CreatedAt < todayStart && m.Status != CargoReceptionStatus.Suspended && m.DriverId != null && incomingDriverIds.Contains(m.DriverId.Value))
+            .Where(m => m.CreatedAt < todayStart && m.Status != CargoReceptionStatus.Canceled && m.DriverId != null && incomingDriverIds.Contains(m.DriverId.Value))
 
             .GroupBy(m => m.DriverId)
 
@@ -171,7 +171,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             .Include(di => di.CargoDispatch).ThenInclude(cd => cd.Customer).ThenInclude(c => c.Person)
 
-            .Where(di => todayCargoItemIds.Contains(di.CargoItemId) && di.CargoDispatch.Status != CargoDispatchStatus.Suspended)
+            .Where(di => todayCargoItemIds.Contains(di.CargoItemId) && di.CargoDispatch.Status != CargoDispatchStatus.Canceled)
 
             .Select(di => new
 
@@ -236,7 +236,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             {
 
-                card.Status = ReceptionVehicleStatus.Pending;
+                card.Status = ReceptionVehicleStatus.NotArrived;
 
                 var lastManifest = lastManifestsWithData.Where(m => m.DriverId == driver.Id && IsFinalized(m)).ToList();
 
@@ -248,7 +248,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             {
 
-                card.Status = ReceptionVehicleStatus.InProgress;
+                card.Status = ReceptionVehicleStatus.Unloading;
 
                 var shipperGroups = driverManifest.Receptions.GroupBy(r => new { r.SourceId, Name = r.Source?.Title ?? r.TemporaryShipperName ?? "نامشخص" });
 
@@ -320,7 +320,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             {
 
-                card.Status = ReceptionVehicleStatus.Completed;
+                card.Status = ReceptionVehicleStatus.Registered;
 
                 card.FooterSummaries = GetProductSummaries(driverManifests.Where(IsFinalized));
 
@@ -436,7 +436,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             // A pending driver with no earlier finalized manifest has nothing to show and gets no
             // card.
-            if (card.Status != ReceptionVehicleStatus.Pending || card.FooterSummaries.Any())
+            if (card.Status != ReceptionVehicleStatus.NotArrived || card.FooterSummaries.Any())
 
                 vehicleCards.Add(card);
 
@@ -465,7 +465,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             {
 
-                card.Status = ReceptionVehicleStatus.InProgress;
+                card.Status = ReceptionVehicleStatus.Unloading;
 
                 var shipperGroups = driverManifest.Receptions.GroupBy(r => new { r.SourceId, Name = r.Source?.Title ?? r.TemporaryShipperName ?? "نامشخص" });
 
@@ -531,7 +531,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             {
 
-                card.Status = ReceptionVehicleStatus.Completed;
+                card.Status = ReceptionVehicleStatus.Registered;
 
                 card.FooterSummaries = GetProductSummaries(allManifests.Where(IsFinalized));
 
@@ -666,7 +666,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             .Include(d => d.Items).ThenInclude(i => i.CargoItem).ThenInclude(ci => ci.CargoReception).ThenInclude(cr => cr.Manifest)
 
-            .Where(d => d.CreatedAt >= todayStart && d.CreatedAt <= todayEnd && d.Status != CargoDispatchStatus.Suspended)
+            .Where(d => d.CreatedAt >= todayStart && d.CreatedAt <= todayEnd && d.Status != CargoDispatchStatus.Canceled)
 
             .AsSplitQuery()
 
@@ -682,11 +682,11 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
         {
 
-            // Finalized maps to Exited, Confirmed to ReadyToExit, and every other non-suspended
+            // Finalized maps to Sent, Loading to Loading, and every other non-canceled
             // status to Draft.
-            var status = dispatch.Status == CargoDispatchStatus.Finalized ? DispatchVehicleStatus.Exited :
+            var status = dispatch.Status == CargoDispatchStatus.Finalized ? DispatchVehicleStatus.Sent :
 
-                         (dispatch.Status == CargoDispatchStatus.Confirmed ? DispatchVehicleStatus.ReadyToExit : DispatchVehicleStatus.Draft);
+                         (dispatch.Status == CargoDispatchStatus.Loading ? DispatchVehicleStatus.Loading : DispatchVehicleStatus.Draft);
 
 
 
@@ -770,7 +770,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
             .Include(t => t.Items).ThenInclude(i => i.CargoItem).ThenInclude(ci => ci.CargoReception).ThenInclude(cr => cr.Manifest)
 
-            .Where(t => t.SourceLocationId == locationId && t.CreatedAt >= todayStart && t.CreatedAt <= todayEnd && t.Status != LocationTransferStatus.Canceled && t.Status != LocationTransferStatus.Received && t.Status != LocationTransferStatus.Rejected)
+            .Where(t => t.SourceLocationId == locationId && t.CreatedAt >= todayStart && t.CreatedAt <= todayEnd && t.Status != LocationTransferStatus.Canceled && t.Status != LocationTransferStatus.Received)
 
             .AsSplitQuery()
 
@@ -783,7 +783,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
         {
 
             // Shipped transfers show as Exited; all other remaining states show as Draft.
-            var status = transfer.Status == LocationTransferStatus.Shipped ? DispatchVehicleStatus.Exited : DispatchVehicleStatus.Draft;
+            var status = transfer.Status == LocationTransferStatus.Sent ? DispatchVehicleStatus.Sent : DispatchVehicleStatus.Draft;
 
 
 

@@ -280,7 +280,7 @@ public class DriverService(
 
             var person = new Person
             {
-                FullName = input.FullName.ToPersianString(nameof(CreateAsync), "DriverService"),
+                FullName = input.FullName.ToPersianString(),
                 Mobile = input.Mobile,
                 NationalCode = input.NationalCode,
                 LegacyId = legacyId
@@ -341,7 +341,7 @@ public class DriverService(
 
         try
         {
-            driver.Person.FullName = input.FullName.ToPersianString(nameof(UpdateAsync), "DriverService");
+            driver.Person.FullName = input.FullName.ToPersianString();
             driver.Person.Mobile = input.Mobile;
             driver.Person.NationalCode = input.NationalCode;
             // Clearing this flag queues the person for the legacy sync again.
@@ -800,7 +800,7 @@ public class DriverService(
             DocumentCode = dailyCode,
             DriverId = input.DriverId,
             PersonBankAccountId = input.BankAccountId,
-            Status = FreightPaymentRequestStatus.Draft,
+            Status = FreightPaymentRequestStatus.New,
             DocumentUrls = "[]",
             ExpireAt = TrueAppTime.TehranTime.AddHours(validityHours)
         };
@@ -830,7 +830,7 @@ public class DriverService(
     {
          var req = await dbContext.FreightPaymentRequests.Include(r => r.Driver).ThenInclude(d => d.Person).Include(r => r.Items).FirstOrDefaultAsync(r => r.Id == id, ct);
          if (req == null) throw new Exception("درخواست یافت نشد.");
-         if (req.Status != FreightPaymentRequestStatus.Draft) throw new Exception("فقط درخواست‌های پیش‌نویس قابل ثبت می‌باشند.");
+         if (req.Status != FreightPaymentRequestStatus.New) throw new Exception("فقط درخواست‌های پیش‌نویس قابل ثبت می‌باشند.");
 
          req.DocumentUrls = JsonSerializer.Serialize(input.DocumentUrls ?? new List<string>());
          
@@ -1002,14 +1002,14 @@ public class DriverService(
         // Only drafts with an expiry set are cancelled. Drafts without ExpireAt never expire here.
         var now = TrueAppTime.TehranTime;
         var expired = await dbContext.FreightPaymentRequests
-            .Where(r => r.Status == FreightPaymentRequestStatus.Draft && r.ExpireAt != null && r.ExpireAt <= now)
+            .Where(r => r.Status == FreightPaymentRequestStatus.New && r.ExpireAt != null && r.ExpireAt <= now)
             .ToListAsync(ct);
 
         if (expired.Any())
         {
             foreach (var item in expired)
             {
-                item.Status = FreightPaymentRequestStatus.Cancelled;
+                item.Status = FreightPaymentRequestStatus.Canceled;
             }
             await dbContext.SaveChangesAsync(ct);
             logger.LogInformation("تعداد {Count} پیش‌نویس درخواست کرایه منقضی و لغو شد.", expired.Count);
@@ -1048,12 +1048,12 @@ public class DriverService(
          {
              LocationId = await locationResolver.ResolveCurrentLocationIdAsync(ct),
              DocumentCode = dailyCode,
-             Direction = TransactionDirection.Outgoing,
-             Method = PaymentMethod.BankTransfer,
+             Direction = TransactionDirection.Payment,
+             Method = PaymentMethod.Transfer,
              Amount = totalAmount,
              PersonId = req.Driver.PersonId,
              SystemBankAccountId = input.SystemBankAccountId,
-             Status = PaymentStatus.Approved,
+             Status = PaymentStatus.Success,
              TransactionDate = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime,
              Description = "پرداخت کرایه طبق درخواست " + req.DocumentCode,
              FreightPaymentRequestId = req.Id
@@ -1108,7 +1108,7 @@ public class DriverService(
         var requestedStatus = (FreightPaymentRequestStatus)input.Status;
         // Only Draft or Cancelled can be set here. Later states go through the submit, approve and
         // pay methods so their checks and texts run.
-        if (requestedStatus != FreightPaymentRequestStatus.Draft && requestedStatus != FreightPaymentRequestStatus.Cancelled)
+        if (requestedStatus != FreightPaymentRequestStatus.New && requestedStatus != FreightPaymentRequestStatus.Canceled)
             throw new Exception("وضعیت درخواست از این طریق قابل تغییر نیست.");
 
         if (id.HasValue && id.Value > 0)
@@ -1117,7 +1117,7 @@ public class DriverService(
             if (request == null) throw new Exception("درخواست یافت نشد.");
             
             // Only draft can be edited via this format
-            if (request.Status != FreightPaymentRequestStatus.Draft)
+            if (request.Status != FreightPaymentRequestStatus.New)
                 throw new Exception("این درخواست تعیین وضعیت شده و از اینجا به بعد اطلاعات آن قفل می‌باشد.");
         }
         else
@@ -1154,7 +1154,7 @@ public class DriverService(
         {
             // Only drafts or cancelled requests can be removed, so a paid request keeps its link
             // to the transaction.
-            if (req.Status != FreightPaymentRequestStatus.Draft && req.Status != FreightPaymentRequestStatus.Cancelled)
+            if (req.Status != FreightPaymentRequestStatus.New && req.Status != FreightPaymentRequestStatus.Canceled)
                 throw new Exception("فقط درخواست‌های پیش‌نویس/لغو شده قابل حذف می‌باشند.");
             
             dbContext.FreightPaymentRequests.Remove(req);

@@ -4,9 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Application.Interfaces;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Interfaces;
-using Quanobex.Shared.Kernel.Models;
 using Quanobex.Shared.Kernel.Services;
-using Quanobex.Trading.Application.DTOs.Common;
 using Quanobex.Trading.Application.DTOs.Finance;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
@@ -34,7 +32,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 
             // ChequeSpend and Check may save with a null or zero amount. Every other method needs
             // a value above zero.
-            if ((input.Amount ?? 0) <= 0 && input.Method != PaymentMethod.ChequeSpend && input.Method != PaymentMethod.Check)
+            if ((input.Amount ?? 0) <= 0 && input.Method != PaymentMethod.EndorsedCheque && input.Method != PaymentMethod.Cheque)
                 throw new Exception("مبلغ باید بیشتر از صفر باشد.");
 
             var userPerms = _currentUserService.Permissions ?? new List<string>();
@@ -45,7 +43,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 
             // Only Completed rows are time-locked. Other statuses can still be edited after the
             // window without the extra permission.
-            if (trx.Status == PaymentStatus.Completed && isTimeExpired && !userPerms.Contains("Trading:Finance:Finalized:Edit") && !userPerms.Contains("SuperAdmin"))
+            if (trx.Status == PaymentStatus.Success && isTimeExpired && !userPerms.Contains("Trading:Finance:Finalized:Edit") && !userPerms.Contains("SuperAdmin"))
                 throw new Exception($"مهلت مجاز ویرایش این تراکنش مالی ({editGraceHours} ساعت) به پایان رسیده است. جهت اعمال تغییرات نیازمند دسترسی مدیریت هستید.");
 
             if (trx.SalesInvoiceId.HasValue && !userPerms.Contains("Trading:Pos:View") && !userPerms.Contains("Trading:SingleSale:View") && !userPerms.Contains("SuperAdmin"))
@@ -54,7 +52,7 @@ namespace Quanobex.Trading.Infrastructure.Services
             if (trx.CargoManifestId.HasValue && !userPerms.Contains("Trading:ManifestFreight:Create") && !userPerms.Contains("SuperAdmin"))
                 throw new Exception("شما دسترسی لازم برای ویرایش کرایه و هزینه‌های پذیرش بار را ندارید.");
 
-            if (input.Method == PaymentMethod.ChequeSpend && input.SourceTransactionId.HasValue)
+            if (input.Method == PaymentMethod.EndorsedCheque && input.SourceTransactionId.HasValue)
             {
                 // Comparing nullable ids means a row that had no source cheque also fails here
                 // once one is supplied.
@@ -76,11 +74,11 @@ namespace Quanobex.Trading.Infrastructure.Services
                     input.ChequeBranchName = srcTrx.ChequeBranchName;
                     input.ChequeDueDate = srcTrx.ChequeDueDate;
                     input.ChequeIssuerName = srcTrx.ChequeIssuerName ?? srcTrx.Person?.FullName ?? srcTrx.ShipperSource?.Title;
-                    input.ChequeStatus = ChequeStatus.Spent;
+                    input.ChequeStatus = ChequeStatus.Delivered;
                 }
             }
 
-            if (input.Direction == TransactionDirection.TransferDeposit)
+            if (input.Direction == TransactionDirection.InternalTransfer)
             {
                 if (input.SystemBankAccountId == null || input.DestinationBankAccountId == null) throw new Exception("مشخص کردن حساب مبدأ و مقصد برای انتقال داخلی الزامی است.");
                 if (input.SystemBankAccountId == input.DestinationBankAccountId) throw new Exception("حساب مبدأ و مقصد نمی‌توانند یکسان باشند.");
@@ -88,27 +86,27 @@ namespace Quanobex.Trading.Infrastructure.Services
             else
             {
                 if (input.Method == PaymentMethod.Cash || input.Method == PaymentMethod.Pos ||
-                   ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Check) && (input.ChequeStatus == ChequeStatus.Cleared || input.ChequeStatus == ChequeStatus.Deposited)))
+                   ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Cheque) && (input.ChequeStatus == ChequeStatus.Passed || input.ChequeStatus == ChequeStatus.InProgress)))
                 {
                     if (input.SystemBankAccountId == null || input.SystemBankAccountId <= 0) throw new Exception("انتخاب حساب بانکی/دستگاه کارتخوان در این وضعیت الزامی است.");
                 }
             }
 
             // --- Cheque Validations on Update ---
-            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Check)
+            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Cheque)
             {
                 if (string.IsNullOrWhiteSpace(input.ChequeNumber)) throw new Exception("شماره چک الزامی است.");
                 if (input.ChequeDueDate == null) throw new Exception("تاریخ سررسید چک الزامی است.");
-                if (input.Direction == TransactionDirection.In && string.IsNullOrWhiteSpace(input.ChequeBankName)) throw new Exception("وارد کردن بانک صادرکننده چک الزامی است.");
+                if (input.Direction == TransactionDirection.Receipt && string.IsNullOrWhiteSpace(input.ChequeBankName)) throw new Exception("وارد کردن بانک صادرکننده چک الزامی است.");
             }
 
-            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Check)
+            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Cheque)
             {
-                if (input.Direction == TransactionDirection.Out && string.IsNullOrWhiteSpace(input.ChequeIssuerNationalCode))
+                if (input.Direction == TransactionDirection.Payment && string.IsNullOrWhiteSpace(input.ChequeIssuerNationalCode))
                     throw new Exception("ثبت کد/شناسه ملی گیرنده برای صدور چک پرداختی الزامی است.");
             }
 
-            if (input.Method == PaymentMethod.Check || input.Method == PaymentMethod.ChequeSpend || input.Method == PaymentMethod.Cheque)
+            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque || input.Method == PaymentMethod.Cheque)
             {
                 if ((input.PersonId == null || input.PersonId <= 0) && (input.ShipperSourceId == null || input.ShipperSourceId <= 0))
                 {

@@ -45,7 +45,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 
                 // Only Finalized rows are time-limited; rows in any other status can be deleted at
                 // any age by anyone who passes the later checks.
-                if (trx.Status == PaymentStatus.Finalized && isExpired && !userPerms.Contains("Trading:Finance:Finalized:Delete") && !userPerms.Contains("SuperAdmin"))
+                if (trx.Status == PaymentStatus.Success && isExpired && !userPerms.Contains("Trading:Finance:Finalized:Delete") && !userPerms.Contains("SuperAdmin"))
                 {
                     throw new Exception($"مهلت مجاز حذف این تراکنش مالی ({graceHours} ساعت) به پایان رسیده است. جهت ابطال آن نیازمند دسترسی مدیریت هستید.");
                 }
@@ -96,7 +96,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 // ─────────────────────────────────────────────────
                 // ✅ بازگردانی صحیح چک‌های مصرف‌شده (Consumed) پس از حذف تراکنش خرج
                 // ─────────────────────────────────────────────────
-                if (trx.Method == PaymentMethod.ChequeExpense)
+                if (trx.Method == PaymentMethod.EndorsedCheque)
                 {
                     // اگر این تراکنش از نوع خرج چک باشد (ChequeExpense) و به چک منبع وصل باشد
                     if (trx.SourceTransactionId.HasValue)
@@ -107,7 +107,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                         var sourceTrx = await _dbContext.FinancialTransactions.FindAsync(new object[] { trx.SourceTransactionId.Value }, ct);
                         if (sourceTrx != null)
                         {
-                            sourceTrx.ChequeStatus = ChequeStatus.InStock;
+                            sourceTrx.ChequeStatus = ChequeStatus.Available;
                         }
                     }
                 }
@@ -217,7 +217,7 @@ namespace Quanobex.Trading.Infrastructure.Services
             if (trx == null)
                 throw new Exception("چک یافت نشد.");
 
-            if (trx.Method != PaymentMethod.Check && trx.Method != PaymentMethod.ChequeExpense)
+            if (trx.Method != PaymentMethod.Cheque && trx.Method != PaymentMethod.EndorsedCheque)
                 throw new Exception("این تراکنش چک نیست.");
 
             // اعتبارسنجی ضد خرج مضاعف: اگر چک خرج شده، اجازه تغییر وضعیت وجود ندارد
@@ -225,7 +225,7 @@ namespace Quanobex.Trading.Infrastructure.Services
             {
                 // A cheque already spent by a live expense row cannot be moved to any status.
                 // Moving it to Consumed is also rejected, by the next check.
-                if (input.Status != ChequeStatus.Consumed)
+                if (input.Status != ChequeStatus.Endorsed)
                 {
                     throw new Exception("این چک خرج شده است. برای تغییر وضعیت، ابتدا باید تراکنش خرج چک را لغو کنید.");
                 }
@@ -233,20 +233,20 @@ namespace Quanobex.Trading.Infrastructure.Services
 
             // Consumed is never set through this method; it is set only by recording a cheque
             // expense.
-            if (input.Status == ChequeStatus.Consumed)
+            if (input.Status == ChequeStatus.Endorsed)
             {
                 throw new Exception("برای خرج کردن چک باید از دکمه «ثبت چک جدید» استفاده کرده و نوع را روی «خرج چک» بگذارید.");
             }
 
             // اعتبارسنجی: الزام ثبت حساب بانکی و تاریخ برای وضعیت‌های حساس (پاس شده یا وصول شده)
-            if (input.Status == ChequeStatus.Cleared || input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
+            if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
             {
                 // A bank account is required only for incoming cheques being Cleared or Passed.
                 // Outgoing cheques and Bounced or Endorsed moves may omit it, but all four
                 // statuses need a settlement date.
-                if (!input.SystemBankAccountId.HasValue && trx.Direction == TransactionDirection.In)
+                if (!input.SystemBankAccountId.HasValue && trx.Direction == TransactionDirection.Receipt)
                 {
-                    if (input.Status == ChequeStatus.Cleared || input.Status == ChequeStatus.Passed)
+                    if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed)
                     {
                         throw new Exception("برای اعلام وصول یا در جریان وصول چک دریافتی، انتخاب حساب بانکی الزامی است.");
                     }
@@ -260,11 +260,11 @@ namespace Quanobex.Trading.Infrastructure.Services
 
             trx.ChequeStatus = input.Status;
             
-            if (input.Status == ChequeStatus.Cleared || input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
+            if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
             {
                 trx.SettlementDate = input.SettlementDate;
                 // حفظ جستجوی بانک
-                if (input.SystemBankAccountId.HasValue && (input.Status == ChequeStatus.Cleared || input.Status == ChequeStatus.Passed))
+                if (input.SystemBankAccountId.HasValue && (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed))
                 {
                     // The bank account is overwritten only when one is supplied for Cleared or
                     // Passed, so Bounced or Endorsed keep the account already stored.
@@ -351,11 +351,11 @@ namespace Quanobex.Trading.Infrastructure.Services
             var allTodayTrxs = await _dbContext.FinancialTransactions
                 .Include(x => x.SystemBankAccount)
                 .Include(x => x.TransactionType)
-                .Where(x => x.TransactionDate >= startOfDay && x.TransactionDate <= endOfDay && x.Direction != TransactionDirection.InternalTransfer && x.Status == PaymentStatus.Finalized)
+                .Where(x => x.TransactionDate >= startOfDay && x.TransactionDate <= endOfDay && x.Direction != TransactionDirection.InternalTransfer && x.Status == PaymentStatus.Success)
                 .ToListAsync(ct);
 
             var totalLabor = await _dbContext.SalesInvoices
-                .Where(x => x.FinalizedAt >= startOfDay && x.FinalizedAt <= endOfDay && x.Status != InvoiceStatus.Draft && x.Status != InvoiceStatus.Canceled)
+                .Where(x => x.FinalizedAt >= startOfDay && x.FinalizedAt <= endOfDay && x.Status != SalesInvoiceStatus.Draft && x.Status != SalesInvoiceStatus.Canceled)
                 .SumAsync(x => x.WorkerFee, ct);
 
             var report = new DailyFinancialReportDto
@@ -369,7 +369,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 .ToListAsync(ct);
 
             var transferTypes = await _dbContext.TransactionTypes
-                .Where(t => t.BaseMethod == PaymentMethod.BankTransfer)
+                .Where(t => t.BaseMethod == PaymentMethod.Transfer)
                 .Select(t => t.Id)
                 .ToListAsync(ct);
 
@@ -386,20 +386,20 @@ namespace Quanobex.Trading.Infrastructure.Services
                     continue;
 
                 var method = t.Method;
-                var isIn = t.Direction == TransactionDirection.In;
+                var isIn = t.Direction == TransactionDirection.Receipt;
 
                 if (method == PaymentMethod.Cash)
                 {
                     if (isIn) report.TotalCashIn += t.Amount;
                     else report.TotalCashOut += t.Amount;
                 }
-                else if (method == PaymentMethod.POS && isIn)
+                else if (method == PaymentMethod.Pos && isIn)
                 {
                     report.TotalPos += t.Amount;
                     // تفکیک مبالغ کارتخوان به تفکیک حساب‌های بانکی
-                    AddToDetails(report.PosDetails, t.SystemBankAccountId, t.SystemBankAccount?.Title ?? t.SystemBankAccountId?.ToString() ?? "نامشخص", t.Amount);
+                    AddToReportDetails(report.PosDetails, t.SystemBankAccountId, t.SystemBankAccount?.Title ?? t.SystemBankAccountId?.ToString() ?? "نامشخص", t.Amount);
                 }
-                else if (method == PaymentMethod.BankTransfer && isIn)
+                else if (method == PaymentMethod.Transfer && isIn)
                 {
                     if (t.TransactionTypeId.HasValue && c2cTypes.Contains(t.TransactionTypeId.Value))
                     {
@@ -410,7 +410,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                         report.TotalTransfer += t.Amount;
                     }
                 }
-                else if (method == PaymentMethod.Check && isIn)
+                else if (method == PaymentMethod.Cheque && isIn)
                 {
                     report.TotalCheque += t.Amount;
                 }

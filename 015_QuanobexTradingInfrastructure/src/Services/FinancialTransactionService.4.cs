@@ -40,23 +40,23 @@ namespace Quanobex.Trading.Infrastructure.Services
             // receipt.
             var activeReceipts = invoice.Payments.Where(p =>
                 !p.IsDeleted &&
-                p.Status == PaymentStatus.Cleared &&
+                p.Status == PaymentStatus.Success &&
                 (string.IsNullOrEmpty(p.TrackingCode) || (!p.TrackingCode.StartsWith("Invoice_Worker_") && !p.TrackingCode.StartsWith("Invoice_Discount_")))
             ).ToList();
 
             invoice.CashAmount = activeReceipts.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount);
             // Transfer is grouped with POS. A payment with any other method still counts toward
             // totalPaid but not toward either split.
-            invoice.PosAmount = activeReceipts.Where(p => p.Method == PaymentMethod.POS || p.Method == PaymentMethod.Transfer).Sum(p => p.Amount);
+            invoice.PosAmount = activeReceipts.Where(p => p.Method == PaymentMethod.Pos || p.Method == PaymentMethod.Transfer).Sum(p => p.Amount);
 
             var totalPaid = activeReceipts.Sum(p => p.Amount);
             invoice.CreditAmount = invoice.FinalAmount - totalPaid;
 
             // Voided and NotEntered are never changed here. Once an invoice has no live items and
             // becomes NotEntered, later calls leave its status alone.
-            if (invoice.Status != SalesInvoiceStatus.Voided && invoice.Status != SalesInvoiceStatus.NotEntered)
+            if (invoice.Status != SalesInvoiceStatus.Canceled && invoice.Status != SalesInvoiceStatus.Saved)
             {
-                if (!invoice.Items.Any(i => !i.IsDeleted)) invoice.Status = SalesInvoiceStatus.NotEntered;
+                if (!invoice.Items.Any(i => !i.IsDeleted)) invoice.Status = SalesInvoiceStatus.Saved;
                 else
                 {
                     bool hasZeroQty = invoice.Items.Any(i => !i.IsDeleted && i.Quantity <= 0);
@@ -68,13 +68,13 @@ namespace Quanobex.Trading.Infrastructure.Services
                     // bands allow a slack of 1: credit below -1 is OverPaid, credit from -1 to 1
                     // is Done, and NeedToPaid means paid is under 1. For example, FinalAmount 1000
                     // with 999.5 paid gives credit 0.5, which is Done.
-                    if (hasZeroQty) invoice.Status = SalesInvoiceStatus.ZeroQuantity;
-                    else if (hasZeroWeight) invoice.Status = SalesInvoiceStatus.ZeroWeight;
-                    else if (hasZeroPrice) invoice.Status = SalesInvoiceStatus.ZeroPrice;
-                    else if (invoice.CreditAmount < -1) invoice.Status = SalesInvoiceStatus.OverPaid;
-                    else if (invoice.CreditAmount <= 1) invoice.Status = SalesInvoiceStatus.Done;
-                    else if (Math.Abs(invoice.CreditAmount - invoice.FinalAmount) < 1) invoice.Status = SalesInvoiceStatus.NeedToPaid;
-                    else invoice.Status = SalesInvoiceStatus.InProgress;
+                    if (hasZeroQty) invoice.Status = SalesInvoiceStatus.NeedsReview;
+                    else if (hasZeroWeight) invoice.Status = SalesInvoiceStatus.NoWeight;
+                    else if (hasZeroPrice) invoice.Status = SalesInvoiceStatus.NoPrice;
+                    else if (invoice.CreditAmount < -1) invoice.Status = SalesInvoiceStatus.Overpaid;
+                    else if (invoice.CreditAmount <= 1) invoice.Status = SalesInvoiceStatus.Settled;
+                    else if (Math.Abs(invoice.CreditAmount - invoice.FinalAmount) < 1) invoice.Status = SalesInvoiceStatus.Credit;
+                    else invoice.Status = SalesInvoiceStatus.PartiallyPaid;
                 }
             }
 

@@ -15,7 +15,7 @@ namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class FinancialTransactionService : IFinancialTransactionService
 {
-            public async Task<FinancialTransactionPagedResultDto> GetPagedAsync(FinancialTransactionFilterDto filter, CancellationToken ct = default)
+            public async Task<FinancialTransactionPagedResultDto> GetPagedListAsync(FinancialTransactionFilterDto filter, CancellationToken ct = default)
         {
             // No tracking, because the rows are only read. The includes here do not shape the
             // projected Ids or the sums, since those queries only need the navigation properties
@@ -92,7 +92,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
                     (wantFreightReqPayment && x.FreightPaymentRequestId != null && x.Direction == TransactionDirection.Payment) ||
                     (wantReceipt && x.SalesInvoiceId == null && x.CargoManifestId == null && x.AdvanceContractId == null && x.FreightPaymentRequestId == null && x.Direction == TransactionDirection.Receipt) ||
                     (wantPayment && x.SalesInvoiceId == null && x.CargoManifestId == null && x.AdvanceContractId == null && x.FreightPaymentRequestId == null && x.Direction == TransactionDirection.Payment) ||
-                    (wantInternalTransfer && x.Direction == TransactionDirection.Transfer)
+                    (wantInternalTransfer && x.Direction == TransactionDirection.InternalTransfer)
                 );
             }
             else
@@ -303,22 +303,22 @@ public partial class FinancialTransactionService : IFinancialTransactionService
 
             // 👇 إجمالي المعاملات المعتمدة فقط
             var totalSum = await query
-            .Where(x => x.Status == PaymentStatus.Approved)
+            .Where(x => x.Status == PaymentStatus.Success)
             .SumAsync(x => x.Amount, ct);
 
             // 👇 الصافي الحقيقي المستلم (استبعاد التحويلات والمسودات والشيكات المظهّرة)
             decimal totalEffectiveAmount = await query
-                .Where(x => x.Status == PaymentStatus.Approved && x.Direction != TransactionDirection.Transfer)
+                .Where(x => x.Status == PaymentStatus.Success && x.Direction != TransactionDirection.InternalTransfer)
                 .SumAsync(x => x.Direction == TransactionDirection.Receipt && x.Method != PaymentMethod.EndorsedCheque ? x.Amount : -x.Amount, ct);
 
             // 👇 إجمالي الإيصالات (استبعاد المسودات والشيكات المظهّرة)
             decimal totalReceiptAmount = await query
-                .Where(x => x.Status == PaymentStatus.Approved && x.Direction == TransactionDirection.Receipt && x.Method != PaymentMethod.EndorsedCheque)
+                .Where(x => x.Status == PaymentStatus.Success && x.Direction == TransactionDirection.Receipt && x.Method != PaymentMethod.EndorsedCheque)
                 .SumAsync(x => x.Amount, ct);
 
             // 👇 إجمالي المدفوعات (استبعاد المسودات والشيكات المظهّرة)
             decimal totalPaymentAmount = await query
-                .Where(x => x.Status == PaymentStatus.Approved && x.Direction == TransactionDirection.Payment && x.Method != PaymentMethod.EndorsedCheque)
+                .Where(x => x.Status == PaymentStatus.Success && x.Direction == TransactionDirection.Payment && x.Method != PaymentMethod.EndorsedCheque)
                 .SumAsync(x => x.Amount, ct);
 
             // Every matching Id is loaded into memory here, and paging happens in memory. So the
@@ -368,6 +368,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
                 .Include(x => x.CargoManifest)
                 .Include(x => x.FreightPaymentRequest)
                 .Include(x => x.AdvanceContract)
+                .Include(x => x.TransactionType)
                 .Where(x => pagedIdsList.Contains(x.Id))
                 .AsNoTracking()
                 .ToListAsync(ct);
@@ -383,52 +384,39 @@ public partial class FinancialTransactionService : IFinancialTransactionService
                 {
                     Id = r.Id,
                     DocumentCode = r.DocumentCode,
-                    TransactionDate = r.TransactionDate,
-                    PersonId = r.PersonId,
-                    PersonName = r.ShipperSource?.Title ?? r.Person?.FullName,
-                    Direction = (int)r.Direction,
-                    Method = (int)r.Method,
+                    Direction = r.Direction,
+                    Method = r.Method,
+                    TransactionTypeId = r.TransactionTypeId,
+                    TransactionTypeTitle = r.TransactionType?.Title,
                     Amount = r.Amount,
-                    DiscountAmount = r.DiscountAmount,
-                    Description = r.Description,
-                    Status = (int)r.Status,
-                    CreatedByUserId = r.CreatedByUserId,
+                    FeeAmount = r.FeeAmount,
+                    PersonLegacyId = r.Person?.LegacyId ?? 0,
+                    PersonName = r.ShipperSource?.Title ?? r.Person?.FullName ?? r.SalesInvoice?.TemporaryCustomerName ?? r.CargoManifest?.TemporaryDriverName ?? string.Empty,
+                    SystemBankAccountId = r.SystemBankAccountId,
+                    BankAccountName = r.SystemBankAccount?.Title,
+                    Status = r.Status,
+                    TransactionDate = r.TransactionDate,
+                    SettlementDate = r.SettlementDate,
+                    ChequeIssuerName = r.ChequeIssuerName,
                     CreatedAt = r.CreatedAt,
-                    ShipperSourceId          = r.ShipperSourceId,
-                    ShipperSourceName        = r.ShipperSource?.Title,
-                    SystemBankAccountId      = r.SystemBankAccountId,
-                    SystemBankAccountName    = r.SystemBankAccount?.Title,
-                    SystemBankAccountIban    = r.SystemBankAccount?.AccountNumber,
-                    TransactionTypeId        = r.TransactionTypeId,
-                    TransactionTypeName      = r.TransactionType?.Name,
-                    SalesInvoiceId           = r.SalesInvoiceId,
-                    CargoManifestId          = r.CargoManifestId,
-                    CargoManifestLegacyId    = r.CargoManifest?.LegacyId,
-                    FreightPaymentRequestId  = r.FreightPaymentRequestId,
-                    FreightPaymentRequestCode = r.FreightPaymentRequest?.RequestCode,
-                    AdvanceContractId        = r.AdvanceContractId,
-                    AdvanceContractCode      = r.AdvanceContract?.ContractCode,
-                    TargetSystemBankAccountId = r.TargetSystemBankAccountId,
-                    TargetBankAccountName     = r.TargetSystemBankAccount?.Title,
-                    SettlementDate           = r.SettlementDate,
-                    Settled                  = r.Settled,
-                    SettledAt                = r.SettledAt,
-                    SettlementJournalEntryId = r.SettlementJournalEntryId,
-                    ChequeStatus             = r.ChequeStatus.HasValue ? (int)r.ChequeStatus.Value : null,
-                    ChequeNumber             = r.ChequeNumber,
-                    ChequeDueDate            = r.ChequeDueDate,
-                    ChequeIssuerName         = r.ChequeIssuerName,
-                    ChequeBankName           = r.ChequeBankName,
-                    ChequeBranchName         = r.ChequeBranchName,
-                    ParentTransactionId      = r.ParentTransactionId,
-                    OriginalTransactionId    = r.OriginalTransactionId,
-                    TransferNumber           = r.TransferNumber,
-                    TransferContractId       = r.TransferContractId,
-                    FreightPaymentRequestLegacyId = r.FreightPaymentRequest?.RequestCode,
-                    SalesInvoiceLegacyId             = r.SalesInvoice?.LegacyId,
-                    SalesInvoiceTemporaryCustomerName = r.SalesInvoice?.TemporaryCustomerName,
-                    PersonLegacyId                   = r.Person?.LegacyId,
-                    CargoManifestTemporaryDriverName = r.CargoManifest?.TemporaryDriverName,
+                    Description = r.Description,
+                    SalesInvoiceId = r.SalesInvoiceId,
+                    SalesInvoiceCode = r.SalesInvoice?.InvoiceCode,
+                    IsSingleSale = r.SalesInvoice?.IsSingleSale ?? false,
+                    CargoManifestId = r.CargoManifestId,
+                    CargoManifestCode = r.CargoManifest?.ManifestCode,
+                    FreightPaymentRequestId = r.FreightPaymentRequestId,
+                    FreightPaymentRequestCode = r.FreightPaymentRequest?.DocumentCode,
+                    TrackingCode = r.TrackingCode,
+                    ChequeNumber = r.ChequeNumber,
+                    ChequeBankName = r.ChequeBankName,
+                    ChequeBranchName = r.ChequeBranchName,
+                    ChequeDueDate = r.ChequeDueDate,
+                    ChequeStatus = r.ChequeStatus,
+                    ChequeIssuerNationalCode = r.ChequeIssuerNationalCode,
+                    HasDocuments = !string.IsNullOrWhiteSpace(r.DocumentUrls) && r.DocumentUrls != "[]",
+                    AdvanceContractId = r.AdvanceContractId,
+                    AdvanceContractCode = r.AdvanceContract?.ContractCode
                 })
                 .ToList();
 

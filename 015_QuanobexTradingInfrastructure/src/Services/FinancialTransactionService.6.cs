@@ -18,7 +18,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
     /// Sends one transaction to the legacy database, then marks it synced and saves. If the setting
     /// is off it returns early, and the transaction stays unsynced.
     /// </summary>
-    private async Task TrySyncFinancialTransactionToLegacyAsync(FinancialTransaction trx, CancellationToken ct)
+    public async Task SyncTransactionToLegacyAsync(FinancialTransaction trx, CancellationToken ct = default)
     {
         bool enableSync = await _moduleSettingService.GetValueAsync<bool>("Finance.EnableLegacySync", true, ct);
         if (!enableSync) return;
@@ -39,7 +39,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
         }
         // A destination account is only loaded for transfers. For any other direction it stays as
         // it was.
-        if (trx.Direction == TransactionDirection.Transfer && trx.DestinationBankAccount == null && trx.DestinationBankAccountId.HasValue)
+        if (trx.Direction == TransactionDirection.InternalTransfer && trx.DestinationBankAccount == null && trx.DestinationBankAccountId.HasValue)
         {
             trx.DestinationBankAccount = await _dbContext.SystemBankAccounts.FindAsync(new object[] { trx.DestinationBankAccountId.Value }, ct);
         }

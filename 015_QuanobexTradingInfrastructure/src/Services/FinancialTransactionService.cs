@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Kernel.Enums;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Shared.Kernel.Services;
@@ -67,132 +66,6 @@ public partial class FinancialTransactionService : IFinancialTransactionService
             .IgnoreQueryFilters()
             .Select(x => x.DocumentCode)
             .GenerateNextDailyCodeAsync(prefix, finance.CodeDigits, ct);
-    }
-
-    /// <summary>
-    /// Filters, counts, then pages. The count runs on the filtered query before ordering and
-    /// paging, so TotalCount covers every match. Page is 1-based, so page 1 with size 20 skips 0
-    /// rows.
-    /// </summary>
-    public async Task<FinancialTransactionPagedResultDto> GetPagedListAsync(FinancialTransactionFilterDto filter, CancellationToken ct = default)
-    {
-        var query = _dbContext.FinancialTransactions
-            .AsNoTracking()
-            .Include(x => x.Person)
-            .Include(x => x.ShipperSource)
-            .Include(x => x.SourceTransaction).ThenInclude(s => s!.Person)
-            .Include(x => x.SourceTransaction).ThenInclude(s => s!.ShipperSource)
-            .Include(x => x.SalesInvoice)
-            .Include(x => x.CargoManifest)
-            .AsQueryable();
-
-        if (filter.Direction.HasValue) query = query.Where(x => x.Direction == filter.Direction.Value);
-        if (filter.Method.HasValue) query = query.Where(x => x.Method == filter.Method.Value);
-        if (filter.StatusId.HasValue) query = query.Where(x => x.Status == filter.StatusId.Value);
-        if (filter.PersonId.HasValue) query = query.Where(x => x.PersonId == filter.PersonId.Value);
-        if (filter.ShipperSourceId.HasValue) query = query.Where(x => x.ShipperSourceId == filter.ShipperSourceId.Value);
-        if (filter.SalesInvoiceId.HasValue) query = query.Where(x => x.SalesInvoiceId == filter.SalesInvoiceId.Value);
-        if (filter.CargoManifestId.HasValue) query = query.Where(x => x.CargoManifestId == filter.CargoManifestId.Value);
-
-        if (filter.FromDate.HasValue) query = query.Where(x => x.TransactionDate >= filter.FromDate.Value);
-        if (filter.ToDate.HasValue) query = query.Where(x => x.TransactionDate <= filter.ToDate.Value);
-
-        if (!string.IsNullOrWhiteSpace(filter.ChequeNumber))
-        {
-            var searchVal = filter.ChequeNumber.Trim();
-            // Matches the cheque number on the row itself or on the cheque it spends, so a spend
-            // can be found by the original cheque's number.
-            query = query.Where(x =>
-                x.ChequeNumber!.Contains(searchVal) ||
-                x.SourceTransaction!.ChequeNumber!.Contains(searchVal));
-        }
-
-        if (filter.ChequeStatus.HasValue)
-        {
-            query = query.Where(x => x.ChequeStatus == filter.ChequeStatus.Value);
-        }
-
-        // Unlike the cheque filter, a whitespace-only search term is not skipped. It is trimmed to
-        // empty, and an empty Contains matches every row with any of these fields set.
-        if (filter.SearchTerm != null)
-        {
-            var trimmed = filter.SearchTerm.Trim();
-            query = query.Where(x =>
-                (x.Description != null && x.Description.Contains(trimmed)) ||
-                (x.DocumentCode != null && x.DocumentCode.Contains(trimmed)) ||
-                (x.ChequeNumber != null && x.ChequeNumber.Contains(trimmed)) ||
-                (x.TrackingCode != null && x.TrackingCode.Contains(trimmed)) ||
-                (x.Person != null && x.Person.FullName!.Contains(trimmed)) ||
-                (x.ShipperSource != null && x.ShipperSource.Title!.Contains(trimmed)));
-        }
-
-        var totalCount = await query.CountAsync(ct);
-
-        var pagedItems = await query
-                            .OrderByDescending(x => x.TransactionDate)
-                            .ThenByDescending(x => x.CreatedAt)
-                            .Skip((filter.Page - 1) * filter.Size)
-                            .Take(filter.Size)
-                            .ToListAsync(ct);
-
-        // Mapping runs in memory after the page is loaded, because the title concatenation and
-        // JSON parsing cannot be translated to SQL.
-        var items = pagedItems.Select(x =>
-        {
-            string? sourceTransactionTitle = null;
-            if (x.SourceTransaction != null)
-            {
-                var src = x.SourceTransaction;
-                // The cheque title prefers the issuer name, then the person, then the shipper,
-                // then a fixed placeholder.
-                sourceTransactionTitle = (src.ChequeIssuerName ?? src.Person?.FullName ?? src.ShipperSource?.Title ?? "نامشخص") + " - چک " + src.ChequeNumber;
-            }
-
-            return new CreateFinancialTransactionDto
-            {
-                LocationId = x.LocationId,
-                DocumentCode = x.DocumentCode,
-                Direction = x.Direction,
-                Method = x.Method,
-                TransactionTypeId = x.TransactionTypeId,
-                Amount = x.Amount,
-                FeeAmount = x.FeeAmount,
-                PersonId = x.PersonId,
-                ShipperSourceId = x.ShipperSourceId,
-                SystemBankAccountId = x.SystemBankAccountId,
-                DestinationBankAccountId = x.DestinationBankAccountId,
-                TransactionDate = x.TransactionDate,
-                Description = x.Description,
-                TrackingCode = x.TrackingCode,
-                TerminalId = x.TerminalId,
-                PosCardNumber = x.PosCardNumber,
-                PosResponseCode = x.PosResponseCode,
-                PosResponseDescription = x.PosResponseDescription,
-                PosSerialId = x.PosSerialId,
-                PosTransactionDate = x.PosTransactionDate,
-                ChequeNumber = x.ChequeNumber,
-                ChequeBankName = x.ChequeBankName,
-                ChequeBranchName = x.ChequeBranchName,
-                ChequeDueDate = x.ChequeDueDate,
-                SettlementDate = x.SettlementDate,
-                ChequeStatus = x.ChequeStatus,
-                ChequeIssuerName = x.ChequeIssuerName,
-                ChequeIssuerNationalCode = x.ChequeIssuerNationalCode,
-                SourceTransactionId = x.SourceTransactionId,
-                SourceTransactionTitle = sourceTransactionTitle,
-                PersonNameUI = x.ShipperSource?.Title ?? x.Person?.FullName ?? x.SalesInvoice?.TemporaryCustomerName ?? x.CargoManifest?.TemporaryDriverName ?? x.ChequeIssuerName,
-                SalesInvoiceId = x.SalesInvoiceId,
-                DocumentUrls = !string.IsNullOrWhiteSpace(x.DocumentUrls)
-                    ? JsonSerializer.Deserialize<List<string>>(x.DocumentUrls!) ?? new List<string>()
-                    : new List<string>()
-            };
-        }).ToList();
-
-        return new FinancialTransactionPagedResultDto
-        {
-            Items = items,
-            TotalCount = totalCount
-        };
     }
 
     public async Task<CreateFinancialTransactionDto?> GetByIdAsync(int id, CancellationToken ct = default)
@@ -299,37 +172,37 @@ public partial class FinancialTransactionService : IFinancialTransactionService
 
         // Incoming documents are numbered under prefix 4 and everything else, including transfers,
         // under prefix 5, so transfers share a daily sequence with outgoing payments.
-        var prefix = input.Direction == TransactionDirection.Incoming ? 4 : 5;
+        var prefix = input.Direction == TransactionDirection.Receipt ? 4 : 5;
 
         // An endorsed cheque may carry a zero or missing amount. Every other method needs a
         // positive amount, and a null amount counts as zero.
-        if (input.Amount.GetValueOrDefault() <= 0 && input.Method != PaymentMethod.ChequeEndorsement)
+        if (input.Amount.GetValueOrDefault() <= 0 && input.Method != PaymentMethod.EndorsedCheque)
             throw new Exception("مبلغ باید بیشتر از صفر باشد.");
 
         // A counterparty or an invoice is needed unless the entry is a transfer between the firm's
         // own accounts.
-        if (!input.PersonId.HasValue && !input.ShipperSourceId.HasValue && input.Direction != TransactionDirection.Transfer && input.SalesInvoiceId == null)
+        if (!input.PersonId.HasValue && !input.ShipperSourceId.HasValue && input.Direction != TransactionDirection.InternalTransfer && input.SalesInvoiceId == null)
             throw new Exception("انتخاب طرف حساب یا فاکتور الزامی است.");
 
-        if (input.Method == PaymentMethod.ChequeSpend && input.Direction != TransactionDirection.Outgoing)
+        if (input.Method == PaymentMethod.EndorsedCheque && input.Direction != TransactionDirection.Payment)
             throw new Exception("خرج چک فقط در حالت «پرداخت وجه» مجاز است.");
 
-        if (input.Direction == TransactionDirection.Transfer)
+        if (input.Direction == TransactionDirection.InternalTransfer)
         {
             if (!input.SystemBankAccountId.HasValue || !input.DestinationBankAccountId.HasValue)
                 throw new Exception("مشخص کردن حساب مبدأ و مقصد برای انتقال داخلی الزامی است.");
             if (input.SystemBankAccountId.Value == input.DestinationBankAccountId.Value)
                 throw new Exception("حساب مبدأ و مقصد نمی‌توانند یکسان باشند.");
         }
-        else if ((input.Method == PaymentMethod.OnlineTransfer ||
-                  input.Method == PaymentMethod.BankDeposit ||
-                 ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.ChequeEndorsement) && (input.ChequeStatus == ChequeStatus.Cleared || input.ChequeStatus == ChequeStatus.Endorsed))) &&
+        else if ((input.Method == PaymentMethod.Transfer ||
+                  input.Method == PaymentMethod.Transfer ||
+                 ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque) && (input.ChequeStatus == ChequeStatus.Passed || input.ChequeStatus == ChequeStatus.Endorsed))) &&
                  (input.SystemBankAccountId == null || input.SystemBankAccountId <= 0))
         {
             throw new Exception("انتخاب حساب بانکی/دستگاه کارتخوان در این وضعیت الزامی است.");
         }
 
-        if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.ChequeEndorsement)
+        if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque)
         {
             if (string.IsNullOrWhiteSpace(input.ChequeNumber))
                 throw new Exception("شماره چک الزامی است.");
@@ -338,19 +211,19 @@ public partial class FinancialTransactionService : IFinancialTransactionService
 
             // Only incoming cheques need the issuing bank. For outgoing cheques the recipient's
             // national code is checked in the next block.
-            if (input.Direction == TransactionDirection.Incoming && string.IsNullOrWhiteSpace(input.ChequeBankName))
+            if (input.Direction == TransactionDirection.Receipt && string.IsNullOrWhiteSpace(input.ChequeBankName))
                 throw new Exception("وارد کردن بانک صادرکننده چک الزامی است.");
         }
 
-        if ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.ChequeEndorsement) &&
-            input.Direction == TransactionDirection.Outgoing &&
+        if ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque) &&
+            input.Direction == TransactionDirection.Payment &&
             string.IsNullOrWhiteSpace(input.ChequeIssuerNationalCode))
         {
             throw new Exception("ثبت کد/شناسه ملی گیرنده برای صدور چک پرداختی الزامی است.");
         }
 
         // Constraint: No check for temporary customers
-        if (input.Method == PaymentMethod.ChequeSpend || input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.ChequeEndorsement)
+        if (input.Method == PaymentMethod.EndorsedCheque || input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque)
         {
             // A zero or negative id counts as no counterparty. A cheque may then rest on the
             // invoice alone, and only when that invoice has a registered customer. If the invoice
@@ -367,7 +240,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
         }
 
         // Constraint: No double spending of cheque
-        if (input.Method == PaymentMethod.ChequeSpend)
+        if (input.Method == PaymentMethod.EndorsedCheque)
         {
             if (input.SourceTransactionId == null)
                 throw new Exception("برای خرج چک، انتخاب چک اصلی الزامی است.");
@@ -395,8 +268,8 @@ public partial class FinancialTransactionService : IFinancialTransactionService
                 input.Amount = sourceCheque.Amount;
 
                 // Mark original cheque as Transferred (به دیگری واگذار شد)
-                sourceCheque.ChequeStatus = Quanobex.Trading.Core.Enums.ChequeStatus.Transferred;
-                input.ChequeStatus = Quanobex.Trading.Core.Enums.ChequeStatus.Spent;
+                sourceCheque.ChequeStatus = Quanobex.Trading.Core.Enums.ChequeStatus.Endorsed;
+                input.ChequeStatus = Quanobex.Trading.Core.Enums.ChequeStatus.Delivered;
             }
         }
 
@@ -429,7 +302,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
             ShipperSourceId = input.ShipperSourceId > 0 ? input.ShipperSourceId : null,
             SystemBankAccountId = input.SystemBankAccountId,
             DestinationBankAccountId = input.DestinationBankAccountId,
-            Status = input.Status ?? PaymentStatus.Completed,
+            Status = input.Status ?? PaymentStatus.Success,
 
             TransactionDate = targetDate,
             Description = input.Description,
@@ -447,7 +320,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
             ChequeBranchName = input.ChequeBranchName,
             ChequeDueDate = input.ChequeDueDate,
             SettlementDate = input.SettlementDate,
-            ChequeStatus = input.ChequeStatus ?? (input.Method == PaymentMethod.Cheque ? (input.Direction == TransactionDirection.Outgoing ? Quanobex.Trading.Core.Enums.ChequeStatus.Issued : Quanobex.Trading.Core.Enums.ChequeStatus.InPocket) : (input.Method == PaymentMethod.ChequeSpend ? Quanobex.Trading.Core.Enums.ChequeStatus.Spent : null)),
+            ChequeStatus = input.ChequeStatus ?? (input.Method == PaymentMethod.Cheque ? (input.Direction == TransactionDirection.Payment ? Quanobex.Trading.Core.Enums.ChequeStatus.Registered : Quanobex.Trading.Core.Enums.ChequeStatus.Available) : (input.Method == PaymentMethod.EndorsedCheque ? Quanobex.Trading.Core.Enums.ChequeStatus.Delivered : null)),
             ChequeIssuerName = input.ChequeIssuerName,
             ChequeIssuerNationalCode = input.ChequeIssuerNationalCode,
 

@@ -22,9 +22,9 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
     /// transaction. It reuses legacy ids stored on items and payments, so a rerun updates the same
     /// rows instead of adding new ones. New ids are assigned back onto the entities.
     /// </summary>
-    public async Task UpsertReceptionToLegacyAsync(Core.Entities.CargoManifest manifest, CancellationToken ct = default)
+    public async Task UpsertReceptionToLegacyAsync(Core.Entities.CargoManifest manifest, CancellationToken ct)
     {
-        await ExecuteLegacyTransactionAsync(async (connection, transaction) =>
+        await ExecuteInLegacyAsync(async (connection, transaction) =>
         {
             // A manifest already settled in the legacy system is left untouched, and nothing is
             // written for it.
@@ -113,7 +113,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
 
             // Manifest mode writes one aggregate waybill for the whole manifest; any other mode
             // writes one waybill per item.
-            if (manifest.Mode == ReceptionMode.Manifest)
+            if (manifest.Mode == ReceptionMode.Aggregated)
             {
                 var totalQty = items.Sum(x => x.Quantity);
                 var totalNet = items.Sum(x => itemNetWeights[x.Id]);
@@ -123,7 +123,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 var sumForosh = 0m;
                 // Only the first reception's contract type decides whether a sale total is
                 // written, and the same holds for the type fields below.
-                if (r1 != null && r1.ContractType == ContractType.Sale)
+                if (r1 != null && r1.ContractType == ContractType.Purchase)
                 {
                     // LineTotal wins when present; otherwise the total is net weight times unit
                     // price.
@@ -132,12 +132,12 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
 
                 var typeBar = (manifest.Receptions.FirstOrDefault()?.ContractType switch
                 {
-                    ContractType.Sale => "خريداري",
+                    ContractType.Purchase => "خريداري",
                     ContractType.Partnership => "شراكت",
                     _ => "اماني"
                 }).ToLegacyString();
 
-                var typeBar2 = manifest.Receptions.FirstOrDefault()?.ContractType == ContractType.Sale ? 2 : 1;
+                var typeBar2 = manifest.Receptions.FirstOrDefault()?.ContractType == ContractType.Purchase ? 2 : 1;
                 var codeSaheb = manifest.Receptions.FirstOrDefault()?.Source?.LegacyPersonId ?? 0;
                 var nameSaheb = (manifest.Receptions.FirstOrDefault()?.Source?.Title ?? manifest.Receptions.FirstOrDefault()?.TemporaryShipperName ?? "نامشخص").Truncate(30).ToLegacyString();
 
@@ -227,17 +227,17 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 {
                     var typeBar = (r.ContractType switch
                     {
-                        ContractType.Sale => "خريداري",
+                        ContractType.Purchase => "خريداري",
                         ContractType.Partnership => "شراكت",
                         _ => "اماني"
                     }).ToLegacyString();
 
-                    var typeBar2 = r.ContractType == ContractType.Sale ? 2 : 1;
+                    var typeBar2 = r.ContractType == ContractType.Purchase ? 2 : 1;
                     var codeSaheb2 = r.Source?.LegacyPersonId ?? 0;
                     var nameSaheb = (r.Source?.Title ?? r.TemporaryShipperName ?? "نامشخص").Truncate(30).ToLegacyString();
                     // The unit price goes into Fi only for sale, partnership and commission
                     // contracts; other contracts write 0.
-                    var isPricedContract = r.ContractType == ContractType.Sale || r.ContractType == ContractType.Partnership || r.ContractType == ContractType.Commission;
+                    var isPricedContract = r.ContractType == ContractType.Purchase || r.ContractType == ContractType.Partnership || r.ContractType == ContractType.PricedConsignment;
 
                     foreach (var item in r.Items)
                     {
@@ -249,7 +249,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                         var weiM = itemNetWeights[item.Id];
                         var freight = itemFreightDict[item.Id];
                         var safiCost = decimal.Zero;
-                        if (r.ContractType == ContractType.Sale)
+                        if (r.ContractType == ContractType.Purchase)
                         {
                             safiCost = item.LineTotal ?? weiM * item.UnitPrice;
                         }
@@ -330,7 +330,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 // This vehicle label is reused in the payment comments below. In Direct mode it
                 // also carries the first shipper's code and name.
                 var recName = $"ماشین ({nomachin})".ToLegacyString();
-                if (manifest.Mode == ReceptionMode.Direct)
+                if (manifest.Mode == ReceptionMode.UnifiedLegacy)
                 {
                     var recipient = manifest.Receptions.FirstOrDefault();
                     var senderCode = recipient?.Source?.LegacyPersonId ?? 0;
@@ -361,7 +361,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                     // Under the transfer strategy, the per-waybill driver rows above stand in for
                     // expense payments. Any row written earlier for one is deleted and its id
                     // cleared, so another strategy would insert it again.
-                    if (settlementStrategy == "DetailedTransferFreight" && payment.Direction == TransactionDirection.Expense)
+                    if (settlementStrategy == "DetailedTransferFreight" && payment.Direction == TransactionDirection.Payment)
                     {
                         if (payment.LegacyPardarId > 0)
                         {
@@ -375,7 +375,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                     // TypePar2 11, id in LegacyPardarId) and a deposit to the destination (Bes,
                     // TypePar2 12, id in LegacyPardarId2). IdPage -2 ties neither row to a
                     // waybill.
-                    if (payment.Direction == TransactionDirection.TransferBetweenAccounts)
+                    if (payment.Direction == TransactionDirection.InternalTransfer)
                     {
                         // A missing account, or one without a legacy id, falls back to the cash
                         // account.
@@ -579,7 +579,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
 
                     // Bank names are looked up only for transfer and mixed payments; cash rows
                     // keep them empty.
-                    if (payment.Method == PaymentMethod.Transfer || payment.Method == PaymentMethod.Mixed)
+                    if (payment.Method == PaymentMethod.Transfer || payment.Method == PaymentMethod.Pos)
                     {
                         var bankInfo = await connection.LoggedQueryFirstOrDefaultAsync(_logger, "SELECT NameBank, NameSh FROM [Hesab] WHERE HesabNo = @Id", new { Id = paymentHesabNo }, transaction);
                         if (bankInfo is not null)
@@ -589,17 +589,17 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                         }
                     }
 
-                    var row = payment.Direction == TransactionDirection.Expense ? "پرداخت نقد" : "دريافت نقد";
+                    var row = payment.Direction == TransactionDirection.Payment ? "پرداخت نقد" : "دريافت نقد";
                     if (payment.Method == PaymentMethod.Transfer)
                     {
-                        row = payment.Direction == TransactionDirection.Expense ? "پرداخت حواله" : "دريافت حواله";
+                        row = payment.Direction == TransactionDirection.Payment ? "پرداخت حواله" : "دريافت حواله";
                     }
                     row = row.ToLegacyString();
 
                     // Bed is filled only for expenses and Bes only for the receipt direction; any
                     // other direction writes zeros to both.
-                    var bed = payment.Direction == TransactionDirection.Expense ? payment.Amount : decimal.Zero;
-                    var bes = payment.Direction == TransactionDirection.RevenueRecocert ? payment.Amount : decimal.Zero;
+                    var bed = payment.Direction == TransactionDirection.Payment ? payment.Amount : decimal.Zero;
+                    var bes = payment.Direction == TransactionDirection.Receipt ? payment.Amount : decimal.Zero;
 
                     // This flips the driver transfer without a system account from a debit to a
                     // credit.
@@ -657,6 +657,6 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                     }
                 }
             }
-        }, ct);
+        }, "CargoManifest", manifest.Id, ct);
     }
 }

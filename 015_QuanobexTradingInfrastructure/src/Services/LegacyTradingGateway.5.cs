@@ -6,7 +6,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
-using Quanobex.Trading.Application.Database;
+using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces; // 🚀 پل ارتباطی
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
@@ -16,22 +16,17 @@ namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class LegacyTradingGateway : ILegacyTradingGateway
 {
-    public async Task UpsertSalesInvoiceToLegacyAsync(
-        string connectionString,
-        SalesInvoice invoice,
-        int cashAccountId,
-        int storeAccountId,
-        int discountAccountId,
-        int workerAccountId,
-        int transferPersonId,
-        int cashSalesPersonId,
-        string cashSalesTitle,
-        string workerTitle,
-        List<int>? deletedLegacyPardarIds,
-        List<int>? deletedLegacyMizanIds,
-        bool directPosPayment)
+    public async Task UpsertSalesInvoiceToLegacyAsync(SalesInvoice invoice, List<int> deletedLegacyPardarIds, int cashSalesPersonId, string cashSalesTitle, int cashAccountId, int storeAccountId, int transferPersonId, CancellationToken ct)
     {
-        await ExecuteInLegacyTransactionAsync(connectionString, async (SqlConnection connection, SqlTransaction transaction) =>
+        // The interface passes only part of the legacy codes; the rest come from the same settings.
+        var legacyCodes = await _globalSettingService.GetValueAsync<LegacySystemCodesDto>("Legacy.SystemCodes", new LegacySystemCodesDto(), ct);
+        int discountAccountId = legacyCodes.DiscountAccount.Id;
+        int workerAccountId = legacyCodes.WorkerAccount.Id;
+        string workerTitle = legacyCodes.WorkerAccount.Title;
+        List<int>? deletedLegacyMizanIds = null;
+        bool directPosPayment = await _settingService.GetValueAsync<bool>("SalesInvoice.DirectPosPayment", false, ct);
+
+        await ExecuteInLegacyAsync(async (connection, transaction) =>
         {
             // A sale with no Customer attached is treated as a cash sale throughout. That decides
             // the party, the discount column and how payments are posted.
@@ -369,10 +364,10 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 }
             }
 
-            if (invoice.Payments != null && invoice.Payments.Any(p => p.Status == PaymentStatus.Paid && p.Amount > 0))
+            if (invoice.Payments != null && invoice.Payments.Any(p => p.Status == PaymentStatus.Success && p.Amount > 0))
             {
                 // 🚩 جمع آوری حساب‌های بانکی بصورت یکجا برای افزایش کارایی (بهینه سازی کوئری ها)
-                var payments = invoice.Payments.Where(p => p.Method == PaymentMethod.Card || p.Method == PaymentMethod.OnlineTransfer);
+                var payments = invoice.Payments.Where(p => p.Method == PaymentMethod.Pos || p.Method == PaymentMethod.Transfer);
                 // Only card and online-transfer payments need bank names, so only their accounts
                 // are fetched, in a single query. Payments with no bank account, or whose account
                 // has no LegacyId, resolve to cashAccountId.
@@ -396,7 +391,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
 
                 // Only paid payments with a positive amount are posted. Unpaid or zero rows are
                 // not touched here, and any legacy rows they point to stay as they are.
-                foreach (var paymentEntity in invoice.Payments.Where(p => p.Status == PaymentStatus.Paid && p.Amount > 0))
+                foreach (var paymentEntity in invoice.Payments.Where(p => p.Status == PaymentStatus.Success && p.Amount > 0))
                 {
                     var refCode = paymentEntity.TrackingCode ?? "";
                     // Payment rows never carry party 0. A customer without a legacy id is posted
@@ -527,14 +522,14 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                         txtType = paymentEntity.Method switch 
                         {
                             PaymentMethod.Cash => "دريافت نقد",
-                            PaymentMethod.Card => directPosPayment ? "دريافت حواله" : "دريافت نقد",
-                            PaymentMethod.OnlineTransfer => "دريافت حواله",
+                            PaymentMethod.Pos => directPosPayment ? "دريافت حواله" : "دريافت نقد",
+                            PaymentMethod.Transfer => "دريافت حواله",
                             PaymentMethod.Cheque => "دريافت چك",
                             _ => "دريافت حواله"
                         };
 
                         // فقط پرداخت کارتی بدون پوز مستقیم انتقال بین حسابی است (کسر از صندوق و واریز به حساب متصل)
-                        if (paymentEntity.Method == PaymentMethod.Card && !directPosPayment)
+                        if (paymentEntity.Method == PaymentMethod.Pos && !directPosPayment)
                         {
                             isXfer = true;
                         }
@@ -552,14 +547,14 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                                 : storeAccountId;
                         }
                     }
-                    else if (paymentEntity.Method == PaymentMethod.OnlineTransfer)
+                    else if (paymentEntity.Method == PaymentMethod.Transfer)
                     {
                         // پرداخت اینترنتی همیشه به شماره حساب متصل ثبت می گردد
                         acctNo = paymentEntity.SystemBankAccountId.HasValue 
                             ? (paymentEntity.SystemBankAccount?.LegacyId ?? storeAccountId) 
                             : storeAccountId;
                     }
-                    else if (paymentEntity.Method == PaymentMethod.Card && !directPosPayment)
+                    else if (paymentEntity.Method == PaymentMethod.Pos && !directPosPayment)
                     {
                         // انتقال بین حسابی (کسر از صندوق و واریز به دستگاه پوز متصل)
                         acctNo = cashAccountId;
@@ -580,7 +575,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                         chequeBank = paymentEntity.ChequeBankName ?? "";
                         branch = paymentEntity.ChequeBranchName ?? "";
                     }
-                    else if (paymentEntity.Method == PaymentMethod.Card || paymentEntity.Method == PaymentMethod.OnlineTransfer)
+                    else if (paymentEntity.Method == PaymentMethod.Pos || paymentEntity.Method == PaymentMethod.Transfer)
                     {
                         // For card and online payments, the tracking code is stored in the
                         // cheque-number column.
@@ -765,6 +760,6 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                     }
                 }
             }
-        });
+        }, "SalesInvoice", invoice.Id, ct);
     }
 }

@@ -47,7 +47,7 @@ public partial class LocationTransferService : ILocationTransferService
                     item.CargoItem.CargoReception?.Manifest?.ReEvaluateStatus();
                 }
             }
-            transfer.Status = LocationTransferStatus.Cancelled;
+            transfer.Status = LocationTransferStatus.Canceled;
         }
 
         // All stock returns and cancellations are saved in one SaveChanges. The notification goes

@@ -6,35 +6,24 @@ using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Quanobex.Shared.Application.Helpers;
 using Quanobex.Shared.Application.Interfaces;
 using Quanobex.Shared.Kernel.Extensions;
-using Quanobex.Shared.Kernel.Helpers;
 using Quanobex.Shared.Kernel.Services;
-using Quanobex.Trading.Application.DTOs.Accounting;
-using Quanobex.Trading.Application.DTOs.Bascule;
-using Quanobex.Trading.Application.DTOs.Common;
-using Quanobex.Trading.Application.DTOs.Dashboard;
-using Quanobex.Trading.Application.DTOs.Deliveries;
 using Quanobex.Trading.Application.DTOs.Drivers;
-using Quanobex.Trading.Application.DTOs.Helpers;
 using Quanobex.Trading.Application.DTOs.LocationTransfers;
-using Quanobex.Trading.Application.DTOs.RFID;
-using Quanobex.Trading.Application.DTOs.Reception;
+using Quanobex.Trading.Application.DTOs.CargoReceptions;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.DTOs.Warehouse;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Interfaces;
-using Quanobex.Trading.Infrastructure.Persistence;
-using Quanobex.Trading.Infrastructure.Queries;
+using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class LocationTransferService : ILocationTransferService
 {
-    public async Task<object> SaveTransferDraftAsync(CreateTransferDraftDto input, CancellationToken ct)
+    public async Task<object> CreateDraftAsync(CreateTransferDraftDto input, CancellationToken ct = default)
     {
         var currentLocationId = await _tradingLocationResolver.ResolveCurrentLocationIdAsync(ct);
 

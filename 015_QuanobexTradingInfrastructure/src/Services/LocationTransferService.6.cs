@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Trading.Application.DTOs.LocationTransfers;
-using Quanobex.Trading.Application.Extensions;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
@@ -46,7 +45,7 @@ public partial class LocationTransferService : ILocationTransferService
 
             transfer.DriverId = input.DriverId;
             transfer.Note = input.Note;
-            transfer.Status = LocationTransferStatus.Finalized;
+            transfer.Status = LocationTransferStatus.Sent;
             // An existing finalize time is kept rather than overwritten.
             transfer.FinalizedAt = transfer.FinalizedAt ?? TrueAppTime.TehranTime;
 
@@ -115,7 +114,7 @@ public partial class LocationTransferService : ILocationTransferService
                 // Weight-based cargo with a positive weight is checked by weight alone; otherwise
                 // quantity is checked only when the cargo has a positive quantity, and cargo with
                 // neither is never reported short.
-                if (item.CargoItem.ControlMethod == InventoryControlMethod.WeightBased
+                if (item.CargoItem.ControlMethod == InventoryControlMethod.Weight
                     && item.CargoItem.Weight > 0)
                 {
                     // Only increases can be short; a negative delta returns stock and never fails.
@@ -146,12 +145,12 @@ public partial class LocationTransferService : ILocationTransferService
                 // transition to closed, not every time an already closed cargo is touched.
                 bool wasClosed = item.CargoItem.IsClosed;
 
-                item.CargoItem.DecreaseInventory(deltaQty, deltaWeight, allowNegative: itemAllowNeg);
+                item.CargoItem.DecreaseInventory(deltaQty, deltaWeight, allowNegativeInventory: itemAllowNeg);
 
                 if (!wasClosed && item.CargoItem.IsClosed)
                 {
                     var settings = await _tradingSettingsService.GetCargoReceptionSettingsAsync(ct);
-                    if (settings.AutoFixBaseValuesOnClose && item.CargoItem.FinalizeBaseValues())
+                    if (settings.AutoFixBaseValuesOnClose && item.CargoItem.FinalizeBaseValues(isManualClose: false))
                     {
                         if (item.CargoItem.CargoReception?.Manifest != null)
                             item.CargoItem.CargoReception.Manifest.IsSyncedToLegacy = false;

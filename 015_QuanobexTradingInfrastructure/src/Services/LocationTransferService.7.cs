@@ -2,17 +2,13 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Trading.Application.DTOs;
 using Quanobex.Trading.Application.DTOs.LocationTransfers;
 using Quanobex.Trading.Application.DTOs.Products;
-using Quanobex.Trading.Application.DTOs.Reports;
-using Quanobex.Trading.Application.DTOs.SalesInvoices;
+using Quanobex.Trading.Application.DTOs.Sales;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
 using Quanobex.Trading.Application.DTOs.Settings;
-using Quanobex.Trading.Application.Services;
 using System.Collections.Concurrent;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Application.Interfaces.Notifications;
-using Quanobex.Shared.Application.Interfaces.Reporting;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
 
@@ -20,90 +16,10 @@ namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class LocationTransferService : ILocationTransferService
 {
-    private static readonly ConcurrentDictionary<int, SemaphoreSlim> _transferLocks = new();
-    public async Task<dynamic> GetTransferDraftPrintDataAsync(int id, CancellationToken ct = default)
-    {
-        var transfer = await _dbContext.LocationTransfers
-            .Include(t => t.Items).ThenInclude(i => i.CargoItem).ThenInclude(c => c.Product)
-            .Include(t => t.Items).ThenInclude(i => i.CargoItem).ThenInclude(ci => ci.CargoReception).ThenInclude(cr => cr.Manifest).ThenInclude(m => m.Receptions).ThenInclude(r => r.Items)
-            .AsSplitQuery()
-            .FirstOrDefaultAsync(t => t.Id == id, ct);
 
-        // This refuses missing and finalized transfers. Unlike the update path, it does not check
-        // Status.
-        if (transfer == null || transfer.IsFinalized) throw new Exception("پیش‌نویس نامعتبر است.");
 
-        var settings = await _tradingSettingsService.GetLocationTransferSettingsAsync(ct);
-        // When the Persian calendar is chosen, fa-IR with PersianCalendar formats the times below.
-        // Otherwise en-US is used. CurrentDateFormatted ignores this culture.
-        var culture = new System.Globalization.CultureInfo(settings.DefaultDisplayCalendar == "Persian" ? "fa-IR" : "en-US");
-        if (settings.DefaultDisplayCalendar == "Persian")
-        {
-            culture.DateTimeFormat.Calendar = new System.Globalization.PersianCalendar();
-        }
 
-        return new
-        {
-            CurrentDate = DateTime.Now,
-            CurrentDateFormatted = DateTime.Now.ToString("dd/MM/yyyy"),
-            CurrentTime = DateTime.Now.ToString("HH:mm:ss a", culture),
-            IsPreview = false,
-            TransferCode = transfer.TransferCode,
-            TransferDateTime = transfer.CreatedAt.ToString("yyyy/MM/dd HH:mm:ss", culture),
-            DestinationName = transfer.DestinationLocation?.Title ?? "-",
-            ForkliftCarName = transfer.ForkliftCar?.Title ?? "-",
-            CarPlaque = transfer.ForkliftCar?.PlateNumber ?? "-",
-            ForkliftName = transfer.Forklift?.Title ?? "-",
-            DriverName = transfer.Forklift?.Owner ?? "-",
-            DriverNationalCode = "-",
-            Items = transfer.Items.Select(i => new 
-            {
-                ProductCode = i.CargoItem.Product?.Code ?? i.CargoItem.Code ?? "-",
-                ProductName = i.CargoItem.Product?.Name ?? i.CargoItem.Title ?? "-",
-                CategoryName = i.CargoItem.Category?.Title ?? 
-                               (i.CargoItem.CargoReception?.Manifest?.Receptions.FirstOrDefault(r => r.Items.Any(ri => ri.Id == i.CargoItemId))?.Category?.Title) ?? 
-                               "ثبت نشده",
-                SourceNames = i.CargoItem.CargoReception != null ? 
-                              (i.CargoItem.CargoReception.Manifest.Receptions.FirstOrDefault(r => r.Items.Any(ri => ri.Id == i.CargoItemId))?.Source?.Title ?? i.CargoItem.CargoReception.TemporaryShipperName) : 
-                              i.CargoItem.Title,
-                MachineNumbers = i.CargoItem.MachineNumber ?? "-",
-                Quantity = i.SentQuantity,
-                Weight = i.SentWeight,
-                i.Type,
-            }),
-            SenderSignature = "مدیر انبار",
-            ReceiverSignature = "امضا متصدی حمل"
-        };
-    }
-    private const string TransferReportCode = "transfers.cargo.distribution.forklift-destination";
-
-    private readonly IAppDbContext _dbContext;
-    private readonly IProductService _productService;
-    private readonly ReportOptions _reportOptions;
-    private readonly IReportRenderer _reportRenderer;
-    private readonly IAppNotificationService _appNotificationService;
-    private readonly ISettingService _settingService;
-    private readonly ITradingSettingsService _tradingSettingsService;
-
-    public LocationTransferService(
-        IAppDbContext dbContext,
-        IReportRenderer reportRenderer,
-        IAppNotificationService appNotificationService,
-        ISettingService settingService,
-        ITradingSettingsService tradingSettingsService,
-        IProductService productService,
-        ReportOptions reportOptions)
-    {
-        _dbContext = dbContext;
-        _reportRenderer = reportRenderer;
-        _appNotificationService = appNotificationService;
-        _settingService = settingService;
-        _tradingSettingsService = tradingSettingsService;
-        _productService = productService;
-        _reportOptions = reportOptions;
-    }
-
-    public async Task<dynamic> CreateTransferDraftAsync(int id, CreateTransferDraftDto input, CancellationToken ct = default)
+    public async Task<object> UpdateDraftAsync(int id, CreateTransferDraftDto input, CancellationToken ct = default)
     {
         // There is one semaphore per transfer id, shared across all instances of the service. Two
         // saves of the same draft therefore run one at a time. Entries are added here and never

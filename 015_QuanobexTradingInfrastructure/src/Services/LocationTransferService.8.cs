@@ -39,7 +39,7 @@ public partial class LocationTransferService : ILocationTransferService
                 .FirstOrDefaultAsync(t => t.Id == id, ct);
 
             // Missing and non-in-transit transfers give the same error.
-            if (transfer == null || transfer.Status != LocationTransferStatus.InTransit)
+            if (transfer == null || transfer.Status != LocationTransferStatus.Sent)
                 throw new Exception("فقط حواله‌های در حال ارسال (دریافت نشده) قابل ویرایش هستند.");
 
             // Update master info
@@ -117,7 +117,7 @@ public partial class LocationTransferService : ILocationTransferService
                     // Weight rules only when the cargo item is weight-controlled and has a
                     // positive weight; otherwise quantity is checked, and neither is checked when
                     // quantity is zero.
-                    if (existingItem.CargoItem.ControlMethod == InventoryControlMethod.ByWeight && existingItem.CargoItem.Weight > 0)
+                    if (existingItem.CargoItem.ControlMethod == InventoryControlMethod.Weight && existingItem.CargoItem.Weight > 0)
                     {
                         // Weight Control
                         isExceeded = diffWeight > 0 && existingItem.CargoItem.RemainWeight < diffWeight;

@@ -13,7 +13,7 @@ using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Services
 {
-    public class LocationTransferService : ILocationTransferService
+    public partial class LocationTransferService : ILocationTransferService
     {
         private readonly TradingDbContext _dbContext;
         private readonly ICurrentUserService _currentUserService;
@@ -58,151 +58,8 @@ namespace Quanobex.Trading.Infrastructure.Services
                 .GenerateNextDailyCodeAsync(6, transferSettings.CodeDigits, ct);
         }
 
-        public async Task<object> CreateDraftAsync(CreateTransferDraftDto input, CancellationToken ct = default)
-        {
-            var transferCode = await GenerateTransferCodeAsync(ct);
 
-            var transfer = new LocationTransfer
-            {
-                OriginLocationId = input.OriginLocationId ?? _currentUserService.IranCityId,
-                DestinationLocationId = input.DestinationLocationId,
-                TransferCode = transferCode,
-                DriverId = input.DriverId ?? 0,
-                VehicleId = input.VehicleId,
-                Notes = input.Notes,
-                TransferDate = null,
-                Status = LocationTransferStatus.Draft
-            };
 
-            foreach (var item in input.Items)
-            {
-                transfer.Items.Add(new LocationTransferItem
-                {
-                    CargoItemId = item.CargoItemId,
-                    SentQuantity = item.SentQuantity,
-                    SentWeight = item.SentWeight,
-                    UnitPrice = item.UnitPrice
-                });
-            }
-
-            _dbContext.LocationTransfers.Add(transfer);
-            await _dbContext.SaveChangesAsync(ct);
-            await _appNotificationService.SendToAllAsync("InventoryUpdated", new { Action = "TransferDraftCreated", TransferId = transfer.Id });
-
-            return new { id = transfer.Id, code = transfer.TransferCode };
-        }
-
-        public async Task<object> UpdateDraftAsync(int id, CreateTransferDraftDto input, CancellationToken ct = default)
-        {
-            using var transaction = await _dbContext.Database.BeginTransactionAsync(ct);
-            try
-            {
-                var cargoItemIds = input.Items.Select(i => i.CargoItemId).ToList();
-                await LockCargoItemsAsync(cargoItemIds, ct);
-
-                var transfer = await _dbContext.LocationTransfers
-                    .Include(t => t.Items)
-                    .ThenInclude(i => i.CargoItem)
-                    .FirstOrDefaultAsync(t => t.Id == id && !t.IsDeleted, ct);
-
-                if (transfer == null || transfer.Status != LocationTransferStatus.Draft)
-                    throw new Exception("سند در وضعیت نهایی شده و قابل ویرایش نیست.");
-
-                if (!_currentUserService.ActiveLocationIds.Contains(_currentUserService.IranCityId))
-                    throw new Exception("فقط لوکیشن ایران شهر اختیار ویرایش این سند را دارد.");
-
-                var incomingItems = input.Items;
-                var existingItems = transfer.Items.ToList();
-
-                foreach (var existingItem in existingItems)
-                {
-                    existingItem.CargoItem.IncreaseInventory(existingItem.SentQuantity, existingItem.SentWeight);
-                }
-
-                foreach (var item in existingItems)
-                {
-                    transfer.Items.Remove(item);
-                }
-                _dbContext.LocationTransferItems.RemoveRange(existingItems);
-
-                transfer.OriginLocationId = input.OriginLocationId ?? _currentUserService.IranCityId;
-                transfer.DestinationLocationId = input.DestinationLocationId;
-                transfer.TransferCode = !string.IsNullOrWhiteSpace(input.TransferCode) ? input.TransferCode : transfer.TransferCode;
-                transfer.DriverId = input.DriverId ?? 0;
-                transfer.VehicleId = input.VehicleId;
-                transfer.Notes = input.Notes;
-
-                foreach (var newItem in incomingItems)
-                {
-                    var cargoItem = existingItems.FirstOrDefault(e => e.CargoItemId == newItem.CargoItemId)?.CargoItem
-                                    ?? await _dbContext.CargoItems.FindAsync(new object[] { newItem.CargoItemId }, ct);
-
-                    if (cargoItem == null)
-                        throw new Exception("کالای نامعتبر.");
-
-                    if (newItem.SentQuantity > cargoItem.RemainQuantity ||
-                        (cargoItem.RemainWeight > 0 && cargoItem.RemainWeight != cargoItem.RemainQuantity && newItem.SentWeight > cargoItem.RemainWeight))
-                    {
-                        throw new Exception($"تعداد یا وزن ارسالی برای کالای «{cargoItem.Title ?? cargoItem.ProductName}» از مانده بیشتر است!");
-                    }
-
-                    cargoItem.DecreaseInventory(newItem.SentQuantity, newItem.SentWeight);
-
-                    transfer.Items.Add(new LocationTransferItem
-                    {
-                        CargoItemId = newItem.CargoItemId,
-                        SentQuantity = newItem.SentQuantity,
-                        SentWeight = newItem.SentWeight,
-                        UnitPrice = newItem.UnitPrice
-                    });
-                }
-
-                await _dbContext.SaveChangesAsync(ct);
-                await transaction.CommitAsync(ct);
-
-                await _appNotificationService.SendToAllAsync("InventoryUpdated", new { Action = "TransferDraftUpdated", TransferId = transfer.Id });
-
-                return new { id = transfer.Id, Message = "پیش‌نویس انتقال با موفقیت ویرایش شد." };
-            }
-            catch (Exception ex)
-            {
-                await transaction.RollbackAsync(ct);
-                throw new Exception("ویرایش انتقال ناموفق بود: " + ex.Message, ex);
-            }
-        }
-
-        public async Task FinalizeTransferAsync(int id, FinalizeTransferDto input, CancellationToken ct = default)
-        {
-            using var transaction = await _dbContext.Database.BeginTransactionAsync(ct);
-            try
-            {
-                var transfer = await _dbContext.LocationTransfers
-                    .Include(t => t.Items)
-                    .FirstOrDefaultAsync(t => t.Id == id && !t.IsDeleted, ct);
-
-                if (transfer == null || transfer.Status != LocationTransferStatus.Draft)
-                    throw new Exception("سند نامعتبر است.");
-
-                if (!_currentUserService.ActiveLocationIds.Contains(transfer.OriginLocationId))
-                    throw new Exception("عدم دسترسی به شعبه مبدا.");
-
-                var cargoItemIds = transfer.Items.Select(i => i.CargoItemId).ToList();
-                await LockCargoItemsAsync(cargoItemIds, ct);
-
-                transfer.Status = LocationTransferStatus.Finalized;
-                transfer.TransferDate = TrueAppTime.TehranTime;
-
-                await _dbContext.SaveChangesAsync(ct);
-                await transaction.CommitAsync(ct);
-
-                await _appNotificationService.SendToAllAsync("InventoryUpdated", new { Action = "TransferFinalized", TransferId = transfer.Id });
-            }
-            catch
-            {
-                await transaction.RollbackAsync(ct);
-                throw;
-            }
-        }
 
         public async Task ReceiveTransferAsync(int id, ReceiveTransferDto input, CancellationToken ct = default)
         {
@@ -229,7 +86,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                                 .ThenInclude(cr => cr.Manifest)
                     .FirstOrDefaultAsync(t => t.Id == id && !t.IsDeleted, ct);
 
-                if (transfer == null || transfer.Status != LocationTransferStatus.Finalized)
+                if (transfer == null || transfer.Status != LocationTransferStatus.Sent)
                     throw new Exception("سند نامعتبر است.");
 
                 if (!_currentUserService.ActiveLocationIds.Contains(transfer.DestinationLocationId))
@@ -240,7 +97,14 @@ namespace Quanobex.Trading.Infrastructure.Services
                 var originalManifest = transfer.Items.FirstOrDefault()?.CargoItem?.CargoReception?.Manifest;
                 var originalCargoDate = originalManifest?.CargoDate ?? originalManifest?.CreatedAt;
 
-                var manifestGroups = input.Items.GroupBy(i => new { i.SourceId, i.TempName, i.Contract }).ToList();
+                // Lines are grouped by the shipper and contract of the reception they were sent from.
+                var manifestGroups = input.Items
+                    .Where(i => transfer.Items.Any(t => t.Id == i.Id))
+                    .GroupBy(i =>
+                    {
+                        var reception = transfer.Items.First(t => t.Id == i.Id).CargoItem.CargoReception;
+                        return new { reception.SourceId, TempName = reception.TemporaryShipperName, Contract = reception.ContractType };
+                    }).ToList();
 
                 var cargoReceptionSettings = await _tradingSettingsService.GetCargoReceptionSettingsAsync(ct);
                 var manifestCode = await _dbContext.CargoManifests
@@ -252,7 +116,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 {
                     LocationId = transfer.DestinationLocationId,
                     LocationTransferId = transfer.Id,
-                    Mode = ReceptionMode.LocationDirect,
+                    Mode = ReceptionMode.Itemized,
                     ManifestCode = manifestCode,
                     DriverId = transfer.DriverId,
                     VehicleId = transfer.VehicleId,
@@ -274,7 +138,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 
                     foreach (var dtoItem in group)
                     {
-                        var transferItem = transfer.Items.FirstOrDefault(i => i.CargoItemId == dtoItem.CargoItemId);
+                        var transferItem = transfer.Items.FirstOrDefault(i => i.Id == dtoItem.Id);
                         if (transferItem == null) continue;
 
                         transferItem.ReceivedQuantity = dtoItem.ReceivedQuantity ?? 0;
@@ -322,7 +186,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 _dbContext.CargoManifests.Add(newManifest);
 
                 transfer.Status = hasDiscrepancy
-                    ? LocationTransferStatus.WithDiscrepancy
+                    ? LocationTransferStatus.ReceivedWithDiscrepancy
                     : LocationTransferStatus.Received;
 
                 await _dbContext.SaveChangesAsync(ct);

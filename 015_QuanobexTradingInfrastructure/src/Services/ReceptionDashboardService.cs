@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Trading.Application.DTOs.Dashboards.ReceptionDashboard;
+using Quanobex.Trading.Application.DTOs.Dashboards.DispatchDashboard;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Enums;
 using Quanobex.Trading.Infrastructure.Data;
@@ -29,7 +30,7 @@ public class ReceptionDashboardService : IReceptionDashboardService
             .Include(m => m.Driver).ThenInclude(d => d.Person)
             .Include(m => m.Receptions).ThenInclude(r => r.Source)
             .Include(m => m.Receptions).ThenInclude(r => r.Items).ThenInclude(i => i.Product)
-            .Where(m => m.LocationId == locationId && m.Status != ReceptionStatus.Cancelled
+            .Where(m => m.LocationId == locationId && m.Status != CargoReceptionStatus.Canceled
                         && m.Receptions.SelectMany(r => r.Items).Any(i => !i.IsClosed && (showAllProducts || !i.Product.IsSingleSaleDefault)))
             .AsSplitQuery()
             .ToListAsync(ct);
@@ -37,10 +38,10 @@ public class ReceptionDashboardService : IReceptionDashboardService
         var cards = manifests.Select(m =>
         {
             string headerTitle;
-            // For settlement and external consignment modes the header names the cargo owner from
+            // For the single-shipper modes the header names the cargo owner from
             // the first reception only; other receptions on the same manifest may have different
             // sources and are not reflected here.
-            if (m.Mode == ReceptionMode.SubjectToSettlement || m.Mode == ReceptionMode.ConsignmentExternal)
+            if (m.Mode == ReceptionMode.Aggregated || m.Mode == ReceptionMode.UnifiedLegacy)
             {
                 var firstReception = m.Receptions.FirstOrDefault();
                 headerTitle = $"صاحب بار: {firstReception?.Source?.Title ?? firstReception?.TemporaryShipperName ?? "نامشخص"}";
@@ -140,8 +141,8 @@ public class ReceptionDashboardService : IReceptionDashboardService
             .Include(i => i.SalesInvoice)
             .Where(i => !i.IsDeleted
                         && i.SalesInvoice.LocationId == locationId
-                        && i.SalesInvoice.Status != InvoiceStatus.Cancelled
-                        && i.SalesInvoice.Status != InvoiceStatus.Draft
+                        && i.SalesInvoice.Status != SalesInvoiceStatus.Canceled
+                        && i.SalesInvoice.Status != SalesInvoiceStatus.Draft
                         && i.SalesInvoice.CreatedAt >= start && i.SalesInvoice.CreatedAt <= end)
             .GroupBy(i => new { i.ProductId, i.Product.Name, i.Product.SortOrder })
             .Select(g => new DailySalesSummaryDto

@@ -9,7 +9,7 @@ using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Persistence;
+using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
@@ -58,7 +58,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 bool isPastGracePeriod = timeSinceCreation.TotalHours > editGraceHours;
 
                 if (invoice.Status != SalesInvoiceStatus.Draft &&
-                    invoice.Status != SalesInvoiceStatus.PreInvoice &&
+                    invoice.Status != SalesInvoiceStatus.Saved &&
                     isPastGracePeriod &&
                     !_currentUserService.Permissions.Contains("Trading:SalesInvoices:Finalized:Edit") &&
                     !_currentUserService.Permissions.Contains("SuperAdmin"))
@@ -105,7 +105,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     }
                     
                     // مسدودسازی ثبت دریافت چک و خرج چک برای مشتری متفرقه
-                    if (input.Payments != null && input.Payments.Any(p => p.Type == PaymentMethod.CheckClear || p.Type == PaymentMethod.CheckSpend))
+                    if (input.Payments != null && input.Payments.Any(p => p.Type == PaymentMethod.Cheque || p.Type == PaymentMethod.EndorsedCheque))
                     {
                         throw new Exception("ثبت دریافت/خرج چک برای مشتری متفرقه مجاز نمی‌باشد.");
                     }
@@ -193,7 +193,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                 var modifiedCargos = new HashSet<SalesInvoice>();
 
-                if (invoice.Status == SalesInvoiceStatus.PreInvoice)
+                if (invoice.Status == SalesInvoiceStatus.Saved)
                 {
                     _dbContext.SalesInvoiceItems.RemoveRange(invoice.Items);
                     invoice.Items.Clear();
@@ -209,7 +209,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     }
                     else
                     {
-                        var newCust = new Customer { PersonId = input.CustomerPersonId.Value, CategoryId = null, Type = CustomerType.Legal };
+                        var newCust = new Customer { PersonId = input.CustomerPersonId.Value, CategoryId = null, Type = CustomerType.InPerson };
                         _dbContext.Customers.Add(newCust);
                         await _dbContext.SaveChangesAsync(cancellationToken);
                         invoice.CustomerId = newCust.Id;
@@ -335,7 +335,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 var cargoProperties = await _settingsService.GetCargoReceptionSettingsAsync(cancellationToken);
                                 if (cargoProperties.AutoFixBaseValuesOnClose)
                                 {
-                                    if (cargoItem.FinalizeBaseValues(force: false))
+                                    if (cargoItem.FinalizeBaseValues(isManualClose: false))
                                     {
                                         if (cargoItem.CargoReception?.Manifest != null) cargoItem.CargoReception.Manifest.IsSyncedToLegacy = false;
                                     }
@@ -400,7 +400,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             var cargoProperties = await _settingsService.GetCargoReceptionSettingsAsync(cancellationToken);
                             if (cargoProperties.AutoFixBaseValuesOnClose)
                             {
-                                if (cargoItem.FinalizeBaseValues(force: false))
+                                if (cargoItem.FinalizeBaseValues(isManualClose: false))
                                 {
                                     if (cargoItem.CargoReception?.Manifest != null) cargoItem.CargoReception.Manifest.IsSyncedToLegacy = false;
                                 }
@@ -436,7 +436,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                 foreach (var oldItem in availableExistingItems)
                 {
-                    var assignment = input.AssignedCargoItems?.FirstOrDefault(a => a.SalesInvoiceItemId == oldItem.Id);
+                    var assignment = input.AssignedCargoItems?.FirstOrDefault(a => a.CargoItemId == oldItem.CargoItemId);
 
                     if (assignment != null)
                     {
@@ -454,7 +454,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             }
                             else
                             {
-                                var newCust = new Customer { PersonId = assignment.CustomerPersonId.Value, CategoryId = null, Type = CustomerType.Legal };
+                                var newCust = new Customer { PersonId = assignment.CustomerPersonId.Value, CategoryId = null, Type = CustomerType.InPerson };
                                 _dbContext.Customers.Add(newCust);
                                 await _dbContext.SaveChangesAsync(cancellationToken);
                                 targetAssignCustId = newCust.Id;
@@ -469,9 +469,9 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 .Include(x => x.Payments)
                                 .FirstOrDefaultAsync(x => x.Id == assignment.TargetInvoiceId.Value, cancellationToken);
 
-                            if (targetInvoice != null && targetInvoice.Status == SalesInvoiceStatus.PreInvoice)
+                            if (targetInvoice != null && targetInvoice.Status == SalesInvoiceStatus.Saved)
                             {
-                                targetInvoice.Status = SalesInvoiceStatus.Pending;
+                                targetInvoice.Status = SalesInvoiceStatus.NeedsReview;
                             }
                         }
 
@@ -495,7 +495,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 InvoiceCode = newCode,
                                 CustomerId = targetAssignCustId,
                                 TemporaryCustomerName = targetAssignCustId.HasValue ? null : assignment.TemporaryCustomerName,
-                                Status = SalesInvoiceStatus.Pending,
+                                Status = SalesInvoiceStatus.NeedsReview,
                                 CreatedAt = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime,
                                 FinalizedAt = targetDate,
                                 IsSingleSale = false
@@ -510,14 +510,14 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                         targetInvoice.TotalAmount = targetInvoice.Items.Where(i => !i.IsDeleted).Sum(i => i.LineTotal);
                         targetInvoice.FinalAmount = targetInvoice.TotalAmount - targetInvoice.Discount + targetInvoice.WorkerFee;
-                        targetInvoice.CreditAmount = targetInvoice.FinalAmount - (targetInvoice.Payments?.Where(p => p.Status == PaymentStatus.Paid).Sum(p => p.Amount) ?? 0);
+                        targetInvoice.CreditAmount = targetInvoice.FinalAmount - (targetInvoice.Payments?.Where(p => p.Status == PaymentStatus.Success).Sum(p => p.Amount) ?? 0);
                         targetInvoice.IsSyncedToLegacy = false;
 
-                        if (targetInvoice.Status != SalesInvoiceStatus.Draft && targetInvoice.Status != SalesInvoiceStatus.PreInvoice)
+                        if (targetInvoice.Status != SalesInvoiceStatus.Draft && targetInvoice.Status != SalesInvoiceStatus.Saved)
                         {
                             if (!targetInvoice.Items.Any(i => !i.IsDeleted))
                             {
-                                targetInvoice.Status = SalesInvoiceStatus.PreInvoice;
+                                targetInvoice.Status = SalesInvoiceStatus.Saved;
                             }
                             else
                             {
@@ -525,13 +525,13 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 bool hasZeroWeight = targetInvoice.Items.Any(i => !i.IsDeleted && i.Weight <= 0);
                                 bool hasZeroPrice = targetInvoice.Items.Any(i => !i.IsDeleted && i.Price <= 0);
 
-                                if (hasNegative) targetInvoice.Status = SalesInvoiceStatus.Pending;
-                                else if (hasZeroWeight) targetInvoice.Status = SalesInvoiceStatus.WaitingForWeight;
-                                else if (hasZeroPrice) targetInvoice.Status = SalesInvoiceStatus.WaitingForPricing;
+                                if (hasNegative) targetInvoice.Status = SalesInvoiceStatus.NeedsReview;
+                                else if (hasZeroWeight) targetInvoice.Status = SalesInvoiceStatus.NoWeight;
+                                else if (hasZeroPrice) targetInvoice.Status = SalesInvoiceStatus.NoPrice;
                                 else if (targetInvoice.CreditAmount < -1.0m) targetInvoice.Status = SalesInvoiceStatus.Overpaid;
-                                else if (targetInvoice.CreditAmount <= 1.0m) targetInvoice.Status = SalesInvoiceStatus.Paid;
-                                else if (Math.Abs(targetInvoice.CreditAmount - targetInvoice.FinalAmount) < 1.0m) targetInvoice.Status = SalesInvoiceStatus.Declared;
-                                else targetInvoice.Status = SalesInvoiceStatus.PartialPaid;
+                                else if (targetInvoice.CreditAmount <= 1.0m) targetInvoice.Status = SalesInvoiceStatus.Settled;
+                                else if (Math.Abs(targetInvoice.CreditAmount - targetInvoice.FinalAmount) < 1.0m) targetInvoice.Status = SalesInvoiceStatus.Credit;
+                                else targetInvoice.Status = SalesInvoiceStatus.PartiallyPaid;
                             }
                         }
 
@@ -552,7 +552,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 proPerson = new Person { FullName = deductionsTitle, LegacyId = deductionsLegacyId, IsSyncedToLegacy = false };
                                 _dbContext.Persons.Add(proPerson);
                             }
-                            customer = new Customer { Person = proPerson, Type = CustomerType.Other };
+                            customer = new Customer { Person = proPerson, Type = CustomerType.InPerson };
                             _dbContext.Customers.Add(customer);
                             await _dbContext.SaveChangesAsync(cancellationToken);
                         }
@@ -563,7 +563,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                         var deductionInvoice = await _dbContext.SalesInvoices
                             .Include(x => x.Items)
                             .Include(x => x.Payments)
-                            .FirstOrDefaultAsync(x => x.CustomerId == customer.Id && x.FinalizedAt != null && x.FinalizedAt >= targetDate && x.FinalizedAt <= targetDateEnd && x.Status != SalesInvoiceStatus.PreInvoice && x.Status != SalesInvoiceStatus.Draft, cancellationToken);
+                            .FirstOrDefaultAsync(x => x.CustomerId == customer.Id && x.FinalizedAt != null && x.FinalizedAt >= targetDate && x.FinalizedAt <= targetDateEnd && x.Status != SalesInvoiceStatus.Saved && x.Status != SalesInvoiceStatus.Draft, cancellationToken);
 
                         if (deductionInvoice == null)
                         {
@@ -584,7 +584,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 LocationId = invoice.LocationId,
                                 InvoiceCode = newCode,
                                 CustomerId = customer.Id,
-                                Status = SalesInvoiceStatus.Pending,
+                                Status = SalesInvoiceStatus.NeedsReview,
                                 CreatedAt = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime,
                                 FinalizedAt = targetDate,
                                 IsSingleSale = false,
@@ -653,7 +653,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                 decimal newCash = 0, newPos = 0, newTotalPaid = 0;
                 var payToUpdate = input.Payments
-                    ?.Where(p => p.Status == PaymentStatus.Paid && p.Amount > 0)
+                    ?.Where(p => p.Status == PaymentStatus.Success && p.Amount > 0)
                     .ToList() ?? new List<SalesInvoicePaymentDto>();
 
 
@@ -734,7 +734,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                         {
                             LocationId = invoice.LocationId,
                             DocumentCode = $"{prefixStrRec}{paymentCounterRec++.ToString($"D{financeCodeDigits}")}",
-                            Direction = TransactionDirection.Received,
+                            Direction = TransactionDirection.Receipt,
                             Method = p.Type,
                             TransactionTypeId = p.TransactionTypeId,
                             FeeAmount = feeAmount,
@@ -761,12 +761,12 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     }
 
                     if (p.Type == PaymentMethod.Cash) newCash += rPayAmount;
-                    if (p.Type == PaymentMethod.POS || p.Type == PaymentMethod.POSBank) newPos += rPayAmount;
+                    if (p.Type == PaymentMethod.Pos || p.Type == PaymentMethod.Pos) newPos += rPayAmount;
                 }
 
                 foreach (var pay in userPayments)
                 {
-                    if (pay.Status != PaymentStatus.Deleted) 
+                    if (pay.Status != PaymentStatus.Failed) 
                     {
                         if (pay.LegacyPardarId != null) _dbContext.Set<Quanobex.Shared.Kernel.Domain.SyncDeleteQueue>().Add(new Quanobex.Shared.Kernel.Domain.SyncDeleteQueue { EntityType = "ParDar", LegacyId = pay.LegacyPardarId.Value });
                         if (pay.LegacyPardarId2 != null) _dbContext.Set<Quanobex.Shared.Kernel.Domain.SyncDeleteQueue>().Add(new Quanobex.Shared.Kernel.Domain.SyncDeleteQueue { EntityType = "ParDar", LegacyId = pay.LegacyPardarId2.Value });
@@ -822,7 +822,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                     if (systemPay == null)
                     {
-                        var isReceived = direction == TransactionDirection.Received;
+                        var isReceived = direction == TransactionDirection.Receipt;
                         systemPay = new FinancialTransaction
                         {
                             LocationId = invoice.LocationId,
@@ -830,7 +830,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 ? $"{prefixStrRec}{paymentCounterRec++.ToString($"D{financeCodeDigits}")}"
                                 : $"{prefixStrPay}{paymentCounterPay++.ToString($"D{financeCodeDigits}")}",
                             TrackingCode = trackingCode,
-                            Status = PaymentStatus.Paid,
+                            Status = PaymentStatus.Success,
                             TransactionDate = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime
                         };
                         invoice.Payments.Add(systemPay);
@@ -845,23 +845,23 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     systemPay.IsSyncedToLegacy = false;
                 }
 
-                SyncSystemTransaction("Invoice_Worker_Cust", TransactionDirection.Issued, PaymentMethod.Cash, invoice.WorkerFee, personId, $"بدهي کارگري فاکتور {invoice.InvoiceCode}");
+                SyncSystemTransaction("Invoice_Worker_Cust", TransactionDirection.Payment, PaymentMethod.Cash, invoice.WorkerFee, personId, $"بدهي کارگري فاکتور {invoice.InvoiceCode}");
                 
-                SyncSystemTransaction("Invoice_Worker_Acct", TransactionDirection.Received, PaymentMethod.Cash, invoice.WorkerFee, workerAccount.Id, $"بستانکاري کارگري فاکتور {invoice.InvoiceCode} - {accountTitle}");
+                SyncSystemTransaction("Invoice_Worker_Acct", TransactionDirection.Receipt, PaymentMethod.Cash, invoice.WorkerFee, workerAccount.Id, $"بستانکاري کارگري فاکتور {invoice.InvoiceCode} - {accountTitle}");
                 
-                SyncSystemTransaction("Invoice_Discount_Cust", TransactionDirection.Received, PaymentMethod.Adjustment, invoice.Discount, personId, $"تخفیف فاکتور {invoice.InvoiceCode}");
+                SyncSystemTransaction("Invoice_Discount_Cust", TransactionDirection.Receipt, PaymentMethod.Discount, invoice.Discount, personId, $"تخفیف فاکتور {invoice.InvoiceCode}");
                 
-                SyncSystemTransaction("Invoice_Discount_Acct", TransactionDirection.Issued, PaymentMethod.Adjustment, 0, null, "");
+                SyncSystemTransaction("Invoice_Discount_Acct", TransactionDirection.Payment, PaymentMethod.Discount, 0, null, "");
 
                 invoice.CashAmount = newCash;
                 invoice.PosAmount = newPos;
                 invoice.CreditAmount = invoice.FinalAmount - newTotalPaid;
 
-                if (invoice.Status != SalesInvoiceStatus.Draft && invoice.Status != SalesInvoiceStatus.PreInvoice)
+                if (invoice.Status != SalesInvoiceStatus.Draft && invoice.Status != SalesInvoiceStatus.Saved)
                 {
                     if (!invoice.Items.Any(i => !i.IsDeleted))
                     {
-                        invoice.Status = SalesInvoiceStatus.PreInvoice;
+                        invoice.Status = SalesInvoiceStatus.Saved;
                         foreach (var p in invoice.Payments.ToList())
                         {
                             if (string.IsNullOrEmpty(p.TrackingCode) || (!p.TrackingCode.StartsWith("Invoice_Worker_") && !p.TrackingCode.StartsWith("Invoice_Discount_")))
@@ -877,14 +877,14 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                         bool hasZeroWeight = invoice.Items.Any(i => !i.IsDeleted && i.Weight <= 0);
                         bool hasZeroPrice = invoice.Items.Any(i => !i.IsDeleted && i.Price <= 0);
 
-                        if (hasDebtAdjustment) invoice.Status = SalesInvoiceStatus.Adjustmented;
-                        else if (hasNegativeCount) invoice.Status = SalesInvoiceStatus.Pending;
-                        else if (hasZeroWeight) invoice.Status = SalesInvoiceStatus.WaitingForWeight;
-                        else if (hasZeroPrice) invoice.Status = SalesInvoiceStatus.WaitingForPricing;
+                        if (hasDebtAdjustment) invoice.Status = SalesInvoiceStatus.NeedsReview;
+                        else if (hasNegativeCount) invoice.Status = SalesInvoiceStatus.NeedsReview;
+                        else if (hasZeroWeight) invoice.Status = SalesInvoiceStatus.NoWeight;
+                        else if (hasZeroPrice) invoice.Status = SalesInvoiceStatus.NoPrice;
                         else if (invoice.CreditAmount < -1.0m) invoice.Status = SalesInvoiceStatus.Overpaid;
-                        else if (invoice.CreditAmount <= 1.0m) invoice.Status = SalesInvoiceStatus.Paid;
-                        else if (Math.Abs(invoice.CreditAmount - invoice.FinalAmount) < 1.0m) invoice.Status = SalesInvoiceStatus.Declared;
-                        else invoice.Status = SalesInvoiceStatus.PartialPaid;
+                        else if (invoice.CreditAmount <= 1.0m) invoice.Status = SalesInvoiceStatus.Settled;
+                        else if (Math.Abs(invoice.CreditAmount - invoice.FinalAmount) < 1.0m) invoice.Status = SalesInvoiceStatus.Credit;
+                        else invoice.Status = SalesInvoiceStatus.PartiallyPaid;
 
                         if (invoice.FinalizedAt == null) invoice.FinalizedAt = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime;
                     }
@@ -926,7 +926,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                 if (newCustomerCreated) await _appNotificationService.SendToAllAsync("LookupDataChanged", "Customers");
 
-                if (invoice.Status != SalesInvoiceStatus.Draft && invoice.Status != SalesInvoiceStatus.PreInvoice && invoice.CustomerId.HasValue && invoice.Customer == null)
+                if (invoice.Status != SalesInvoiceStatus.Draft && invoice.Status != SalesInvoiceStatus.Saved && invoice.CustomerId.HasValue && invoice.Customer == null)
                 {
                     invoice.Customer = await _dbContext.Customers.Include(c => c.Person).FirstOrDefaultAsync(c => c.Id == invoice.CustomerId.Value, cancellationToken);
                 }

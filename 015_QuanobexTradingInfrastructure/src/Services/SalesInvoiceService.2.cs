@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Kernel.DTOs;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Trading.Application.DTOs.Sales;
@@ -244,18 +243,18 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                     // ۲. محاسبه مجموع پرداخت‌های ثبت‌شده و قطعی فاکتور
                     var totalPaidReceived = item.SalesInvoice.Payments
-                        .Where(p => p.Status == PaymentStatus.Confirmed)
+                        .Where(p => p.Status == PaymentStatus.Success)
                         .Sum(p => p.Amount);
 
                     // ۳. بازمحاسبه مانده فاکتور
                     item.SalesInvoice.CreditAmount = item.SalesInvoice.FinalAmount - totalPaidReceived;
 
                     // ۴. بازمحاسبه وضعیت فاکتور در صورت لزوم (حفظ حالت‌های مالی بسته و لغوشده)
-                    if (item.SalesInvoice.Status != SalesInvoiceStatus.Closed && item.SalesInvoice.Status != SalesInvoiceStatus.Cancelled)
+                    if (item.SalesInvoice.Status != SalesInvoiceStatus.Settled && item.SalesInvoice.Status != SalesInvoiceStatus.Canceled)
                     {
                         if (!item.SalesInvoice.Items.Any(i => !i.IsDeleted))
                         {
-                            item.SalesInvoice.Status = SalesInvoiceStatus.Cancelled;
+                            item.SalesInvoice.Status = SalesInvoiceStatus.Canceled;
                         }
                         else
                         {
@@ -268,17 +267,17 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             // Order matters: line problems outrank payment state. A tolerance of
                             // ±1 on the credit amount separates overpaid, paid, and unpaid.
                             if (hasNegativeQty)
-                                item.SalesInvoice.Status = SalesInvoiceStatus.HasNegativeQuantity;
+                                item.SalesInvoice.Status = SalesInvoiceStatus.NeedsReview;
                             else if (hasNegativeWeight)
-                                item.SalesInvoice.Status = SalesInvoiceStatus.HasNegativeWeight;
+                                item.SalesInvoice.Status = SalesInvoiceStatus.NoWeight;
                             else if (hasNegativePrice)
-                                item.SalesInvoice.Status = SalesInvoiceStatus.HasNegativePrice;
+                                item.SalesInvoice.Status = SalesInvoiceStatus.NoPrice;
                             else if (item.SalesInvoice.CreditAmount < -1)
-                                item.SalesInvoice.Status = SalesInvoiceStatus.OverPaid;
+                                item.SalesInvoice.Status = SalesInvoiceStatus.Overpaid;
                             else if (item.SalesInvoice.CreditAmount <= 1)
-                                item.SalesInvoice.Status = SalesInvoiceStatus.Paid;
+                                item.SalesInvoice.Status = SalesInvoiceStatus.Settled;
                             else if (Math.Abs(item.SalesInvoice.CreditAmount - item.SalesInvoice.FinalAmount) < 1) 
-                                item.SalesInvoice.Status = SalesInvoiceStatus.Pending;
+                                item.SalesInvoice.Status = SalesInvoiceStatus.Credit;
                             else 
                                 item.SalesInvoice.Status = SalesInvoiceStatus.PartiallyPaid;
                         }

@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Application.DTOs;
 using Quanobex.Shared.Application.Interfaces;
 using Quanobex.Shared.Kernel.Domain;
-using Quanobex.Shared.Kernel.Enums;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Trading.Application.DTOs.Sales;

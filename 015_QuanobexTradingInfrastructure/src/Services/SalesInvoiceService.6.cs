@@ -4,21 +4,17 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Shared.Application.DTOs;
 using Quanobex.Shared.Application.Services;
 using Quanobex.Shared.Kernel;
-using Quanobex.Shared.Kernel.Kendo;
 using Quanobex.Trading.Application.DTOs.Sales;
-using Quanobex.Trading.Application.DTOs.Accounting;
 using Quanobex.Trading.Application.Interfaces;
-using Quanobex.Trading.Application.Interfaces.Accounting;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Enums.Accounting;
-using Quanobex.Trading.Infrastructure.Databases;
+using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class SalesInvoiceService : ISalesInvoiceService
 {
-    public async Task<AvailableCargoPagedResultDto> GetAvailableCargoPagedAsync(AvailableCargoFilterDto filter, CancellationToken cancellationToken)
+    public async Task<AvailableCargoPagedResultDto> GetAvailableCargoItemsAsync(AvailableCargoFilterDto filter, CancellationToken cancellationToken = default)
     {
         // Missing setting counts as true. While allowNegativeSys is true, the HasInventoryOnly
         // filter below lets every item through.

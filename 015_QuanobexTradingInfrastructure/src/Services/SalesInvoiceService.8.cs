@@ -5,13 +5,12 @@ using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
 using Microsoft.EntityFrameworkCore;
-using Quanobex.Trading.Application.Persistence;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class SalesInvoiceService : ISalesInvoiceService
 {
-    public async Task<PagedResultDto<SalesInvoiceListDto>> GetInvoicesAsync(SalesInvoiceFilterDto filter, CancellationToken cancellationToken = default)
+    public async Task<PagedResultDto<SalesInvoiceListDto>> GetPagedListAsync(SalesInvoiceFilterDto filter, CancellationToken cancellationToken = default)
     {
         var query = _dbContext.SalesInvoices
             .Include(x => x.Customer).ThenInclude(c => c.Person)
@@ -136,7 +135,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
         // Join walks pagedIds in order, so rows come back in the sort order worked out above; the
         // Contains query alone returns them in no set order.
-        var items = pagedIds.Join(entities, id => id, r => r.Id, (id, r) => r).ToList().Select(MapToListDto).ToList();
+        var items = pagedIds.Join(entities, id => id, r => r.Id, (id, r) => r).ToList().Select(x => MapToListDto(x, completedPersonId)).ToList();
 
         return new PagedResultDto<SalesInvoiceListDto>
         {

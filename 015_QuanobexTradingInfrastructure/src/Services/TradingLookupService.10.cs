@@ -2,14 +2,13 @@ using Microsoft.EntityFrameworkCore;
 using Quanobex.Trading.Application.DTOs.Lookups;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Infrastructure.Context;
 using System.Linq;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class TradingLookupService : ITradingLookupService
 {
-    public async Task<List<LookupItemDto>> GetWarehouseItemsAsync(string? term, CancellationToken cancellationToken = default)
+    public async Task<List<LookupItemDto>> SearchWarehouseItemsAsync(string term, CancellationToken cancellationToken = default)
     {
         // AsNoTracking fits because results are only read and mapped to DTOs.
         var query = _dbContext.WarehouseItems

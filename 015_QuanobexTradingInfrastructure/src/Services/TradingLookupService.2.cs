@@ -10,16 +10,16 @@ namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class TradingLookupService : ITradingLookupService
 {
-    public async Task<List<LookupItemDto>> GetEndorseableChequesAsync(string? term, CancellationToken cancellationToken = default)
+    public async Task<List<LookupItemDto>> SearchAvailableChequesAsync(string term, CancellationToken cancellationToken = default)
     {
         var transactions = await _dbContext.FinancialTransactions
             .Include(x => x.Person)
             .Include(x => x.ShipperSource) // لود کردن منبع حمل‌کننده
             .AsNoTracking()
-            .Where(x => x.Direction == TransactionDirection.Incoming &&
+            .Where(x => x.Direction == TransactionDirection.Receipt &&
                         x.Method == PaymentMethod.Cheque &&
-                        x.Status == TransactionStatus.Active &&
-                        (x.ChequeStatus == ChequeStatus.Guaranteed || x.ChequeStatus == ChequeStatus.Received))
+                        x.Status == PaymentStatus.Success &&
+                        x.ChequeStatus == ChequeStatus.Available)
             .ToListAsync(cancellationToken);
 
         // چک‌هایی که خرج شده‌اند را حذف کن
@@ -53,14 +53,14 @@ public partial class TradingLookupService : ITradingLookupService
                 Id = cheque.Id,
                 Title = title,
                 SubTitle = subTitle,
-                ExtraData = cheque.Amount.ToInvariantString() // در ExtraData مقدار مالی چک را قرار می‌دهیم
+                ExtraData = cheque.Amount.ToString(System.Globalization.CultureInfo.InvariantCulture) // در ExtraData مقدار مالی چک را قرار می‌دهیم
             });
         }
 
         return items;
     }
 
-    public async Task<List<LookupItemDto>> GetCustomersAsync(string? term, CancellationToken cancellationToken = default)
+    public async Task<List<LookupItemDto>> SearchCustomersWithMobileAsync(string term, CancellationToken cancellationToken = default)
     {
         var cashSalesCode = await GetCashSalesCodeAsync(cancellationToken);
 

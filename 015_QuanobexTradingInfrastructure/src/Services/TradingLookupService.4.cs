@@ -11,7 +11,7 @@ public partial class TradingLookupService : ITradingLookupService
     /// <summary>
     /// دریافت لیست آیتم‌های مشترک برای جستجو
     /// </summary>
-    public async Task<List<LookupItemDto>> GetLookupItemsAsync(string term = "", bool forFilter = false, CancellationToken ct = default)
+    public async Task<List<LookupItemDto>> SearchFinancialPartiesAsync(string term, bool forFilter = false, CancellationToken ct = default)
     {
         // The cash-sales code is needed both to exclude that person from the queries and to build
         // its own entry later.

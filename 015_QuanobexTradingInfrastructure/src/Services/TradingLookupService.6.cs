@@ -1,13 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Trading.Application.DTOs.Lookups;
 using Quanobex.Trading.Application.Interfaces;
-using Quanobex.Trading.Infrastructure.Persistence;
 using System.Threading;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 public partial class TradingLookupService : ITradingLookupService
 {
-    public async Task<List<LookupItemDto>> SearchPeopleAndShippersAsync(string term, CancellationToken cancellationToken)
+    public async Task<List<LookupItemDto>> SearchAllSourcesAndNonShippersAsync(string term, CancellationToken cancellationToken)
     {
         var cashSalesCode = await this.GetCashSalesCodeAsync(cancellationToken);
         // The cash-sales account is excluded from both the person and source lists.

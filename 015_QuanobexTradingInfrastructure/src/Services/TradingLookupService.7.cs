@@ -1,12 +1,6 @@
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
-using Quanobex.Shared.Kernel.Domain;
-using Quanobex.Shared.Kernel.Domain.Enums;
-using Quanobex.Shared.Kernel.Helpers;
 using Quanobex.Trading.Application.DTOs.Lookups;
 using Quanobex.Trading.Core.Entities;
-using Quanobex.Trading.Infrastructure;
-using System.Data;
 using System.Text.Json;
 using Quanobex.Trading.Application.Interfaces;
 
@@ -18,8 +12,12 @@ public partial class TradingLookupService : ITradingLookupService
     /// Lookup search for customers. The reserved cash-sale party is always left out; an empty or
     /// whitespace term returns every other person.
     /// </summary>
-    public async Task<List<LookupItemDto>> SearchCustomersAsync(string term, CancellationToken cancellationToken = default)
+    public async Task<List<LookupItemDto>> SearchCustomersAsync(string term, bool forFilter = false, CancellationToken cancellationToken = default)
     {
+        // Filter controls also list the walk-in names and the cash-sales account that invoices carry.
+        if (forFilter)
+            return await GetCustomerLookupAsync(term, cancellationToken);
+
         var cashSalesCode = await GetCashSalesCodeAsync(cancellationToken);
 
         var query = _dbContext.Persons

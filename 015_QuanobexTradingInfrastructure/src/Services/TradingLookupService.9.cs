@@ -1,18 +1,15 @@
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Trading.Application.DTOs.Lookups;
-using Quanobex.Trading.Application.Features.SalesReceipts.Queries;
-using Quanobex.Trading.Application.DTOs.Brokerages;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
-using Quanobex.Trading.Infrastructure.Persistence;
 using System.Text.Json;
 
 namespace Quanobex.Trading.Infrastructure.Services;
 
 public partial class TradingLookupService : ITradingLookupService
 {
-    public async Task<List<LookupItemDto>> GetShippersAsync(string term, CancellationToken cancellationToken = default)
+    public async Task<List<LookupItemDto>> SearchShippersAndSourcesAsync(string term, CancellationToken cancellationToken = default)
     {
         // Both queries drop the cash-sales account by its legacy id, so it never shows up in the
         // picker.

@@ -69,7 +69,7 @@ public class TradingSettingsService : ITradingSettingsService
         // therefore does not change the default seen by later calls.
         return new SystemSettingsDto
         {
-            PricingMode = await _settingService.GetValueAsync<PricingMode>("System.PricingMode", PricingMode.ByCategory, cancellationToken),
+            PricingMode = await _settingService.GetValueAsync<PricingMode>("System.PricingMode", PricingMode.Category, cancellationToken),
             WeightDecimalPlaces = await _settingService.GetValueAsync<int>("System.WeightDecimalPlaces", 0, cancellationToken),
             QuantityDecimalPlaces = await _settingService.GetValueAsync<int>("System.QuantityDecimalPlaces", 0, cancellationToken),
             AmountRoundingStep = await _settingService.GetValueAsync<decimal>("System.AmountRoundingStep", 1000m, cancellationToken),

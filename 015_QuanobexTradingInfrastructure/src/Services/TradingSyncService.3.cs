@@ -12,7 +12,6 @@ using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Core.Enums;
-using Quanobex.Trading.Core.Interfaces;
 using Quanobex.Trading.Infrastructure.Data;
 using System.Linq.Expressions;
 using Dapper;
@@ -40,7 +39,7 @@ public partial class TradingSyncService : ITradingSyncService
         _logger.LogInformation("مرحله ۱: بروزرسانی وضعیت صافی‌ها از دلفی...");
         // Settlement status is read back from the legacy system before any local changes are
         // pushed.
-        await SyncSettlementStatusFromLegacyAsync(cancellationToken);
+        await SyncBarnamehSaleStatusAsync(cancellationToken);
 
         _logger.LogInformation("مرحله ۲: پردازش صف حذفیات (Delete Queue)...");
         // Queued deletions are handled before sends, so a document removed locally is handled by
@@ -58,7 +57,7 @@ public partial class TradingSyncService : ITradingSyncService
         // known to the legacy system (LegacyPersonId > 0); with no receptions at all, All is true
         // and the manifest is still picked. Drafts are never sent.
         var cargoReceptionIds = await _dbContext.CargoManifests
-            .Where(m => !m.IsSyncedToLegacy && m.Status != CargoManifestStatus.Draft && m.Receptions.All(r => r.Source == null || r.Source.LegacyPersonId > 0))
+            .Where(m => !m.IsSyncedToLegacy && m.Status != CargoReceptionStatus.Draft && m.Receptions.All(r => r.Source == null || r.Source.LegacyPersonId > 0))
             .Select(m => m.Id)
             .ToListAsync(cancellationToken);
 
@@ -110,7 +109,7 @@ public partial class TradingSyncService : ITradingSyncService
         // Dispatches are sent only once confirmed, once SyncedAt is set, and once the customer's
         // person already has a legacy id; the rest wait for a later run.
         var cargoDispatchIds = await _dbContext.CargoDispatches
-            .Where(d => !d.IsSyncedToLegacy && d.Status == DispatchStatus.Confirmed && d.SyncedAt != null && d.Customer.Person.LegacyId > 0)
+            .Where(d => !d.IsSyncedToLegacy && d.Status == CargoDispatchStatus.Finalized && d.SyncedAt != null && d.Customer.Person.LegacyId > 0)
             .Select(d => d.Id)
             .ToListAsync(cancellationToken);
 
@@ -142,7 +141,7 @@ public partial class TradingSyncService : ITradingSyncService
         // Drafts and pre-invoices are never sent. An invoice with no customer passes the filter;
         // one with a customer needs that customer's person to have a legacy id.
         var invoiceIds = await _dbContext.SalesInvoices
-            .Where(i => !i.IsSyncedToLegacy && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.PreInvoice && i.SyncedAt != null && (i.Customer == null || i.Customer.Person.LegacyId > 0))
+            .Where(i => !i.IsSyncedToLegacy && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Saved && i.SyncedAt != null && (i.Customer == null || i.Customer.Person.LegacyId > 0))
             .Select(i => i.Id)
             .ToListAsync(cancellationToken);
 
@@ -171,7 +170,7 @@ public partial class TradingSyncService : ITradingSyncService
         {
             // 4.5 Sync Freight Payment Requests
             var requestIds = await _dbContext.FreightPaymentRequests
-                .Where(x => !x.IsSyncedToLegacy && (x.Status == FreightPaymentRequestStatus.Paid || x.Status == FreightPaymentRequestStatus.Cleared) && x.SyncedAt != null)
+                .Where(x => !x.IsSyncedToLegacy && (x.Status == FreightPaymentRequestStatus.Paid || x.Status == FreightPaymentRequestStatus.ApprovedWithoutPayment) && x.SyncedAt != null)
                 .Select(x => x.Id)
                 .ToListAsync(cancellationToken);
 
@@ -194,7 +193,7 @@ public partial class TradingSyncService : ITradingSyncService
 
             // 4.6 Sync general financial transactions
             var financialTransactionIds = await _dbContext.FinancialTransactions
-                .Where(x => !x.IsSyncedToLegacy && x.SalesInvoiceId == null && x.CargoManifestId == null && x.Status != FinancialTransactionStatus.Cancelled && x.SyncedAt != null)
+                .Where(x => !x.IsSyncedToLegacy && x.SalesInvoiceId == null && x.CargoManifestId == null && x.Status != PaymentStatus.Failed && x.SyncedAt != null)
                 .Select(x => x.Id)
                 .ToListAsync(cancellationToken);
 

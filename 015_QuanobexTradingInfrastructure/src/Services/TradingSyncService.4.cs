@@ -33,7 +33,7 @@ public partial class TradingSyncService : ITradingSyncService
         _logger.LogInformation("پیش‌نیاز ۲: بررسی وضعیت صافی‌ها از سیستم دلفی...");
         // Settlement status is pulled before anything is sent, so documents queued in this pass
         // are judged against the legacy system's current state.
-        await this.SyncSettlementStatusFromLegacyAsync(cancellationToken);
+        await this.SyncBarnamehSaleStatusAsync(cancellationToken);
 
         // ۱.۱ پردازش صف حذف (Delete Queue) از لگسی (دلفی) قبل از شروع همگام‌سازی صدور
         _logger.LogInformation("پیش‌نیاز ۳: پردازش صف حذفیات (Delete Queue)...");
@@ -50,7 +50,7 @@ public partial class TradingSyncService : ITradingSyncService
             // with a legacy person id. All() is true for an empty collection, so a manifest with
             // no receptions qualifies. Manifests still waiting for a permit are never sent.
             var rawPendingIds = await _dbContext.CargoManifests
-                .Where(m => !m.IsSyncedToLegacy && m.Status != Quanobex.Trading.Core.Enums.CargoManifestStatus.WaitingForPermit)
+                .Where(m => !m.IsSyncedToLegacy && m.Status != Quanobex.Trading.Core.Enums.CargoReceptionStatus.Draft)
                 .Where(m => m.Receptions.All(r => r.Source == null || r.Source.LegacyPersonId > 0))
                 .Select(m => m.Id)
                 .ToListAsync(cancellationToken);
@@ -110,7 +110,7 @@ public partial class TradingSyncService : ITradingSyncService
             // id are sent.
             var rawPendingIds = await _dbContext.CargoDispatches
                 .Where(d => !d.IsSyncedToLegacy 
-                    && d.Status == Quanobex.Trading.Core.Enums.DispatchStatus.Dispatched
+                    && d.Status == Quanobex.Trading.Core.Enums.CargoDispatchStatus.Finalized
                     && d.Customer.Person.LegacyId > 0)
                 .Select(d => d.Id)
                 .ToListAsync(cancellationToken);
@@ -154,7 +154,7 @@ public partial class TradingSyncService : ITradingSyncService
             // Drafts and credit notes are never sent. An invoice with no customer passes, but one
             // with a customer needs that person's legacy id.
             var rawPendingIds = await _dbContext.SalesInvoices
-                .Where(i => !i.IsSyncedToLegacy && i.Status != Quanobex.Trading.Core.Enums.SalesInvoiceStatus.Draft && i.Status != Quanobex.Trading.Core.Enums.SalesInvoiceStatus.CreditNote
+                .Where(i => !i.IsSyncedToLegacy && i.Status != Quanobex.Trading.Core.Enums.SalesInvoiceStatus.Draft && i.Status != Quanobex.Trading.Core.Enums.SalesInvoiceStatus.Saved
                     && (i.Customer == null || i.Customer.Person.LegacyId > 0))
                 .Select(i => i.Id)
                 .ToListAsync(cancellationToken);
@@ -184,7 +184,7 @@ public partial class TradingSyncService : ITradingSyncService
         if (enableFinanceSync)
         {
             var rawPendingRequestIds = await _dbContext.FreightPaymentRequests
-                .Where(x => !x.IsSyncedToLegacy && (x.Status == Quanobex.Trading.Core.Enums.FreightRequestStatus.Paid || x.Status == Quanobex.Trading.Core.Enums.FreightRequestStatus.Settled))
+                .Where(x => !x.IsSyncedToLegacy && (x.Status == Quanobex.Trading.Core.Enums.FreightPaymentRequestStatus.Paid || x.Status == Quanobex.Trading.Core.Enums.FreightPaymentRequestStatus.ApprovedWithoutPayment))
                 .Select(x => x.Id)
                 .ToListAsync(cancellationToken);
 
@@ -215,7 +215,7 @@ public partial class TradingSyncService : ITradingSyncService
                 .Where(x => !x.IsSyncedToLegacy 
                        && x.SalesInvoiceId == null 
                        && x.CargoManifestId == null
-                       && x.Status != Quanobex.Trading.Core.Enums.TransactionStatus.Cancelled)
+                       && x.Status != Quanobex.Trading.Core.Enums.PaymentStatus.Failed)
                 .Select(x => x.Id)
                 .ToListAsync(cancellationToken);
 

@@ -121,11 +121,6 @@ public partial class TradingSyncService : ITradingSyncService
         await Task.CompletedTask;
     }
 
-    public async Task<PagedResultDto<PendingSyncRecordDto>> GetPendingRecordsAsync(BaseFilterDto filter, CancellationToken ct = default)
-    {
-        return await _dbContext.PendingSyncRecords.ToPagedResultAsync(filter, q => q, ct);
-    }
-
     /// <summary>
     /// Merges people from the legacy SQL Server table and the MySQL dispatch tables into Persons,
     /// adding shipper, driver and customer roles and vehicles, then saves once at the end.
@@ -251,7 +246,7 @@ public partial class TradingSyncService : ITradingSyncService
                 existingPerson.CustomerRole ??= new Customer
                 {
                     CategoryId = null,
-                    Type = CustomerType.Both // پیش‌فرض تعامل دوطرفه
+                    Type = CustomerType.InPerson // پیش‌فرض تعامل دوطرفه
                 };
             }
             else if (mofo == "صاحب بار")
@@ -451,7 +446,7 @@ public partial class TradingSyncService : ITradingSyncService
     private async Task SyncAllLegacyChequesAsync(CancellationToken ct)
     {
         _logger.LogInformation("شروع استخراج کامل چک‌های Legacy...");
-        await Task.CompletedTask;
+        await SyncPaymentsAndReceiptsAsync(ct);
     }
 
     private class LegacyPersonDto

@@ -15,7 +15,7 @@ public partial class TradingSyncService : ITradingSyncService
     /// each record's latest sync error, then sorts and pages in memory; the paging parameters never
     /// reach the database, so every pending row of every enabled area is loaded on each call.
     /// </summary>
-    public async Task<PagedResultDto<PendingSyncRecordDto>> GetPendingRecordsAsync(PendingSyncFilterDto filter, CancellationToken ct = default)
+    public async Task<PagedResultDto<PendingSyncRecordDto>> GetPendingRecordsAsync(BaseFilterDto filter, CancellationToken ct = default)
     {
         // Each area's switch defaults to true when the setting is absent, so an area is listed
         // unless it is explicitly turned off. Products, persons, shipper sources, warehouse
@@ -67,7 +67,7 @@ public partial class TradingSyncService : ITradingSyncService
             // Only completed dispatches count as pending; dispatches in any other status are left
             // out until they complete.
             var dispatches = await _dbContext.CargoDispatches.AsNoTracking()
-                .Where(d => !d.IsSyncedToLegacy && d.Status == CargoDispatchStatus.Completed)
+                .Where(d => !d.IsSyncedToLegacy && d.Status == CargoDispatchStatus.Finalized)
                 .Select(d => new
                 {
                     d.Id,
@@ -92,7 +92,7 @@ public partial class TradingSyncService : ITradingSyncService
         {
             // Draft and cancelled invoices are excluded; every other status is listed.
             var invoices = await _dbContext.SalesInvoices.AsNoTracking()
-                .Where(i => !i.IsSyncedToLegacy && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Cancelled)
+                .Where(i => !i.IsSyncedToLegacy && i.Status != SalesInvoiceStatus.Draft && i.Status != SalesInvoiceStatus.Canceled)
                 .Select(i => new
                 {
                     i.Id,
@@ -142,7 +142,7 @@ public partial class TradingSyncService : ITradingSyncService
             // Transactions tied to an invoice or a manifest are excluded, so only standalone
             // transactions that are not cancelled are listed here.
             var transactions = await _dbContext.FinancialTransactions.AsNoTracking()
-                .Where(x => !x.IsSyncedToLegacy && x.SalesInvoiceId == null && x.CargoManifestId == null && x.Status != FinancialTransactionStatus.Cancelled)
+                .Where(x => !x.IsSyncedToLegacy && x.SalesInvoiceId == null && x.CargoManifestId == null && x.Status != PaymentStatus.Failed)
                 .Select(x => new
                 {
                     x.Id,

@@ -58,7 +58,7 @@ public partial class TradingSyncService : ITradingSyncService
             // 3. بارگذاری تراکنش\u200Cهای مالی موجود در مرجع جدید
             var existingTransactionsList = await _dbContext.FinancialTransactions
                 .IgnoreQueryFilters()
-                .Where(t => t.LegacyPardarId != null && (t.Method == PaymentMethod.Check || t.Method == PaymentMethod.Expense))
+                .Where(t => t.LegacyPardarId != null && (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.EndorsedCheque))
                 .ToListAsync(ct);
             // Soft-deleted rows are included through IgnoreQueryFilters so that a reimported
             // cheque restores its row instead of creating a duplicate.
@@ -129,30 +129,30 @@ public partial class TradingSyncService : ITradingSyncService
 
                 // تعیین نوع چک (دریافت یا پرداخت یا خرج)
                 bool isPayment = dto.TypePar != null && (dto.TypePar.Contains("پرداخت") || dto.TypePar.Contains("خرج"));
-                var direction = isPayment ? TransactionDirection.Outgoing : TransactionDirection.Incoming;
+                var direction = isPayment ? TransactionDirection.Payment : TransactionDirection.Receipt;
 
                 decimal chequeAmount = isPayment ? dto.Bed : dto.Bes;
                 var method = dto.TypePar != null && dto.TypePar.Contains("خرج") 
-                    ? PaymentMethod.Expense 
-                    : PaymentMethod.Check;
+                    ? PaymentMethod.EndorsedCheque 
+                    : PaymentMethod.Cheque;
 
                 // A legacy amount of exactly 1 is treated as a marker, not a real sum. The record
                 // becomes an account transfer with amount 0. Both comparisons test the same
                 // decimal value.
                 if (chequeAmount == 1 || chequeAmount == 1.00m)
                 {
-                    method = PaymentMethod.AccountTransfer;
+                    method = PaymentMethod.Transfer;
                     chequeAmount = 0;
                 }
 
                 // اختصاص وضعیت چک بر اساس داده\u200Cهای لگسی
-                var chequeStatus = ChequeStatus.Pending;
+                var chequeStatus = ChequeStatus.Registered;
                 // The branch order sets precedence. An explicit Pass text wins, then the expense
                 // method, then endorsement (KhCh > 0, incoming only), then a non-cash account
                 // meaning deposited. Anything left stays Pending.
                 if (dto.Pass != null && (dto.Pass.Contains("پاس") || dto.Pass.Trim() == "شده"))
                 {
-                    chequeStatus = ChequeStatus.Cleared;
+                    chequeStatus = ChequeStatus.Passed;
                 }
                 else if (dto.Pass != null && dto.Pass.Contains("برگشت"))
                 {
@@ -160,27 +160,27 @@ public partial class TradingSyncService : ITradingSyncService
                 }
                 else if (dto.Pass != null && dto.Pass.Contains("عودت"))
                 {
-                    chequeStatus = ChequeStatus.ReturnedToPayer;
+                    chequeStatus = ChequeStatus.Returned;
                 }
-                else if (method == PaymentMethod.Expense)
+                else if (method == PaymentMethod.EndorsedCheque)
                 {
-                    chequeStatus = ChequeStatus.ClearedInternal;
+                    chequeStatus = ChequeStatus.Passed;
                 }
-                else if (dto.KhCh > 0 && direction == TransactionDirection.Incoming)
+                else if (dto.KhCh > 0 && direction == TransactionDirection.Receipt)
                 {
                     chequeStatus = ChequeStatus.Endorsed;
                 }
                 else if (dto.HesabNo != defaultCashAccount)
                 {
-                    chequeStatus = ChequeStatus.Deposited;
+                    chequeStatus = ChequeStatus.InProgress;
                 }
 
                 // حفظ وضعیت عودت ثبت\u200Cشده در صورتی که لگسی وضعیت دیگری اعلام نکرده باشد
                 if (existingMap.TryGetValue(sysLegacyPardarId, out var inUse))
                 {
-                    if (inUse.ChequeStatus == ChequeStatus.ReturnedToPayer && chequeStatus == ChequeStatus.Pending)
+                    if (inUse.ChequeStatus == ChequeStatus.Returned && chequeStatus == ChequeStatus.Registered)
                     {
-                        chequeStatus = ChequeStatus.ReturnedToPayer;
+                        chequeStatus = ChequeStatus.Returned;
                     }
                 }
 
@@ -227,7 +227,7 @@ public partial class TradingSyncService : ITradingSyncService
                 else
                 {
                     var targetDate = chequeDate.Date;
-                    int codeLen = direction == TransactionDirection.Incoming 
+                    int codeLen = direction == TransactionDirection.Receipt 
                         ? 4 
                         : 5;
                         
@@ -255,7 +255,7 @@ public partial class TradingSyncService : ITradingSyncService
                         PersonId = personId,
                         ShipperSourceId = shipperSourceId,
                         SystemBankAccountId = systemBankAccountId,
-                        Status = PaymentStatus.Approved,
+                        Status = PaymentStatus.Success,
                         TransactionDate = chequeDate,
                         CreatedAt = chequeDate,
                         Description = string.IsNullOrWhiteSpace(dto.Comment) ? "انتقال اتوماتیک چک از سیستم قدیم" : dto.Comment.Trim(),
@@ -297,7 +297,7 @@ public partial class TradingSyncService : ITradingSyncService
             // ۴. بروزرسانی پیوندهای مستقیم تراکنش\u200Cها (SourceTransactionId)
             var expenseTrx = await _dbContext.FinancialTransactions
                 .IgnoreQueryFilters()
-                .Where(t => t.LegacyPardarId != null && (t.Method == PaymentMethod.Check || t.Method == PaymentMethod.Expense))
+                .Where(t => t.LegacyPardarId != null && (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.EndorsedCheque))
                 .ToListAsync(ct);
 
             // KhCh holds the legacy Id of the original cheque that this row spends.
@@ -333,9 +333,9 @@ public partial class TradingSyncService : ITradingSyncService
                         linkedCount++;
                     }
 
-                    if (expenseTrxDb.ChequeStatus != ChequeStatus.ClearedInternal)
+                    if (expenseTrxDb.ChequeStatus != ChequeStatus.Passed)
                     {
-                        expenseTrxDb.ChequeStatus = ChequeStatus.ClearedInternal;
+                        expenseTrxDb.ChequeStatus = ChequeStatus.Passed;
                         linkedCount++;
                     }
                 }

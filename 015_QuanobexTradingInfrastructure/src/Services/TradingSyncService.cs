@@ -6,8 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MySqlConnector;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Kernel.Constants;
-using Quanobex.Shared.Kernel.Enums;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
 using Quanobex.Trading.Infrastructure.Data;

@@ -101,7 +101,7 @@ public class WarehouseItemService : IWarehouseItemService
                 IsActive = r.IsActive,
                 DefaultSourceId = r.DefaultSourceId,
                 DefaultSourceName = r.DefaultSource?.Title,
-                Status = (int)(r.Status == Quanobex.Trading.Core.Enums.WarehouseItemStatus.STATUS_UNKNOWN ? Quanobex.Trading.Core.Enums.WarehouseItemStatus.NORMAL : r.Status),
+                Status = (int)(r.Status == Quanobex.Trading.Core.Enums.WarehouseItemStatus.Unknown ? Quanobex.Trading.Core.Enums.WarehouseItemStatus.InWarehouse : r.Status),
                 VendorTitle = r.VendorTitle
             }).ToList();
 
@@ -127,18 +127,18 @@ public class WarehouseItemService : IWarehouseItemService
             UnitName = item.UnitName,
             IsActive = item.IsActive,
             DefaultSourceId = item.DefaultSourceId,
-            Status = (int)(item.Status == Quanobex.Trading.Core.Enums.WarehouseItemStatus.STATUS_UNKNOWN ? Quanobex.Trading.Core.Enums.WarehouseItemStatus.NORMAL : item.Status),
+            Status = (int)(item.Status == Quanobex.Trading.Core.Enums.WarehouseItemStatus.Unknown ? Quanobex.Trading.Core.Enums.WarehouseItemStatus.InWarehouse : item.Status),
             VendorTitle = item.VendorTitle
         };
     }
 
     public async Task CreateAsync(CreateUpdateWarehouseItemDto input, CancellationToken ct = default)
     {
-        // A value outside the enum, or STATUS_UNKNOWN itself, is stored as NORMAL. Unknown status
+        // A value outside the enum, or Unknown itself, is stored as InWarehouse. Unknown status
         // therefore never enters through create or update.
-        var status = Enum.IsDefined(typeof(Quanobex.Trading.Core.Enums.WarehouseItemStatus), input.Status) && input.Status != (int)Quanobex.Trading.Core.Enums.WarehouseItemStatus.STATUS_UNKNOWN
+        var status = Enum.IsDefined(typeof(Quanobex.Trading.Core.Enums.WarehouseItemStatus), input.Status) && input.Status != (int)Quanobex.Trading.Core.Enums.WarehouseItemStatus.Unknown
             ? (Quanobex.Trading.Core.Enums.WarehouseItemStatus)input.Status
-            : Quanobex.Trading.Core.Enums.WarehouseItemStatus.NORMAL;
+            : Quanobex.Trading.Core.Enums.WarehouseItemStatus.InWarehouse;
 
         _dbContext.WarehouseItems.Add(new WarehouseItem
         {
@@ -158,9 +158,9 @@ public class WarehouseItemService : IWarehouseItemService
 
     public async Task UpdateAsync(int id, CreateUpdateWarehouseItemDto input, CancellationToken ct = default)
     {
-        var status = Enum.IsDefined(typeof(Quanobex.Trading.Core.Enums.WarehouseItemStatus), input.Status) && input.Status != (int)Quanobex.Trading.Core.Enums.WarehouseItemStatus.STATUS_UNKNOWN
+        var status = Enum.IsDefined(typeof(Quanobex.Trading.Core.Enums.WarehouseItemStatus), input.Status) && input.Status != (int)Quanobex.Trading.Core.Enums.WarehouseItemStatus.Unknown
             ? (Quanobex.Trading.Core.Enums.WarehouseItemStatus)input.Status
-            : Quanobex.Trading.Core.Enums.WarehouseItemStatus.NORMAL;
+            : Quanobex.Trading.Core.Enums.WarehouseItemStatus.InWarehouse;
 
         var item = await _dbContext.WarehouseItems.FindAsync(new object[] { id }, ct);
         // A missing id is a silent no-op: nothing is saved and no notification is sent.

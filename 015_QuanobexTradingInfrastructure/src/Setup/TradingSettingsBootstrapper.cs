@@ -128,7 +128,7 @@ public class TradingSettingsBootstrapper : IHostedService
 
         // Cargo Reception Settings
         await settingService.InitializeSettingAsync<List<int>>("CargoReception.EnabledModes", new List<int> { 1, 2, 3 }, "مدل‌های فعال پذیرش بار (1: تجمیعی، 2: تفکیکی، 3: بارنامه واحد)", cancellationToken);
-        await settingService.InitializeSettingAsync<ContractType>("CargoReception.DefaultContractType", ContractType.Comprehensive, "نوع قرارداد پیش‌فرض", cancellationToken);
+        await settingService.InitializeSettingAsync<ContractType>("CargoReception.DefaultContractType", ContractType.Consignment, "نوع قرارداد پیش‌فرض", cancellationToken);
         await settingService.InitializeSettingAsync<bool>("CargoReception.DefaultSearchAllPersons", true, "تاگل جستجوی همه اشخاص در پذیرش بار", cancellationToken);
         await settingService.InitializeSettingAsync<bool>("CargoReception.ShowSearchAllPersonsToggle", false, "نمایش تاگل جستجوی همه اشخاص", cancellationToken);
         await settingService.InitializeSettingAsync<bool>("CargoReception.ShowPurchasePrice", true, "نمایش ستون فی خرید در اقلام", cancellationToken);
@@ -261,16 +261,16 @@ public class TradingSettingsBootstrapper : IHostedService
 
         if (!await dbContext.TransactionTypes.AnyAsync(cancellationToken))
         {
-            var ttC2C = new Core.Entities.TransactionType { Title = "کارت به کارت (شتابی)", BaseMethod = Core.Enums.PaymentMethod.BankTransfer, IsActive = true };
-            var ttPaya = new Core.Entities.TransactionType { Title = "حواله پایا", BaseMethod = Core.Enums.PaymentMethod.BankTransfer, IsActive = true };
-            var ttSatna = new Core.Entities.TransactionType { Title = "حواله ساتنا", BaseMethod = Core.Enums.PaymentMethod.BankTransfer, IsActive = true };
-            var ttPol = new Core.Entities.TransactionType { Title = "حواله آنی (پل)", BaseMethod = Core.Enums.PaymentMethod.BankTransfer, IsActive = true };
-            var ttInternal= new Core.Entities.TransactionType { Title = "حساب به حساب (داخلی)", BaseMethod = Core.Enums.PaymentMethod.BankTransfer, IsActive = true };
-            var ttPos = new Core.Entities.TransactionType { Title = "کارتخوان فروشگاهی", BaseMethod = Core.Enums.PaymentMethod.PosDevice, IsActive = true };
+            var ttC2C = new Core.Entities.TransactionType { Title = "کارت به کارت (شتابی)", BaseMethod = Core.Enums.PaymentMethod.Transfer, IsActive = true };
+            var ttPaya = new Core.Entities.TransactionType { Title = "حواله پایا", BaseMethod = Core.Enums.PaymentMethod.Transfer, IsActive = true };
+            var ttSatna = new Core.Entities.TransactionType { Title = "حواله ساتنا", BaseMethod = Core.Enums.PaymentMethod.Transfer, IsActive = true };
+            var ttPol = new Core.Entities.TransactionType { Title = "حواله آنی (پل)", BaseMethod = Core.Enums.PaymentMethod.Transfer, IsActive = true };
+            var ttInternal= new Core.Entities.TransactionType { Title = "حساب به حساب (داخلی)", BaseMethod = Core.Enums.PaymentMethod.Transfer, IsActive = true };
+            var ttPos = new Core.Entities.TransactionType { Title = "کارتخوان فروشگاهی", BaseMethod = Core.Enums.PaymentMethod.Pos, IsActive = true };
 
             dbContext.TransactionTypes.AddRange(new[] { ttC2C, ttPaya, ttSatna, ttPol, ttInternal, ttPos,
-                new Core.Entities.TransactionType { Title = "چک صیادی", BaseMethod = Core.Enums.PaymentMethod.Check, IsActive = true },
-                new Core.Entities.TransactionType { Title = "چک عادی", BaseMethod = Core.Enums.PaymentMethod.Check, IsActive = true } });
+                new Core.Entities.TransactionType { Title = "چک صیادی", BaseMethod = Core.Enums.PaymentMethod.Cheque, IsActive = true },
+                new Core.Entities.TransactionType { Title = "چک عادی", BaseMethod = Core.Enums.PaymentMethod.Cheque, IsActive = true } });
             await dbContext.SaveChangesAsync(cancellationToken);
 
             // Default fee rules
@@ -342,17 +342,17 @@ public class TradingSettingsBootstrapper : IHostedService
         await dbContext.SaveChangesAsync(cancellationToken);
 
         // قالب پیش‌فرض پذیرش خیار
-        if (!await dbContext.ReceptionTemplates.AnyAsync(t => t.Mode == Core.Enums.ReceptionMode.ItemizedGoods && t.IsDefault, cancellationToken))
+        if (!await dbContext.ReceptionTemplates.AnyAsync(t => t.Mode == Core.Enums.ReceptionMode.Itemized && t.IsDefault, cancellationToken))
         {
             dbContext.ReceptionTemplates.Add(new ReceptionTemplate
             {
                 Title = "قالب پیش‌فرض (خیار / خیار درجه ۲)",
-                Mode = Core.Enums.ReceptionMode.ItemizedGoods,
+                Mode = Core.Enums.ReceptionMode.Itemized,
                 IsDefault = true,
                 Items = new List<ReceptionTemplateItem>
                 {
-                    new ReceptionTemplateItem { ProductId = p1Id, ContractType = Core.Enums.ContractType.Comprehensive },
-                    new ReceptionTemplateItem { ProductId = p2Id, ContractType = Core.Enums.ContractType.Comprehensive }
+                    new ReceptionTemplateItem { ProductId = p1Id, ContractType = Core.Enums.ContractType.Consignment },
+                    new ReceptionTemplateItem { ProductId = p2Id, ContractType = Core.Enums.ContractType.Consignment }
                 }
             });
             await dbContext.SaveChangesAsync(cancellationToken);

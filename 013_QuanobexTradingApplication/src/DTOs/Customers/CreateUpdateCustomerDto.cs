@@ -12,7 +12,7 @@ public class CreateUpdateCustomerDto
     /// <summary>
     /// Starts out as an individual customer.
     /// </summary>
-    public CustomerType Type { get; set; } = CustomerType.Individual;
+    public CustomerType Type { get; set; } = CustomerType.InPerson;
     public string? NationalCode { get; set; }
     public string? Address { get; set; }
     public int LegacyId { get; set; }

@@ -15,7 +15,7 @@ public class SetCargoPriceDto
     /// <summary>
     /// Starts out as applying to all items.
     /// </summary>
-    public PriceApplyMode ApplyMode { get; set; } = PriceApplyMode.AllItems;
+    public PriceApplyMode ApplyMode { get; set; } = PriceApplyMode.AllInvoices;
     public CargoInventoryFilterDto? Filter { get; set; }
     public decimal? MinPrice { get; set; }
     public decimal? MaxPrice { get; set; }

@@ -30,7 +30,7 @@ public class CargoReceptionSettingsDto
     /// <summary>
     /// Applied when a reception has no contract type of its own.
     /// </summary>
-    public ContractType DefaultContractType { get; set; } = ContractType.SedayeKargar;
+    public ContractType DefaultContractType { get; set; } = ContractType.Consignment;
     public bool AllowTemporaryShipper { get; set; } = true;
     public bool ShowDriverArrivalPrintButton { get; set; } = true;
     public bool UseModalForProductSelection { get; set; } = true;

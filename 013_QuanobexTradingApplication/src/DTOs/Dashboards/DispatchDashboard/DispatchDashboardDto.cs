@@ -26,6 +26,7 @@ public class DispatchVehicleCardDto
 public class ProductSummaryDto
 {
     public string ProductName { get; set; } = string.Empty;
+    public int SortOrder { get; set; }
     public decimal TotalQuantity { get; set; }
     public decimal TotalWeight { get; set; }
 }

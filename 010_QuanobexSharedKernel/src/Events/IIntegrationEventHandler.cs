@@ -1,0 +1,6 @@
+namespace Quanobex.Shared.Kernel.Events;
+
+public interface IIntegrationEventHandler<in T>
+{
+    Task HandleAsync(T integrationEvent);
+}

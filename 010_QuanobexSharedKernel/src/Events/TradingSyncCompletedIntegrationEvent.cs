@@ -1,0 +1,6 @@
+namespace Quanobex.Shared.Kernel.Events;
+
+public class TradingSyncCompletedIntegrationEvent : IIntegrationEvent
+{
+    public bool OnlyEdited { get; set; }
+}

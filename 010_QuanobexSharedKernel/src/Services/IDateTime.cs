@@ -1,0 +1,6 @@
+namespace Quanobex.Shared.Kernel.Services;
+
+public interface IDateTime
+{
+    DateTime Now { get; }
+}

@@ -1,0 +1,16 @@
+namespace Quanobex.Trading.Application.DTOs.BankAccounts;
+
+/// <summary>
+/// Fields shared by person and system bank accounts; BankId is the IranianBank value.
+/// </summary>
+public class BankAccountDto
+{
+    public int Id { get; set; }
+    public int BankId { get; set; }
+    public string BankName { get; set; } = string.Empty;
+    public string? Title { get; set; }
+    public string? AccountNumber { get; set; }
+    public string? CardNumber { get; set; }
+    public string? Iban { get; set; }
+    public string? BranchName { get; set; }
+}
