@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.IdentityModel.Tokens;
 using Quanobex.Chat.Module.Hubs;
@@ -59,6 +60,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
 });
 builder.Services.AddAuthorization();
 builder.Services.AddSignalR();
+builder.Services.AddSingleton<IUserIdProvider, NameIdUserIdProvider>();
 
 builder.Services.AddSharedKernel();
 builder.Services.AddSharedApplicationServices();
@@ -78,3 +80,9 @@ app.MapHub<QuanobexChatHub>("/hubs/chat");
 app.Run();
 
 public partial class Program;
+
+/// <summary>SignalR addresses users by the "nameid" claim the tokens carry.</summary>
+class NameIdUserIdProvider : IUserIdProvider
+{
+    public string? GetUserId(HubConnectionContext connection) => connection.User?.FindFirst("nameid")?.Value;
+}

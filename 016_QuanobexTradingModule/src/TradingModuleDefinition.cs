@@ -11,6 +11,7 @@ using Quanobex.Trading.Module.Menus;
 using Quanobex.Shared.Kernel.Data.Interceptors;
 using Quanobex.Trading.Infrastructure.Setup;
 using Quanobex.Trading.Infrastructure.Workers;
+using Quanobex.Trading.Infrastructure.EventHandlers;
 
 namespace Quanobex.Trading.Module;
 

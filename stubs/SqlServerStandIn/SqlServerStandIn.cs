@@ -6,8 +6,10 @@ using System.Runtime.Loader;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.SqlServer.Infrastructure.Internal;
+using Microsoft.EntityFrameworkCore.Sqlite.Storage.Internal;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -73,7 +75,8 @@ public static class SqlServerStandInExtensions
         var options = new DbContextOptionsBuilder<TContext>(new DbContextOptions<TContext>(
                 builder.Options.Extensions.Where(e => e is not SqlServerOptionsExtension).ToDictionary(e => e.GetType())))
             .UseSqlite($"Data Source={file}")
-            .AddInterceptors(TSqlInterceptor.Instance)
+            .ReplaceService<ISqliteRelationalConnection, StandInRelationalConnection>()
+            .ConfigureWarnings(w => w.Ignore(SqliteEventId.SchemaConfiguredWarning))
             .Options;
 
         // The modules migrate only on SQL Server, so the database is created from the model once.

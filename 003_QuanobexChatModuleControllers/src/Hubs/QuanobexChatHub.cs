@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Quanobex.Chat.Application.DTOs;
@@ -16,6 +17,7 @@ namespace Quanobex.Chat.Module.Hubs;
 [Authorize]
 public class QuanobexChatHub(
     ChatDbContext db,
+    IHttpContextAccessor httpContextAccessor,
     IMessageCommandService messageCommand,
     IChatNotificationService notifications) : Hub
 {
@@ -42,6 +44,8 @@ public class QuanobexChatHub(
     /// </summary>
     public async Task<SendMessageResultDto> SendMessage(SendMessageDto input)
     {
+        // A hub call has no request of its own; the claims-based current user reads the connection's user.
+        httpContextAccessor.HttpContext ??= new DefaultHttpContext { User = Context.User! };
         var result = await messageCommand.SaveMessageAsync(input);
         if (result.Type == ConversationType.Context)
         {

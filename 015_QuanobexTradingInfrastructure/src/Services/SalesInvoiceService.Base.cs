@@ -228,7 +228,6 @@ public partial class SalesInvoiceService : ISalesInvoiceService
     {
         var invoiceLock = _invoiceLocks.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
         await invoiceLock.WaitAsync(cancellationToken);
-        List<int> cargoIds;
         try
         {
             using var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
@@ -243,7 +242,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             if (invoice.Items.Any(i => (i.CargoItem?.IsSettledInLegacy ?? false) || (i.CargoItem?.CargoReception?.Manifest?.IsSettledInLegacy ?? false)))
                 throw new Exception("فاکتوری که صافی ردیف‌های آن بسته شده است قابل حذف نیست.");
 
-            cargoIds = invoice.Items.Where(i => i.CargoItemId.HasValue).Select(i => i.CargoItemId!.Value).ToList();
+            var cargoIds = invoice.Items.Where(i => i.CargoItemId.HasValue).Select(i => i.CargoItemId!.Value).ToList();
             await LockCargoItemsAsync(cargoIds, cancellationToken);
 
             foreach (var item in invoice.Items.ToList())
@@ -283,8 +282,6 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             _dbContext.SalesInvoices.Remove(invoice);
 
             await _dbContext.SaveChangesAsync(cancellationToken);
-            foreach (var cargoId in cargoIds.Distinct())
-                await _cargoInventoryService.CalibrateCargoInventoryAsync(cargoId, cancellationToken);
             await transaction.CommitAsync(cancellationToken);
         }
         finally

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -52,6 +53,7 @@ public sealed class ModuleTestHost : IDisposable
         collection.AddMemoryCache();
         collection.AddHttpContextAccessor();
         collection.AddSignalR();
+        collection.AddDataProtection();
         collection.AddSharedKernel();
         collection.AddSharedApplicationServices();
         collection.AddSharedInfrastructureServices();

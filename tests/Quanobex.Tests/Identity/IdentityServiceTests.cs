@@ -42,6 +42,14 @@ public sealed class IdentityServiceTests : IDisposable
     private static List<string> Claims(string token, string type) =>
         new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.Where(c => c.Type == type).Select(c => c.Value).ToList();
 
+    /// <summary>Registers user 2 "clerk" (password "pw"), creates the locations and assigns location 1 to the clerk.</summary>
+    private async Task AddClerkAt(params string[] locations)
+    {
+        await With<IUserService>(u => u.RegisterNewUserAsync(new RegisterRequest { Username = "clerk", Password = "pw", DisplayName = "Clerk" }));
+        foreach (var title in locations) await With<ILocationService>(l => l.CreateAsync(new LocationDto { Title = title }));
+        await With<IUserService>(u => u.UpdateUserLocationsAsync(2, new List<int> { 1 }));
+    }
+
     [Fact]
     public async Task Configure_SeedsAdminRolesAndSettings()
     {
@@ -103,13 +111,12 @@ public sealed class IdentityServiceTests : IDisposable
     [Fact]
     public async Task Users_RegisterLookupsAndLocations()
     {
-        await With<IUserService>(u => u.RegisterNewUserAsync(new RegisterRequest { Username = "clerk", Password = "pw", DisplayName = "Clerk" }));
+        await AddClerkAt("Branch");
         await Assert.ThrowsAsync<Exception>(() => With<IUserService>(u => u.RegisterNewUserAsync(new RegisterRequest { Username = "clerk", Password = "pw" })));
         Assert.Contains("clerk", await With<IUserService, List<string>>(u => u.GetDistinctUsernamesAsync()));
         Assert.Contains("Clerk", await With<IUserService, List<string>>(u => u.GetDistinctDisplayNamesAsync()));
 
-        await With<ILocationService>(l => l.CreateAsync(new LocationDto { Title = "Branch" }));
-        await With<IUserService>(u => u.UpdateUserLocationsAsync(2, new List<int> { 1 }));
+        // Setting the same list again replaces it.
         await With<IUserService>(u => u.UpdateUserLocationsAsync(2, new List<int> { 1 }));
         Assert.Equal(new[] { 1 }, await With<IUserService, List<int>>(u => u.GetUserLocationIdsAsync(2)));
     }
@@ -130,9 +137,7 @@ public sealed class IdentityServiceTests : IDisposable
         Assert.Equal(new[] { "-1" }, Claims(admin.Token, "location"));
 
         // A registered user gets the "User" role, which carries no permissions.
-        await With<IUserService>(u => u.RegisterNewUserAsync(new RegisterRequest { Username = "clerk", Password = "pw", DisplayName = "Clerk" }));
-        await With<ILocationService>(l => l.CreateAsync(new LocationDto { Title = "Branch" }));
-        await With<IUserService>(u => u.UpdateUserLocationsAsync(2, new List<int> { 1 }));
+        await AddClerkAt("Branch");
         var clerk = await Login("clerk", "pw");
         Assert.Empty(clerk.Permissions);
         Assert.Empty(Claims(clerk.Token, "permission"));
@@ -159,10 +164,7 @@ public sealed class IdentityServiceTests : IDisposable
     [Fact]
     public async Task Locations_InUseIsNotDeleted_MineAreTheAssignedOnes()
     {
-        await With<IUserService>(u => u.RegisterNewUserAsync(new RegisterRequest { Username = "clerk", Password = "pw" }));
-        await With<ILocationService>(l => l.CreateAsync(new LocationDto { Title = "North" }));
-        await With<ILocationService>(l => l.CreateAsync(new LocationDto { Title = "South" }));
-        await With<IUserService>(u => u.UpdateUserLocationsAsync(2, new List<int> { 1 }));
+        await AddClerkAt("North", "South");
 
         Assert.Single(await With<ILocationService, List<object>>(l => l.GetMyLocationsAsync(2)));
         await Assert.ThrowsAnyAsync<Exception>(() => With<ILocationService>(l => l.DeleteAsync(1)));

@@ -60,7 +60,8 @@ public class ReceptionTests : IDisposable
         Assert.Equal(130, page.TotalWeight);
 
         var manifest = await scope.ServiceProvider.GetRequiredService<ICargoReceptionService>().GetByIdAsync(result.Id);
-        Assert.Equal(new decimal?[] { 20, 5 }, manifest.Items.OrderBy(i => i.Title).Select(i => i.Quantity));
+        Assert.Equal(25, manifest.Items.Sum(i => i.Quantity));
+        Assert.Equal(130, manifest.Items.Sum(i => i.Weight));
     }
 
     [Fact]

@@ -56,6 +56,12 @@ public class TradingTestServices : IModule
         services.AddScoped<IWarehouseIssueService, WarehouseIssueService>();
         services.AddScoped<IWarehouseItemService, WarehouseItemService>();
         services.AddScoped<IAdvanceContractService, AdvanceContractService>();
+        services.AddScoped<ISalesInvoiceService, SalesInvoiceService>();
+        services.AddScoped<IFinancialTransactionService, FinancialTransactionService>();
+        services.AddScoped<IBankStatementService, BankStatementService>();
+        services.AddScoped<ITradingSyncService, TradingSyncService>();
+        services.AddScoped<ILegacyTradingGateway, LegacyTradingGateway>();
+        services.AddScoped<ISmsTestService, SmsTestService>();
         services.AddTransient<Quanobex.Shared.Kernel.Events.IIntegrationEventHandler<Quanobex.Trading.Application.Events.CargoDispatchFinalizedEvent>, Quanobex.Trading.Infrastructure.EventHandlers.SendSmsOnDispatchFinalizedHandler>();
         services.AddTransient<Quanobex.Shared.Kernel.Events.IIntegrationEventHandler<Quanobex.Trading.Application.Events.WarehouseIssueCreatedEvent>, Quanobex.Trading.Infrastructure.EventHandlers.SendSmsOnWarehouseIssueCreatedHandler>();
         services.AddTransient<Quanobex.Shared.Kernel.Events.IIntegrationEventHandler<Quanobex.Trading.Application.Events.ManifestGradingCompletedEvent>, Quanobex.Trading.Infrastructure.EventHandlers.SendSmsOnManifestGradingCompletedHandler>();

@@ -9,8 +9,8 @@ public class BankAccountDto
     public int BankId { get; set; }
     public string BankName { get; set; } = string.Empty;
     public string? Title { get; set; }
-    public string? AccountNumber { get; set; }
-    public string? CardNumber { get; set; }
-    public string? Iban { get; set; }
+    public string AccountNumber { get; set; } = string.Empty;
+    public string CardNumber { get; set; } = string.Empty;
+    public string Iban { get; set; } = string.Empty;
     public string? BranchName { get; set; }
 }
