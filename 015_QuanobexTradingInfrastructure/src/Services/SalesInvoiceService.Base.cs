@@ -144,7 +144,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
             var cargoItems = await _dbContext.CargoItems
                 .Include(c => c.Product)
-                .Include(c => c.CargoReception).ThenInclude(r => r.Manifest)
+                .Include(c => c.CargoReception).ThenInclude(r => r.Manifest).ThenInclude(m => m.Receptions).ThenInclude(r => r.Items)
                 .Where(c => cargoIds.Contains(c.Id))
                 .AsSplitQuery()
                 .ToDictionaryAsync(c => c.Id, cancellationToken);
@@ -233,7 +233,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             using var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
 
             var invoice = await _dbContext.SalesInvoices
-                .Include(x => x.Items).ThenInclude(i => i.CargoItem).ThenInclude(c => c!.CargoReception).ThenInclude(r => r.Manifest)
+                .Include(x => x.Items).ThenInclude(i => i.CargoItem).ThenInclude(c => c!.CargoReception).ThenInclude(r => r.Manifest).ThenInclude(m => m.Receptions).ThenInclude(r => r.Items)
                 .Include(x => x.Payments)
                 .AsSplitQuery()
                 .FirstOrDefaultAsync(x => x.Id == id, cancellationToken);
@@ -323,7 +323,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
         var expiredDrafts = await _dbContext.SalesInvoices
             .AsSplitQuery()
-            .Include(x => x.Items).ThenInclude(i => i.CargoItem).ThenInclude(c => c!.CargoReception).ThenInclude(r => r.Manifest)
+            .Include(x => x.Items).ThenInclude(i => i.CargoItem).ThenInclude(c => c!.CargoReception).ThenInclude(r => r.Manifest).ThenInclude(m => m.Receptions).ThenInclude(r => r.Items)
             .Where(x => x.Status == SalesInvoiceStatus.Draft && x.CreatedAt <= threshold)
             .ToListAsync(cancellationToken);
 
