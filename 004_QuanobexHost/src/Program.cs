@@ -16,12 +16,16 @@ using Quanobex.Shared.Kernel.Services;
 using Serilog;
 
 // The module loader logs through the static logger, so it exists before AddDynamicModules.
-Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
+Log.Logger = new LoggerConfiguration()
+    .MinimumLevel.Override("Microsoft.EntityFrameworkCore", Serilog.Events.LogEventLevel.Warning)
+    .WriteTo.Console().CreateLogger();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseSerilog();
 
-builder.Services.AddControllers().AddApplicationPart(typeof(SharedInfrastructureMarker).Assembly);
+// Some endpoints (the public sales invoice) return entity graphs whose navigations point back.
+builder.Services.AddControllers().AddApplicationPart(typeof(SharedInfrastructureMarker).Assembly)
+    .AddJsonOptions(o => o.JsonSerializerOptions.ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles);
 builder.Services.AddMemoryCache();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<ICurrentUserService, CurrentUserService>();

@@ -89,7 +89,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 if (transfer == null || transfer.Status != LocationTransferStatus.Sent)
                     throw new Exception("سند نامعتبر است.");
 
-                if (!_currentUserService.ActiveLocationIds.Contains(transfer.DestinationLocationId))
+                if (!_currentUserService.ActiveLocationIds.Contains(transfer.DestinationLocationId) && !_currentUserService.ActiveLocationIds.Contains(-1))
                     throw new Exception("عدم دسترسی به شعبه مقصد.");
 
                 bool hasDiscrepancy = false;

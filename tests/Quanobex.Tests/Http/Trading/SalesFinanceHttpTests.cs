@@ -1,0 +1,101 @@
+using static Quanobex.Tests.Http.Trading.TradingApi;
+
+namespace Quanobex.Tests.Http.Trading;
+
+[Collection("app")]
+public class SalesFinanceHttpTests(AppFactory app)
+{
+    [Fact]
+    public async Task Sales_invoice_with_payment_sharing_public_documents_and_customer_pricing()
+    {
+        var c = await app.LoginAsync();
+        var cargo = await ReceiveAsync(c);
+        var (customerId, _) = await CustomerAsync(c, cargo.Tag, Mobile());
+        Assert.NotEmpty((await c.Get("sales-invoices/pos-products")).EnumerateArray());
+        Assert.Contains((await c.Get("sales-invoices/available-cargo-items")).Data(), i => i.Int("cargoItemId") == cargo.FirstItem);
+
+        var id = (await c.Post("sales-invoices/draft")).Id();
+        var line = new { cargoItemId = cargo.FirstItem, productId = cargo.ProductId, quantity = 4, weight = 20, isNetWeight = true, price = 50_000 };
+        await c.Put($"sales-invoices/{id}/sync-draft-items", new[] { line });
+        Assert.Equal(16m, (await StockAsync(c, cargo))["الف"]);
+        await c.Patch($"sales-invoices/{id}/customer?customerId={customerId}");
+        var invoice = await c.Get($"sales-invoices/{id}");
+        Assert.Equal((customerId, 1_000_000m), (invoice.Int("customerId"), invoice.Dec("totalAmount")));
+
+        // The POS save ends at the stock recalibration statement the stand-in doesn't map, and is rolled back.
+        var (status, body) = await c.Call(HttpMethod.Put, $"sales-invoices/{id}", new { customerId, status = 2, discount = 10_000, items = new[] { line }, payments = Array.Empty<object>() });
+        Assert.Equal(400, status);
+        Assert.Contains("SQLite", body);
+        Assert.Equal((1, 0m), ((await c.Get($"sales-invoices/{id}")).Int("status"), (await c.Get($"sales-invoices/{id}")).Dec("discount")));
+
+        await c.Post("financial-transactions", new { direction = 1, method = 1, amount = 300_000, salesInvoiceId = id });
+        invoice = await c.Get($"sales-invoices/{id}");
+        Assert.Equal((4, 300_000m, 700_000m), (invoice.Int("status"), invoice.Dec("cashAmount"), invoice.Dec("creditAmount")));
+
+        // A line with no grading of its own takes its source's last one through T-SQL the stand-in doesn't map (TOP 1, FOR XML PATH).
+        Assert.Equal(500, (await c.Call(HttpMethod.Get, $"sales-invoices/sale-pricing?customerId={customerId}")).Status);
+        await c.Post($"cargo-grading/matrix/{cargo.ManifestId}", new { rows = new[] { new { cargoItemId = cargo.FirstItem, score = 9 } } });
+        var pricing = (await c.Get($"sales-invoices/sale-pricing?customerId={customerId}")).Data().Single();
+        Assert.Equal(9m, pricing.Dec("gradingScore"));
+        Assert.Equal(50_000m, pricing.Dec("currentPrice"));
+        Assert.NotEmpty((await c.Get($"sales-invoices/sale-pricing/pricing-print-list?customerId={customerId}")).Items());
+        await c.Post("sales-invoices/sale-pricing/bulk-update", new { items = new[] { new { documentType = "Invoice", id = pricing.Id(), newPrice = 52_000 } } });
+        Assert.Equal(740_000m, (await c.Get($"sales-invoices/{id}")).Dec("creditAmount"));
+        await c.Post($"sales-invoices/{id}/notify-view");
+
+        // Shared through a messenger: the links open the invoice and the day's invoice without logging in.
+        var anonymous = app.CreateClient();
+        await c.Post($"sales-invoices/{id}/share?provider=eitaa&targetId=9{id}");
+        var shared = await anonymous.Get($"public/documents/sales-invoice/{await LinkTokenAsync(app, "sales-invoice")}");
+        Assert.Equal(id, shared.GetProperty("invoice").Id());
+        var day = invoice.GetProperty("createdAt").GetDateTime().ToString("yyyy-MM-dd");
+        await c.Post($"sales-invoices/daily/share?customerId={customerId}&date={day}&provider=eitaa&targetId=9{id}");
+        Assert.Equal(1_040_000m, (await anonymous.Get($"public/documents/daily-invoice/{await LinkTokenAsync(app, "daily-invoice")}")).Dec("finalAmount"));
+        Assert.Equal(400, (await anonymous.Call(HttpMethod.Get, "public/documents/sales-invoice/none")).Status);
+
+        var single = await c.Post("sales-invoices/draft?isSingleSale=true");
+        Assert.True(single.GetProperty("isSingleSale").GetBoolean());
+        await c.Delete($"sales-invoices/{single.Id()}");
+        Assert.DoesNotContain((await c.Get("sales-invoices")).Data(), i => i.Id() == single.Id());
+    }
+
+    [Fact]
+    public async Task Financial_transactions_cheque_status_daily_report_and_system_bank_accounts()
+    {
+        var c = await app.LoginAsync();
+        var tag = Tag();
+        var (_, personId) = await CustomerAsync(c, tag, Mobile());
+        await c.Post("system-bank-accounts", new { bankId = 3, title = "بانک " + tag, accountNumber = tag, hasPos = true });
+        var bankId = (await c.Get($"system-bank-accounts?title={tag}")).Data().Single().Id();
+        await c.Put($"system-bank-accounts/{bankId}", new { bankId = 3, title = "بانک " + tag, accountNumber = tag, branchName = "مرکزی" });
+        Assert.Equal("مرکزی", (await c.Get($"system-bank-accounts?title={tag}")).Data().Single().GetProperty("branchName").GetString());
+
+        var cheque = (await c.Post("financial-transactions", new { direction = 1, method = 4, amount = 5_000_000, personId, chequeNumber = tag, chequeBankName = "ملی", chequeDueDate = "2027-01-14" })).Id();
+        Assert.Equal(1, (await c.Get($"financial-transactions/{cheque}")).Int("chequeStatus"));
+        Assert.Contains((await c.Get($"lookups/available-cheques?term={tag}")).EnumerateArray(), x => x.Id() == cheque);
+        await c.Patch($"financial-transactions/{cheque}/cheque-status", new { status = 4, settlementDate = "2026-12-14", systemBankAccountId = bankId });
+        var passed = await c.Get($"financial-transactions/{cheque}");
+        Assert.Equal(4, passed.Int("chequeStatus"));
+
+        var ids = (await c.Post("financial-transactions/batch", new[] { new { direction = 1, method = 1, amount = 1000, personId }, new { direction = 1, method = 1, amount = 2000, personId } }))
+            .GetProperty("ids").EnumerateArray().Select(x => x.GetInt32()).ToArray();
+        await c.Put($"financial-transactions/{ids[0]}", new { direction = 1, method = 1, amount = 1500, personId, systemBankAccountId = bankId });
+        await c.Patch($"financial-transactions/{ids[0]}/documents", new[] { "/uploads/receipt.jpg" });
+        Assert.Equal(1500m, (await c.Get($"financial-transactions/{ids[0]}")).Dec("amount"));
+        await c.Delete($"financial-transactions/{ids[1]}");
+        Assert.Equal(new[] { cheque, ids[0] }, (await c.Get($"financial-transactions?personId={personId}")).Data().Select(t => t.Id()).Order());
+
+        var day = passed.GetProperty("transactionDate").GetDateTime().ToString("yyyy-MM-dd");
+        Assert.True((await c.Get($"financial-transactions/daily-report?date={day}")).Dec("totalCheque") >= 5_000_000);
+        Assert.Equal(5_001_500m, (await c.Get($"system-bank-accounts/balances?title={tag}")).Data().Single().Dec("balance"));
+        await c.Patch("system-bank-accounts/toggle-reconciliation", new { uid = $"Local_{ids[0]}", accountId = bankId, isReconciled = true });
+
+        // An account linked to the legacy accounting server sends the balance and statement there.
+        await c.Post("system-bank-accounts", new { bankId = 4, title = "قدیمی " + tag, legacyId = 900 });
+        Assert.Equal(500, (await c.Call(HttpMethod.Get, "system-bank-accounts/balances?legacyId=900")).Status);
+        Assert.Equal(400, (await c.Call(HttpMethod.Get, "system-bank-accounts/statement")).Status);
+        await c.Delete($"system-bank-accounts/{(await c.Get("system-bank-accounts?legacyId=900")).Data().Single().Id()}");
+        Assert.Equal(500, (await c.Call(HttpMethod.Delete, $"system-bank-accounts/{bankId}")).Status);
+        Assert.Equal(bankId, (await c.Get($"system-bank-accounts?title={tag}")).Data().Single().Id());
+    }
+}
