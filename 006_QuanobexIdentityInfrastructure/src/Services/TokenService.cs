@@ -40,8 +40,7 @@ public class TokenService : ITokenService
         {
             new("nameid", user.Id.ToString()),
             new("unique_name", user.Username ?? string.Empty),
-            new("display_name", user.DisplayName ?? string.Empty),
-            new("city_id", locationIds.FirstOrDefault().ToString())
+            new("display_name", user.DisplayName ?? string.Empty)
         };
         claims.AddRange(permissions.Select(p => new Claim("permission", p)));
         claims.AddRange((isMasterAdmin ? new List<int> { -1 } : locationIds).Select(id => new Claim("location", id.ToString())));

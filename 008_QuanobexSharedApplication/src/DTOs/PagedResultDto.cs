@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Quanobex.Shared.Application.DTOs;
 
 /// <summary>
@@ -12,20 +10,6 @@ public class PagedResultDto<T>
     public int Page { get; set; }
     public int PageSize { get; set; }
 
-    /// <summary>
-    /// Another name some callers use for Data; not serialized twice.
-    /// </summary>
-    [JsonIgnore]
-    public List<T> Items { get => Data; set => Data = value; }
-
-    /// <summary>
-    /// Another name some callers use for Page; not serialized twice.
-    /// </summary>
-    [JsonIgnore]
-    public int PageNumber { get => Page; set => Page = value; }
-
-    public List<int> ValidRejectedLegacyIds { get; set; } = new();
-
     public PagedResultDto() { }
 
     public PagedResultDto(List<T> items, int totalCount, int pageNumber, int pageSize)
@@ -35,6 +19,4 @@ public class PagedResultDto<T>
         Page = pageNumber;
         PageSize = pageSize;
     }
-
-    public static PagedResultDto<T> Create(List<T> items, int totalCount, int page, int pageSize) => new(items, totalCount, page, pageSize);
 }

@@ -1,5 +1,3 @@
-using Microsoft.Data.SqlClient;
-
 namespace Quanobex.Shared.Application.Interfaces;
 
 /// <summary>
@@ -16,9 +14,4 @@ public interface ILegacyConnectionFactory
     /// برگشت رشته اتصال پایه بدون نام دیتابیس مالی
     /// </summary>
     string GetBaseConnection();
-
-    /// <summary>
-    /// A new, unopened connection to the latest legacy database.
-    /// </summary>
-    SqlConnection CreateConnection();
 }

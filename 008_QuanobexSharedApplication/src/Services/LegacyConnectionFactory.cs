@@ -43,8 +43,6 @@ public class LegacyConnectionFactory : ILegacyConnectionFactory
         return baseConn!;
     }
 
-    public SqlConnection CreateConnection() => new(GetLatestDatabaseConnection());
-
     /// <summary>
     /// کشف خودکار و هوشمند آخرین دیتابیس Meydan_X و ساخت رشته اتصال کامل
     /// </summary>

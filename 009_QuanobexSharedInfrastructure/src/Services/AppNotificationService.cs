@@ -27,11 +27,6 @@ public class AppNotificationService : IAppNotificationService
         await _hubContext.Clients.Group(groupName).SendAsync(method, payload);
     }
 
-    public async Task SendToGroupAsync(string groupName, string method, string title, string message, NotificationSeverity severity = NotificationSeverity.Info)
-    {
-        await _hubContext.Clients.Group(groupName).SendAsync(method, new { Title = title, Message = message, Severity = severity.ToString() });
-    }
-
     public async Task SendToGroupsAsync(IEnumerable<string> groupNames, string method, object payload)
     {
         await _hubContext.Clients.Groups(groupNames).SendAsync(method, payload);

@@ -20,6 +20,4 @@ public class CurrentUserService(IHttpContextAccessor httpContextAccessor) : ICur
     public List<int> ActiveLocationIds =>
         User?.FindAll("location").Select(c => int.TryParse(c.Value, out var id) ? (int?)id : null)
             .Where(id => id.HasValue).Select(id => id!.Value).ToList() ?? new List<int>();
-
-    public int IranCityId => int.TryParse(User?.FindFirst("city_id")?.Value, out var id) ? id : 0;
 }

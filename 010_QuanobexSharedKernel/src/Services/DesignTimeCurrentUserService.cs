@@ -17,6 +17,5 @@ namespace Quanobex.Shared.Kernel.Services
         public string DisplayName => "Migration Bot"; // نام کامل برای ربات
         public IEnumerable<string> Permissions => Enumerable.Empty<string>(); // لیست مجوزهای خالی
         public List<int> ActiveLocationIds => new();
-        public int IranCityId => 0;
     }
 }

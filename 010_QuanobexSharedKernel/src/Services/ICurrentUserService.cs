@@ -13,5 +13,4 @@ public interface ICurrentUserService
     /// -1 means all locations (master admin). Must stay List&lt;int&gt;: the Trading query filters call List&lt;int&gt;.Contains.
     /// </summary>
     List<int> ActiveLocationIds { get; }
-    int IranCityId { get; }
 }

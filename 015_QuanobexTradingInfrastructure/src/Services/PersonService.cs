@@ -25,14 +25,7 @@ public class PersonService : IPersonService
         var person = await _dbContext.Persons.FirstOrDefaultAsync(p => p.Id == personId, ct)
             ?? throw new Exception("شخص یافت نشد.");
 
-        var nationalCode = input.NationalCode?.Trim();
-        if (!string.IsNullOrEmpty(nationalCode) &&
-            await _dbContext.Persons.AnyAsync(p => p.Id != personId && p.NationalCode == nationalCode, ct))
-        {
-            throw new Exception("این کد ملی برای شخص دیگری ثبت شده است.");
-        }
-
-        person.NationalCode = nationalCode;
+        person.NationalCode = input.NationalCode?.Trim();
         person.IsSyncedToLegacy = false;
         await _dbContext.SaveChangesAsync(ct);
     }

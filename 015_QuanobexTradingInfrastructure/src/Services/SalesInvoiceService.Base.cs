@@ -60,15 +60,11 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         _tradingLocationResolver = tradingLocationResolver;
     }
 
-    // Same row lock as the dispatch and transfer services: ids sorted so callers lock in one order.
+    // The row lock of the inventory service's close/open, one item at a time in id order so callers lock in one order.
     private async Task LockCargoItemsAsync(IEnumerable<int> cargoItemIds, CancellationToken ct)
     {
-        var ids = cargoItemIds.Where(id => id > 0).Distinct().OrderBy(id => id).ToList();
-        if (!ids.Any()) return;
-
-        var idList = string.Join(",", ids);
-        var sql = $"SELECT Id FROM [Trading].[CargoItems] WITH (UPDLOCK, ROWLOCK) WHERE Id IN ({idList})";
-        await _dbContext.Database.ExecuteSqlRawAsync(sql, ct);
+        foreach (var id in cargoItemIds.Where(id => id > 0).Distinct().OrderBy(id => id))
+            await _dbContext.Database.ExecuteSqlInterpolatedAsync($"SELECT Id FROM [Trading].[CargoItems] WITH (UPDLOCK, ROWLOCK) WHERE Id = {id}", ct);
     }
 
     private static SalesInvoiceListDto MapToListDto(SalesInvoice x, int completedPersonId)
@@ -91,25 +87,13 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         };
     }
 
-    private async Task<string> GenerateInvoiceCodeAsync(DateTime date, CancellationToken ct)
-    {
-        var invoiceRules = await _settingsService.GetSalesInvoiceSettingsAsync(ct);
-        var prefixStr = date.GetDailyCodeSearchPrefix(3);
-        var repr = await _dbContext.SalesInvoices.IgnoreQueryFilters()
-            .Where(x => x.InvoiceCode.StartsWith(prefixStr))
-            .Select(x => x.InvoiceCode)
-            .ToListAsync(ct);
-        var counter = repr.Any() ? repr.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1 : 1;
-        return prefixStr + counter.ToString($"D{invoiceRules.CodeDigits}");
-    }
-
     public async Task<SalesInvoiceDetailDto> CreateDraftInvoiceAsync(bool isSingleSale = false, CancellationToken cancellationToken = default)
     {
-        var now = TrueAppTime.TehranTime;
+        var invoiceRules = await _settingsService.GetSalesInvoiceSettingsAsync(cancellationToken);
         var invoice = new SalesInvoice
         {
             LocationId = await _tradingLocationResolver.ResolveCurrentLocationIdAsync(cancellationToken),
-            InvoiceCode = await GenerateInvoiceCodeAsync(now, cancellationToken),
+            InvoiceCode = await _dbContext.SalesInvoices.IgnoreQueryFilters().Select(x => x.InvoiceCode).GenerateNextDailyCodeAsync(3, invoiceRules.CodeDigits, cancellationToken),
             Status = SalesInvoiceStatus.Draft,
             IsSingleSale = isSingleSale
         };

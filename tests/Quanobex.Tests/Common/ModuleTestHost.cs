@@ -92,5 +92,4 @@ public class TestCurrentUser : ICurrentUserService
     public string? DisplayName { get; set; } = "admin";
     public IEnumerable<string> Permissions { get; set; } = new List<string>();
     public List<int> ActiveLocationIds { get; set; } = new() { -1 };
-    public int IranCityId { get; set; }
 }

@@ -142,7 +142,6 @@ public sealed class IdentityServiceTests : IDisposable
         Assert.Empty(clerk.Permissions);
         Assert.Empty(Claims(clerk.Token, "permission"));
         Assert.Equal(new[] { "1" }, Claims(clerk.Token, "location"));
-        Assert.Equal(new[] { "1" }, Claims(clerk.Token, "city_id"));
     }
 
     [Fact]

@@ -108,19 +108,10 @@ public class TradingReferenceDataTests : IDisposable
     }
 
     [Fact]
-    public async Task A_duplicate_national_code_or_product_name_is_refused()
+    public async Task A_duplicate_product_name_is_refused()
     {
         await Run(async sp =>
         {
-            var customers = sp.GetRequiredService<ICustomerService>();
-            await customers.CreateAsync(new CreateUpdateCustomerDto { FullName = "اول", Mobile = "09120000004", NationalCode = "0012345678" });
-            var secondId = await customers.CreateAsync(new CreateUpdateCustomerDto { FullName = "دوم", Mobile = "09120000005" });
-            var personId = await sp.GetRequiredService<TradingDbContext>().Customers.Where(c => c.Id == secondId).Select(c => c.PersonId).SingleAsync();
-
-            var persons = sp.GetRequiredService<IPersonService>();
-            await Assert.ThrowsAsync<Exception>(() => persons.UpdateNationalCodeAsync(personId, new UpdatePersonNationalCodeDto { NationalCode = "0012345678" }));
-            await persons.UpdateNationalCodeAsync(personId, new UpdatePersonNationalCodeDto { NationalCode = "0098765432" });
-
             var products = sp.GetRequiredService<IProductService>();
             await products.CreateAsync(new CreateUpdateProductDto { Name = "گوجه", ControlMethod = 1 });
             await Assert.ThrowsAsync<Exception>(() => products.CreateAsync(new CreateUpdateProductDto { Name = "گوجه", ControlMethod = 1 }));

@@ -88,10 +88,8 @@ public class ReferenceDataHttpTests(AppFactory app)
         var c = await app.LoginAsync();
         var tag = Tag();
         var (_, personId) = await CustomerAsync(c, tag, Mobile());
-        var (_, otherPersonId) = await CustomerAsync(c, tag + "b", Mobile());
         var nationalCode = "9" + Random.Shared.Next(100_000_000, 999_999_999);
         await c.Patch($"persons/{personId}/national-code", new { nationalCode });
-        Assert.Equal(400, (await c.Call(HttpMethod.Patch, $"persons/{otherPersonId}/national-code", new { nationalCode })).Status);
         Assert.True((await c.Get("persons/legacy/0/unsynced-balance-diff")).TryGetProperty("diff", out _));
 
         await c.Post($"person-bank-accounts/person/{personId}", new { bankId = 3, accountNumber = "111", cardNumber = "6104337000000000", iban = "IR000000000000000000000001", isDefault = true });
