@@ -29,9 +29,6 @@ public class ChatModuleDefinition : IModule
             }).AddInterceptors(sp.GetRequiredService<AuditableEntityInterceptor>()),
             ServiceLifetime.Scoped);
 
-        // The chat hub's context backs IChatNotificationService.
-        services.AddSignalR();
-
         services.AddScoped<IChatNotificationService, ChatNotificationService>();
         services.AddScoped<IChatUserService, ChatUserService>();
         services.AddScoped<IMessageCommandService, MessageCommandService>();

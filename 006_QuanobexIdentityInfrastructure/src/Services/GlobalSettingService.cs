@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Quanobex.Identity.Infrastructure.Data;
@@ -13,19 +12,8 @@ namespace Quanobex.Identity.Infrastructure.Services;
 /// </summary>
 public class GlobalSettingService : CachedSettingService<IdentityDbContext>, IGlobalSettingService
 {
-    private readonly IdentityDbContext _dbContext;
-
     public GlobalSettingService(IdentityDbContext dbContext, IMemoryCache cache, ILogger<CachedSettingService<IdentityDbContext>> logger)
         : base(dbContext, cache, logger)
     {
-        _dbContext = dbContext;
-    }
-
-    /// <summary>
-    /// Returns the stored setting row itself (callers read its Value), or null when it is absent.
-    /// </summary>
-    public async Task<object?> GetSettingValueAsync(string key, Type type)
-    {
-        return await _dbContext.GlobalSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Key == key);
     }
 }

@@ -34,8 +34,8 @@ public class LocationService : ILocationService
 
     public async Task<PagedResultDto<LocationDto>> GetAllAsync(BaseFilterDto filter)
     {
-        int page = filter.Page > 0 ? filter.Page : 1;
-        int pageSize = filter.PageSize > 0 ? filter.PageSize : 100;
+        int page = filter.Page;
+        int pageSize = filter.PageSize;
 
         var query = _dbContext.Locations.AsNoTracking();
         query = filter.SortBy?.ToLower() == "title"

@@ -9,14 +9,4 @@ public class PagedResultDto<T>
     public int TotalCount { get; set; }
     public int Page { get; set; }
     public int PageSize { get; set; }
-
-    public PagedResultDto() { }
-
-    public PagedResultDto(List<T> items, int totalCount, int pageNumber, int pageSize)
-    {
-        Data = items;
-        TotalCount = totalCount;
-        Page = pageNumber;
-        PageSize = pageSize;
-    }
 }

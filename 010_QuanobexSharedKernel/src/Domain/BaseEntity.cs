@@ -11,5 +11,4 @@ public abstract class BaseEntity : ISoftDelete
     public string? CreatedBy { get; set; }
     public DateTime? LastModifiedAt { get; set; }
     public bool IsDeleted { get; set; }
-    public DateTime? DeletedAt { get; set; }
 }

@@ -6,5 +6,4 @@ namespace Quanobex.Shared.Kernel.Interfaces;
 public interface IGlobalSettingService
 {
     Task<T> GetValueAsync<T>(string key, T defaultValue, CancellationToken ct = default);
-    Task<object?> GetSettingValueAsync(string key, Type type);
 }

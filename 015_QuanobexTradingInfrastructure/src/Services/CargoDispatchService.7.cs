@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Quanobex.Shared.Application.Interfaces;
-using Quanobex.Shared.Kernel.Exceptions;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Trading.Application.DTOs.CargoDispatches;

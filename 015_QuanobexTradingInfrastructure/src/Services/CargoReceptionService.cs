@@ -1,6 +1,5 @@
 using Quanobex.Shared.Application.Interfaces;
 using Quanobex.Shared.Kernel.Domain;
-using Quanobex.Shared.Kernel.Exceptions;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Interfaces;
 using Quanobex.Shared.Kernel.Services;

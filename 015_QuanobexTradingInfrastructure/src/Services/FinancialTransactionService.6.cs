@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Quanobex.Shared.Kernel.Exceptions;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Kernel.Services;
 using Quanobex.Trading.Application.DTOs.Finance;

@@ -70,7 +70,5 @@ public sealed class ChatTestKit : IDisposable
     {
         public Task<T> GetValueAsync<T>(string key, T defaultValue, CancellationToken ct = default) =>
             Task.FromResult(key == "Global.SmsSettings" ? (T)(object)sms : defaultValue);
-
-        public Task<object?> GetSettingValueAsync(string key, Type type) => Task.FromResult<object?>(null);
     }
 }

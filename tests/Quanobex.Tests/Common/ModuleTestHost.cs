@@ -42,7 +42,6 @@ public sealed class ModuleTestHost : IDisposable
             ["JwtSettings:Issuer"] = "Quanobex",
             ["JwtSettings:Audience"] = "Quanobex.Clients",
             ["JwtSettings:AccessTokenExpirationMinutes"] = "60",
-            ["JwtSettings:RefreshTokenExpirationDays"] = "7",
         };
         foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) values[key] = value;
         Configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();

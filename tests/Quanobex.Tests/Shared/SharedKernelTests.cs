@@ -63,7 +63,6 @@ public sealed class SharedKernelTests : IDisposable
         Assert.Empty(await _db.Notes.ToListAsync());
         var kept = await _db.Notes.IgnoreQueryFilters().SingleAsync();
         Assert.True(kept.IsDeleted);
-        Assert.NotNull(kept.DeletedAt);
     }
 
     [Fact]

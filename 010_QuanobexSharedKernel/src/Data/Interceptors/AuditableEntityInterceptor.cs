@@ -34,7 +34,6 @@ public class AuditableEntityInterceptor(ICurrentUserService currentUserService) 
             {
                 entry.State = EntityState.Modified;
                 softDelete.IsDeleted = true;
-                if (entry.Entity is BaseEntity deleted) deleted.DeletedAt ??= now;
                 continue;
             }
 
