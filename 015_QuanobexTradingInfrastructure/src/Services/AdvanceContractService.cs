@@ -237,7 +237,7 @@ public class AdvanceContractService : IAdvanceContractService
     {
         var e = await _dbContext.Set<AdvanceContract>().FindAsync(new object[] { id }, ct);
         if (e == null) return;
-        // Allocated contracts cannot be deleted because a payment or stock issue points at them. A
+        // Fulfilled contracts cannot be deleted because a payment or stock issue points at them. A
         // missing id returns quietly.
         if (e.Status == AdvanceContractStatus.Fulfilled)
             throw new Exception("قرارداد تخصیص یافته قابل حذف نیست.");
@@ -263,19 +263,19 @@ public class AdvanceContractService : IAdvanceContractService
         await _dbContext.SaveChangesAsync(ct);
     }
 
-    // ── وقتی تراکنش مالی لینک می‌شود، وضعیت را به Allocated تغییر می‌دهد
+    // ── وقتی تراکنش مالی لینک می‌شود، وضعیت را به Fulfilled تغییر می‌دهد
     public async Task LinkFinancialTransactionAsync(int id, int transactionId, CancellationToken ct = default)
     {
         var c = await _dbContext.Set<AdvanceContract>().FindAsync(new object[] { id }, ct);
         if (c == null) return;
         c.FinancialTransactionId = transactionId;
-        // Linking always sets Allocated, whatever the status was before, which blocks deletion and
+        // Linking always sets Fulfilled, whatever the status was before, which blocks deletion and
         // editing.
         c.Status = AdvanceContractStatus.Fulfilled; // تغییر وضعیت به تخصیص یافته
         await _dbContext.SaveChangesAsync(ct);
     }
 
-    // ── وقتی حواله انبار لینک می‌شود، وضعیت را به Allocated تغییر می‌دهد
+    // ── وقتی حواله انبار لینک می‌شود، وضعیت را به Fulfilled تغییر می‌دهد
     public async Task LinkWarehouseIssueAsync(int id, int issueId, CancellationToken ct = default)
     {
         var c = await _dbContext.Set<AdvanceContract>().FindAsync(new object[] { id }, ct);

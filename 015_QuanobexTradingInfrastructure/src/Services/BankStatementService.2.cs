@@ -191,7 +191,7 @@ public partial class BankStatementService : IBankStatementService
         allTransactions.RemoveAll(t => t.Method == PaymentMethod.Pos);
         // Cheque payments count only once fulfilled; any other cheque status is left out of the
         // balance.
-        allTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.Cheque) 
+        allTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque) 
             && t.ChequeStatus != ChequeStatus.Passed);
 
         var transactions = allTransactions;

@@ -198,14 +198,14 @@ public partial class BankStatementService : IBankStatementService
         // they are dropped here to avoid counting them twice. Cheques count only after they have
         // cleared.
         localTransactions.RemoveAll(t => t.Method == PaymentMethod.Pos);
-        localTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque || t.Method == PaymentMethod.Cheque) && t.ChequeStatus != ChequeStatus.Passed);
+        localTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque) && t.ChequeStatus != ChequeStatus.Passed);
 
         var localLightItems = new List<LightTrx>();
         foreach (var tx in localTransactions)
         {
             // A cleared cheque is dated by its settlement date when one exists, which matches the
             // legacy rule of using Datevosol for cheques.
-            var dateObj = (tx.Method == PaymentMethod.Cheque || tx.Method == PaymentMethod.Cheque) && tx.SettlementDate != null 
+            var dateObj = (tx.Method == PaymentMethod.Cheque) && tx.SettlementDate != null 
                 ? tx.SettlementDate.Value 
                 : tx.TransactionDate;
             var pDate = dateObj.ToPersianDateString("/");
@@ -423,7 +423,7 @@ public partial class BankStatementService : IBankStatementService
                             inCredit = localTx.Amount;
                     }
 
-                    var dateObj = (localTx.Method == PaymentMethod.Cheque || localTx.Method == PaymentMethod.Cheque) && localTx.SettlementDate != null 
+                    var dateObj = (localTx.Method == PaymentMethod.Cheque) && localTx.SettlementDate != null 
                         ? localTx.SettlementDate.Value 
                         : localTx.TransactionDate;
                     var pDate = dateObj.ToPersianDateString("/");

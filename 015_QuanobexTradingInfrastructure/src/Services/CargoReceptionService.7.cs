@@ -14,7 +14,7 @@ namespace Quanobex.Trading.Infrastructure.Services
         {
             var query = _dbContext.CargoManifests.AsNoTracking().AsQueryable();
 
-            // (LocationTransferId == null || LocationTransferId == 0) && Status != Closed
+            // (LocationTransferId == null || LocationTransferId == 0) && Status != Canceled
             query = query.Where(x => (x.LocationTransferId == null || x.LocationTransferId == 0) && x.Status != CargoReceptionStatus.Canceled);
 
             // The string is compared exactly below, so a value differing only in case falls

@@ -71,7 +71,7 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
 
         // Finds each incoming driver's most recent manifest before today, taking the highest Id as
-        // the latest. These feed the footer of cards whose driver has no manifest today. Suspended
+        // the latest. These feed the footer of cards whose driver has no manifest today. Canceled
         // manifests never count as the latest.
         var lastManifestIds = await dbContext.CargoManifests.AsNoTracking()
 

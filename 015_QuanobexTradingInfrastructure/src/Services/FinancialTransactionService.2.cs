@@ -86,27 +86,27 @@ namespace Quanobex.Trading.Infrastructure.Services
             else
             {
                 if (input.Method == PaymentMethod.Cash || input.Method == PaymentMethod.Pos ||
-                   ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Cheque) && (input.ChequeStatus == ChequeStatus.Passed || input.ChequeStatus == ChequeStatus.InProgress)))
+                   ((input.Method == PaymentMethod.Cheque) && (input.ChequeStatus == ChequeStatus.Passed || input.ChequeStatus == ChequeStatus.InProgress)))
                 {
                     if (input.SystemBankAccountId == null || input.SystemBankAccountId <= 0) throw new Exception("انتخاب حساب بانکی/دستگاه کارتخوان در این وضعیت الزامی است.");
                 }
             }
 
             // --- Cheque Validations on Update ---
-            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Cheque)
+            if (input.Method == PaymentMethod.Cheque)
             {
                 if (string.IsNullOrWhiteSpace(input.ChequeNumber)) throw new Exception("شماره چک الزامی است.");
                 if (input.ChequeDueDate == null) throw new Exception("تاریخ سررسید چک الزامی است.");
                 if (input.Direction == TransactionDirection.Receipt && string.IsNullOrWhiteSpace(input.ChequeBankName)) throw new Exception("وارد کردن بانک صادرکننده چک الزامی است.");
             }
 
-            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.Cheque)
+            if (input.Method == PaymentMethod.Cheque)
             {
                 if (input.Direction == TransactionDirection.Payment && string.IsNullOrWhiteSpace(input.ChequeIssuerNationalCode))
                     throw new Exception("ثبت کد/شناسه ملی گیرنده برای صدور چک پرداختی الزامی است.");
             }
 
-            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque || input.Method == PaymentMethod.Cheque)
+            if (input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque)
             {
                 if ((input.PersonId == null || input.PersonId <= 0) && (input.ShipperSourceId == null || input.ShipperSourceId <= 0))
                 {

@@ -239,14 +239,14 @@ namespace Quanobex.Trading.Infrastructure.Services
             }
 
             // اعتبارسنجی: الزام ثبت حساب بانکی و تاریخ برای وضعیت‌های حساس (پاس شده یا وصول شده)
-            if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
+            if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
             {
                 // A bank account is required only for incoming cheques being Cleared or Passed.
                 // Outgoing cheques and Bounced or Endorsed moves may omit it, but all four
                 // statuses need a settlement date.
                 if (!input.SystemBankAccountId.HasValue && trx.Direction == TransactionDirection.Receipt)
                 {
-                    if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed)
+                    if (input.Status == ChequeStatus.Passed)
                     {
                         throw new Exception("برای اعلام وصول یا در جریان وصول چک دریافتی، انتخاب حساب بانکی الزامی است.");
                     }
@@ -260,11 +260,11 @@ namespace Quanobex.Trading.Infrastructure.Services
 
             trx.ChequeStatus = input.Status;
             
-            if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
+            if (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Bounced || input.Status == ChequeStatus.Endorsed)
             {
                 trx.SettlementDate = input.SettlementDate;
                 // حفظ جستجوی بانک
-                if (input.SystemBankAccountId.HasValue && (input.Status == ChequeStatus.Passed || input.Status == ChequeStatus.Passed))
+                if (input.SystemBankAccountId.HasValue && (input.Status == ChequeStatus.Passed))
                 {
                     // The bank account is overwritten only when one is supplied for Cleared or
                     // Passed, so Bounced or Endorsed keep the account already stored.

@@ -195,7 +195,6 @@ public partial class FinancialTransactionService : IFinancialTransactionService
                 throw new Exception("حساب مبدأ و مقصد نمی‌توانند یکسان باشند.");
         }
         else if ((input.Method == PaymentMethod.Transfer ||
-                  input.Method == PaymentMethod.Transfer ||
                  ((input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque) && (input.ChequeStatus == ChequeStatus.Passed || input.ChequeStatus == ChequeStatus.Endorsed))) &&
                  (input.SystemBankAccountId == null || input.SystemBankAccountId <= 0))
         {
@@ -223,7 +222,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
         }
 
         // Constraint: No check for temporary customers
-        if (input.Method == PaymentMethod.EndorsedCheque || input.Method == PaymentMethod.Cheque || input.Method == PaymentMethod.EndorsedCheque)
+        if (input.Method == PaymentMethod.EndorsedCheque || input.Method == PaymentMethod.Cheque)
         {
             // A zero or negative id counts as no counterparty. A cheque may then rest on the
             // invoice alone, and only when that invoice has a registered customer. If the invoice

@@ -761,7 +761,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     }
 
                     if (p.Type == PaymentMethod.Cash) newCash += rPayAmount;
-                    if (p.Type == PaymentMethod.Pos || p.Type == PaymentMethod.Pos) newPos += rPayAmount;
+                    if (p.Type == PaymentMethod.Pos) newPos += rPayAmount;
                 }
 
                 foreach (var pay in userPayments)
