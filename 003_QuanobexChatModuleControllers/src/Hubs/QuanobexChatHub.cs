@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
@@ -47,17 +48,20 @@ public class QuanobexChatHub(
         // A hub call has no request of its own; the claims-based current user reads the connection's user.
         httpContextAccessor.HttpContext ??= new DefaultHttpContext { User = Context.User! };
         var result = await messageCommand.SaveMessageAsync(input);
+        // The caller's copy says IsMe; the copy pushed to the others doesn't.
+        var pushed = JsonSerializer.Deserialize<ChatMessageDto>(JsonSerializer.Serialize(result.Message))!;
+        pushed.IsMe = false;
         if (result.Type == ConversationType.Context)
         {
             var group = ContextChatService.ContextGroup(input.EntityType!, input.EntityId!);
             if (result.Snapshot != null) await notifications.SendMessageToGroupAsync(group, result.Snapshot);
-            await notifications.SendMessageToGroupAsync(group, result.Message!);
+            await notifications.SendMessageToGroupAsync(group, pushed);
             await notifications.SendNotificationToAllAsync(input.EntityType!, input.EntityId!, Context.User?.FindFirst("unique_name")?.Value ?? string.Empty);
         }
         else
         {
             var conversationId = ((ChatMessageDto)result.Message!).ConversationId;
-            await notifications.SendMessageToUsersAsync(result.MemberIds, result.Message!);
+            await notifications.SendMessageToUsersAsync(result.MemberIds, pushed);
             await notifications.SendConversationNotificationAsync(result.MemberIds, conversationId);
         }
         return result;

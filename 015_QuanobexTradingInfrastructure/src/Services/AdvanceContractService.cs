@@ -282,6 +282,8 @@ public class AdvanceContractService : IAdvanceContractService
         if (c == null) return;
         // Same transition as a financial link; an existing issue id is overwritten.
         c.WarehouseIssueId = issueId;
+        var issue = await _dbContext.Set<WarehouseIssue>().FindAsync(new object[] { issueId }, ct);
+        if (issue != null) issue.AdvanceContractId = id;
         c.Status = AdvanceContractStatus.Fulfilled; // تغییر وضعیت به تخصیص یافته
         await _dbContext.SaveChangesAsync(ct);
     }

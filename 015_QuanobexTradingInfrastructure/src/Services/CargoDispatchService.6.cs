@@ -45,6 +45,7 @@ public partial class CargoDispatchService : ICargoDispatchService
         // values current inside this transaction.
         var cargoItems = await _dbContext.CargoItems
             .Include(ci => ci.Product)
+            .Include(ci => ci.CargoReception).ThenInclude(cr => cr.Source)
             .Include(ci => ci.CargoReception)
                 .ThenInclude(cr => cr.Manifest)
                     .ThenInclude(m => m.Receptions)

@@ -175,6 +175,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 Description = manifest.Description,
                 IsSettledInLegacy = manifest.IsSettledInLegacy,
                 CreatedAt = manifest.CreatedAt,
+                PrintCount = manifest.PrintCount,
                 WaybillUrls = manifest.WaybillUrls,
                 FreightUrls = manifest.FreightUrls,
                 Items = new List<CreateCargoItemDto>()

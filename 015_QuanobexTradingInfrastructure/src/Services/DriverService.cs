@@ -493,6 +493,7 @@ public class DriverService(
             {
                 SourceId = s.Id,
                 SourceName = s.Title,
+                AllowFreightPayment = s.AllowFreightPayment,
                 LegacyId = s.LegacyPersonId ?? 0
             }).ToList();
 

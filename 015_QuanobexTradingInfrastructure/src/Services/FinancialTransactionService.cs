@@ -121,6 +121,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
             ChequeDueDate = x.ChequeDueDate,
             SettlementDate = x.SettlementDate,
             ChequeStatus = x.ChequeStatus,
+            Status = x.Status,
             ChequeIssuerName = x.ChequeIssuerName,
             ChequeIssuerNationalCode = x.ChequeIssuerNationalCode,
             SourceTransactionId = x.SourceTransactionId,

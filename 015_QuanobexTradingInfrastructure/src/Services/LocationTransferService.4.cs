@@ -41,6 +41,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                     var cargoItems = await _dbContext.CargoItems
                         .Include(ci => ci.Product)
                         .Include(ci => ci.CargoReception).ThenInclude(cr => cr.Manifest)
+                        .Include(ci => ci.CargoReception).ThenInclude(cr => cr.Source)
                         .Where(i => itemIds.Contains(i.Id))
                         .ToListAsync(ct);
 

@@ -56,6 +56,7 @@ public partial class LocationTransferService : ILocationTransferService
 
             var cargoItems = await _dbContext.CargoItems
                 .Include(c => c.Product)
+                .Include(c => c.CargoReception).ThenInclude(r => r.Source)
                 .Include(c => c.CargoReception)
                     .ThenInclude(r => r.Manifest)
                         .ThenInclude(m=> m.Receptions)

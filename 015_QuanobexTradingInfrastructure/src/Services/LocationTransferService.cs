@@ -170,6 +170,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                                 MinPrice = transferItem.CargoItem.MinPrice,
                                 MaxPrice = transferItem.CargoItem.MaxPrice,
                                 DefaultPrice = transferItem.CargoItem.DefaultPrice,
+                                ControlMethod = transferItem.CargoItem.ControlMethod,
                             };
 
                             newReception.Items.Add(newCargoItem);

@@ -108,6 +108,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     .ThenInclude(ci => ci.CargoReception)
                         .ThenInclude(cr => cr.Source)
             .Include(x => x.Payments)
+            .Include(x => x.Customer).ThenInclude(c => c.Person)
             .FirstOrDefaultAsync(x => x.PublicToken == token && !x.IsDeleted, ct);
 
         if (invoice == null) throw new Exception("لینک فاکتور نامعتبر یا منقضی شده است.");

@@ -108,6 +108,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         var rules = await _settingsService.GetSalesInvoiceSettingsAsync(cancellationToken);
         // Without real-time reservation the draft holds no stock; the items are taken at save.
         if (!rules.EnableRealTimeInventoryReservation) return;
+        var roundingStep = (await _settingsService.GetSystemSettingsAsync(cancellationToken)).AmountRoundingStep;
 
         var invoiceLock = _invoiceLocks.GetOrAdd(id, _ => new SemaphoreSlim(1, 1));
         await invoiceLock.WaitAsync(cancellationToken);
@@ -174,7 +175,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 existing.NetWeight = netWeight;
                 existing.GrossWeight = dto.IsNetWeight ? 0 : weight;
                 existing.Price = dto.Price ?? 0;
-                existing.LineTotal = Math.Round(netWeight * existing.Price, 0);
+                existing.LineTotal = roundingStep > 0 ? Math.Floor(netWeight * existing.Price / roundingStep) * roundingStep : Math.Round(netWeight * existing.Price, 0);
                 existing.Comment = dto.Comment;
                 existing.TrackingLog = dto.TrackingLog;
                 existing.PriceTrackingLog = dto.PriceTrackingLog;

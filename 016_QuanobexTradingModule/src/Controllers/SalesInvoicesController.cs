@@ -125,7 +125,7 @@ namespace Quanobex.Trading.Module.Controllers
         public async Task<IActionResult> ShareInvoice(
             int id,
             [FromQuery] string provider,
-            [FromQuery] string targetId,
+            [FromQuery] string? targetId,
             CancellationToken ct)
         {
             try
@@ -145,7 +145,7 @@ namespace Quanobex.Trading.Module.Controllers
             [FromQuery] int customerId,
             [FromQuery] DateTime date,
             [FromQuery] string provider,
-            [FromQuery] string targetId,
+            [FromQuery] string? targetId,
             CancellationToken ct)
         {
             try

@@ -64,6 +64,8 @@ public class ChatHttpTests(AppFactory app)
         var sent = await adminHub.InvokeAsync<JsonElement>("SendMessage", new SendMessageDto { ConversationId = id, Content = "سلام" });
         Assert.Equal("سلام", sent.GetProperty("message").GetProperty("content").GetString());
         Assert.Equal("سلام", (await received.Task.WaitAsync(Wait)).GetProperty("content").GetString());
+        Assert.True(sent.GetProperty("message").GetProperty("isMe").GetBoolean());
+        Assert.False((await received.Task).GetProperty("isMe").GetBoolean());
 
         async Task<int> Unread() => (await b.GetFromJsonAsync<JsonElement>("/api/chat/conversations/inbox")).GetProperty("data")
             .EnumerateArray().Single(c => c.GetProperty("conversationId").GetInt32() == id).GetProperty("unreadCount").GetInt32();

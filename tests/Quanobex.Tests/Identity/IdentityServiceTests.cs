@@ -59,6 +59,7 @@ public sealed class IdentityServiceTests : IDisposable
         Assert.Equal(new[] { "ChatAdmin", "IdentityAdmin", "SuperAdmin", "TradingAdmin", "User" },
             await db.AppRoles.Select(r => r.Name).OrderBy(n => n).ToListAsync());
         Assert.Equal(2, await scope.ServiceProvider.GetRequiredService<IGlobalSettingService>().GetValueAsync("System.NightlySyncHour", 0));
+        Assert.Equal(34, (await scope.ServiceProvider.GetRequiredService<IGlobalSettingService>().GetValueAsync("Legacy.SystemCodes", new Quanobex.Trading.Application.DTOs.Settings.LegacySystemCodesDto())).DailySales.Id);
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Quanobex.Trading.Application.DTOs.CargoDispatches;
 using Quanobex.Trading.Application.DTOs.LocationTransfers;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
+using Quanobex.Trading.Core.Enums;
 using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Tests.Trading;
@@ -84,6 +85,7 @@ public class DispatchTests : IDisposable
         using var scope = _host.Scope();
         var service = scope.ServiceProvider.GetRequiredService<ILocationTransferService>();
         var db = scope.ServiceProvider.GetRequiredService<TradingDbContext>();
+        await db.CargoItems.Where(i => i.Id == itemId).ExecuteUpdateAsync(u => u.SetProperty(i => i.ControlMethod, InventoryControlMethod.Weight));
 
         await service.CreateDraftAsync(new CreateTransferDraftDto { DestinationLocationId = 2, Items = { new() { CargoItemId = itemId, RequestedQuantity = 8 } } });
         var transfer = await db.LocationTransfers.Include(t => t.Items).AsNoTracking().SingleAsync();
@@ -97,5 +99,6 @@ public class DispatchTests : IDisposable
 
         var received = await db.CargoItems.AsNoTracking().IgnoreQueryFilters().SingleAsync(i => i.LocationId == 2);
         Assert.Equal(7, received.RemainQuantity);
+        Assert.Equal(InventoryControlMethod.Weight, received.ControlMethod);
     }
 }

@@ -57,6 +57,9 @@ public class SalesTests : IDisposable
         var sales = sp.GetRequiredService<ISalesInvoiceService>();
         var line = await FirstLineAsync(sp);
         var draft = await sales.CreateDraftInvoiceAsync();
+        // 25 kg × 1030 = 25750, floored to the 1000 step of System.AmountRoundingStep as the save does.
+        await sales.SyncDraftInventoryAsync(draft.Id, new() { new() { CargoItemId = line.Id, ProductId = productId, Quantity = 5, Weight = 25, IsNetWeight = true, Price = 1030 } });
+        Assert.Equal(25000m, (await sales.GetInvoiceByIdAsync(draft.Id)).Items.Single().LineTotal);
         await sales.SyncDraftInventoryAsync(draft.Id, new() { new() { CargoItemId = line.Id, ProductId = productId, Quantity = 5, Weight = 25, IsNetWeight = true, Price = 1000 } });
         // Discount and worker fee are set by the POS save (UpdateInvoiceAsync), whose stock
         // recalibration SQL doesn't run on the stand-in; here they are written directly.

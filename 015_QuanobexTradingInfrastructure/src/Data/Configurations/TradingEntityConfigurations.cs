@@ -21,6 +21,7 @@ public class AdvanceContractConfiguration : IEntityTypeConfiguration<AdvanceCont
     public void Configure(EntityTypeBuilder<AdvanceContract> builder)
     {
         builder.HasOne(a => a.FinancialTransaction).WithMany().HasForeignKey(a => a.FinancialTransactionId);
+        builder.HasOne(a => a.WarehouseIssue).WithMany().HasForeignKey(a => a.WarehouseIssueId);
         builder.HasMany<FinancialTransaction>().WithOne(t => t.AdvanceContract).HasForeignKey(t => t.AdvanceContractId).OnDelete(DeleteBehavior.Restrict);
     }
 }
