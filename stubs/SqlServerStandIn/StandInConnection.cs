@@ -94,6 +94,10 @@ public static class TSql
     private static readonly Regex GetDate = new(@"\bGETDATE\s*\(\s*\)", Options);
     private static readonly Regex IsNull = new(@"\bISNULL\s*\(", Options);
     private static readonly Regex UnicodePrefix = new(@"(?<!\w)N$", Options);
+    private static readonly Regex IfRowCount = new(@"\bIF\s+@@ROWCOUNT\s*>\s*0\s+BEGIN\b(.*?)\bWHERE\b(.*?)(;?\s*)\bEND\b", Options | RegexOptions.Singleline);
+    private static readonly Regex UpdateFrom = new(@"\bUPDATE\s+(\w+)\s+SET\s+([^;]+?)\s+FROM\s+(\S+)\s+(?:AS\s+)?\1\b([^;]*?)\bWHERE\b([^;]+)", Options);
+    private static readonly Regex TopInParens = new(@"\(\s*SELECT\s+TOP\s+(\d+)\s", Options);
+    private static readonly Regex ForXmlPath = new(@"\(\s*SELECT\s+([^()]+?)\s+FROM\b(.+?)\s+FOR\s+XML\s+PATH\s*\(\s*''\s*\)\s*\)", Options | RegexOptions.Singleline);
 
     public static string Translate(string? sql, Regex? schemaPrefix)
     {
@@ -111,6 +115,32 @@ public static class TSql
             if (i + 1 < parts.Length) part = UnicodePrefix.Replace(part, "");
             parts[i] = part;
         }
-        return string.Concat(parts);
+        sql = string.Concat(parts);
+        // IF @@ROWCOUNT > 0 BEGIN <statement> END: the statement runs only where the one before it changed rows.
+        sql = IfRowCount.Replace(sql, m => $"{m.Groups[1].Value}WHERE changes() > 0 AND ({m.Groups[2].Value}){m.Groups[3].Value}");
+        // UPDATE a SET a.x = E FROM T a <joins> WHERE W: SQLite names the table itself and joins it to its alias by Id
+        // (the rowid of a joined table is out of reach).
+        sql = UpdateFrom.Replace(sql, m => $"UPDATE {m.Groups[3].Value} SET "
+            + Regex.Replace(m.Groups[2].Value, $@"(?<=^|,\s*){m.Groups[1].Value}\.(?=\w+\s*=)", "", Options)
+            + $" FROM {m.Groups[3].Value} AS {m.Groups[1].Value}{m.Groups[4].Value}WHERE {m.Groups[3].Value}.Id = {m.Groups[1].Value}.Id AND ({m.Groups[5].Value})");
+        // (SELECT TOP n … ORDER BY …): LIMIT n before the closing parenthesis.
+        for (var m = TopInParens.Match(sql); m.Success; m = TopInParens.Match(sql, m.Index + 1))
+        {
+            var close = ClosingParenthesis(sql, m.Index);
+            sql = $"{sql[..m.Index]}(SELECT {sql[(m.Index + m.Length)..close]} LIMIT {m.Groups[1].Value}{sql[close..]}";
+        }
+        // (SELECT e FROM … FOR XML PATH('')): the rows' e joined, with + between strings as ||.
+        return ForXmlPath.Replace(sql, m => $"(SELECT group_concat({m.Groups[1].Value.Replace("+", "||")}, '') FROM{m.Groups[2].Value})");
+    }
+
+    private static int ClosingParenthesis(string sql, int open)
+    {
+        for (int i = open, depth = 0; i < sql.Length; i++)
+        {
+            if (sql[i] == '\'') i = sql.IndexOf('\'', i + 1);
+            else if (sql[i] == '(') depth++;
+            else if (sql[i] == ')' && --depth == 0) return i;
+        }
+        return sql.Length;
     }
 }

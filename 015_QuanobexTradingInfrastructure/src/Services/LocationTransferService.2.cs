@@ -187,7 +187,9 @@ public partial class LocationTransferService : ILocationTransferService
             Note = r.Note,
             Status = r.Status,
             CreatedAt = r.CreatedAt,
-            FinalizedAt = r.FinalizedAt, DraftPrintCount = r.DraftPrintCount, FinalPrintCount = r.FinalPrintCount,
+            FinalizedAt = r.FinalizedAt,
+            DraftPrintCount = r.DraftPrintCount,
+            FinalPrintCount = r.FinalPrintCount,
             Items = r.Items.Where(i => !i.IsDeleted).Select(i => new LocationTransferDetailItemDto
             {
                 Id = i.Id,
