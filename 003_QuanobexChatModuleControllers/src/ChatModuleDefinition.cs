@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Quanobex.Chat.Application.Interfaces;
+using Quanobex.Chat.Core.Interfaces;
 using Quanobex.Chat.Infrastructure.Data;
 using Quanobex.Chat.Infrastructure.EventHandlers;
 using Quanobex.Chat.Infrastructure.Services;
@@ -39,6 +40,8 @@ public class ChatModuleDefinition : IModule
         services.AddScoped<IEntityHistoryReportService, EntityHistoryReportService>();
         services.AddScoped<ISmsMessengerService, SmsMessengerService>();
         services.AddScoped<MasterSyncService>();
+        services.AddScoped<IReportSyncHandler, AccountBalanceReportSyncHandler>();
+        services.AddScoped<ISnapshotGenerator, AccountBalanceReportSnapshotGenerator>();
 
         // ثبت گوش‌دهنده رویدادها
         services.AddTransient<IIntegrationEventHandler<UserRegisteredIntegrationEvent>, UserRegisteredChatUserHandler>();

@@ -26,6 +26,7 @@ public class ChatDbContext : DbContext
     public DbSet<EntityTag> EntityTags { get; set; } = null!;
     public DbSet<EntityFollowUp> EntityFollowUps { get; set; } = null!;
     public DbSet<EntityActionLog> EntityActionLogs { get; set; } = null!;
+    public DbSet<AccountBalanceReportRow> AccountBalanceReportRows { get; set; } = null!;
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -64,6 +65,7 @@ public class ChatDbContext : DbContext
         modelBuilder.Entity<EntityTag>().HasIndex(t => new { t.EntityType, t.EntityId });
         modelBuilder.Entity<EntityFollowUp>().HasIndex(f => new { f.EntityType, f.EntityId });
         modelBuilder.Entity<EntityActionLog>().HasIndex(l => new { l.EntityType, l.EntityId });
+        modelBuilder.Entity<AccountBalanceReportRow>().HasIndex(r => r.LegacyId);
 
         modelBuilder.ApplySoftDeleteFilters();
     }

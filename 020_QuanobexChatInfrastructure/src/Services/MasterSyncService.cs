@@ -55,7 +55,7 @@ public class MasterSyncService(
             }
             catch (Exception ex)
             {
-                logger.LogError(ex, "[Chat Sync] Could not reach the legacy database.");
+                logger.LogError(ex, "[Chat Sync] Could not reach the legacy database for {ReportNames}.", string.Join(", ", ordered.Select(h => h.ReportName)));
             }
         }
         await notifications.SyncFinishedAsync("All", string.Empty);

@@ -7,6 +7,9 @@ using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Quanobex.Chat.Application.DTOs;
+using Quanobex.Chat.Application.Interfaces;
+using Quanobex.Chat.Core.Constants;
+using Quanobex.Chat.Core.Entities;
 using Quanobex.Chat.Infrastructure.Data;
 using Quanobex.Shared.Kernel.Events;
 
@@ -176,5 +179,27 @@ public class ChatHttpTests(AppFactory app)
         var answer = await Json(admin.PostAsync("/api/chat/sync/run-all", null));
         Assert.False(string.IsNullOrEmpty(answer.GetProperty("message").GetString()));
         Assert.Equal("All", (await finished.Task.WaitAsync(Wait)).GetProperty("entityType").GetString());
+    }
+
+    [Fact]
+    public async Task Account_balance_report_row_snapshot_is_made_and_shows_in_the_record_chat()
+    {
+        var admin = await app.LoginAsync();
+        var row = new AccountBalanceReportRow { LegacyId = 42, NoPerson = 42, NameFamily = "حسن", Bed = 2500, Bes = 1000, Monde = -1500 };
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ChatDbContext>();
+            db.AccountBalanceReportRows.Add(row);
+            await db.SaveChangesAsync();
+            var snapshot = await scope.ServiceProvider.GetRequiredService<IMessageCommandService>().TryCreateSnapshotAsync(
+                new EntityContextDto { EntityType = ChatEntityTypes.AccountBalanceReport, EntityId = row.Id.ToString() });
+            Assert.NotNull(snapshot);
+        }
+
+        var message = (await admin.GetFromJsonAsync<JsonElement>($"/api/chat/contexts/messages?entityType=AccountBalanceReport&entityId={row.Id}")).GetProperty("data")[0];
+        Assert.Equal(2, message.GetProperty("type").GetInt32());
+        var content = JsonDocument.Parse(message.GetProperty("content").GetString()!).RootElement;
+        Assert.Equal("حسن", content.GetProperty("NameFamily").GetString());
+        Assert.Equal(-1500, content.GetProperty("Monde").GetDecimal());
     }
 }
