@@ -3,7 +3,6 @@ using Quanobex.Chat.Application.DTOs;
 using Quanobex.Chat.Application.DTOs.Sms;
 using Quanobex.Chat.Application.Interfaces;
 using Quanobex.Chat.Core.Enums;
-using Quanobex.Chat.Core.Interfaces;
 using Quanobex.Chat.Infrastructure.Services;
 using Quanobex.Shared.Kernel.Events;
 
@@ -80,9 +79,9 @@ public class RecordAndSmsTests
     }
 
     [Fact]
-    public async Task Chat_sync_runs_with_no_handler_and_ends_at_the_legacy_connection_with_one()
+    public async Task Chat_sync_runs_the_account_balance_report_and_ends_at_the_legacy_connection()
     {
-        using var kit = new ChatTestKit(s => s.AddScoped<IReportSyncHandler, NoReportHandler>());
+        using var kit = new ChatTestKit();
         await kit.As("1", async s =>
         {
             var sync = kit.Get<MasterSyncService>(s);
@@ -92,12 +91,5 @@ public class RecordAndSmsTests
             Assert.False(result.Success);
             Assert.Contains("LegacyServerRoot", result.ErrorMessage);
         });
-    }
-
-    private sealed class NoReportHandler : IReportSyncHandler
-    {
-        public string ReportName => "AccountBalanceReport";
-        public int Priority => 1;
-        public Task<bool> SyncAsync(string legacyConnString, string? entityId = null, Dictionary<string, object>? extraParams = null) => Task.FromResult(true);
     }
 }
