@@ -4,12 +4,11 @@ namespace Quanobex.Chat.Core.Entities;
 
 /// <summary>
 /// One legacy person's balance as the account-balance report last read it; LegacyId is the
-/// person's legacy number (NoPerson).
+/// person's legacy number, the report's NoPerson.
 /// </summary>
 public class AccountBalanceReportRow : BaseEntity
 {
     public int LegacyId { get; set; }
-    public int NoPerson { get; set; }
     public string NameFamily { get; set; } = string.Empty;
     public string MoFo { get; set; } = string.Empty;
     public string Fax { get; set; } = string.Empty;

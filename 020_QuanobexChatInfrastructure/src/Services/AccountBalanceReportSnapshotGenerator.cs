@@ -25,7 +25,7 @@ public class AccountBalanceReportSnapshotGenerator(ChatDbContext db) : ISnapshot
             Type = ChatMessageType.Snapshot,
             Content = JsonSerializer.Serialize(new AccountBalanceReportDto
             {
-                NoPerson = row.NoPerson,
+                NoPerson = row.LegacyId,
                 NameFamily = row.NameFamily,
                 MoFo = row.MoFo,
                 Fax = row.Fax,

@@ -50,7 +50,6 @@ public class AccountBalanceReportSyncHandler(ChatDbContext db, ILogger<AccountBa
                 row = new AccountBalanceReportRow { LegacyId = balance.NoPerson };
                 db.AccountBalanceReportRows.Add(row);
             }
-            row.NoPerson = balance.NoPerson;
             row.NameFamily = balance.NameFamily;
             row.MoFo = balance.MoFo;
             row.Fax = balance.Fax;

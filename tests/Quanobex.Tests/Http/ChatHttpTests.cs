@@ -187,7 +187,7 @@ public class ChatHttpTests(AppFactory app)
     public async Task Account_balance_report_row_snapshot_is_made_and_shows_in_the_record_chat()
     {
         var admin = await app.LoginAsync();
-        var row = new AccountBalanceReportRow { LegacyId = 42, NoPerson = 42, NameFamily = "حسن", Bed = 2500, Bes = 1000, Monde = -1500 };
+        var row = new AccountBalanceReportRow { LegacyId = 42, NameFamily = "حسن", Bed = 2500, Bes = 1000, Monde = -1500 };
         using (var scope = app.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ChatDbContext>();
