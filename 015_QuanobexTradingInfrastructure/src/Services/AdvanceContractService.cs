@@ -280,7 +280,10 @@ public class AdvanceContractService : IAdvanceContractService
     {
         var c = await _dbContext.Set<AdvanceContract>().FindAsync(new object[] { id }, ct);
         if (c == null) return;
-        // Same transition as a financial link; an existing issue id is overwritten.
+        // Same transition as a financial link; an existing issue id is overwritten and that
+        // issue no longer points at the contract.
+        var previous = c.WarehouseIssueId.HasValue && c.WarehouseIssueId != issueId ? await _dbContext.Set<WarehouseIssue>().FindAsync(new object[] { c.WarehouseIssueId.Value }, ct) : null;
+        if (previous != null && previous.AdvanceContractId == id) previous.AdvanceContractId = null;
         c.WarehouseIssueId = issueId;
         var issue = await _dbContext.Set<WarehouseIssue>().FindAsync(new object[] { issueId }, ct);
         if (issue != null) issue.AdvanceContractId = id;

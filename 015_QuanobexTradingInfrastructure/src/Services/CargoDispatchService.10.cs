@@ -96,6 +96,7 @@ public partial class CargoDispatchService : ICargoDispatchService
             // ۴. جستجوی انبوه موجودی‌های جدید برای جلوگیری از مشکل N+1 Query با بارگذاری منیفست و محصول
             var allItems = await _dbContext.CargoItems
                 .Include(ci => ci.Product)
+                .Include(ci => ci.CargoReception).ThenInclude(cr => cr.Source)
                 .Include(ci => ci.CargoReception)
                     .ThenInclude(cr => cr.Manifest)
                         .ThenInclude(m => m.Receptions)

@@ -41,6 +41,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 var affectedEntities = await _dbContext.CargoItems
                     .Include(ci => ci.Product)
                     .Include(ci => ci.CargoReception).ThenInclude(cr => cr.Manifest)
+                    .Include(ci => ci.CargoReception).ThenInclude(cr => cr.Source)
                     .Where(i => affectedItemIds.Contains(i.Id))
                     .ToListAsync(ct);
 

@@ -47,6 +47,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 .ThenInclude(i => i.CargoItem)
                 .ThenInclude(ci => ci.CargoReception)
                 .ThenInclude(cr => cr.Manifest)
+                .Include(d => d.Items).ThenInclude(i => i.CargoItem).ThenInclude(ci => ci.CargoReception).ThenInclude(cr => cr.Source)
                 .FirstOrDefaultAsync(d => d.Id == id, ct);
             if (dispatch == null)
             {

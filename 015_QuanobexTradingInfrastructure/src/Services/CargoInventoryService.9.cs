@@ -280,10 +280,12 @@ public partial class CargoInventoryService : ICargoInventoryService
                 invoice.TotalAmount = invoice.Items.Sum(i => i.LineTotal);
                 invoice.IsSyncedToLegacy = false;
                 // Example: total 100000, discount 5000 and worker fee 2000 give a final amount of
-                // 97000. Only completed payments reduce the credit.
+                // 97000. Only completed payments reduce the credit, not the invoice's own
+                // worker-fee and discount transactions, which are already in the final amount.
                 invoice.FinalAmount = invoice.TotalAmount - invoice.Discount + invoice.WorkerFee;
 
-                decimal paidAmount = invoice.Payments.Where(p => p.Status == PaymentStatus.Success).Sum(p => p.Amount);
+                decimal paidAmount = invoice.Payments.Where(p => !p.IsDeleted && p.Status == PaymentStatus.Success &&
+                    (string.IsNullOrEmpty(p.TrackingCode) || (!p.TrackingCode.StartsWith("Invoice_Worker_") && !p.TrackingCode.StartsWith("Invoice_Discount_")))).Sum(p => p.Amount);
                 invoice.CreditAmount = invoice.FinalAmount - paidAmount;
 
                 // Apply strict status transitions if not in draft or canceled

@@ -234,18 +234,18 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
         }
 
         int workerCashAccountId = 14;
-        // The worker account id defaults to 14. It is replaced by WorkerAccount.Id from the
-        // Legacy.SystemCodes setting when that setting parses. Bad JSON, a missing Id or a
-        // non-integer Id is ignored silently, and the default is kept.
+        // The worker account id defaults to 14. It is replaced by Kargari.Code from the
+        // Legacy.SystemCodes setting when that setting parses. Bad JSON, a missing Code or a
+        // non-integer Code is ignored silently, and the default is kept.
         string? workerSyncVersionsJson = await _globalSettingService.GetValueAsync<string>("Legacy.SystemCodes", "", ct);
         if (!string.IsNullOrEmpty(workerSyncVersionsJson))
         {
             try
             {
                 var el = System.Text.Json.JsonDocument.Parse(workerSyncVersionsJson).RootElement;
-                if (el.TryGetProperty("WorkerAccount", out var acc))
+                if (el.TryGetProperty("Kargari", out var acc))
                 {
-                    var id = acc.GetProperty("Id");
+                    var id = acc.GetProperty("Code");
                     workerCashAccountId = id.GetInt32();
                 }
             }

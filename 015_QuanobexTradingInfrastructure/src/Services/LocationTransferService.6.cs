@@ -37,6 +37,7 @@ public partial class LocationTransferService : ILocationTransferService
                             .ThenInclude(cr => cr.Manifest)
                                 .ThenInclude(m => m.Receptions)
                                     .ThenInclude(r => r.Items)
+                .Include(t => t.Items).ThenInclude(i => i.CargoItem).ThenInclude(ci => ci.CargoReception).ThenInclude(cr => cr.Source)
                 .AsSplitQuery()
                 .FirstOrDefaultAsync(t => t.Id == id, ct);
 

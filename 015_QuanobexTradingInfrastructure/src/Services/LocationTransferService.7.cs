@@ -76,6 +76,7 @@ public partial class LocationTransferService : ILocationTransferService
             var cargoItems = await _dbContext.CargoItems
                 .Include(c => c.Product)
                 .Include(c => c.CargoReception).ThenInclude(r => r.Manifest).ThenInclude(m => m.Receptions).ThenInclude(r => r.Items)
+                .Include(c => c.CargoReception).ThenInclude(r => r.Source)
                 .AsSplitQuery()
                 .Where(i => itemIds.Contains(i.Id)).ToListAsync(ct);
 

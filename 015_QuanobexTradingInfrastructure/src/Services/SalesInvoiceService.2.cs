@@ -242,8 +242,11 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     item.SalesInvoice.FinalAmount = item.SalesInvoice.TotalAmount - item.SalesInvoice.Discount + item.SalesInvoice.WorkerFee;
 
                     // ۲. محاسبه مجموع پرداخت‌های ثبت‌شده و قطعی فاکتور
+                    // The invoice's own worker-fee and discount transactions are already in
+                    // FinalAmount and are not payments.
                     var totalPaidReceived = item.SalesInvoice.Payments
-                        .Where(p => p.Status == PaymentStatus.Success)
+                        .Where(p => !p.IsDeleted && p.Status == PaymentStatus.Success &&
+                                    (string.IsNullOrEmpty(p.TrackingCode) || (!p.TrackingCode.StartsWith("Invoice_Worker_") && !p.TrackingCode.StartsWith("Invoice_Discount_"))))
                         .Sum(p => p.Amount);
 
                     // ۳. بازمحاسبه مانده فاکتور

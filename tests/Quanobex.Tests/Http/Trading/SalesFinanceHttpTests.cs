@@ -24,18 +24,18 @@ public class SalesFinanceHttpTests(AppFactory app)
 
         async Task<(decimal, decimal)[]> RemainAsync() => (await c.Get($"cargo-inventory?productId={cargo.ProductId}")).Data()
             .Where(i => i.Int("manifestId") == cargo.ManifestId).OrderBy(i => i.Id()).Select(i => (i.Dec("remainQuantity"), i.Dec("remainWeight"))).ToArray();
-        // The POS save with a second line, then with the first line smaller, the second removed and no discount: the stock follows each save.
+        // The POS save with a second line, then with the first line smaller, the second removed, another discount and a worker fee: the stock follows each save.
         var second = new { cargoItemId = cargo.SecondItem, productId = cargo.ProductId, quantity = 2, weight = 12, isNetWeight = true, price = 30_000 };
         await c.Put($"sales-invoices/{id}", new { customerId, status = 3, discount = 10_000, items = new[] { line, second }, payments = Array.Empty<object>() });
         invoice = await c.Get($"sales-invoices/{id}");
         Assert.Equal((3, 1_360_000m, 0m, 1_350_000m), (invoice.Int("status"), invoice.Dec("totalAmount"), invoice.Dec("cashAmount"), invoice.Dec("creditAmount")));
         Assert.Equal(new[] { (16m, 80m), (3m, 18m) }, await RemainAsync());
-        await c.Put($"sales-invoices/{id}", new { customerId, status = 3, discount = 0, items = new[] { line with { quantity = 3, weight = 15 } }, payments = Array.Empty<object>() });
+        await c.Put($"sales-invoices/{id}", new { customerId, status = 3, discount = 5_000, workerFee = 20_000, items = new[] { line with { quantity = 3, weight = 15 } }, payments = Array.Empty<object>() });
         Assert.Equal(new[] { (17m, 85m), (5m, 30m) }, await RemainAsync());
 
         await c.Post("financial-transactions", new { direction = 1, method = 1, amount = 300_000, salesInvoiceId = id });
         invoice = await c.Get($"sales-invoices/{id}");
-        Assert.Equal((4, 300_000m, 450_000m), (invoice.Int("status"), invoice.Dec("cashAmount"), invoice.Dec("creditAmount")));
+        Assert.Equal((4, 300_000m, 465_000m), (invoice.Int("status"), invoice.Dec("cashAmount"), invoice.Dec("creditAmount")));
 
         // A line with no grading of its own, from a later load of the same source, takes the source's last grading (TOP 1, FOR XML PATH).
         await c.Post($"cargo-grading/matrix/{cargo.ManifestId}", new { rows = new[] { new { cargoItemId = cargo.FirstItem, score = 9, selectedValues = new Dictionary<int, decimal> { [1] = -2 } } } });
@@ -51,7 +51,8 @@ public class SalesFinanceHttpTests(AppFactory app)
         Assert.Equal(pricing.GetProperty("gradingParameters").GetString(), inherited.GetProperty("gradingParameters").GetString());
         Assert.NotEmpty((await c.Get($"sales-invoices/sale-pricing/pricing-print-list?customerId={customerId}")).Items());
         await c.Post("sales-invoices/sale-pricing/bulk-update", new { items = new[] { new { documentType = "Invoice", id = pricing.Id(), newPrice = 52_000 } } });
-        Assert.Equal(480_000m, (await c.Get($"sales-invoices/{id}")).Dec("creditAmount"));
+        // The repricing counts the cash payment as paid, not the invoice's own worker-fee and discount transactions.
+        Assert.Equal(495_000m, (await c.Get($"sales-invoices/{id}")).Dec("creditAmount"));
         await c.Post($"sales-invoices/{id}/notify-view");
 
         // Shared through a messenger: the links open the invoice and the day's invoice without logging in.
@@ -61,7 +62,7 @@ public class SalesFinanceHttpTests(AppFactory app)
         Assert.Equal(id, shared.GetProperty("invoice").Id());
         var day = invoice.GetProperty("createdAt").GetDateTime().ToString("yyyy-MM-dd");
         await c.Post($"sales-invoices/daily/share?customerId={customerId}&date={day}&provider=eitaa&targetId=9{id}");
-        Assert.Equal(1_030_000m, (await anonymous.Get($"public/documents/daily-invoice/{await LinkTokenAsync(app, "daily-invoice")}")).Dec("finalAmount"));
+        Assert.Equal(1_045_000m, (await anonymous.Get($"public/documents/daily-invoice/{await LinkTokenAsync(app, "daily-invoice")}")).Dec("finalAmount"));
         Assert.Equal(400, (await anonymous.Call(HttpMethod.Get, "public/documents/sales-invoice/none")).Status);
 
         var single = await c.Post("sales-invoices/draft?isSingleSale=true");
