@@ -440,8 +440,6 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                     if (assignment != null)
                     {
-                        invoice.Items.Remove(oldItem);
-
                         var targetAssignCustId = assignment.CustomerId;
                         
                         // تعیین خودکار مشتری مرکزی در صورت شناسایی هویت شخصی
@@ -503,6 +501,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             _dbContext.SalesInvoices.Add(targetInvoice);
                         }
 
+                        invoice.Items.Remove(oldItem);
                         oldItem.SalesInvoiceId = targetInvoice.Id; 
                         oldItem.SalesInvoice = targetInvoice; 
                         oldItem.OriginalInvoiceId = null;
@@ -510,7 +509,8 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                         targetInvoice.TotalAmount = targetInvoice.Items.Where(i => !i.IsDeleted).Sum(i => i.LineTotal);
                         targetInvoice.FinalAmount = targetInvoice.TotalAmount - targetInvoice.Discount + targetInvoice.WorkerFee;
-                        targetInvoice.CreditAmount = targetInvoice.FinalAmount - (targetInvoice.Payments?.Where(p => p.Status == PaymentStatus.Success).Sum(p => p.Amount) ?? 0);
+                        targetInvoice.CreditAmount = targetInvoice.FinalAmount - (targetInvoice.Payments?.Where(p => !p.IsDeleted && p.Status == PaymentStatus.Success &&
+                            (string.IsNullOrEmpty(p.TrackingCode) || (!p.TrackingCode.StartsWith("Invoice_Worker_") && !p.TrackingCode.StartsWith("Invoice_Discount_")))).Sum(p => p.Amount) ?? 0);
                         targetInvoice.IsSyncedToLegacy = false;
 
                         if (targetInvoice.Status != SalesInvoiceStatus.Draft && targetInvoice.Status != SalesInvoiceStatus.Saved)
@@ -541,8 +541,6 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                     if (input.MovedToDeductionsCargoItemIds != null && oldItem.CargoItemId != null && input.MovedToDeductionsCargoItemIds.Contains(oldItem.CargoItemId.Value))
                     {
-                        invoice.Items.Remove(oldItem);
-
                         var customer = await _dbContext.Customers.Include(c => c.Person).FirstOrDefaultAsync(c => c.Person.LegacyId == deductionsLegacyId, cancellationToken);
                         if (customer == null)
                         {
@@ -593,6 +591,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             _dbContext.SalesInvoices.Add(deductionInvoice);
                         }
 
+                        invoice.Items.Remove(oldItem);
                         oldItem.SalesInvoiceId = deductionInvoice.Id; 
                         oldItem.SalesInvoice = deductionInvoice; 
                         oldItem.OriginalInvoiceId = invoice.Id;  // ذخیره ریشه فاکتور اصلی کالا

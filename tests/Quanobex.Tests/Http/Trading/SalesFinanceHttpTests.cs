@@ -33,7 +33,7 @@ public class SalesFinanceHttpTests(AppFactory app)
         await c.Put($"sales-invoices/{id}", new { customerId, status = 3, discount = 5_000, workerFee = 20_000, items = new[] { line with { quantity = 3, weight = 15 } }, payments = Array.Empty<object>() });
         Assert.Equal(new[] { (17m, 85m), (5m, 30m) }, await RemainAsync());
 
-        await c.Post("financial-transactions", new { direction = 1, method = 1, amount = 300_000, salesInvoiceId = id });
+        var cashId = (await c.Post("financial-transactions", new { direction = 1, method = 1, amount = 300_000, salesInvoiceId = id })).Id();
         invoice = await c.Get($"sales-invoices/{id}");
         Assert.Equal((4, 300_000m, 465_000m), (invoice.Int("status"), invoice.Dec("cashAmount"), invoice.Dec("creditAmount")));
 
@@ -53,6 +53,14 @@ public class SalesFinanceHttpTests(AppFactory app)
         await c.Post("sales-invoices/sale-pricing/bulk-update", new { items = new[] { new { documentType = "Invoice", id = pricing.Id(), newPrice = 52_000 } } });
         // The repricing counts the cash payment as paid, not the invoice's own worker-fee and discount transactions.
         Assert.Equal(495_000m, (await c.Get($"sales-invoices/{id}")).Dec("creditAmount"));
+        // The other invoice's line moved onto this one: its credit is the final amount less the cash payment alone.
+        await c.Put($"sales-invoices/{otherId}", new { customerId, status = 3, items = Array.Empty<object>(), payments = Array.Empty<object>(), assignedCargoItems = new[] { new { cargoItemId = laterItem, targetInvoiceId = id } } });
+        Assert.Equal((1_045_000m, 745_000m), ((invoice = await c.Get($"sales-invoices/{id}")).Dec("finalAmount"), invoice.Dec("creditAmount")));
+        // Moved on to the shipper's person, who has no customer yet: the line keeps its total on the person's first invoice.
+        var shipperPersonId = (await c.Get($"shippers?term={cargo.Tag}")).Data().Single().Int("personId");
+        await c.Put($"sales-invoices/{id}", new { customerId, status = 3, discount = 5_000, workerFee = 20_000, items = new[] { line with { quantity = 3, weight = 15, price = 52_000 } },
+            payments = new[] { new { id = cashId, type = 1, amount = 300_000, status = 2 } }, assignedCargoItems = new[] { new { cargoItemId = laterItem, customerPersonId = shipperPersonId } } });
+        Assert.Equal(250_000m, (await c.Get($"sales-invoices?customerTerm={cargo.Tag}")).Data().Single(i => i.GetProperty("customerPersonId").GetInt32() == shipperPersonId).Dec("finalAmount"));
         await c.Post($"sales-invoices/{id}/notify-view");
 
         // Shared through a messenger: the links open the invoice and the day's invoice without logging in.
@@ -62,7 +70,7 @@ public class SalesFinanceHttpTests(AppFactory app)
         Assert.Equal(id, shared.GetProperty("invoice").Id());
         var day = invoice.GetProperty("createdAt").GetDateTime().ToString("yyyy-MM-dd");
         await c.Post($"sales-invoices/daily/share?customerId={customerId}&date={day}&provider=eitaa&targetId=9{id}");
-        Assert.Equal(1_045_000m, (await anonymous.Get($"public/documents/daily-invoice/{await LinkTokenAsync(app, "daily-invoice")}")).Dec("finalAmount"));
+        Assert.Equal(795_000m, (await anonymous.Get($"public/documents/daily-invoice/{await LinkTokenAsync(app, "daily-invoice")}")).Dec("finalAmount"));
         Assert.Equal(400, (await anonymous.Call(HttpMethod.Get, "public/documents/sales-invoice/none")).Status);
 
         var single = await c.Post("sales-invoices/draft?isSingleSale=true");
