@@ -213,7 +213,10 @@ public class AuthService : IAuthService
 
                 // The "User" role is attached only if it exists; without it the new user gets no
                 // permissions.
-                var defaultRole = await _dbContext.AppRoles.FirstOrDefaultAsync(r => r.Name == "User"); 
+                var defaultRole = await _dbContext.AppRoles
+                    .Include(r => r.RolePermissions)
+                        .ThenInclude(rp => rp.Permission)
+                    .FirstOrDefaultAsync(r => r.Name == "User"); 
                 if (defaultRole != null)
                 {
                     appUser.UserRoles.Add(new AppUserRole { Role = defaultRole });
