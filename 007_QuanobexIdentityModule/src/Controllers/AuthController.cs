@@ -35,9 +35,9 @@ public class AuthController : ControllerBase
             // response is the same whether the username or the password was wrong.
             return Unauthorized(new { Message = "نام کاربری یا رمز عبور اشتباه است." });
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            return StatusCode(500, new { Message = "خطای داخلی سرور", Detail = ex.Message });
+            return StatusCode(500, new { Message = "خطای داخلی سرور" });
         }
     }
 
@@ -56,9 +56,9 @@ public class AuthController : ControllerBase
             // other error gives 500.
             return Unauthorized(new { ex.Message });
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            return StatusCode(500, new { Message = "خطای داخلی", Detail = ex.Message });
+            return StatusCode(500, new { Message = "خطای داخلی" });
         }
     }
 
