@@ -13,7 +13,6 @@ namespace Quanobex.Shared.Infrastructure.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/webhooks/messenger")]
-[AllowAnonymous]
 public class MessengerWebhookController : ControllerBase
 {
     private static readonly ConcurrentQueue<string> _recentWebhooks = new ConcurrentQueue<string>();
@@ -36,6 +35,7 @@ public class MessengerWebhookController : ControllerBase
     /// گزارش و بازرسی آخرین وب‌هوک‌های دریافت شده (برای عیب‌یابی سریع)
     /// </summary>
     [HttpGet("debug/logs")]
+    [Authorize]
     public IActionResult GetRecentWebhooks()
     {
         return Ok(new { Count = _recentWebhooks.Count, Logs = _recentWebhooks.Reverse().ToList() });
@@ -45,6 +45,7 @@ public class MessengerWebhookController : ControllerBase
     /// تست ارسال مستقیم اطلاع‌رسانی برای دریافت شفاف خطاها در پاسخ پس از تست
     /// </summary>
     [HttpPost("debug/test-send")]
+    [Authorize]
     public async Task<IActionResult> TestSendMessage([FromQuery] string provider, [FromQuery] string chatId, [FromQuery] string text)
     {
         try
@@ -59,6 +60,7 @@ public class MessengerWebhookController : ControllerBase
     }
 
     [HttpPost("{provider}")]
+    [AllowAnonymous]
     public async Task<IActionResult> ReceiveWebhook(string provider, [FromBody] JsonElement payload)
     {
         try
