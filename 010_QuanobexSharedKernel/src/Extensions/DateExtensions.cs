@@ -74,12 +74,12 @@ namespace Quanobex.Shared.Kernel.Extensions
                     try
                     {
                         // Out-of-range parts such as month 13 or day 31 in a 30-day month throw
-                        // here; the catch swallows that and lets the Gregorian parse be tried
-                        // instead. The time of day in the input is dropped, so the result is
+                        // here; the catch turns that into a null result.
+                        // The time of day in the input is dropped, so the result is
                         // always midnight.
                         return Pc.ToDateTime(year, month, day, 0, 0, 0, 0);
                     }
-                    catch { }
+                    catch { return null; }
                 }
             }
 

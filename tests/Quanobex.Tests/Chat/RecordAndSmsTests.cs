@@ -23,6 +23,8 @@ public class RecordAndSmsTests
             await tags.UnassignTagAsync(tag.Id, "Person", "7");
             var followUps = kit.Get<IFollowUpService>(s);
             await followUps.SetFollowUpAsync(new SetFollowUpDto { EntityType = "Person", EntityId = "7", FollowUpDate = "1405/01/15", Description = "تماس", LegacyId = "100", Title = "علی" });
+            // Day 31 of a 30-day month is no date, not a Gregorian one.
+            await Assert.ThrowsAsync<ArgumentException>(() => followUps.SetFollowUpAsync(new SetFollowUpDto { EntityType = "Person", EntityId = "7", FollowUpDate = "1405/07/31" }));
             await followUps.ClearFollowUpAsync("Person", "7");
         });
         await kit.As("2", async s =>
