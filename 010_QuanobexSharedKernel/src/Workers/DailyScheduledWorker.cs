@@ -97,6 +97,7 @@ namespace Quanobex.Shared.Kernel.Workers
                 using var cmd = connection.CreateCommand();
                 // بکاپ فیزیکی استاندارد ساده (Simple Recovery Model)
                 cmd.CommandText = "BACKUP DATABASE @dbName TO DISK = @fullPath WITH FORMAT, COMPRESSION";
+                cmd.CommandTimeout = 0; // بدون محدودیت زمانی؛ لغو فقط از طریق توکن انجام می‌شود
                 cmd.Parameters.AddWithValue("@dbName", dbName);
                 cmd.Parameters.AddWithValue("@fullPath", fullPath);
                 await cmd.ExecuteNonQueryAsync(ct);
