@@ -175,8 +175,9 @@ public class TradingDbContext : DbContext
                 continue; // other props changed, skip
 
             // fetch the parent shipper; prefer the local changed instance, else query DB
+            var personId = entry.Property(x => x.Id).CurrentValue;
             var shipper = ChangeTracker.Entries<Shipper>()
-                .FirstOrDefault(e => e.Entity.PersonId == person.Id)
+                .FirstOrDefault(e => e.Property(x => x.PersonId).CurrentValue == personId)
                 ?.Entity
                 ?? await Shippers.FirstOrDefaultAsync(s => s.PersonId == person.Id, ct);
 
@@ -184,15 +185,16 @@ public class TradingDbContext : DbContext
                 continue;
 
             // count sources that will remain after any pending deletions
+            var shipperId = Entry(shipper).Property(x => x.Id).CurrentValue;
             int existing = shipper.Id > 0
                 ? await ShipperSources.CountAsync(s => s.ShipperId == shipper.Id, ct)
                 : 0;
             int pendingAdds = ChangeTracker.Entries<ShipperSource>()
                 .Count(e => e.State == EntityState.Added
-                           && (e.Entity.ShipperId == shipper.Id || e.Entity.Shipper == shipper));
+                           && (e.Property(x => x.ShipperId).CurrentValue == shipperId || e.Entity.Shipper == shipper));
             int pendingDeletes = ChangeTracker.Entries<ShipperSource>()
                 .Count(e => e.State == EntityState.Deleted
-                           && e.Entity.ShipperId == shipper.Id);
+                           && e.Property(x => x.ShipperId).CurrentValue == shipperId);
             // Example: 2 stored, 0 added, 1 deleted gives 1, so the remaining source gets the
             // name. A result of 0 or 2 leaves the names alone.
             int resulting = existing + pendingAdds - pendingDeletes;
@@ -202,7 +204,7 @@ public class TradingDbContext : DbContext
                 // Deleted entries are skipped so the source chosen is the one that remains. The
                 // database fallback does not exclude a row marked deleted here.
                 var src = ChangeTracker.Entries<ShipperSource>()
-                    .FirstOrDefault(e => e.State != EntityState.Deleted && (e.Entity.ShipperId == shipper!.Id || e.Entity.Shipper == shipper))
+                    .FirstOrDefault(e => e.State != EntityState.Deleted && (e.Property(x => x.ShipperId).CurrentValue == shipperId || e.Entity.Shipper == shipper))
                     ?.Entity ?? await ShipperSources.FirstOrDefaultAsync(s => s.ShipperId == shipper!.Id, ct);
 
                 if (src is not null && src.Title != person.FullName)
@@ -229,15 +231,17 @@ public class TradingDbContext : DbContext
             if (shipper is null)
                 continue;
 
+            var shipperId = Entry(shipper).Property(x => x.Id).CurrentValue;
+            var shipperPersonId = Entry(shipper).Property(x => x.PersonId).CurrentValue;
             int existing = shipper.Id > 0
                 ? await ShipperSources.CountAsync(s => s.ShipperId == shipper.Id, ct)
                 : 0;
             int pendingAdds = ChangeTracker.Entries<ShipperSource>()
                 .Count(e => e.State == EntityState.Added
-                           && (e.Entity.ShipperId == shipper.Id || e.Entity.Shipper == shipper));
+                           && (e.Property(x => x.ShipperId).CurrentValue == shipperId || e.Entity.Shipper == shipper));
             int pendingDeletes = ChangeTracker.Entries<ShipperSource>()
                 .Count(e => e.State == EntityState.Deleted
-                           && e.Entity.ShipperId == shipper.Id);
+                           && e.Property(x => x.ShipperId).CurrentValue == shipperId);
             // Same count as in step 1. A source just added as the shipper's only source gets here
             // with 0 stored and 1 added.
             int resulting = existing + pendingAdds - pendingDeletes;
@@ -245,7 +249,7 @@ public class TradingDbContext : DbContext
             if (resulting == 1)
             {
                 var p = ChangeTracker.Entries<Person>()
-                    .FirstOrDefault(e => e.Entity.Id == shipper.PersonId)?.Entity
+                    .FirstOrDefault(e => e.Property(x => x.Id).CurrentValue == shipperPersonId)?.Entity
                     ?? await Persons.FirstOrDefaultAsync(p => p.Id == shipper.PersonId, ct);
 
                 // This runs after step 1, so when both a person's name and its single source's
