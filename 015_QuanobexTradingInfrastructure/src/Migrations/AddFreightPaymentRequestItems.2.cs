@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260920232620_AddFreightPaymentRequestItems")]
     public partial class AddFreightPaymentRequestItems : Migration
     {
         /// <summary>
