@@ -10,8 +10,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260925134115_AddShipperDefaultContract")]
     public partial class AddShipperDefaultContract : Migration
     {
         /// <inheritdoc />
