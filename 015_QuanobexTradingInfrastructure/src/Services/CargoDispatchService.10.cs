@@ -191,7 +191,14 @@ public partial class CargoDispatchService : ICargoDispatchService
                 _logger.LogInformation("پیش‌نویس ارسال بار {DispatchId} با موفقیت ویرایش و بروزرسانی شد.", id);
 
                 // 💡 اعلان آنی برای بروزرسانی لیست پیش‌نویس‌ها در صفحه تقسیم‌بندی
-                await _appNotificationService.SendToAllAsync("InventoryUpdated", "CargoDispatchDraftUpdated");
+                try
+                {
+                    await _appNotificationService.SendToAllAsync("InventoryUpdated", "CargoDispatchDraftUpdated");
+                }
+                catch (Exception notifyEx)
+                {
+                    _logger.LogWarning(notifyEx, "پیش‌نویس ارسال بار {DispatchId} ذخیره شد اما اعلان بروزرسانی ارسال نشد.", id);
+                }
 
                 // The notification is sent only after commit, so clients never reload a draft
                 // whose save failed.
