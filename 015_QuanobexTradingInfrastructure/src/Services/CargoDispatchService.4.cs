@@ -39,6 +39,8 @@ namespace Quanobex.Trading.Infrastructure.Services
                 var dispatch = await _dbContext.CargoDispatches
                     .Include(d => d.Items)
                         .ThenInclude(i => i.CargoItem)
+                            .ThenInclude(c => c.CargoReception)
+                                .ThenInclude(r => r.Manifest)
                     .FirstOrDefaultAsync(d => d.Id == id, ct);
 
                 if (dispatch == null) throw new Exception("حواله یافت نشد.");
@@ -125,13 +127,16 @@ namespace Quanobex.Trading.Infrastructure.Services
 
                 var dispatch = await _dbContext.CargoDispatches
                     .Include(d => d.Items)
+                        .ThenInclude(i => i.CargoItem)
+                            .ThenInclude(c => c.CargoReception)
+                                .ThenInclude(r => r.Manifest)
                     .FirstOrDefaultAsync(d => d.Id == id, ct);
 
                 if (dispatch == null) throw new Exception("حواله یافت نشد.");
                 if (dispatch.Status != CargoDispatchStatus.Finalized)
                     throw new Exception("فقط حواله‌های نهایی شده قابل بازگشت به پیش‌نویس هستند.");
-                // Only items are included in this query, so the settlement check sees cargo items
-                // and manifests only if they are already tracked by the context.
+                // Items are loaded with their cargo items, receptions and manifests, so the
+                // settlement check sees both the item and the manifest status.
                 if (dispatch.Items.Any(i => (i.CargoItem?.IsSettledInLegacy ?? false) || (i.CargoItem?.CargoReception?.Manifest?.IsSettledInLegacy ?? false)))
                     throw new Exception("به دلیل بسته شدن صافیِ حداقل یکی از بارهای این حواله، امکان بازگردانی آن به پیش‌نویس وجود ندارد.");
 

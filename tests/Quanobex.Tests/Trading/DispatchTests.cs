@@ -74,6 +74,17 @@ public class DispatchTests : IDisposable
         await service.FinalizeDispatchAsync(dispatch.Id, Final(10));
         Assert.Equal(10, (await ItemAsync(itemId)).RemainQuantity);
 
+        // Once the load is settled in the legacy accounting, a request of its own can neither
+        // revert nor cancel the dispatch.
+        await db.CargoManifests.ExecuteUpdateAsync(u => u.SetProperty(m => m.IsSettledInLegacy, true));
+        using (var request = _host.Scope())
+        {
+            var settled = request.ServiceProvider.GetRequiredService<ICargoDispatchService>();
+            await Assert.ThrowsAnyAsync<Exception>(() => settled.RevertToDraftAsync(dispatch.Id));
+            await Assert.ThrowsAnyAsync<Exception>(() => settled.CancelFinalizedAsync(dispatch.Id));
+        }
+        await db.CargoManifests.ExecuteUpdateAsync(u => u.SetProperty(m => m.IsSettledInLegacy, false));
+
         await service.CancelFinalizedAsync(dispatch.Id);
         Assert.Equal(20, (await ItemAsync(itemId)).RemainQuantity);
     }
