@@ -291,12 +291,14 @@ public partial class CargoDispatchService : ICargoDispatchService
                 dispatch.Status = CargoDispatchStatus.Draft;
             }
 
+            bool committed = false;
             try
             {
                 // All stock, driver, vehicle and dispatch changes are saved together in the
                 // transaction opened at the start of the method.
                 await _dbContext.SaveChangesAsync(ct);
                 await dbTransaction.CommitAsync(ct);
+                committed = true;
 
                 // Notifications and the finalized event are sent only after the commit, so
                 // listeners see the committed stock.
@@ -324,6 +326,10 @@ public partial class CargoDispatchService : ICargoDispatchService
                 {
                     await _appNotificationService.SendToAllAsync("LookupDataChanged", "CargoDispatch");
                 }
+            }
+            catch (Exception ex) when (committed)
+            {
+                _logger.LogError(ex, "خطا در ارسال اعلان پس از ذخیره حواله {DispatchId}", id);
             }
             catch (Exception ex)
             {
