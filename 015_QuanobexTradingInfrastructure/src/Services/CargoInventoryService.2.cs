@@ -93,9 +93,10 @@ namespace Quanobex.Trading.Infrastructure.Services
                     if (closingNow)
                     {
                         // Leftover stock is billed only when neither remainder is negative and at
-                        // least one is positive; an overdrawn or empty item closes with no invoice
-                        // line.
-                        if (item.RemainQuantity >= 0 && item.RemainWeight >= 0 && (item.RemainQuantity > 0 || item.RemainWeight > 0))
+                        // least one is positive, except that a weight-based item received with no
+                        // weight may carry a negative weight remainder; an overdrawn or empty item
+                        // closes with no invoice line.
+                        if (item.RemainQuantity >= 0 && (item.RemainWeight >= 0 || (item.ControlMethod == InventoryControlMethod.Weight && item.Weight == 0)) && (item.RemainQuantity > 0 || item.RemainWeight > 0))
                         {
                             var settings = await _settingsService.GetCargoReceptionSettingsAsync(cancellationToken);
                             if (settings.AutoInvoiceOnClose)

@@ -85,6 +85,16 @@ public class ReceptionTests : IDisposable
         Assert.True(closed.IsClosed);
         Assert.Equal(0, closed.RemainQuantity);
 
+        // A weight-based line received without weight, 3 of its 5 sold for 60 kg: closing it
+        // bills the 2 left at the weight sold per unit.
+        var second = await db.CargoItems.AsNoTracking().FirstAsync(i => i.Title == "درجه دو");
+        await db.CargoItems.Where(i => i.Id == second.Id).ExecuteUpdateAsync(u => u.SetProperty(i => i.ControlMethod, InventoryControlMethod.Weight)
+            .SetProperty(i => i.Weight, 0).SetProperty(i => i.RemainQuantity, 2).SetProperty(i => i.RemainWeight, -60));
+        using (var request = _host.Scope())
+            await request.ServiceProvider.GetRequiredService<ICargoInventoryService>().ToggleCloseStatusAsync(second.Id);
+        var billed = await db.SalesInvoiceItems.AsNoTracking().SingleAsync(i => i.CargoItemId == second.Id);
+        Assert.Equal((2m, 40m), (billed.Quantity, billed.Weight));
+
         var customer = new Customer { Person = new Person { FullName = "مشتری" } };
         db.Customers.Add(customer);
         await db.SaveChangesAsync();
