@@ -228,6 +228,8 @@ public partial class CargoInventoryService : ICargoInventoryService
                 : query.OrderByDescending(x => x.CargoReception.Manifest.CreatedAt);
         }
 
+        query = ((IOrderedQueryable<CargoItem>)query).ThenBy(x => x.Id);
+
         // Grouping by a constant folds the whole filtered set into one row, so count and sums come
         // back in a single query over all pages, not just the current one.
         var aggregateResult = await query
