@@ -275,9 +275,9 @@ public partial class CargoInventoryService : ICargoInventoryService
                 // All lines are loaded so the total covers lines not touched by this call.
                 await _dbContext.Entry(invoice).Collection(x => x.Items).LoadAsync(cancellationToken);
 
-                // The total sums every loaded line, including those flagged IsDeleted, while the
-                // status checks below skip deleted lines.
-                invoice.TotalAmount = invoice.Items.Sum(i => i.LineTotal);
+                // The total sums every loaded line not flagged IsDeleted, and the status checks
+                // below skip deleted lines as well.
+                invoice.TotalAmount = invoice.Items.Where(i => !i.IsDeleted).Sum(i => i.LineTotal);
                 invoice.IsSyncedToLegacy = false;
                 // Example: total 100000, discount 5000 and worker fee 2000 give a final amount of
                 // 97000. Only completed payments reduce the credit, not the invoice's own
