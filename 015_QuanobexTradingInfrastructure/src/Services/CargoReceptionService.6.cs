@@ -137,9 +137,9 @@ namespace Quanobex.Trading.Infrastructure.Services
                 // first, so each label appears once.
                 var contractCodes = x.Receptions.Select(r => r.ContractType).Distinct().Select(c => c switch { ContractType.FeeBasedConsignment => "امانی فی‌دار", ContractType.Consignment => "امانی", ContractType.Purchase => "خرید", _ => "شراکتی" }).ToList();
                 string? sourceName = null; int driverLegacyId = 0; string? driverName = null; bool isDriverTemp = false; bool isShipperTemp = false; int shipperLegacyId = 0;
-                // Only Peyvand and Segregated modes take the shipper from the first reception.
+                // Only Peyvand mode takes the shipper from the first reception.
                 // Every other mode shows a fixed multi-shipper label with no shipper id.
-                if (x.Mode == ReceptionMode.Peyvand || x.Mode == ReceptionMode.Segregated)
+                if (x.Mode == ReceptionMode.Peyvand)
                 {
                     var rec = x.Receptions.FirstOrDefault();
                     if (rec != null) { sourceName = rec.Source?.Title ?? rec.TemporaryShipperName; shipperLegacyId = rec.Source?.LegacyPersonId ?? 0; isShipperTemp = rec.SourceId == null && !string.IsNullOrWhiteSpace(rec.TemporaryShipperName); }
