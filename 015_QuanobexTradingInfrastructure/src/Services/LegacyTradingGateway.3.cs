@@ -159,6 +159,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 // the existing waybill.
                 if (anchorLegacyBarnamehId > 0)
                 {
+                    foreach (var item in items) item.LegacyBarnamehId = anchorLegacyBarnamehId;
                     // NameSaheb and TypeKAla prefer the names in the legacy Person and Kala
                     // tables, cut to 30 characters, and fall back to the passed values. DateR and
                     // DateT are set only on insert.
