@@ -123,7 +123,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
             var legacyProductName = item.CargoItem.ProductName.Truncate(30).ToLegacyString("UpsertDispatchToLegacyAsync");
             // A product with no entry in the map falls back to code 1. The Kala name lookup in the
             // SQL then uses that code's name, if it exists, in place of the local product name.
-            var legacyTypeCode = productLegacyIds.GetValueOrDefault(item.CargoItem.ProductId, 1);
+            var legacyTypeCode = productLegacyIds?.GetValueOrDefault(item.CargoItem.ProductId, 1) ?? 1;
             var shipperType = $"از حجره({shipperName})".Truncate(30).ToLegacyString("UpsertDispatchToLegacyAsync");
             var buyerType = $"{"به ماشين "}{persianPlate} ({realCustomerName})".Truncate(30).ToLegacyString("UpsertDispatchToLegacyAsync");
 
