@@ -154,11 +154,11 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
             }
 
             // محاسبه سهم تخفیف هر ردیف در سند میزان حسابداری
-            var totalLineTotal = invoice.Items.Sum(i => i.LineTotal);
+            var totalLineTotal = invoice.Items.Where(i => !i.IsDeleted).Sum(i => i.LineTotal);
             var allocatedLineDiscountTotal = 0m;
             var itemLineDiscounts = new Dictionary<int, decimal>();
             
-            var itemsArray = invoice.Items.ToList();
+            var itemsArray = invoice.Items.Where(i => !i.IsDeleted).ToList();
             for (int i = 0; i < itemsArray.Count; i++)
             {
                 // The last item gets the remainder instead of its own share, so the per-item
@@ -183,7 +183,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
             }
 
             // بروزرسانی/ایجاد سند میزان (Mizan) و حذف سند بارنامه (ParDar)
-            foreach (var item in invoice.Items)
+            foreach (var item in invoice.Items.Where(i => !i.IsDeleted))
             {
                 var cargoLoad = item.CargoItem;
                 var product = item.Product;
