@@ -148,9 +148,9 @@ public partial class TradingLookupService : ITradingLookupService
             // اضافه کردن آپشن نقدی
             if (string.IsNullOrWhiteSpace(term) || cashSalesCode.Id.ToString().Contains(term) || cashSalesCode.Title.Contains(term))
             {
-                // The cash-sales entry uses the same negated-id scheme as persons, so this check
-                // skips it when an entry with that id is already listed.
-                if (!finalResults.Any(x => x.Id == -cashSalesCode.Id))
+                // The cash-sales entry uses the same negated-id scheme as persons; this check
+                // skips it when a cash-sales entry is already listed.
+                if (!finalResults.Any(x => x.ExtraData == "CashSales"))
                 {
                     // Inserted at index 0, ahead of every other entry, before the final relevance
                     // sort runs.
