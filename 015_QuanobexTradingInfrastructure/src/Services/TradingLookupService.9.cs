@@ -71,11 +71,11 @@ public partial class TradingLookupService : ITradingLookupService
         // ترکیب و حذف تکراری‌ها (در صورت وجود در هر دو)
         var combined = shipperResults.Concat(sourceResults)
             .GroupBy(x => x.Title)
-            .Select(g => g.First())
+            .SelectMany(g => g.Any(x => x.Id < 0) ? g.Where(x => x.Id < 0) : g.Take(1))
             .ToList();
 
         // Shippers are listed before sources, so when a title appears in both, grouping by title
-        // keeps the shipper entry and drops the source one. The final order comes from
+        // keeps every shipper entry and drops the source one. The final order comes from
         // SortLookupResults, not from this merge.
         return SortLookupResults(combined, term, true);
     }

@@ -33,6 +33,9 @@ public class ReferenceDataHttpTests(AppFactory app)
         await c.Post($"shippers/sources/{secondId}/products/{productId}");
         Assert.Equal(productId, (await c.Get($"shippers/sources/{secondId}/products")).Data().Single().Int("productId"));
         Assert.Equal(2, (await c.Get($"lookups/shippers-and-sources?term={tag}")).GetArrayLength());
+        // A second shipper of the same name is listed beside the first, with its own source.
+        await c.Post("shippers", new { fullName = "صاحب بار " + tag, mobile = Mobile() });
+        Assert.Equal(3, (await c.Get($"lookups/shippers-and-sources?term={tag}")).GetArrayLength());
 
         var (customerId, _) = await CustomerAsync(c, tag, Mobile());
         await c.Put($"customers/{customerId}", new { fullName = "مشتری " + tag, mobile = "09121111112", alias = tag });
