@@ -114,11 +114,9 @@ public partial class TradingSyncService : ITradingSyncService
                             .Where(x => x.CargoReception.ManifestId == manifestId)
                             .ToListAsync(ct);
 
-                        // Items with a null LegacyBarnamehId would throw here, since the query
-                        // loads every item of the manifest. Items settled in an earlier run are
-                        // absent from newlySettledLegacyIds, so a manifest only settles when all
-                        // its items become settled in this same pass.
-                        if (allItemsOfManifest.All(x => newlySettledLegacyIds.Contains(x.LegacyBarnamehId!.Value)))
+                        // The query returns the tracked instances, so items settled earlier in this
+                        // pass or in an earlier run both count as settled here.
+                        if (allItemsOfManifest.All(x => x.IsSettledInLegacy))
                         {
                             item.CargoReception.Manifest.IsSettledInLegacy = true;
                         }
