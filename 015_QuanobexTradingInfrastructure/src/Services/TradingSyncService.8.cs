@@ -166,7 +166,8 @@ public class TradingSyncService : ITradingSyncService
                 }
 
                 // Get the business unit for this cheque's operation area
-                if (cheque.CC is null || !buMap.TryGetValue(cheque.CC, out var businessUnitId))
+                if ((cheque.CC is null || !buMap.TryGetValue(cheque.CC, out var businessUnitId))
+                    && !buMap.TryGetValue("DEFAULT", out businessUnitId))
                     continue;
 
                 // Map PaymentType from FormaPago (1=CASH, 2=CARD)
@@ -314,7 +315,7 @@ public class TradingSyncService : ITradingSyncService
             }
 
             // A code is left out only when no active company exists at all. Cheques with that code
-            // are then skipped.
+            // then use the DEFAULT entry, and are skipped only if it is missing too.
             if (myBusinessUnitId.HasValue)
                 buMap[oaCode.LegacyCode] = myBusinessUnitId.Value;
         }
