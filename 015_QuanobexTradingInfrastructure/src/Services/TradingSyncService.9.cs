@@ -81,11 +81,11 @@ public partial class TradingSyncService : ITradingSyncService
                     .Where(x => x.DocumentCode.StartsWith(prefix))
                     .Select(x => x.DocumentCode).ToListAsync(ct);
                 
-                // Takes the last four characters of each matching code as the day's serial, so
-                // every code with this prefix must end in four digits or int.Parse throws and the
+                // Takes the characters after the prefix of each matching code as the day's serial, so
+                // every code with this prefix must end in digits after it or int.Parse throws and the
                 // whole sync stops in the catch below. No match gives 0, and numbering starts at
                 // 1.
-                int maxForDay = codesSample.Any() ? codesSample.Max(c => int.Parse(c.Substring(c.Length - 4, 4))) : 0;
+                int maxForDay = codesSample.Any() ? codesSample.Max(c => int.Parse(c.Substring(prefix.Length))) : 0;
                 dailyMaxCodesCache[d] = maxForDay;
             }
 
