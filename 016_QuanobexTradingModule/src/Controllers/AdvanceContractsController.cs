@@ -30,6 +30,7 @@ public class AdvanceContractsController : ControllerBase
     }
 
     [HttpPost]
+    [RequirePermission("Trading:AdvanceContracts:Edit")]
     public async Task<IActionResult> Create(CreateUpdateAdvanceContractDto input, CancellationToken ct)
     {
         var result = await _service.CreateAsync(input, ct);
@@ -37,6 +38,7 @@ public class AdvanceContractsController : ControllerBase
     }
 
     [HttpPut("{id}")]
+    [RequirePermission("Trading:AdvanceContracts:Edit")]
     public async Task<IActionResult> Update(int id, CreateUpdateAdvanceContractDto input, CancellationToken ct)
     {
         await _service.UpdateAsync(id, input, ct);
@@ -44,6 +46,7 @@ public class AdvanceContractsController : ControllerBase
     }
 
     [HttpDelete("{id}")]
+    [RequirePermission("Trading:AdvanceContracts:Delete")]
     public async Task<IActionResult> Delete(int id, CancellationToken ct)
     {
         await _service.DeleteAsync(id, ct);
