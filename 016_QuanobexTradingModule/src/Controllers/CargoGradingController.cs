@@ -36,6 +36,7 @@ namespace Quanobex.Trading.Module.Controllers
         }
 
         [HttpPatch("documents/{manifestId}")]
+        [RequirePermission("Trading:CargoGrading:Edit")]
         public async Task<IActionResult> UpdateDocuments(int manifestId, [FromBody] List<string> urls, CancellationToken ct)
         {
             await _gradingService.UpdateGradingDocumentsAsync(manifestId, urls, ct);
