@@ -27,6 +27,7 @@ namespace Quanobex.Trading.Module.Controllers
         }
 
         [HttpGet("print-list")]
+        [RequirePermission("Trading:CargoInventory:View")]
         public async Task<IActionResult> GetPrintList(CancellationToken cancellationToken)
         {
             var result = await _inventoryService.GetPrintListAsync(cancellationToken);
