@@ -7,8 +7,8 @@ using Quanobex.Trading.Application.Interfaces;
 namespace Quanobex.Trading.Module.Controllers;
 
 /// <summary>
-/// Trading:WarehouseInbounds:View is the only permission checked for Create, list, get, document
-/// updates and available-items. Only Update and Delete add their own permission.
+/// Trading:WarehouseInbounds:View is the only permission checked for Create, list, get and
+/// available-items. Update, document updates and Delete add their own permission.
 /// </summary>
 [ApiController]
 [Route("api/trading/warehouse-inbounds")]
@@ -54,6 +54,7 @@ public class WarehouseInboundsController : ControllerBase {
     }
 
     [HttpPatch("{id}/documents")]
+    [RequirePermission("Trading:WarehouseInbounds:Edit")]
     public async Task<IActionResult> UpdateDocuments(int id, [FromBody] List<string> urls, CancellationToken ct) {
         await _service.UpdateDocumentsAsync(id, urls, ct);
         return Ok();
