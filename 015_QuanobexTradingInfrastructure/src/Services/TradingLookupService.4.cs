@@ -115,7 +115,7 @@ public partial class TradingLookupService : ITradingLookupService
         // ادغام و "دودوئیی کردن" نتایج دائمی
         var finalResults = sourceResults.Concat(personResults)
             .GroupBy(x => x.Title)
-            .Select(g => g.FirstOrDefault(x => x.ExtraData == "Source") ?? g.First())
+            .SelectMany(g => g.Any(x => x.Id > 0) ? g.Where(x => x.Id > 0) : g.Take(1))
             .ToList();
 
         // اضافه کردن آیتم‌های موقت در صورت فیلتر

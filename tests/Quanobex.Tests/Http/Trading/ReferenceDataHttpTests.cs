@@ -36,6 +36,7 @@ public class ReferenceDataHttpTests(AppFactory app)
         // A second shipper of the same name is listed beside the first, with its own source.
         await c.Post("shippers", new { fullName = "صاحب بار " + tag, mobile = Mobile() });
         Assert.Equal(3, (await c.Get($"lookups/shippers-and-sources?term={tag}")).GetArrayLength());
+        Assert.Equal(3, (await c.Get($"lookups/financial-parties?term={tag}")).GetArrayLength());
 
         var (customerId, _) = await CustomerAsync(c, tag, Mobile());
         await c.Put($"customers/{customerId}", new { fullName = "مشتری " + tag, mobile = "09121111112", alias = tag });
