@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Logging;
 using Quanobex.Shared.Application.Interfaces;
 using Quanobex.Shared.Infrastructure.Hubs;
 
@@ -11,15 +12,28 @@ namespace Quanobex.Shared.Infrastructure.Services;
 public class AppNotificationService : IAppNotificationService
 {
     private readonly IHubContext<QuanobexAppHub> _hubContext;
+    private readonly ILogger<AppNotificationService> _logger;
 
-    public AppNotificationService(IHubContext<QuanobexAppHub> hubContext)
+    public AppNotificationService(IHubContext<QuanobexAppHub> hubContext, ILogger<AppNotificationService> logger)
     {
         _hubContext = hubContext;
+        _logger = logger;
     }
 
+    /// <summary>
+    /// The services call this after their changes are committed, so a failed send is only logged
+    /// and never reaches the caller's rollback.
+    /// </summary>
     public async Task SendToAllAsync(string method, object payload)
     {
-        await _hubContext.Clients.All.SendAsync(method, payload);
+        try
+        {
+            await _hubContext.Clients.All.SendAsync(method, payload);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "ارسال اعلان {Method} به کاربران انجام نشد.", method);
+        }
     }
 
     public async Task SendToGroupAsync(string groupName, string method, object payload)
