@@ -79,20 +79,20 @@ public partial class BankStatementService : IBankStatementService
         // Any legacy row linked to a local card-terminal payment is pulled out of the normal list
         // and summed per day below, so one row is never counted both singly and in a daily total.
         var aggregatedPosIds = new HashSet<int>();
-        var llSalesInvoices = await _dbContext.FinancialTransactions
+        var posTransactions = await _dbContext.FinancialTransactions
             .Where(t => t.Method == PaymentMethod.Pos && !t.IsDeleted)
             .Select(t => new { t.LegacyPardarId, t.LegacyPardarId2 })
             .ToListAsync(ct);
             
-        using (var enumerator = llSalesInvoices.GetEnumerator())
+        using (var enumerator = posTransactions.GetEnumerator())
         {
             while (enumerator.MoveNext())
             {
-                var invoice = enumerator.Current;
-                if (invoice.LegacyPardarId is > 0)
-                    aggregatedPosIds.Add((int)invoice.LegacyPardarId);
-                if (invoice.LegacyPardarId2 is > 0)
-                    aggregatedPosIds.Add((int)invoice.LegacyPardarId2);
+                var posTransaction = enumerator.Current;
+                if (posTransaction.LegacyPardarId is > 0)
+                    aggregatedPosIds.Add((int)posTransaction.LegacyPardarId);
+                if (posTransaction.LegacyPardarId2 is > 0)
+                    aggregatedPosIds.Add((int)posTransaction.LegacyPardarId2);
             }
         }
 
@@ -499,7 +499,7 @@ public partial class BankStatementService : IBankStatementService
                         var shipperTitle = localTx.ShipperSource?.Title;
                         var custName = localTx.SalesInvoice?.Customer?.Person?.FullName;
                         var driverManifestName = localTx.CargoManifest?.Driver?.Person?.FullName;
-                        var driverCrMRequestName = localTx.FreightPaymentRequest?.Driver?.Person?.FullName;
+                        var freightRequestDriverName = localTx.FreightPaymentRequest?.Driver?.Person?.FullName;
 
                         // The first non-blank name in this order wins. When an invoice exists but
                         // has no named customer, it shows as cash sales before the driver names
@@ -518,8 +518,8 @@ public partial class BankStatementService : IBankStatementService
                                                 ? driverManifestName!
                                                 : !string.IsNullOrWhiteSpace(localTx.CargoManifest?.TemporaryDriverName)
                                                     ? localTx.CargoManifest.TemporaryDriverName!
-                                                    : !string.IsNullOrWhiteSpace(driverCrMRequestName)
-                                                        ? driverCrMRequestName!
+                                                    : !string.IsNullOrWhiteSpace(freightRequestDriverName)
+                                                        ? freightRequestDriverName!
                                                         : "نامشخص";
 
                         if (localTx.SalesInvoice is not null && string.IsNullOrWhiteSpace(desc))

@@ -61,19 +61,19 @@ namespace Quanobex.Trading.Infrastructure.Services
                     // Reloaded with reception and manifest so the manifest status can be
                     // re-evaluated after stock is returned; an item row that no longer exists is
                     // skipped without error.
-                    var inb = await _dbContext.CargoItems
+                    var cargoItem = await _dbContext.CargoItems
                         .Include(c => c.CargoReception)
                         .ThenInclude(r => r.Manifest)
                         .FirstOrDefaultAsync(c => c.Id == item.CargoItemId, ct);
 
-                    if (inb != null)
+                    if (cargoItem != null)
                     {
-                        inb.IncreaseInventory(item.RequestedQuantity, item.RequestedWeight);
-                        if (inb.CargoReception?.Manifest != null)
+                        cargoItem.IncreaseInventory(item.RequestedQuantity, item.RequestedWeight);
+                        if (cargoItem.CargoReception?.Manifest != null)
                         {
                             // Re-evaluated after the increase, so the manifest status reflects the
                             // returned quantity.
-                            inb.CargoReception.Manifest.ReEvaluateStatus();
+                            cargoItem.CargoReception.Manifest.ReEvaluateStatus();
                         }
                     }
                 }

@@ -106,7 +106,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 // A product-level setting overrides the global one. The global default is true
                 // when the setting is absent.
                 bool itemAllowNegative = entityItem.CargoItem.Product.AllowNegativeInventory ?? globalAllowNegativeInventory;
-                bool isIncreasing = false;
+                bool isInsufficient = false;
 
                 // Weight-controlled items are checked by weight only when they carry a positive
                 // weight. Otherwise quantity is checked, but only when quantity is positive. An
@@ -115,14 +115,14 @@ public partial class CargoDispatchService : ICargoDispatchService
                 {
                     // Only an increase larger than the remaining stock counts as a shortage.
                     // Decreases, and increases that fit within the remainder, always pass.
-                    isIncreasing = diffWeight > 0 && entityItem.CargoItem.RemainWeight < diffWeight;
+                    isInsufficient = diffWeight > 0 && entityItem.CargoItem.RemainWeight < diffWeight;
                 }
                 else if (entityItem.CargoItem.Quantity > 0)
                 {
-                    isIncreasing = diffQty > 0 && entityItem.CargoItem.RemainQuantity < diffQty;
+                    isInsufficient = diffQty > 0 && entityItem.CargoItem.RemainQuantity < diffQty;
                 }
 
-                if (!itemAllowNegative && isIncreasing)
+                if (!itemAllowNegative && isInsufficient)
                 {
                     var shipperName = entityItem.CargoItem.CargoReception?.Source?.Title ?? entityItem.CargoItem.CargoReception?.TemporaryShipperName ?? "نامشخص";
                     var itemTitle = string.IsNullOrWhiteSpace(entityItem.CargoItem.Title) ? "" : $" - {entityItem.CargoItem.Title}";

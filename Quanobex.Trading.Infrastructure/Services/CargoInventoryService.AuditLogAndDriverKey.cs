@@ -39,16 +39,16 @@ public partial class CargoInventoryService : ICargoInventoryService
 
     internal static string GetDriverKey(CargoManifest m)
     {
-        string s;
+        string driverId;
         if (m.DriverId.HasValue)
         {
-            s = m.DriverId.Value.ToString();
+            driverId = m.DriverId.Value.ToString();
         }
         else
         {
-            s = null;
+            driverId = null;
         }
-        string s2 = s;
+        string s2 = driverId;
         string temporaryDriverName = m.TemporaryDriverName?.Trim();
         // A registered driver id wins, then the trimmed temporary name; otherwise each call
         // returns a different fresh id.

@@ -66,18 +66,18 @@ public partial class CargoInventoryService : ICargoInventoryService
         var minVehicles = settings.MinVehiclesForPrediction;
 
         // 5. شناسایی رانندگان مشترک و رانندگانی که هنوز نرسیده‌اند
-        var activePlates = activeTrucks.Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized).Select(m => GetDriverKey(m)).Distinct().ToList();
-        var prevPlates = lastManifests.Select(m => GetDriverKey(m)).Distinct().ToList();
+        var activeDriverKeys = activeTrucks.Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized).Select(m => GetDriverKey(m)).Distinct().ToList();
+        var previousDriverKeys = lastManifests.Select(m => GetDriverKey(m)).Distinct().ToList();
         
-        var commonDrivers = activePlates.Intersect(prevPlates).ToList();
+        var commonDrivers = activeDriverKeys.Intersect(previousDriverKeys).ToList();
         // A driver with a last manifest but no posted one today is treated as still to come, even
         // if a non-posted manifest exists today; that load is subtracted in the prediction.
-        var unarrivedDrivers = prevPlates.Except(activePlates).ToList();
+        var unarrivedDrivers = previousDriverKeys.Except(activeDriverKeys).ToList();
 
         // Prediction needs at least minVehicles distinct posted plates and at least one plate also
         // seen in a last manifest; otherwise there is no ratio to scale by and both predictions
         // stay null.
-        var isPredictionActive = activePlates.Count >= minVehicles && commonDrivers.Any();
+        var isPredictionActive = activeDriverKeys.Count >= minVehicles && commonDrivers.Any();
 
         // 6. جمع‌آوری و ترکیب محصولات
         var allProducts = allRelevantTrucks

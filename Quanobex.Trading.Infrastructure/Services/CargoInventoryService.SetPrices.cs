@@ -233,14 +233,14 @@ public partial class CargoInventoryService : ICargoInventoryService
             {
                 // The cargo item already loaded above is used here, so any prices set in this call
                 // are visible. First cannot fail, because the query was limited to those ids.
-                var man = cargoItems.First(c => c.Id == invItem.CargoItemId);
+                var cargoItem = cargoItems.First(c => c.Id == invItem.CargoItemId);
                 var catId = invItem.SalesInvoice.Customer?.CategoryId;
-                decimal newUnitPrice = man.DefaultPrice ?? 0;
+                decimal newUnitPrice = cargoItem.DefaultPrice ?? 0;
 
                 // Use category-specific price if available, otherwise default
-                if (catId.HasValue && !string.IsNullOrWhiteSpace(man.CategoryPricesJson))
+                if (catId.HasValue && !string.IsNullOrWhiteSpace(cargoItem.CategoryPricesJson))
                 {
-                    var cpDict = JsonSerializer.Deserialize<Dictionary<int, decimal>>(man.CategoryPricesJson) ?? new();
+                    var cpDict = JsonSerializer.Deserialize<Dictionary<int, decimal>>(cargoItem.CategoryPricesJson) ?? new();
                     // A category price counts only when it is positive. Otherwise the default
                     // price is used, and a missing default gives 0.
                     if (cpDict.TryGetValue(catId.Value, out decimal catPrice) && catPrice > 0)
@@ -259,7 +259,7 @@ public partial class CargoInventoryService : ICargoInventoryService
                     invItem.Price = newUnitPrice;
 
                     // Recalculate line total with net weight calculation and full rounding logic
-                    decimal netW = !invItem.IsNetWeight ? Math.Max(0, invItem.Weight - (invItem.Quantity * (man.PackagingWeight ?? 0))) : invItem.Weight;
+                    decimal netW = !invItem.IsNetWeight ? Math.Max(0, invItem.Weight - (invItem.Quantity * (cargoItem.PackagingWeight ?? 0))) : invItem.Weight;
                     decimal rawLine = Math.Round(netW, weightDecimals) * newUnitPrice;
                     // Example with step 1000: a net weight of 12.345 is rounded to 12.34 (two
                     // decimals), times a price of 5000 gives 61700, which floors to 61000. With a
@@ -317,9 +317,9 @@ public partial class CargoInventoryService : ICargoInventoryService
 
             // Manifests and dispatches of every selected item are flagged for resync, even when no
             // price actually changed.
-            foreach (var row in cargoItems.Where(x => x.CargoReception?.Manifest != null).Select(x => x.CargoReception.Manifest).Distinct())
+            foreach (var manifest in cargoItems.Where(x => x.CargoReception?.Manifest != null).Select(x => x.CargoReception.Manifest).Distinct())
             {
-                row.IsSyncedToLegacy = false;
+                manifest.IsSyncedToLegacy = false;
             }
 
             var dispatches = await _dbContext.CargoDispatchItems
@@ -328,9 +328,9 @@ public partial class CargoInventoryService : ICargoInventoryService
                 .Distinct()
                 .ToListAsync(cancellationToken);
 
-            foreach (var trx in dispatches)
+            foreach (var dispatch in dispatches)
             {
-                trx.IsSyncedToLegacy = false;
+                dispatch.IsSyncedToLegacy = false;
             }
 
             // One SaveChanges persists item prices, audit entries, invoices and sync flags

@@ -220,13 +220,13 @@ namespace Quanobex.Trading.Infrastructure.Services
 
 			// Whatever ApplyLocalPayment did not mark as kept on this pass is stale.
 			var removedPayments = existingPayments.Except(keptPayments);
-			foreach (var man in removedPayments)
+			foreach (var removedPayment in removedPayments)
 			{
-				if (man.LegacyPardarId > 0) _dbContext.Set<SyncDeleteQueue>().Add(new() { EntityType = "ParDar", LegacyId = man.LegacyPardarId.Value });
-				if (man.LegacyPardarId2 > 0) _dbContext.Set<SyncDeleteQueue>().Add(new() { EntityType = "ParDar", LegacyId = man.LegacyPardarId2.Value });
-				if (man.LegacyPardarId3 > 0) _dbContext.Set<SyncDeleteQueue>().Add(new() { EntityType = "ParDar", LegacyId = man.LegacyPardarId3.Value });
-				manifest.Payments.Remove(man);
-				_dbContext.FinancialTransactions.Remove(man);
+				if (removedPayment.LegacyPardarId > 0) _dbContext.Set<SyncDeleteQueue>().Add(new() { EntityType = "ParDar", LegacyId = removedPayment.LegacyPardarId.Value });
+				if (removedPayment.LegacyPardarId2 > 0) _dbContext.Set<SyncDeleteQueue>().Add(new() { EntityType = "ParDar", LegacyId = removedPayment.LegacyPardarId2.Value });
+				if (removedPayment.LegacyPardarId3 > 0) _dbContext.Set<SyncDeleteQueue>().Add(new() { EntityType = "ParDar", LegacyId = removedPayment.LegacyPardarId3.Value });
+				manifest.Payments.Remove(removedPayment);
+				_dbContext.FinancialTransactions.Remove(removedPayment);
 			}
 		}
 	}

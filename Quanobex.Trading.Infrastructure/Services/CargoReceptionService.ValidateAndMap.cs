@@ -266,8 +266,8 @@ public partial class CargoReceptionService : ICargoReceptionService
                 // Only a shipper with no sources carries the person's legacy id onto the new
                 // source; otherwise the source gets 0. Example: person LegacyId 57 and no sources
                 // gives 57, while one existing source gives 0.
-                bool shouldDecoupleAndLinkEngine = !shipper.Sources.Any() && existingPerson.LegacyId > 0;
-                legacyId = shouldDecoupleAndLinkEngine ? existingPerson.LegacyId : 0;
+                bool reusePersonLegacyId = !shipper.Sources.Any() && existingPerson.LegacyId > 0;
+                legacyId = reusePersonLegacyId ? existingPerson.LegacyId : 0;
             }
             else
             {

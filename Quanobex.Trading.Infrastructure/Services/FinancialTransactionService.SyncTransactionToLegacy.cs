@@ -56,16 +56,16 @@ public partial class FinancialTransactionService : IFinancialTransactionService
         var legacyCodes = await _globalSettingService.GetValueAsync<LegacySystemCodesDto>("Legacy.SystemCodes", new LegacySystemCodesDto(), ct);
         // If the setting is absent, these come from a default LegacySystemCodesDto, so their
         // values depend on how that type initialises.
-        int cashRNmud = legacyCodes.CashAccount.Id;
-        int discountRNmud = legacyCodes.DiscountAccount.Id;
-        int transferRnomper = legacyCodes.TransferPerson.Id;
+        int cashAccountId = legacyCodes.CashAccount.Id;
+        int discountAccountId = legacyCodes.DiscountAccount.Id;
+        int transferPersonId = legacyCodes.TransferPerson.Id;
 
         // انتقال به لایه زیرساخت
         await _legacyGateway.UpsertFinancialTransactionToLegacyAsync(
             trx,
-            cashRNmud,
-            discountRNmud,
-            transferRnomper,
+            cashAccountId,
+            discountAccountId,
+            transferPersonId,
             legacyTargetTransactionId,
             ct);
 

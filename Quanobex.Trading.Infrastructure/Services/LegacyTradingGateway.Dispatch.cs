@@ -129,7 +129,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
 
             // A missing source gives 0. The Person lookup in the SQL then finds nothing, so
             // NameKharidar keeps the locally built text.
-            int fs = item.CargoItem.CargoReception?.Source?.LegacyPersonId ?? 0;
+            int shipperLegacyPersonId = item.CargoItem.CargoReception?.Source?.LegacyPersonId ?? 0;
 
             // 1. Create Kharid
             var kharidParams = new
@@ -150,7 +150,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 DateT = dateR,
                 LegacyId = item.LegacyKharidId,
                 Comment = "",
-                ShipperLegacyId = fs
+                ShipperLegacyId = shipperLegacyPersonId
             };
 
             // The same insert-or-update rule applies to each item row, keyed by the ids saved on

@@ -237,12 +237,12 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
         // The worker account id defaults to 14. It is replaced by Kargari.Code from the
         // Legacy.SystemCodes setting when that setting parses. Bad JSON, a missing Code or a
         // non-integer Code is ignored silently, and the default is kept.
-        string? workerSyncVersionsJson = await _globalSettingService.GetValueAsync<string>("Legacy.SystemCodes", "", ct);
-        if (!string.IsNullOrEmpty(workerSyncVersionsJson))
+        string? systemCodesJson = await _globalSettingService.GetValueAsync<string>("Legacy.SystemCodes", "", ct);
+        if (!string.IsNullOrEmpty(systemCodesJson))
         {
             try
             {
-                var el = System.Text.Json.JsonDocument.Parse(workerSyncVersionsJson).RootElement;
+                var el = System.Text.Json.JsonDocument.Parse(systemCodesJson).RootElement;
                 if (el.TryGetProperty("Kargari", out var acc))
                 {
                     var id = acc.GetProperty("Code");

@@ -143,7 +143,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 // If the navigation property is not loaded, the product is looked up by id; a
                 // missing product gives an empty name and code 1.
                 var master = manifest.MasterProduct ?? await _dbContext.Products.FindAsync(manifest.MasterProductId);
-                var typeKAla = (master?.Name ?? "").Truncate(30).ToLegacyString();
+                var typeKala = (master?.Name ?? "").Truncate(30).ToLegacyString();
                 var codeKala = master?.LegacyId ?? 1;
                 // A shipper code of zero or below is written as NULL, so the SQL falls back to the
                 // passed name.
@@ -153,7 +153,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 // Link to the first item's LegacyBarnamehId if it exists to maintain unique group cohesion
                 var anchorLegacyBarnamehId = items.FirstOrDefault(x => x.LegacyBarnamehId > 0)?.LegacyBarnamehId;
 
-                var updateParams = new { TypeBar = typeBar, NoMachin = nomachin, DateR = cdatePersian, CodeSaheb = codeSaheb2, NameSaheb = nameSaheb, Tedad = totalQty, WeighC = totalGross, WeighM = totalNet, SafiCost = sumForosh, Keraye = manifest.FreightAmount, Comment = comment2, TypeKAla = typeKAla, CodeKala = codeKala, Fi = decimal.Zero, TypeBar2 = typeBar2, CDate = TrueAppTime.TehranTime, DateT = dateT, LegacyId = anchorLegacyBarnamehId };
+                var updateParams = new { TypeBar = typeBar, NoMachin = nomachin, DateR = cdatePersian, CodeSaheb = codeSaheb2, NameSaheb = nameSaheb, Tedad = totalQty, WeighC = totalGross, WeighM = totalNet, SafiCost = sumForosh, Keraye = manifest.FreightAmount, Comment = comment2, TypeKAla = typeKala, CodeKala = codeKala, Fi = decimal.Zero, TypeBar2 = typeBar2, CDate = TrueAppTime.TehranTime, DateT = dateT, LegacyId = anchorLegacyBarnamehId };
 
                 // All items share one legacy id in this mode, so the first positive one identifies
                 // the existing waybill.
@@ -253,14 +253,14 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                         {
                             safiCost = item.LineTotal ?? weiM * item.UnitPrice;
                         }
-                        var typeKAla = item.ProductName.Truncate(30).ToLegacyString();
+                        var typeKala = item.ProductName.Truncate(30).ToLegacyString();
                         var codeKala = item.Product?.LegacyId ?? 1;
                         var fi = isPricedContract ? item.UnitPrice : decimal.Zero;
                         // Zero means no waybill exists yet, so an insert follows; the new id is
                         // stored back on the item.
                         var legacyBarnamehId = item.LegacyBarnamehId ?? 0;
 
-                        var insertParams = new { TypeBar = typeBar, NoMachin = nomachin, DateR = cdatePersian, CodeSaheb = codeSaheb, NameSaheb = nameSaheb, Tedad = item.Quantity, WeighC = weiC, WeighM = weiM, SafiCost = safiCost, Keraye = freight, Comment = titleItem, TypeKAla = typeKAla, CodeKala = codeKala, Fi = fi, TypeBar2 = typeBar2, CDate = TrueAppTime.TehranTime, DateT = dateT, LegacyId = item.LegacyBarnamehId };
+                        var insertParams = new { TypeBar = typeBar, NoMachin = nomachin, DateR = cdatePersian, CodeSaheb = codeSaheb, NameSaheb = nameSaheb, Tedad = item.Quantity, WeighC = weiC, WeighM = weiM, SafiCost = safiCost, Keraye = freight, Comment = titleItem, TypeKAla = typeKala, CodeKala = codeKala, Fi = fi, TypeBar2 = typeBar2, CDate = TrueAppTime.TehranTime, DateT = dateT, LegacyId = item.LegacyBarnamehId };
 
                         if (legacyBarnamehId > 0)
                         {

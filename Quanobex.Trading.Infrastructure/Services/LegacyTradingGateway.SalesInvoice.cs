@@ -211,7 +211,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                 
                 var lineTotal = item.LineTotal;
 
-                var noPage = cashierTitle.Truncate(30).ToLegacyString();
+                var nameKharidar = cashierTitle.Truncate(30).ToLegacyString();
                 var typeKala = product.Name.Truncate(30).ToLegacyString();
                 var typeForosh = 0;
                 var cKala = 0m;
@@ -295,7 +295,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
                     IdKamiun = cargoLoad.LegacyBarnamehId,
                     DateR = shamsiDate,
                     NoBazar = cashierId > 0 ? cashierId : -1,
-                    NameKharidar = noPage,
+                    NameKharidar = nameKharidar,
                     TypeKala = typeKala,
                     CodeKala = product.LegacyId > 0 ? product.LegacyId : 1,
                     Amount = item.Quantity,

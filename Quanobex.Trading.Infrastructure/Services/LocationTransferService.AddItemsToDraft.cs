@@ -80,8 +80,8 @@ namespace Quanobex.Trading.Infrastructure.Services
                                 string origin = c.CargoReception?.Source?.Title ?? c.CargoReception?.TemporaryShipperName ?? "نامشخص";
                                 string title = string.IsNullOrWhiteSpace(c.Title) ? "" : " - " + c.Title;
                                 string date = (c.CargoReception?.Manifest?.CargoDate ?? c.CargoReception?.Manifest?.CreatedAt)?.ToPersianDateString() ?? "";
-                                string product = $"{origin}{title} ({date})";
-                                throw new Exception($"موجودی کافی برای کالا ({product}) وجود ندارد.");
+                                string itemLabel = $"{origin}{title} ({date})";
+                                throw new Exception($"موجودی کافی برای کالا ({itemLabel}) وجود ندارد.");
                             }
 
                             c.DecreaseInventory(reqQ, reqW, itemAllowNegative);

@@ -135,9 +135,9 @@ public partial class LocationTransferService : ILocationTransferService
                     if (!allowNegative && isExceeded)
                     {
                          var source = existingItem.CargoItem.CargoReception?.Source?.Title ?? existingItem.CargoItem.CargoReception?.TemporaryShipperName ?? "نامشخص";
-                         var shipperInfo = string.IsNullOrWhiteSpace(existingItem.CargoItem.Title) ? "" : $" - {existingItem.CargoItem.Title}";
+                         var itemTitle = string.IsNullOrWhiteSpace(existingItem.CargoItem.Title) ? "" : $" - {existingItem.CargoItem.Title}";
                          var dateStr = (existingItem.CargoItem.CargoReception?.Manifest?.CargoDate ?? existingItem.CargoItem.CargoReception?.Manifest?.CreatedAt)?.ToPersianDateString() ?? "";
-                         var exceedInfo = $"{source}{shipperInfo} ({dateStr})";
+                         var exceedInfo = $"{source}{itemTitle} ({dateStr})";
                          throw new Exception($"موجودی کافی برای افزایش مقدار ارسال کالا ({exceedInfo}) وجود ندارد.");
                     }
 

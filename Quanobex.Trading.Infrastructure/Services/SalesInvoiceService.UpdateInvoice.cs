@@ -145,20 +145,20 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 var financeCodeDigits = financeSettings.CodeDigits;
 
                 var prefixStrRec = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime.GetDailyCodeSearchPrefix(4);
-                var reprRec = await _dbContext.FinancialTransactions
+                var existingReceiptCodes = await _dbContext.FinancialTransactions
                     .IgnoreQueryFilters()
                     .Where(x => x.DocumentCode.StartsWith(prefixStrRec))
                     .Select(x => x.DocumentCode)
                     .ToListAsync(cancellationToken);
-                var paymentCounterRec = reprRec.Any() ? reprRec.Max(x => int.Parse(x.Substring(x.Length - financeCodeDigits))) + 1 : 1;
+                var paymentCounterRec = existingReceiptCodes.Any() ? existingReceiptCodes.Max(x => int.Parse(x.Substring(x.Length - financeCodeDigits))) + 1 : 1;
                 
                 var prefixStrPay = Quanobex.Shared.Kernel.Services.TrueAppTime.TehranTime.GetDailyCodeSearchPrefix(5);
-                var reprPay = await _dbContext.FinancialTransactions
+                var existingPaymentCodes = await _dbContext.FinancialTransactions
                     .IgnoreQueryFilters()
                     .Where(x => x.DocumentCode.StartsWith(prefixStrPay))
                     .Select(x => x.DocumentCode)
                     .ToListAsync(cancellationToken);
-                var paymentCounterPay = reprPay.Any() ? reprPay.Max(x => int.Parse(x.Substring(x.Length - financeCodeDigits))) + 1 : 1;
+                var paymentCounterPay = existingPaymentCodes.Any() ? existingPaymentCodes.Max(x => int.Parse(x.Substring(x.Length - financeCodeDigits))) + 1 : 1;
                 var newCustomerCreated = false;
 
                 // ردیف‌هایی که صافی آن‌ها بسته شده است نباید حذف یا تغییر کنند
@@ -191,7 +191,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
                 await LockCargoItemsAsync(cargoIdsToLock, cancellationToken);
 
-                var modifiedCargos = new HashSet<SalesInvoice>();
+                var modifiedInvoices = new HashSet<SalesInvoice>();
 
                 if (invoice.Status == SalesInvoiceStatus.Saved)
                 {
@@ -479,12 +479,12 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             var targetDate = (invoice.FinalizedAt ?? invoice.CreatedAt).Date;
                             
                             var prefixStr = targetDate.GetDailyCodeSearchPrefix(3);
-                            var repr = await _dbContext.SalesInvoices.IgnoreQueryFilters()
+                            var existingInvoiceCodes = await _dbContext.SalesInvoices.IgnoreQueryFilters()
                                 .Where(x => x.InvoiceCode.StartsWith(prefixStr))
                                 .Select(x => x.InvoiceCode) 
                                 .ToListAsync(cancellationToken);
                                 
-                            var counter = repr.Any() ? repr.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1 : 1;
+                            var counter = existingInvoiceCodes.Any() ? existingInvoiceCodes.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1 : 1;
                             var newCode = prefixStr + counter.ToString($"D{invoiceRules.CodeDigits}");
 
                             targetInvoice = new SalesInvoice
@@ -535,7 +535,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             }
                         }
 
-                        modifiedCargos.Add(targetInvoice);
+                        modifiedInvoices.Add(targetInvoice);
                         continue; 
                     }
 
@@ -544,13 +544,13 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                         var customer = await _dbContext.Customers.Include(c => c.Person).FirstOrDefaultAsync(c => c.Person.LegacyId == deductionsLegacyId, cancellationToken);
                         if (customer == null)
                         {
-                            var proPerson = await _dbContext.Persons.FirstOrDefaultAsync(p => p.LegacyId == deductionsLegacyId, cancellationToken);
-                            if (proPerson == null)
+                            var deductionsPerson = await _dbContext.Persons.FirstOrDefaultAsync(p => p.LegacyId == deductionsLegacyId, cancellationToken);
+                            if (deductionsPerson == null)
                             {
-                                proPerson = new Person { FullName = deductionsTitle, LegacyId = deductionsLegacyId, IsSyncedToLegacy = false };
-                                _dbContext.Persons.Add(proPerson);
+                                deductionsPerson = new Person { FullName = deductionsTitle, LegacyId = deductionsLegacyId, IsSyncedToLegacy = false };
+                                _dbContext.Persons.Add(deductionsPerson);
                             }
-                            customer = new Customer { Person = proPerson, Type = CustomerType.InPerson };
+                            customer = new Customer { Person = deductionsPerson, Type = CustomerType.InPerson };
                             _dbContext.Customers.Add(customer);
                             await _dbContext.SaveChangesAsync(cancellationToken);
                         }
@@ -568,12 +568,12 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                             var invoiceRules = await _settingsService.GetSalesInvoiceSettingsAsync(cancellationToken);
 
                             var prefixStr = targetDate.GetDailyCodeSearchPrefix(3);
-                            var repr = await _dbContext.SalesInvoices.IgnoreQueryFilters()
+                            var existingInvoiceCodes = await _dbContext.SalesInvoices.IgnoreQueryFilters()
                                 .Where(x => x.InvoiceCode.StartsWith(prefixStr))
                                 .Select(x => x.InvoiceCode)
                                 .ToListAsync(cancellationToken);
-                            var counter = repr.Any()
-                                ? repr.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1
+                            var counter = existingInvoiceCodes.Any()
+                                ? existingInvoiceCodes.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1
                                 : 1;
                             var newCode = prefixStr + counter.ToString($"D{invoiceRules.CodeDigits}");
 
@@ -905,9 +905,9 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     await transaction.CommitAsync(cancellationToken);
                     _logger.LogInformation("تغییرات فاکتور {InvoiceId} در دیتابیس با موفقیت ثبت شد.", id);
                     
-                    foreach (var cargo in modifiedCargos)
+                    foreach (var modifiedInvoice in modifiedInvoices)
                     {
-                        await _appNotificationService.SendToAllAsync("SystemEvent", new { Action = "InvoiceExternallyUpdated", Data = new { Id = cargo.Id } });
+                        await _appNotificationService.SendToAllAsync("SystemEvent", new { Action = "InvoiceExternallyUpdated", Data = new { Id = modifiedInvoice.Id } });
                     }
                 }
                 catch (DbUpdateConcurrencyException)

@@ -64,13 +64,13 @@ public partial class TradingLookupService : ITradingLookupService
         // Temporary drivers get negative ids counting down from -2000000, so they never clash with
         // real driver ids. For example, the first three unmatched names get -2000000, -2000001 and
         // -2000002.
-        int tempTempId = -2000000;
+        int tempId = -2000000;
         foreach (var t in tempNames)
         {
             // A free-typed name is skipped when a real driver already has exactly that title. The
             // check compares the text exactly, in memory, so a name that differs only in case or
             // spacing is still added.
-            if (!results.Any(x => x.Title == t)) results.Add(new LookupItemDto { Id = tempTempId--, Title = t, ExtraData = "Temp" });
+            if (!results.Any(x => x.Title == t)) results.Add(new LookupItemDto { Id = tempId--, Title = t, ExtraData = "Temp" });
         }
 
         return SortLookupResults(results, term, true);

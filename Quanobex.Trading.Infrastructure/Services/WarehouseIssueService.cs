@@ -70,10 +70,10 @@ namespace Quanobex.Trading.Infrastructure.Services
             var systemSettings = await _settingsService.GetSystemSettingsAsync(ct);
             // Quantity precision follows the system setting but is capped at two places. Example:
             // a setting of 3 with an input of 1.2345 stores 1.23; a setting of 0 stores 1.
-            int decimalPclaces = Math.Min(systemSettings.QuantityDecimalPlaces, 2);
+            int decimalPlaces = Math.Min(systemSettings.QuantityDecimalPlaces, 2);
             // Math.Round uses banker's rounding by default, so 2.5 rounds to 2 when the places
             // value is 0.
-            var roundedQty = Math.Round(input.Amount ?? 0m, decimalPclaces);
+            var roundedQty = Math.Round(input.Amount ?? 0m, decimalPlaces);
 
             // دریافت یا ایجاد محموله ورودی
             if (input.WarehouseInboundItemId == null || input.WarehouseInboundItemId <= 0)
@@ -382,8 +382,8 @@ namespace Quanobex.Trading.Infrastructure.Services
             }
 
             var systemSettings = await _settingsService.GetSystemSettingsAsync(ct);
-            int decimalPclaces = Math.Min(systemSettings.QuantityDecimalPlaces, 2);
-            var roundedQty = Math.Round(input.Amount ?? 0m, decimalPclaces);
+            int decimalPlaces = Math.Min(systemSettings.QuantityDecimalPlaces, 2);
+            var roundedQty = Math.Round(input.Amount ?? 0m, decimalPlaces);
 
             var itemMaster = await _dbContext.WarehouseItems.FindAsync(new object[] { input.ItemId }, ct);
 

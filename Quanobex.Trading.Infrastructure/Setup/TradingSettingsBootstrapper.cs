@@ -368,21 +368,21 @@ public class TradingSettingsBootstrapper : IHostedService
                 "یکدست نبودن", "صابونی"
             };
 
-            int amxf = 1;
+            int sortOrder = 1;
             foreach (var title in analysis)
             {
-                var setting = new ProductGradingParameter
+                var gradingParameter = new ProductGradingParameter
                 {
                     ProductId = p1Id,
                     Title = title,
-                    SortOrder = amxf++
+                    SortOrder = sortOrder++
                 };
 
-                setting.Options.Add(new ProductGradingOption { Value = -2m });
-                setting.Options.Add(new ProductGradingOption { Value = -4m });
-                setting.Options.Add(new ProductGradingOption { Value = -8m });
+                gradingParameter.Options.Add(new ProductGradingOption { Value = -2m });
+                gradingParameter.Options.Add(new ProductGradingOption { Value = -4m });
+                gradingParameter.Options.Add(new ProductGradingOption { Value = -8m });
 
-                dbContext.Set<ProductGradingParameter>().Add(setting);
+                dbContext.Set<ProductGradingParameter>().Add(gradingParameter);
             }
             await dbContext.SaveChangesAsync(cancellationToken);
         }
