@@ -89,7 +89,7 @@ namespace Quanobex.Trading.Core.Entities
                     decimal fundedQty = Quantity - RemainQuantity;
                     if (fundedQty > 0)
                     {
-                        decimal ratio = (decimal)Math.Abs(RemainWeight) / fundedQty;
+                        decimal ratio = Math.Abs(RemainWeight) / fundedQty;
                         return Math.Round(Quantity * ratio, 3);
                     }
                     // With no funded quantity there is no ratio, so the dispatched weight itself
@@ -114,7 +114,7 @@ namespace Quanobex.Trading.Core.Entities
                     {
                         // A closed line with units left shows zero weight left.
                         if (IsClosed && RemainQuantity > 0) return 0;
-                        decimal ratio = (decimal)Math.Abs(RemainWeight) / fundedQty;
+                        decimal ratio = Math.Abs(RemainWeight) / fundedQty;
                         return Math.Round(RemainQuantity * ratio, 3);
                     }
                     return 0;

@@ -27,7 +27,7 @@ public partial class CargoInventoryService : ICargoInventoryService
                 .ThenInclude(r => r.Items)
                     .ThenInclude(i => i.Product)
             .Where(m => m.CreatedAt >= target && m.CreatedAt < nextDay
-                       && (int)m.Status != (int)CargoReceptionStatus.Canceled)
+                       && m.Status != CargoReceptionStatus.Canceled)
             .AsSplitQuery()
             .ToListAsync(cancellationToken);
 
@@ -41,7 +41,7 @@ public partial class CargoInventoryService : ICargoInventoryService
         // so the newest load relies on Ids growing with creation order.
         var lastManifestIds = await _dbContext.CargoManifests
             .Where(m => m.CreatedAt < target
-                       && (int)m.Status != (int)CargoReceptionStatus.Canceled
+                       && m.Status != CargoReceptionStatus.Canceled
                        && m.DriverId != null 
                        && incomingDriverIds.Contains(m.DriverId!.Value))
             .GroupBy(m => m.DriverId)
@@ -66,7 +66,7 @@ public partial class CargoInventoryService : ICargoInventoryService
         var minVehicles = settings.MinVehiclesForPrediction;
 
         // 5. شناسایی رانندگان مشترک و رانندگانی که هنوز نرسیده‌اند
-        var activeDriverKeys = activeTrucks.Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized).Select(m => GetDriverKey(m)).Distinct().ToList();
+        var activeDriverKeys = activeTrucks.Where(m => m.Status == CargoReceptionStatus.Finalized).Select(m => GetDriverKey(m)).Distinct().ToList();
         var previousDriverKeys = lastManifests.Select(m => GetDriverKey(m)).Distinct().ToList();
         
         var commonDrivers = activeDriverKeys.Intersect(previousDriverKeys).ToList();
@@ -112,14 +112,14 @@ public partial class CargoInventoryService : ICargoInventoryService
             if (isPredictionActive)
             {
                 var ratioActiveQty = activeTrucks
-                    .Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized && commonDrivers.Contains(GetDriverKey(m)))
+                    .Where(m => m.Status == CargoReceptionStatus.Finalized && commonDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)
                     .Sum(i => i.Quantity);
 
                 var ratioActiveWeight = activeTrucks
-                    .Where(m => (int)m.Status == (int)CargoReceptionStatus.Finalized && commonDrivers.Contains(GetDriverKey(m)))
+                    .Where(m => m.Status == CargoReceptionStatus.Finalized && commonDrivers.Contains(GetDriverKey(m)))
                     .SelectMany(m => m.Receptions)
                     .SelectMany(r => r.Items)
                     .Where(i => i.ProductId == p.Id)

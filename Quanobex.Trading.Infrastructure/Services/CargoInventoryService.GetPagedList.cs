@@ -87,10 +87,10 @@ public partial class CargoInventoryService : ICargoInventoryService
             query = query.Where(x => x.CargoReception.Manifest.CreatedAt <= filter.CreatedAtTo.Value);
 
         if (filter.CargoDateFrom.HasValue)
-            query = query.Where(x => x.CargoReception.Manifest.CargoDate >= (DateTime?)filter.CargoDateFrom.Value);
+            query = query.Where(x => x.CargoReception.Manifest.CargoDate >= filter.CargoDateFrom.Value);
 
         if (filter.CargoDateTo.HasValue)
-            query = query.Where(x => x.CargoReception.Manifest.CargoDate <= (DateTime?)filter.CargoDateTo.Value);
+            query = query.Where(x => x.CargoReception.Manifest.CargoDate <= filter.CargoDateTo.Value);
 
         if (filter.ExcludeTransfers == true)
             query = query.Where(x => x.CargoReception.Manifest.LocationTransferId == null);
@@ -100,10 +100,10 @@ public partial class CargoInventoryService : ICargoInventoryService
             // An item counts as priced if it has a positive default price or a category price JSON
             // that is not null, empty or "{}".
             if (filter.HasPrice.Value)
-                query = query.Where(x => x.DefaultPrice > (decimal?)0 
+                query = query.Where(x => x.DefaultPrice > 0 
                                          || (x.CategoryPricesJson != null && x.CategoryPricesJson != "" && x.CategoryPricesJson != "{}"));
             else
-                query = query.Where(x => (x.DefaultPrice == null || x.DefaultPrice <= (decimal?)0) 
+                query = query.Where(x => (x.DefaultPrice == null || x.DefaultPrice <= 0) 
                                          && (x.CategoryPricesJson == null || x.CategoryPricesJson == "" || x.CategoryPricesJson == "{}"));
         }
 
@@ -166,10 +166,10 @@ public partial class CargoInventoryService : ICargoInventoryService
             query = query.Where(x => x.ProductId == filter.ProductId.Value);
 
         if (filter.LineTotalFrom.HasValue)
-            query = query.Where(x => x.LineTotal >= (decimal?)filter.LineTotalFrom.Value);
+            query = query.Where(x => x.LineTotal >= filter.LineTotalFrom.Value);
 
         if (filter.LineTotalTo.HasValue)
-            query = query.Where(x => x.LineTotal <= (decimal?)filter.LineTotalTo.Value);
+            query = query.Where(x => x.LineTotal <= filter.LineTotalTo.Value);
 
         if (!string.IsNullOrWhiteSpace(filter.Title))
         {

@@ -216,7 +216,7 @@ public partial class CargoInventoryService : ICargoInventoryService
             var affectedItemsQuery = _dbContext.SalesInvoiceItems
                 .Include(i => i.SalesInvoice).ThenInclude(si => si.Customer).ThenInclude(c => c.Person)
                 .Include(i => i.SalesInvoice).ThenInclude(si => si.Payments)
-                .Where(i => i.CargoItemId != null && effectiveCargoIds.Contains(i.CargoItemId.Value) && (int)i.SalesInvoice.Status != (int)SalesInvoiceStatus.Canceled &&
+                .Where(i => i.CargoItemId != null && effectiveCargoIds.Contains(i.CargoItemId.Value) && i.SalesInvoice.Status != SalesInvoiceStatus.Canceled &&
                              !(i.SalesInvoice.Customer != null && i.SalesInvoice.Customer.Person.LegacyId == completedPersonLegacyId));
 
             if (input.ApplyMode == PriceApplyMode.ExistingWithoutPriceAndNew)

@@ -971,7 +971,7 @@ public class DriverService(
          var today = TrueAppTime.TehranTime.Date;
          // Days until the next payment weekday, counting today as 0. For example, with Thursday
          // (4) and today Saturday (6), (4 - 6 + 7) % 7 = 5, so payment falls five days later.
-         int daysUntilPayment = ((int)paymentDayOfWeek - (int)today.DayOfWeek + 7) % 7;
+         int daysUntilPayment = (paymentDayOfWeek - (int)today.DayOfWeek + 7) % 7;
          var targetDate = today.AddDays(daysUntilPayment);
          string pDateStr = targetDate.ToPersianDateString("/");
          

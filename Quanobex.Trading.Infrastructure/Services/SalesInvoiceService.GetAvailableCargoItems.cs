@@ -48,7 +48,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 // is used if Quantity is zero. Explicitly included ids, a product allowing
                 // negative stock, or the system setting each bypass this test.
                 query = query.Where(c => (
-                    ((int)c.ControlMethod == 2
+                    (c.ControlMethod == InventoryControlMethod.Weight
                         ? (c.Weight > 0 ? c.RemainWeight > 0 : c.RemainQuantity > 0)
                         : (c.Quantity > 0 ? c.RemainQuantity > 0 : c.RemainWeight > 0)) ||
                     filter.IncludeCargoItemIds.Contains(c.Id) ||
@@ -59,7 +59,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             else
             {
                 query = query.Where(c => (
-                    ((int)c.ControlMethod == 2
+                    (c.ControlMethod == InventoryControlMethod.Weight
                         ? (c.Weight > 0 ? c.RemainWeight > 0 : c.RemainQuantity > 0)
                         : (c.Quantity > 0 ? c.RemainQuantity > 0 : c.RemainWeight > 0)) ||
                     c.Product.AllowNegativeInventory == true ||
@@ -93,7 +93,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         {
             // ShipperId is compared with SourceId, the reception's source, so items whose shipper
             // exists only as a temporary name never match.
-            query = query.Where(c => c.CargoReception.SourceId == (int?)filter.ShipperId.Value);
+            query = query.Where(c => c.CargoReception.SourceId == filter.ShipperId.Value);
         }
 
         if (!string.IsNullOrWhiteSpace(filter.Term))
@@ -135,12 +135,12 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         if (filter.CargoDateFrom.HasValue)
         {
             // Items whose manifest has no CargoDate fail both cargo date bounds.
-            query = query.Where(c => c.CargoReception.Manifest.CargoDate >= (DateTime?)filter.CargoDateFrom.Value);
+            query = query.Where(c => c.CargoReception.Manifest.CargoDate >= filter.CargoDateFrom.Value);
         }
 
         if (filter.CargoDateTo.HasValue)
         {
-            query = query.Where(c => c.CargoReception.Manifest.CargoDate <= (DateTime?)filter.CargoDateTo.Value);
+            query = query.Where(c => c.CargoReception.Manifest.CargoDate <= filter.CargoDateTo.Value);
         }
 
         // Sorting logic
@@ -278,7 +278,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 if (filter.IncludeCargoItemIds != null && filter.IncludeCargoItemIds.Any())
                 {
                     fullQuery = fullQuery.Where(c => (
-                        ((int)c.ControlMethod == 2
+                        (c.ControlMethod == InventoryControlMethod.Weight
                             ? (c.Weight > 0 ? c.RemainWeight > 0 : c.RemainQuantity > 0)
                             : (c.Quantity > 0 ? c.RemainQuantity > 0 : c.RemainWeight > 0)) ||
                         filter.IncludeCargoItemIds.Contains(c.Id) ||
@@ -289,7 +289,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 else
                 {
                     fullQuery = fullQuery.Where(c => (
-                        ((int)c.ControlMethod == 2
+                        (c.ControlMethod == InventoryControlMethod.Weight
                             ? (c.Weight > 0 ? c.RemainWeight > 0 : c.RemainQuantity > 0)
                             : (c.Quantity > 0 ? c.RemainQuantity > 0 : c.RemainWeight > 0)) ||
                         c.Product.AllowNegativeInventory == true ||
@@ -320,7 +320,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
             if (filter.ShipperId.HasValue)
             {
-                fullQuery = fullQuery.Where(c => c.CargoReception.SourceId == (int?)filter.ShipperId.Value);
+                fullQuery = fullQuery.Where(c => c.CargoReception.SourceId == filter.ShipperId.Value);
             }
 
             if (!string.IsNullOrWhiteSpace(filter.Term))
@@ -356,13 +356,13 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             if (filter.CargoDateFrom.HasValue)
             {
                 fullQuery = fullQuery.Where(c =>
-                    c.CargoReception.Manifest.CargoDate >= (DateTime?)filter.CargoDateFrom.Value);
+                    c.CargoReception.Manifest.CargoDate >= filter.CargoDateFrom.Value);
             }
 
             if (filter.CargoDateTo.HasValue)
             {
                 fullQuery = fullQuery.Where(c =>
-                    c.CargoReception.Manifest.CargoDate <= (DateTime?)filter.CargoDateTo.Value);
+                    c.CargoReception.Manifest.CargoDate <= filter.CargoDateTo.Value);
             }
 
             if (!string.IsNullOrWhiteSpace(filter.SortBy))

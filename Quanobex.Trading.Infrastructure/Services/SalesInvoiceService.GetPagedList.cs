@@ -67,7 +67,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         }
 
         if (filter.IsCreditOnly == true)
-            query = query.Where(x => x.CreditAmount > 0 && (int)x.Status != 1 && (int)x.Status != 6);
+            query = query.Where(x => x.CreditAmount > 0 && x.Status != SalesInvoiceStatus.Draft && x.Status != SalesInvoiceStatus.Canceled);
 
         if (filter.DateFrom.HasValue)
             query = query.Where(x => x.CreatedAt >= filter.DateFrom.Value);

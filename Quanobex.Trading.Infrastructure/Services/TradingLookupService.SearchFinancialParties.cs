@@ -26,7 +26,7 @@ public partial class TradingLookupService : ITradingLookupService
 
         var shipperSourceQuery = _dbContext.ShipperSources
             .AsNoTracking()
-            .Where(s => s.LegacyPersonId != (int?)cashSalesCode.Id)
+            .Where(s => s.LegacyPersonId != cashSalesCode.Id)
             .AsQueryable();
 
         // جمع‌آوری اپ‌های تمپ فعال
@@ -76,7 +76,7 @@ public partial class TradingLookupService : ITradingLookupService
         {
             Id = -p.Id,
             Title = p.FullName,
-            SubTitle = p.LegacyId > 0 ? (string?)$"کد: {p.LegacyId}" : null,
+            SubTitle = p.LegacyId > 0 ? $"کد: {p.LegacyId}" : null,
             ExtraData = System.Text.Json.JsonSerializer.Serialize(new 
             { 
                 Type = "Person", 
@@ -102,7 +102,7 @@ public partial class TradingLookupService : ITradingLookupService
         {
             Id = s.Id,
             Title = s.Title,
-            SubTitle = s.LegacyPersonId > 0 ? (string?)$"کد: {s.LegacyPersonId}" : null,
+            SubTitle = s.LegacyPersonId > 0 ? $"کد: {s.LegacyPersonId}" : null,
             ExtraData = System.Text.Json.JsonSerializer.Serialize(new 
             { 
                 Type = "Source", 

@@ -23,7 +23,7 @@ public partial class TradingLookupService : ITradingLookupService
 
         // 2. استعلام بخش منبع
         var sourcesQuery = _dbContext.ShipperSources
-            .Where(s => s.LegacyPersonId != (int?)cashSalesCode.Id)
+            .Where(s => s.LegacyPersonId != cashSalesCode.Id)
             .AsNoTracking().AsQueryable();
 
         // An empty or whitespace term applies no filter, so every shipper and source is returned.

@@ -6,6 +6,7 @@ using Quanobex.Trading.Application.DTOs.Settings;
 using Quanobex.Shared.Kernel.Extensions;
 using Quanobex.Shared.Application.DTOs;
 using Quanobex.Trading.Core.Entities;
+using Quanobex.Trading.Core.Enums;
 using Quanobex.Trading.Infrastructure.Data;
 using System;
 using System.Linq;
@@ -331,7 +332,7 @@ namespace Quanobex.Trading.Infrastructure.Services
                 WarehouseInboundItemId = firstItem?.WarehouseInboundItemId,
                 ItemTitle = firstItem?.WarehouseItem?.Title ?? "",
                 UnitName = firstItem?.WarehouseItem?.UnitName ?? "",
-                ItemStatus = (int)(firstItem?.WarehouseItem?.Status ?? 0),
+                ItemStatus = (int)(firstItem?.WarehouseItem?.Status ?? WarehouseItemStatus.Unknown),
                 VendorTitle = firstItem?.WarehouseItem?.VendorTitle,
                 Amount = firstItem?.Amount ?? 0m,
                 Price = firstItem?.Price,
