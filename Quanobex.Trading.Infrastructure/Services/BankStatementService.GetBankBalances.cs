@@ -194,8 +194,6 @@ public partial class BankStatementService : IBankStatementService
         allTransactions.RemoveAll(t => (t.Method == PaymentMethod.Cheque) 
             && t.ChequeStatus != ChequeStatus.Passed);
 
-        var transactions = allTransactions;
-
         // Joining on pagedIds keeps the page in the sorted order; the Contains query above returns
         // rows in no guaranteed order.
         foreach (var bank in pagedIds.Join(pageBanks, id => id, r => r.Id, (id, r) => r).ToList())
@@ -210,7 +208,7 @@ public partial class BankStatementService : IBankStatementService
             }
 
             // ... then apply new engine transactions
-            var bankTransactions = transactions.Where(t => 
+            var bankTransactions = allTransactions.Where(t => 
                 t.SystemBankAccountId == bank.Id || 
                 t.DestinationBankAccountId == bank.Id
             ).ToList();

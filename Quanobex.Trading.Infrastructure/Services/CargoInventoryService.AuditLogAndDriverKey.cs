@@ -48,10 +48,9 @@ public partial class CargoInventoryService : ICargoInventoryService
         {
             driverId = null;
         }
-        string s2 = driverId;
         string temporaryDriverName = m.TemporaryDriverName?.Trim();
         // A registered driver id wins, then the trimmed temporary name; otherwise each call
         // returns a different fresh id.
-        return s2 ?? temporaryDriverName ?? Guid.NewGuid().ToString();
+        return driverId ?? temporaryDriverName ?? Guid.NewGuid().ToString();
     }
 }

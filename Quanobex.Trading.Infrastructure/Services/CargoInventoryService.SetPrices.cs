@@ -310,10 +310,7 @@ public partial class CargoInventoryService : ICargoInventoryService
         // 4. علامت‌گذاری اسناد مرتبط برای همگام‌سازی مجدد
         try
         {
-            var req = new
-            {
-                itemIds = cargoItems.Select(x => x.Id).ToList()
-            };
+            var itemIds = cargoItems.Select(x => x.Id).ToList();
 
             // Manifests and dispatches of every selected item are flagged for resync, even when no
             // price actually changed.
@@ -323,7 +320,7 @@ public partial class CargoInventoryService : ICargoInventoryService
             }
 
             var dispatches = await _dbContext.CargoDispatchItems
-                .Where(di => req.itemIds.Contains(di.CargoItemId))
+                .Where(di => itemIds.Contains(di.CargoItemId))
                 .Select(di => di.CargoDispatch)
                 .Distinct()
                 .ToListAsync(cancellationToken);

@@ -288,8 +288,6 @@ public class CustomerService : ICustomerService
 
         try
         {
-            int resolvedLegacyId = input.LegacyId;
-
             var customer = new Customer
             {
                 Alias = input.Alias?.ToPersianString(),
@@ -301,7 +299,7 @@ public class CustomerService : ICustomerService
                     Mobile = input.Mobile,
                     NationalCode = input.NationalCode,
                     Address = input.Address?.ToPersianString(),
-                    LegacyId = resolvedLegacyId,
+                    LegacyId = input.LegacyId,
                     BirthDate = input.BirthDate
                 }
             };

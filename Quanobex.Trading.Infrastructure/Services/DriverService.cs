@@ -276,14 +276,12 @@ public class DriverService(
         logger.LogInformation("درخواست ثبت راننده جدید: {FullName}", input.FullName);
         try
         {
-            var legacyId = input.LegacyId;
-
             var person = new Person
             {
                 FullName = input.FullName.ToPersianString(),
                 Mobile = input.Mobile,
                 NationalCode = input.NationalCode,
-                LegacyId = legacyId
+                LegacyId = input.LegacyId
             };
 
             var driver = new Driver

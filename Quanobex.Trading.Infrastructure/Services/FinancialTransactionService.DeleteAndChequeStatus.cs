@@ -37,8 +37,7 @@ namespace Quanobex.Trading.Infrastructure.Services
 
                 // بررسی مهلت مجازی ویرایش/حذف
                 var graceHours = await _moduleSettingService.GetValueAsync<int>("System.DocumentEditGraceHours", 24, ct);
-                var createdAt = trx.CreatedAt;
-                var elapsed = _dateTime.Now - createdAt;
+                var elapsed = _dateTime.Now - trx.CreatedAt;
                 // Elapsed time is compared in fractional hours against the grace setting (default
                 // 24). Example: created 25.5 hours ago with graceHours 24 gives isExpired true.
                 bool isExpired = elapsed.TotalHours > graceHours;

@@ -222,11 +222,9 @@ public class ProductService : IProductService
                 }
             }
 
-            var legacyId = input.LegacyId;
-
             var product = new Product
             {
-                LegacyId = legacyId,
+                LegacyId = input.LegacyId,
                 Name = safeName,
                 SortOrder = input.SortOrder,
                 IsPosDefault = input.IsPosDefault,
