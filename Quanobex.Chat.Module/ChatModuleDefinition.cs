@@ -85,9 +85,9 @@ public class ChatModuleDefinition : IModule
                     dbContext.Database.ExecuteSqlRaw($"ALTER DATABASE [{databaseName?.Replace("]", "]]")}] SET RECOVERY SIMPLE;");
                     Console.WriteLine($"[{Name} Module] Database '{databaseName}' migrated and set to RECOVERY SIMPLE.");
                 }
-                catch (Exception esx)
+                catch (Exception ex)
                 {
-                    Console.WriteLine($"[{Name} Module] Warning: Could not set RECOVERY SIMPLE. {esx.Message}");
+                    Console.WriteLine($"[{Name} Module] Warning: Could not set RECOVERY SIMPLE. {ex.Message}");
                 }
             }
             Console.WriteLine($"[{Name} Module] Configuration completed successfully.");

@@ -397,7 +397,7 @@ public partial class BankStatementService : IBankStatementService
                     .Where(t => t.Id >= minId && t.Id <= maxId && validLocalIds.Contains(t.Id))
                     .ToListAsync(ct);
 
-                var ls = new LegacySystemCodesDto();
+                var legacyCodes = new LegacySystemCodesDto();
 
                 foreach (var localTx in localTxs)
                 {
@@ -445,27 +445,27 @@ public partial class BankStatementService : IBankStatementService
                     // Only the last branch falls back through the linked entities for a name.
                     if (localTx.Direction == TransactionDirection.InternalTransfer)
                     {
-                        personTitle = ls.TransferPerson.Title;
+                        personTitle = legacyCodes.TransferPerson.Title;
                         methodTitle = isOutgoing ? "برداشت انتقال حساب ها" : "پرداخت انتقال حساب ها";
                         desc = string.IsNullOrWhiteSpace(desc) ? "انتقال داخلی" : desc;
                     }
                     else if (localTx.TrackingCode == "Invoice_Worker_Acct")
                     {
-                        personTitle = ls.WorkerAccount.Title;
+                        personTitle = legacyCodes.WorkerAccount.Title;
                         methodTitle = "دريافت نقد";
                     }
                     else if (localTx.TrackingCode == "Invoice_Discount_Cust")
                     {
-                        personTitle = ls.DiscountAccount.Title;
+                        personTitle = legacyCodes.DiscountAccount.Title;
                         methodTitle = "متفرقه";
                     }
                     else if (localTx.TrackingCode == "Manifest_LaborRec")
                     {
-                        personTitle = ls.WorkerAccount.Title;
+                        personTitle = legacyCodes.WorkerAccount.Title;
                     }
                     else if (localTx.TrackingCode == "Manifest_UnloadRec")
                     {
-                        personTitle = ls.UnloadingAccount.Title;
+                        personTitle = legacyCodes.UnloadingAccount.Title;
                     }
                     else if ((localTx.TrackingCode != null && (localTx.TrackingCode.StartsWith("Manifest_DriverPay") || localTx.TrackingCode.StartsWith("Manifest_LaborPay") || localTx.TrackingCode.StartsWith("Manifest_UnloadPay") || localTx.TrackingCode.StartsWith("Manifest_TipPay_"))))
                     {
@@ -485,7 +485,7 @@ public partial class BankStatementService : IBankStatementService
                         }
                         else
                         {
-                            personTitle = ls.DriverAccount.Title;
+                            personTitle = legacyCodes.DriverAccount.Title;
                         }
                     }
                     else if (localTx.TrackingCode != null && localTx.TrackingCode.StartsWith("Manifest_TipRec_"))
@@ -513,7 +513,7 @@ public partial class BankStatementService : IBankStatementService
                                     : !string.IsNullOrWhiteSpace(custName)
                                         ? custName!
                                         : localTx.SalesInvoiceId is not null
-                                            ? ls.CashSales.Title
+                                            ? legacyCodes.CashSales.Title
                                             : !string.IsNullOrWhiteSpace(driverManifestName)
                                                 ? driverManifestName!
                                                 : !string.IsNullOrWhiteSpace(localTx.CargoManifest?.TemporaryDriverName)
