@@ -191,14 +191,7 @@ public partial class CargoDispatchService : ICargoDispatchService
                 _logger.LogInformation("پیش‌نویس ارسال بار {DispatchId} با موفقیت ویرایش و بروزرسانی شد.", id);
 
                 // 💡 اعلان آنی برای بروزرسانی لیست پیش‌نویس‌ها در صفحه تقسیم‌بندی
-                try
-                {
-                    await _appNotificationService.SendToAllAsync("InventoryUpdated", "CargoDispatchDraftUpdated");
-                }
-                catch (Exception notifyEx)
-                {
-                    _logger.LogWarning(notifyEx, "پیش‌نویس ارسال بار {DispatchId} ذخیره شد اما اعلان بروزرسانی ارسال نشد.", id);
-                }
+                await _appNotificationService.SendToAllAsync("InventoryUpdated", "CargoDispatchDraftUpdated");
 
                 // The notification is sent only after commit, so clients never reload a draft
                 // whose save failed.
