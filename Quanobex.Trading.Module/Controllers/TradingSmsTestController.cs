@@ -2,16 +2,18 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Quanobex.Trading.Application.DTOs.Sms;
 using Quanobex.Trading.Application.Interfaces;
+using Quanobex.Shared.Kernel.Attributes;
 
 namespace Quanobex.Trading.Module.Controllers;
 
 /// <summary>
-/// Sends real messages through the configured web service. Only [Authorize] guards these actions,
-/// with no RequirePermission.
+/// Sends real messages through the configured web service, so it asks for the same permission as
+/// sending a new SMS from the chat panel.
 /// </summary>
 [ApiController]
 [Route("api/trading/sms-test")]
 [Authorize]
+[RequirePermission("Chat:Sms:Send")]
 public class TradingSmsTestController : ControllerBase {
     private readonly ISmsTestService _smsTestService;
 

@@ -38,6 +38,10 @@ public class SyncSmsScaleHttpTests(AppFactory app)
         Assert.True(await ReceivedAsync(app, templateMobile[1..]));
         Assert.True(await ReceivedAsync(app, rawMobile[1..]));
         Assert.Equal(400, (await c.Call(HttpMethod.Post, "sms-test/send-by-template", new { mobile = rawMobile, templateKey = "NoSuchTemplate" })).Status);
+        // Sending asks for the SMS send permission, which a new user doesn't have.
+        var name = Tag();
+        await c.Post("/api/identity/users", new { username = name, password = "pw1", displayName = name });
+        Assert.Equal(403, (await (await app.LoginAsync(name, "pw1")).Call(HttpMethod.Post, "sms-test/raw-send", new { mobile = rawMobile, message = "پیام" })).Status);
     }
 
     /// <summary>
