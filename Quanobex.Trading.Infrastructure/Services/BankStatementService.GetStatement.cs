@@ -231,10 +231,12 @@ public partial class BankStatementService : IBankStatementService
             }
             else
             {
+                // A receipt is booked as Bes (credit) and a payment as Bed (debit), as the legacy
+                // gateway writes them.
                 if (tx.Direction == TransactionDirection.Receipt)
-                    debit = tx.Amount;
-                else if (tx.Direction == TransactionDirection.Payment)
                     credit = tx.Amount;
+                else if (tx.Direction == TransactionDirection.Payment)
+                    debit = tx.Amount;
             }
 
             // Items that move no selected account, such as other directions or accounts outside
@@ -418,9 +420,9 @@ public partial class BankStatementService : IBankStatementService
                     else
                     {
                         if (localTx.Direction == TransactionDirection.Receipt)
-                            inDebit = localTx.Amount;
-                        if (localTx.Direction == TransactionDirection.Payment)
                             inCredit = localTx.Amount;
+                        if (localTx.Direction == TransactionDirection.Payment)
+                            inDebit = localTx.Amount;
                     }
 
                     var dateObj = (localTx.Method == PaymentMethod.Cheque) && localTx.SettlementDate != null 
