@@ -162,6 +162,8 @@ public partial class BankStatementService : IBankStatementService
                         SUM(ISNULL(Bes,0)) - SUM(ISNULL(Bed,0)) as Balance
                     FROM ParDar 
                     WHERE [auto] IN @DeletedIds
+                      AND ((NOT (TypePar IN (N'دريافت چك', N'پرداخت چك', N'خرج چك'))) OR (Pass = N'شده'))
+                      AND (ISNULL(Pass, '') <> N'برگشت')
                     GROUP BY HesabNo";
                 var ghostRows = await conn.QueryAsync(ghostSql, new { DeletedIds = deletedIds });
                 foreach (var row in ghostRows)
@@ -187,7 +189,8 @@ public partial class BankStatementService : IBankStatementService
                         && !t.IsDeleted)
             .ToListAsync(ct);
         
-        // Ensure we only count transactions whose cheques are in relevant states and not bounced
+        // Card-terminal payments reach the balance through the legacy daily totals, as in the
+        // statement, so they are left out here.
         allTransactions.RemoveAll(t => t.Method == PaymentMethod.Pos);
         // Cheque payments count only once fulfilled; any other cheque status is left out of the
         // balance.
