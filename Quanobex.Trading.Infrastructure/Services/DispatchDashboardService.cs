@@ -71,11 +71,11 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
 
 
         // Finds each incoming driver's most recent manifest before today, taking the highest Id as
-        // the latest. These feed the footer of cards whose driver has no manifest today. Canceled
-        // manifests never count as the latest.
+        // the latest. These feed the footer of cards whose driver has no manifest today. Only
+        // finalized manifests count as the latest, since only they fill a footer.
         var lastManifestIds = await dbContext.CargoManifests.AsNoTracking()
 
-            .Where(m => m.CreatedAt < todayStart && m.Status != CargoReceptionStatus.Canceled && m.DriverId != null && incomingDriverIds.Contains(m.DriverId.Value))
+            .Where(m => m.CreatedAt < todayStart && m.Status == CargoReceptionStatus.Finalized && m.DriverId != null && incomingDriverIds.Contains(m.DriverId.Value))
 
             .GroupBy(m => m.DriverId)
 
@@ -106,6 +106,16 @@ public class DispatchDashboardService(TradingDbContext dbContext, IDateTime date
         var allRelevantProductIds = allRelevantManifests.SelectMany(m => m.Receptions).SelectMany(r => r.Items).Select(i => i.ProductId).Distinct().ToList();
 
         var allRelevantSourceIds = allRelevantManifests.SelectMany(m => m.Receptions).Where(r => r.SourceId.HasValue).Select(r => r.SourceId.Value).Distinct().ToList();
+
+        // Today's dispatches and transfers may carry items of older loads than those above, so
+        // their sources and products are graded too.
+        var movedItems = await dbContext.CargoItems.AsNoTracking()
+            .Where(ci => dbContext.CargoDispatchItems.Any(di => di.CargoItemId == ci.Id && di.CargoDispatch.CreatedAt >= todayStart && di.CargoDispatch.CreatedAt <= todayEnd)
+                         || dbContext.LocationTransferItems.Any(ti => ti.CargoItemId == ci.Id && ti.Transfer.CreatedAt >= todayStart && ti.Transfer.CreatedAt <= todayEnd))
+            .Select(ci => new { ci.ProductId, ci.CargoReception.SourceId })
+            .ToListAsync(ct);
+        allRelevantProductIds.AddRange(movedItems.Select(i => i.ProductId));
+        allRelevantSourceIds.AddRange(movedItems.Where(i => i.SourceId.HasValue).Select(i => i.SourceId!.Value));
 
 
 

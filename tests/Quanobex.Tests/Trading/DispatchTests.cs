@@ -2,6 +2,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Quanobex.Tests.Common;
 using Quanobex.Trading.Application.DTOs.CargoDispatches;
+using Quanobex.Trading.Application.DTOs.CargoReceptions;
+using Quanobex.Trading.Application.DTOs.Drivers;
+using Quanobex.Trading.Application.DTOs.Shippers;
 using Quanobex.Trading.Application.DTOs.LocationTransfers;
 using Quanobex.Trading.Application.Interfaces;
 using Quanobex.Trading.Core.Entities;
@@ -111,5 +114,46 @@ public class DispatchTests : IDisposable
         var received = await db.CargoItems.AsNoTracking().IgnoreQueryFilters().SingleAsync(i => i.LocationId == 2);
         Assert.Equal(7, received.RemainQuantity);
         Assert.Equal(InventoryControlMethod.Weight, received.ControlMethod);
+    }
+
+    [Fact]
+    public async Task Dispatch_dashboard_reaches_back_to_the_last_finalized_load_and_to_gradings_of_older_loads()
+    {
+        using var scope = _host.Scope();
+        var sp = scope.ServiceProvider;
+        var db = sp.GetRequiredService<TradingDbContext>();
+        var (melon, cucumber) = (new Product { Name = "هندوانه" }, new Product { Name = "خیار" });
+        var customer = new Customer { Person = new Person { FullName = "مشتری" } };
+        db.AddRange(melon, cucumber, customer);
+        await db.SaveChangesAsync();
+        await sp.GetRequiredService<IShipperService>().CreateAsync(new CreateUpdateShipperDto { FullName = "صاحب بار", Mobile = "09120000001" });
+        var sourceId = (await db.ShipperSources.SingleAsync()).Id;
+        var driverId = await sp.GetRequiredService<IDriverService>().CreateAsync(new CreateUpdateDriverDto { FullName = "راننده", Mobile = "09120000002" });
+        var receptions = sp.GetRequiredService<ICargoReceptionService>();
+        async Task<int> LoadAsync(Product product, int? driver, int daysAgo)
+        {
+            var id = (await receptions.CreateAsync(new CreateCargoReceptionDto { Mode = ReceptionMode.Itemized, DriverId = driver, TemporaryDriverName = driver == null ? "موقت" : null,
+                Items = { new CreateCargoItemDto { SourceId = sourceId, ProductId = product.Id, ProductName = product.Name, Quantity = 10, Weight = 50 } } })).Id;
+            await db.CargoManifests.Where(m => m.Id == id).ExecuteUpdateAsync(u => u.SetProperty(m => m.CreatedAt, m => m.CreatedAt.AddDays(-daysAgo)));
+            return id;
+        }
+
+        // A graded cucumber load of another driver three days ago, the driver's melon load two days
+        // ago, and a draft of the driver's yesterday.
+        var gradedLoad = await LoadAsync(cucumber, null, 3);
+        var graded = await db.CargoItems.SingleAsync(i => i.CargoReception.ManifestId == gradedLoad);
+        db.CargoItemGradings.Add(new CargoItemGrading { CargoItemId = graded.Id, Score = 7 });
+        await db.SaveChangesAsync();
+        await LoadAsync(melon, driverId, 2);
+        var draftId = await receptions.CreateDraftAsync(new CreateManifestDraftDto { DriverId = driverId, ShipperSourceIds = { sourceId } });
+        await db.CargoManifests.Where(m => m.Id == draftId).ExecuteUpdateAsync(u => u.SetProperty(m => m.CreatedAt, m => m.CreatedAt.AddDays(-1)));
+        await sp.GetRequiredService<ICargoDispatchService>().CreateDraftAsync(new() { CustomerId = customer.Id, Items = { new() { CargoItemId = graded.Id, RequestedQuantity = 2 } } });
+
+        var board = await sp.GetRequiredService<IDispatchDashboardService>().GetDashboardDataAsync();
+        // The driver's card shows the finalized melon load, not the empty draft after it.
+        var footer = Assert.Single(Assert.Single(board.ReceptionVehicles, v => v.DriverId == driverId).FooterSummaries);
+        Assert.Equal(("هندوانه", 10m), (footer.ProductName, footer.TotalQuantity));
+        // Today's dispatch of the older cucumber load carries that load's grading.
+        Assert.Equal(7m, Assert.Single(Assert.Single(board.DispatchVehicles).Items).GradingScore);
     }
 }
