@@ -285,7 +285,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
         var chequeBank = "";
         var chequeBranch = "";
 
-            if (trx.Method == PaymentMethod.Cheque || trx.Method == PaymentMethod.EndorsedCheque)
+            if (trx.Method == PaymentMethod.Cheque || trx.Method == PaymentMethod.GuaranteeCheque || trx.Method == PaymentMethod.EndorsedCheque)
         {
             chequeNo = trx.ChequeNumber ?? "";
             chequeBank = trx.ChequeBankName ?? "";
@@ -299,7 +299,7 @@ public partial class LegacyTradingGateway : ILegacyTradingGateway
 
         // Bank and branch names for non-cheque rows come from the legacy Hesab row. Cheques keep
         // the bank they were drawn on instead.
-            if (trx.Method != PaymentMethod.Cheque && trx.Method != PaymentMethod.EndorsedCheque && hesabno > 0 && hesabno != cashAccountId && hesabno != discountAccountId)
+            if (trx.Method != PaymentMethod.Cheque && trx.Method != PaymentMethod.GuaranteeCheque && trx.Method != PaymentMethod.EndorsedCheque && hesabno > 0 && hesabno != cashAccountId && hesabno != discountAccountId)
         {
             dynamic? bankInfo = await connection.LoggedQueryFirstOrDefaultAsync(_logger, "SELECT NameBank, NameSh FROM [Hesab] WHERE HesabNo = @Id", new { Id = hesabno }, transaction: transaction);
             if (bankInfo != null)
