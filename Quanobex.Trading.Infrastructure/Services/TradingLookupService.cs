@@ -142,7 +142,7 @@ public partial class TradingLookupService : ITradingLookupService
             .Where(s => s.LegacyPersonId > 0 && _dbContext.Persons.Any(p => p.LegacyId == s.LegacyPersonId && p.ShipperRole != null && p.ShipperRole.Id == s.ShipperId))
             .ToListAsync(cancellationToken);
 
-        foreach (var shipper in shippers)
+        foreach (var shipper in shippers.ToList())
         {
             // Only the first source found for a shipper is linked. When a shipper has several
             // matching sources, which one is picked depends on the order the query returned them.
@@ -159,13 +159,13 @@ public partial class TradingLookupService : ITradingLookupService
                     ExtraData = JsonSerializer.Serialize(new
                     {
                         type = "ShipperProfile",
-                        legacyPersonId = shipper.ExtraData.Contains("legacyPersonId") ? JsonSerializer.Deserialize<dynamic>(shipper.ExtraData)?.legacyPersonId?.ToString() : "0",
+                        legacyPersonId = shipper.ExtraData.Contains("legacyPersonId") ? JsonSerializer.Deserialize<JsonElement>(shipper.ExtraData).GetProperty("legacyPersonId").ToString() : "0",
                         linkedProfileId = matchedSource.Id
                     })
                 };
                 
                 // Explicitly format correct ExtraData
-                var dataObjResolved = JsonSerializer.Deserialize<dynamic>(shipper.ExtraData);
+                var dataObjResolved = JsonSerializer.Deserialize<JsonElement>(shipper.ExtraData);
                 // This second object replaces the one built just above, so the earlier SubTitle
                 // with the SourceId suffix never reaches the caller. The final ExtraData keeps
                 // type, legacyPersonId as a string ("0" when absent) and linkedProfileId.
@@ -177,14 +177,12 @@ public partial class TradingLookupService : ITradingLookupService
                     ExtraData = JsonSerializer.Serialize(new
                     {
                         type = "ShipperProfile",
-                        legacyPersonId = dataObjResolved?.legacyPersonId?.ToString() ?? "0",
+                        legacyPersonId = dataObjResolved.TryGetProperty("legacyPersonId", out JsonElement resolvedLegacyPersonId) ? resolvedLegacyPersonId.ToString() : "0",
                         linkedProfileId = matchedSource.Id
                     })
                 };
                 
-                // The list slot is replaced in place while the foreach is still running. This is
-                // allowed because assigning through the indexer does not change the count, whereas
-                // Add or Remove would throw.
+                // The loop runs over a copy, so the slot in the list itself can be replaced in place.
                 var itemIndex = shippers.IndexOf(shipper);
                 shippers[itemIndex] = modifiedDto;
             }
