@@ -92,7 +92,8 @@ namespace Quanobex.Trading.Infrastructure.Services
                 if (!_currentUserService.ActiveLocationIds.Contains(transfer.DestinationLocationId) && !_currentUserService.ActiveLocationIds.Contains(-1))
                     throw new Exception("عدم دسترسی به شعبه مقصد.");
 
-                bool hasDiscrepancy = false;
+                // A line left out of the input was never received, which is a discrepancy too.
+                bool hasDiscrepancy = transfer.Items.Any(t => !input.Items.Any(i => i.Id == t.Id));
 
                 var originalManifest = transfer.Items.FirstOrDefault()?.CargoItem?.CargoReception?.Manifest;
                 var originalCargoDate = originalManifest?.CargoDate ?? originalManifest?.CreatedAt;

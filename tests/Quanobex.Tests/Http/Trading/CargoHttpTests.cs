@@ -104,9 +104,10 @@ public class CargoHttpTests(AppFactory app)
         Assert.Equal(2, (await c.Get($"location-transfers/{id}")).Int("status"));
         Assert.Equal(new Dictionary<string, decimal> { ["الف"] = 12, ["ب"] = 4 }, await StockAsync(c, cargo));
 
-        await c.Post($"location-transfers/{id}/receive", new { items = lines.Select(l => new { id = l.Id(), receivedQuantity = l.Dec("sentQuantity") == 8 ? 7 : 1 }) });
+        // The eight come in whole and the one-unit line is left out of the receipt: a discrepancy all the same.
+        await c.Post($"location-transfers/{id}/receive", new { items = lines.Where(l => l.Dec("sentQuantity") == 8).Select(l => new { id = l.Id(), receivedQuantity = 8 }) });
         var received = await c.Get($"location-transfers/{id}");
-        Assert.Equal(new[] { 1m, 7m }, received.Items().Select(l => l.Dec("receivedQuantity")).Order());
+        Assert.Equal((4, 8m), (received.Int("status"), received.Items().Single(l => l.Dec("sentQuantity") == 8).Dec("receivedQuantity")));
         var destination = (await c.Get($"cargo-inventory?productId={cargo.ProductId}")).Data().Where(i => i.TryGetProperty("locationTransferId", out var t) && t.ValueKind != System.Text.Json.JsonValueKind.Null);
         Assert.Equal(8m, destination.Sum(i => i.Dec("remainQuantity")));
 
