@@ -29,9 +29,9 @@ public partial class CargoDispatchService : ICargoDispatchService
 
             _logger.LogInformation("درخواست لغو پیش‌نویس ارسال بار با شناسه {DispatchId}", id);
 
+            // The cargo items are not loaded with the slip: they are read only after the lock below.
             var dispatch = await _dbContext.CargoDispatches
                 .Include(d => d.Items)
-                    .ThenInclude(i => i.CargoItem)
                 .FirstOrDefaultAsync(d => d.Id == id, ct);
 
             if (dispatch == null)
