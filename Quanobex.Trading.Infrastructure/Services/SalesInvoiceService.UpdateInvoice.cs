@@ -483,6 +483,9 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 .Where(x => x.InvoiceCode.StartsWith(prefixStr))
                                 .Select(x => x.InvoiceCode) 
                                 .ToListAsync(cancellationToken);
+                            // Invoices added earlier in this update are not saved yet, so their codes
+                            // are counted too.
+                            existingInvoiceCodes.AddRange(_dbContext.SalesInvoices.Local.Select(x => x.InvoiceCode).Where(x => x.StartsWith(prefixStr)));
                                 
                             var counter = existingInvoiceCodes.Any() ? existingInvoiceCodes.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1 : 1;
                             var newCode = prefixStr + counter.ToString($"D{invoiceRules.CodeDigits}");
@@ -558,7 +561,9 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                         var targetDate = (invoice.FinalizedAt ?? invoice.CreatedAt).Date;
                         var targetDateEnd = targetDate.AddDays(1).AddTicks(-1);
 
-                        var deductionInvoice = await _dbContext.SalesInvoices
+                        // A deduction invoice added earlier in this update is not saved yet, so it is
+                        // looked up among the tracked ones first.
+                        var deductionInvoice = _dbContext.SalesInvoices.Local.FirstOrDefault(x => x.Id == 0 && x.CustomerId == customer.Id && x.FinalizedAt == targetDate) ?? await _dbContext.SalesInvoices
                             .Include(x => x.Items)
                             .Include(x => x.Payments)
                             .FirstOrDefaultAsync(x => x.CustomerId == customer.Id && x.FinalizedAt != null && x.FinalizedAt >= targetDate && x.FinalizedAt <= targetDateEnd && x.Status != SalesInvoiceStatus.Saved && x.Status != SalesInvoiceStatus.Draft, cancellationToken);
@@ -572,6 +577,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                                 .Where(x => x.InvoiceCode.StartsWith(prefixStr))
                                 .Select(x => x.InvoiceCode)
                                 .ToListAsync(cancellationToken);
+                            existingInvoiceCodes.AddRange(_dbContext.SalesInvoices.Local.Select(x => x.InvoiceCode).Where(x => x.StartsWith(prefixStr)));
                             var counter = existingInvoiceCodes.Any()
                                 ? existingInvoiceCodes.Max(x => int.Parse(x.Substring(prefixStr.Length))) + 1
                                 : 1;

@@ -73,6 +73,17 @@ public class SalesFinanceHttpTests(AppFactory app)
         Assert.Equal(795_000m, (await anonymous.Get($"public/documents/daily-invoice/{await LinkTokenAsync(app, "daily-invoice")}")).Dec("finalAmount"));
         Assert.Equal(400, (await anonymous.Call(HttpMethod.Get, "public/documents/sales-invoice/none")).Status);
 
+        // Four lines moved out in one save: two to walk-in names, each on a new invoice with a code of its own, and two onto one deductions invoice of the day.
+        var more = await ReceiveAsync(c, cargo.ProductId);
+        var moved = new[] { cargo.FirstItem, cargo.SecondItem, more.FirstItem, more.SecondItem };
+        var movingId = (await c.Post("sales-invoices/draft")).Id();
+        await c.Put($"sales-invoices/{movingId}", new { customerId, status = 3, items = moved.Select(m => line with { cargoItemId = m, quantity = 1, weight = 5 }), payments = Array.Empty<object>() });
+        await c.Put($"sales-invoices/{movingId}", new { customerId, status = 3, items = Array.Empty<object>(), payments = Array.Empty<object>(),
+            assignedCargoItems = moved[..2].Select((m, i) => new { cargoItemId = m, temporaryCustomerName = $"{cargo.Tag}-گذری-{i}" }), movedToDeductionsCargoItemIds = moved[2..] });
+        Assert.Equal(2, (await c.Get($"sales-invoices?customerTerm={cargo.Tag}-گذری")).Data().Select(i => i.GetProperty("invoiceCode").GetString()).Distinct().Count());
+        var deductions = Assert.Single((await c.Get("sales-invoices?customerTerm=کسورات")).Data());
+        Assert.Equal(moved[2..].Order(), (await c.Get($"sales-invoices/{deductions.Id()}")).Items().Select(i => i.Int("cargoItemId")).Order());
+
         var single = await c.Post("sales-invoices/draft?isSingleSale=true");
         Assert.True(single.GetProperty("isSingleSale").GetBoolean());
         await c.Delete($"sales-invoices/{single.Id()}");
