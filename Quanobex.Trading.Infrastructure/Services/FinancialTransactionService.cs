@@ -181,8 +181,8 @@ public partial class FinancialTransactionService : IFinancialTransactionService
             throw new Exception("مبلغ باید بیشتر از صفر باشد.");
 
         // A counterparty or an invoice is needed unless the entry is a transfer between the firm's
-        // own accounts.
-        if (!input.PersonId.HasValue && !input.ShipperSourceId.HasValue && input.Direction != TransactionDirection.InternalTransfer && input.SalesInvoiceId == null)
+        // own accounts. A zero or negative id counts as no counterparty, as it is stored as null.
+        if (!(input.PersonId > 0) && !(input.ShipperSourceId > 0) && input.Direction != TransactionDirection.InternalTransfer && input.SalesInvoiceId == null)
             throw new Exception("انتخاب طرف حساب یا فاکتور الزامی است.");
 
         if (input.Method == PaymentMethod.EndorsedCheque && input.Direction != TransactionDirection.Payment)

@@ -115,6 +115,13 @@ public class SalesFinanceHttpTests(AppFactory app)
         Assert.Equal(1500m, (await c.Get($"financial-transactions/{ids[0]}")).Dec("amount"));
         await c.Delete($"financial-transactions/{ids[1]}");
         Assert.Equal(new[] { cheque, ids[0] }, (await c.Get($"financial-transactions?personId={personId}")).Data().Select(t => t.Id()).Order());
+        // A payment needs a counterparty: person id 0 means none was chosen.
+        Assert.Equal(400, (await c.Call(HttpMethod.Post, "financial-transactions", new { direction = 2, method = 1, amount = 1000, personId = 0 })).Status);
+        // A cheque received and spent on: the effective total leaves the spend out, as the receipt and payment totals do.
+        var spent = (await c.Post("financial-transactions", new { direction = 1, method = 4, amount = 700_000, personId, chequeNumber = tag + "2", chequeBankName = "ملی", chequeDueDate = "2027-01-14" })).Id();
+        await c.Post("financial-transactions", new { direction = 2, method = 5, amount = 700_000, personId, sourceTransactionId = spent, chequeNumber = tag + "2", chequeDueDate = "2027-01-14", chequeIssuerNationalCode = "0012345678" });
+        var list = await c.Get($"financial-transactions?personId={personId}");
+        Assert.Equal((5_701_500m, 0m, 5_701_500m), (list.Dec("totalReceiptAmount"), list.Dec("totalPaymentAmount"), list.Dec("totalEffectiveAmount")));
 
         var day = passed.GetProperty("transactionDate").GetDateTime().ToString("yyyy-MM-dd");
         Assert.True((await c.Get($"financial-transactions/daily-report?date={day}")).Dec("totalCheque") >= 5_000_000);
