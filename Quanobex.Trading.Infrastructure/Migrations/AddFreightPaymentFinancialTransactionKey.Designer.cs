@@ -7,8 +7,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260820003411_AddFreightPaymentFinancialTransactionKey")]
     public partial class AddFreightPaymentFinancialTransactionKey : Migration
     {
     }

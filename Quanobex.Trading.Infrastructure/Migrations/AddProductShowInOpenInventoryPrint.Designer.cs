@@ -7,8 +7,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260827215135_AddProductShowInOpenInventoryPrint")]
     public partial class AddProductShowInOpenInventoryPrint : Migration
     {
     }

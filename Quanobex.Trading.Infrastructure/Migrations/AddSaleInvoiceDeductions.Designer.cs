@@ -7,8 +7,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20261012223015_AddSaleInvoiceDeductions")]
     public partial class AddSaleInvoiceDeductions : Migration
     {
     }

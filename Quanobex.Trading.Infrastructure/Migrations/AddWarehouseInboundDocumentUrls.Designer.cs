@@ -8,8 +8,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260915200040_AddWarehouseInboundDocumentUrls")]
 
     public partial class AddWarehouseInboundDocumentUrls : Migration
     {}

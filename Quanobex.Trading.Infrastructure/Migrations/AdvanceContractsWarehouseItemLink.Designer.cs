@@ -7,8 +7,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260916071921_AdvanceContractsWarehouseItemLink")]
     public partial class AdvanceContractsWarehouseItemLink : Migration
     {
     }

@@ -7,8 +7,6 @@ using Quanobex.Trading.Infrastructure.Data;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260815021354_CargoItemLineTotal")]
     public partial class CargoItemLineTotal : Migration
     {
     }

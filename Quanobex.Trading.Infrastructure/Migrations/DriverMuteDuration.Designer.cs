@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(Quanobex.Trading.Infrastructure.Data.TradingDbContext))]
-    [Migration("20260731025249_DriverMuteDuration")]
     public partial class DriverMuteDuration : Migration
     {
     }

@@ -9,8 +9,6 @@ using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260807203814_LegacyPardarIdsConfiguration")]
     public partial class LegacyPardarIdsConfiguration : Migration
     {
         public LegacyPardarIdsConfiguration()

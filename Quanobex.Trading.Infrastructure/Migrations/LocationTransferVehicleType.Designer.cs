@@ -6,8 +6,6 @@ using Quanobex.Trading.Infrastructure.Data;
 
 namespace Quanobex.Trading.Infrastructure.Migrations
 {
-    [DbContext(typeof(TradingDbContext))]
-    [Migration("20260731090815_LocationTransferVehicleType")]
     public partial class LocationTransferVehicleType : Migration
     {
     }
