@@ -309,7 +309,7 @@ public partial class FinancialTransactionService : IFinancialTransactionService
             // 👇 الصافي الحقيقي المستلم (استبعاد التحويلات والمسودات والشيكات المظهّرة)
             decimal totalEffectiveAmount = await query
                 .Where(x => x.Status == PaymentStatus.Success && x.Direction != TransactionDirection.InternalTransfer && x.Method != PaymentMethod.EndorsedCheque)
-                .SumAsync(x => x.Direction == TransactionDirection.Receipt && x.Method != PaymentMethod.EndorsedCheque ? x.Amount : -x.Amount, ct);
+                .SumAsync(x => x.Direction == TransactionDirection.Receipt ? x.Amount : -x.Amount, ct);
 
             // 👇 إجمالي الإيصالات (استبعاد المسودات والشيكات المظهّرة)
             decimal totalReceiptAmount = await query
